@@ -1,0 +1,194 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TorviVel.Kern;
+
+public static partial class Vorgaenge
+{
+    // ---------------------------------------------------------------- NTFS pflegen
+
+    public static JsonObject Optimieren(string b)
+    {
+        // Only a single letter is ever appended to the script text below, where it is uppercased.
+        if (b.Length != 1 || !char.IsLetter(b[0]))
+            throw new Exception("Diese Partition hat keinen Laufwerksbuchstaben.");
+        // With ErrorActionPreference set to Stop, a failing Optimize-Volume ends the script with
+        // an error instead of continuing. UTF-8 output keeps non-ASCII message text intact.
+        var (lauf, _, fehl) = Ps(@"$ErrorActionPreference='Stop'; $ProgressPreference='SilentlyContinue'; [Console]::OutputEncoding=[Text.Encoding]::UTF8; $Error.Clear()
+function Teil($d,[UInt64]$o){ $p = Get-Partition -DiskNumber $d -ErrorAction Stop | Where-Object { $_.Offset -eq $o }; if(-not $p){ throw ""Die Partition wurde nicht gefunden (Platte $d, Start $o). Bitte neu einlesen."" }; $p }
+function Neu($p){ Get-Partition -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -ErrorAction Stop }
+function LwSetzen($p,[string]$l){ if(-not $p -or -not $l){ return }; $p = Neu $p; if([string]$p.DriveLetter -eq $l){ return }
+ if((Get-Partition -ErrorAction SilentlyContinue | Where-Object { [string]$_.DriveLetter -eq $l }) -or (Test-Path ""$($l):\"")){ return }
+ if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ Remove-PartitionAccessPath -InputObject $p -AccessPath ""$($p.DriveLetter):\"" -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 500 }
+ try { Set-Partition -InputObject (Neu $p) -NewDriveLetter $l -ErrorAction Stop } catch { mountvol.exe ""$($l):"" /D 2>$null | Out-Null; Start-Sleep -Milliseconds 500; Set-Partition -InputObject (Neu $p) -NewDriveLetter $l -ErrorAction SilentlyContinue }
+ $p = Neu $p; if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue } }
+function Bst($p){ if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ [string]$p.DriveLetter } else { '' } }
+function Erreichbar($l){ if(-not $l){ return $false }; for($i = 0; $i -lt 12; $i++){ if(Test-Path ""$($l):\""){ return $true }; Start-Sleep -Milliseconds 500 }; $false }
+function LwDiag($p,$s){ try { $p = Neu $p; $v = Get-Volume -Partition $p -ErrorAction SilentlyContinue; [Console]::Out.WriteLine(""D|$s lw=$(Bst $p) typ=$($p.MbrType)$($p.GptType) versteckt=$($p.IsHidden) offline=$($p.IsOffline) fs=$($v.FileSystem) zustand=$($v.OperationalStatus) gesund=$($v.HealthStatus) pfade=$(@($p.AccessPaths) -join ',')"") } catch { [Console]::Out.WriteLine(""D|$s "" + $_.Exception.Message) } }
+function LwPruefen($p){ $p = Neu $p
+ if(-not (Bst $p)){ Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 1500; $p = Neu $p }
+ $l = Bst $p
+ if(Erreichbar $l){ return $l }
+ LwDiag $p 'vorher'
+ if($l){ fsutil.exe volume dismount ""$($l):"" 2>&1 | Out-Null; Start-Sleep -Milliseconds 1000; if(Erreichbar $l){ [Console]::Out.WriteLine('D|abmelden half'); return $l } }
+ $k = Get-Disk -Number $p.DiskNumber -ErrorAction SilentlyContinue
+ if($k -and -not $k.IsSystem -and -not $k.IsBoot){
+  Set-Disk -Number $p.DiskNumber -IsOffline $true -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 1500
+  Set-Disk -Number $p.DiskNumber -IsOffline $false -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 3000; $p = Neu $p
+  if(-not (Bst $p)){ if($l -and -not (Test-Path ""$($l):\"")){ Set-Partition -InputObject $p -NewDriveLetter $l -ErrorAction SilentlyContinue } else { Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue }; Start-Sleep -Milliseconds 1500; $p = Neu $p }
+  $l2 = Bst $p; if(Erreichbar $l2){ [Console]::Out.WriteLine('D|offline und online half'); return $l2 } }
+ $l = Bst $p
+ if($l){ Remove-PartitionAccessPath -InputObject $p -AccessPath ""$($l):\"" -ErrorAction SilentlyContinue; mountvol.exe ""$($l):"" /D 2>$null | Out-Null; Start-Sleep -Milliseconds 500 }
+ $belegt = @(Get-Partition -ErrorAction SilentlyContinue | ForEach-Object { Bst $_ })
+ $n = [char[]](68..90) | ForEach-Object { [string]$_ } | Where-Object { $_ -ne $l -and $belegt -notcontains $_ -and -not (Test-Path ""$($_):\"") } | Select-Object -First 1
+ if($n){ Set-Partition -InputObject (Neu $p) -NewDriveLetter $n -ErrorAction SilentlyContinue; if(Erreichbar $n){ [Console]::Out.WriteLine('D|anderer Buchstabe half'); return $n }; Remove-PartitionAccessPath -InputObject (Neu $p) -AccessPath ""$($n):\"" -ErrorAction SilentlyContinue }
+ LwDiag $p 'nachher'; return '' }
+function Dp($t){ $f = [IO.Path]::GetTempFileName(); [IO.File]::WriteAllText($f, $t); $r = diskpart.exe /s $f 2>&1; $c = $LASTEXITCODE; Remove-Item $f; if($c -ne 0){ throw ('diskpart: ' + (($r | Where-Object { $_ -match '\S' } | Select-Object -Last 3) -join ' ')) }; $global:LASTEXITCODE = 0 }
+function VolL($v){ $x = Get-Volume -Path $v -ErrorAction Stop; if($x.DriveLetter){ return [string]$x.DriveLetter }; $l = [char[]](68..90) | Where-Object { -not (Test-Path ""$($_):\"") } | Select-Object -First 1; if(-not $l){ throw 'Es ist kein Laufwerksbuchstabe frei.' }; mountvol.exe ""$($l):"" $v | Out-Null; Start-Sleep -Milliseconds 800; [string]$l }
+function Fmt($p,$fs,$name,[UInt32]$c,$voll){ $e0 = $Error.Count; $p = Neu $p; $tmp = $null
+ if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ Add-PartitionAccessPath -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -AssignDriveLetter -ErrorAction Stop; Start-Sleep -Milliseconds 1500; $p = Neu $p; if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ throw 'Für das Formatieren ist kein Laufwerksbuchstabe frei.' }; $tmp = $p.DriveLetter }
+ $a = @{ DriveLetter = $p.DriveLetter; FileSystem = $fs; NewFileSystemLabel = $name; Force = $true; Confirm = $false; ErrorAction = 'Stop' }
+ if($c -gt 0){ $a.AllocationUnitSize = $c }
+ try { if($voll){ $alt = (Get-Volume -DriveLetter $p.DriveLetter -ErrorAction SilentlyContinue).FileSystemLabel; $z = @(""$($p.DriveLetter):"", ""/FS:$fs"", '/P:0', '/Y', '/X'); if($name){ $z += ""/V:$name"" } else { $z += '/V:' }; if($c -gt 0){ $z += ""/A:$c"" }; $r = ""$alt`r`n"" | & format.com @z 2>&1; if($LASTEXITCODE -ne 0){ throw ('format: ' + (($r | Select-Object -Last 3) -join ' ')) } } else { Format-Volume @a | Out-Null } } finally { $v = Get-Volume -DriveLetter $p.DriveLetter -ErrorAction SilentlyContinue; if($tmp){ Remove-PartitionAccessPath -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -AccessPath ""$($tmp):\"" -ErrorAction SilentlyContinue } }
+ if(-not $v -or $v.FileSystem -ne $fs){ throw ('Windows hat die Partition nicht als ' + $fs + ' formatiert.') }; while($Error.Count -gt $e0){ $Error.RemoveAt(0) } }
+Optimize-Volume -DriveLetter " + b.ToUpperInvariant(), 7200);
+        // An empty error text falls back to a fixed message, so the exception never has a blank
+        // message.
+        if (lauf != 0) throw new Exception(fehl != "" ? fehl : "Die Optimierung ist fehlgeschlagen.");
+        return new() { ["ok"] = true };
+    }
+
+    // ---------------------------------------------------------------- virtuelle Festplatte
+
+    public static readonly string[] Dateisysteme = ["NTFS", "FAT32", "exFAT", "ReFS", "FAT"];
+    static readonly uint[] Cluster = [0, 512, 1024, 2048, 4096, 8192, 16384, 32768,
+        65536, 131072, 262144, 524288, 1048576, 2097152];
+
+    public static JsonObject VhdErstellen(string pfad, ulong mb, bool fest)
+    {
+        pfad = VhdPfad(pfad, neu: true);
+        // The size is in MB, as diskpart's maximum expects. The upper bound of 64 * 1024 * 1024 MB
+        // is 67,108,864 MB, which is 64 TB.
+        if (mb < 3 || mb > 64ul * 1024 * 1024)
+            throw new Exception("Die Größe muss zwischen 3 MB und 64 TB liegen.");
+        // Create, select and attach run in one diskpart script, so a new disk is attached right
+        // away. A fixed disk takes its full size at once, while an expandable one grows as needed.
+        Diskpart($"create vdisk file=\"{pfad}\" maximum={mb} type={(fest ? "fixed" : "expandable")}\n" +
+                 $"select vdisk file=\"{pfad}\"\nattach vdisk\n");
+        return new() { ["pfad"] = pfad };
+    }
+
+    public static JsonObject VhdAnhaengen(string pfad)
+    {
+        pfad = VhdPfad(pfad, neu: false);
+        Diskpart($"select vdisk file=\"{pfad}\"\nattach vdisk\n");
+        return new() { ["pfad"] = pfad };
+    }
+
+    public static JsonObject VhdTrennen(string pfad)
+    {
+        pfad = VhdPfad(pfad, neu: false);
+        Diskpart($"select vdisk file=\"{pfad}\"\ndetach vdisk\n");
+        return new() { ["pfad"] = pfad };
+    }
+
+    static string VhdPfad(string pfad, bool neu)
+    {
+        pfad = (pfad ?? "").Trim().Trim('"');
+        // A quote inside the path would end the quoted file= value in the diskpart script, and a
+        // line break would start a new diskpart command, so both are rejected. Surrounding quotes
+        // and whitespace are stripped first, and null becomes empty and fails the fully-qualified
+        // check.
+        if (pfad.IndexOfAny(['"', '\n', '\r', '\0']) >= 0 || !Path.IsPathFullyQualified(pfad))
+            throw new Exception("Bitte einen vollständigen Pfad angeben, z. B. D:\\Test.vhdx.");
+        var e = Path.GetExtension(pfad).ToLowerInvariant();
+        if (e != ".vhd" && e != ".vhdx") throw new Exception("Die Datei muss auf .vhd oder .vhdx enden.");
+        // Creating requires that the file does not exist yet, while attaching and detaching
+        // require that it does.
+        if (neu && File.Exists(pfad)) throw new Exception("Diese Datei gibt es schon.");
+        if (!neu && !File.Exists(pfad)) throw new Exception("Diese Datei gibt es nicht.");
+        // Relative segments such as ".." are resolved, so diskpart and the returned result get the
+        // same normalised path.
+        return Path.GetFullPath(pfad);
+    }
+
+    static void Diskpart(string befehle)
+    {
+        // "glxp-" is 5 characters, so cutting to 13 keeps 8 of the 32 hex digits, for example
+        // glxp-1a2b3c4d.txt in the temp folder.
+        var datei = Path.Combine(Path.GetTempPath(), $"glxp-{Guid.NewGuid():N}".Substring(0, 13) + ".txt");
+        // Written without a byte order mark, so the first command starts at the first byte of the
+        // file.
+        File.WriteAllText(datei, befehle, new UTF8Encoding(false));
+        try
+        {
+            // When Ersatz is set, diskpart.exe is not started. The commands, prefixed with a
+            // diskpart line, go to Ersatz, and its result is checked the same way.
+            var (lauf, raus, fehl) = Ersatz is null ? Lauf("diskpart.exe", $"/s \"{datei}\"")
+                                                    : Ersatz("diskpart\n" + befehle);
+            // Output and error text are joined and reduced to the last meaningful line. The script
+            // file is deleted in every case, and a failed delete is swallowed so it cannot hide
+            // this exception.
+            if (lauf != 0) throw new Exception(Kurz(raus + " " + fehl));
+        }
+        finally { try { File.Delete(datei); } catch { } }
+    }
+
+    static (int lauf, string raus, string fehl) Lauf(string exe, string args)
+    {
+        var s = new ProcessStartInfo(exe, args)
+        { UseShellExecute = false, CreateNoWindow = true,
+          RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = global::System.Diagnostics.Process.Start(s)!;
+        var aus = p.StandardOutput.ReadToEndAsync();   // sonst hängt der WaitForExit
+        var fehl = p.StandardError.ReadToEndAsync();   // bei vollem Zeichenpuffer
+        // Waits at most 600,000 ms, which is ten minutes.
+        p.WaitForExit(600_000);
+        return (p.ExitCode, aus.Result, fehl.Result);
+    }
+
+    static string Kurz(string s)
+    {
+        // This drops the diskpart banner lines in German and English and the echoed prompt lines.
+        // Trim also removes the '\r' left by splitting on '\n'.
+        var z = s.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0 &&
+            !x.StartsWith("Microsoft DiskPart") && !x.StartsWith("Copyright")
+            && !x.StartsWith("Auf Computer") && !x.StartsWith("On computer")
+            && !x.StartsWith("DISKPART>")).ToList();
+        // If nothing is left, a fixed message is used.
+        return z.Count > 0 ? z[^1] : "diskpart hat den Vorgang abgelehnt.";
+    }
+
+    internal static (long dateien, long gesamt, long groesste) Belegung(string w)
+    {
+        long d = 0, g = 0, k = 0;
+        // Reparse points are skipped, so junctions and symbolic links are not followed and their
+        // targets are not counted twice. Folders that cannot be read are passed over without an
+        // exception.
+        var o = new global::System.IO.EnumerationOptions { RecurseSubdirectories = true,
+            IgnoreInaccessible = true, AttributesToSkip = global::System.IO.FileAttributes.ReparsePoint,
+            ReturnSpecialDirectories = false };
+        foreach (var f in new global::System.IO.DirectoryInfo(w).EnumerateFiles("*", o))
+        {
+            var rel = global::System.IO.Path.GetRelativePath(w, f.FullName);
+            // Files whose path relative to the root begins with these system folder names are left
+            // out of all three totals.
+            if (rel.StartsWith("System Volume Information", global::System.StringComparison.OrdinalIgnoreCase)
+                || rel.StartsWith("$RECYCLE.BIN", global::System.StringComparison.OrdinalIgnoreCase)) continue;
+            d++; g += f.Length; k = global::System.Math.Max(k, f.Length);
+        }
+        // An empty drive gives (0, 0, 0).
+        return (d, g, k);
+    }
+
+    private sealed record TeilInfo(ulong Offset, string Lw, string Vol, bool Sys, bool Boot,
+        string Fs, string Gpt, int Nr, bool Aktiv);
+
+    private sealed record PlattenInfo(int Sektor, bool System, bool Gesperrt, string Stil,
+        List<TeilInfo> Teile);
+}
