@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using Werkzeuge;
+using static TorviVel.Kern.Werkzeuge;
 
 namespace TorviVel.Kern;
 
@@ -281,5 +281,67 @@ public static partial class Engine
         EintragSchreiben(z, a, platz, zStart, ziel, mbrTyp, guid, attr, name);
         z.Sichern();
         return new JsonObject { ["kopiert"] = bytes, ["start"] = zStart, ["fs"] = fs, ["seriennummer"] = serieNeu };
+    }
+
+    /// Wo die Seriennummer im Startsektor steht: Dateisystem, Stelle und Breite in Bytes.
+    static (string fs, int ort, int laenge) SerienOrt(byte[] vbr)
+    {
+        if (Encoding.ASCII.GetString(vbr, 3, 8) == "NTFS    ") return ("NTFS", 72, 8);
+        if (Encoding.ASCII.GetString(vbr, 3, 8) == "EXFAT   ") return ("exFAT", 100, 4);
+        if (Encoding.ASCII.GetString(vbr, 82, 5) == "FAT32") return ("FAT32", 67, 4);
+        if (Encoding.ASCII.GetString(vbr, 54, 3) == "FAT") return ("FAT", 39, 4);
+        return ("", 0, 0);
+    }
+
+    /// Schreibt eine neue Seriennummer in den Startsektor und seine Kopien.
+    /// NTFS nimmt alle 64 Bits, die anderen Dateisysteme die unteren 32.
+    public static string SeriennummerSetzen(IGeraet g, long start, long laenge, ulong neu)
+    {
+        int s = g.Sektor;
+        var vbr = Lies(g, start * s, s);
+        var (fs, ort, breite) = SerienOrt(vbr);
+        Pruefe(fs != "", "Auf der Partition ist kein bekanntes Dateisystem.");
+        void Setzen(byte[] b)
+        {
+            if (breite == 8) BinaryPrimitives.WriteUInt64LittleEndian(b.AsSpan(ort), neu);
+            else BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(ort), (uint)neu);
+        }
+        if (fs == "exFAT")
+        {
+            // Main and backup boot region; the serial is covered by the region checksum.
+            foreach (long versuch in new long[] { 0, 12 })
+            {
+                var rumpf = Lies(g, (start + versuch) * s, 12 * s);
+                if (Encoding.ASCII.GetString(rumpf, 3, 8) != "EXFAT   ") continue;
+                Setzen(rumpf);
+                ExfatPruefsumme(rumpf, s);
+                Schreib(g, (start + versuch) * s, rumpf);
+            }
+            g.Sichern();
+            return fs;
+        }
+        Setzen(vbr);
+        Schreib(g, start * s, vbr);
+        // NTFS keeps its copy in the last sector, FAT32 at the sector that BPB offset 50 names.
+        long kopie = fs == "NTFS" ? start + laenge - 1
+            : fs == "FAT32" && BinaryPrimitives.ReadUInt16LittleEndian(vbr.AsSpan(50)) is > 0 and < 32 and var k ? start + k : -1;
+        if (kopie >= 0)
+        {
+            var hinten = Lies(g, kopie * s, s);
+            if (SerienOrt(hinten).fs == fs)
+            {
+                Setzen(hinten);
+                Schreib(g, kopie * s, hinten);
+            }
+        }
+        g.Sichern();
+        return fs;
+    }
+
+    /// Dateisystem, Länge, Seriennummer und Bezeichnung des Startsektors; leer, wenn er unbekannt ist.
+    static JsonObject StartsektorInfo(IGeraet g, long start)
+    {
+        if (Startsektor(Lies(g, start * g.Sektor, g.Sektor), g.Sektor) is not { } x) return new JsonObject();
+        return new JsonObject { ["fs"] = x.fs, ["laenge"] = x.laenge, ["seriennummer"] = x.serial, ["name"] = x.name };
     }
 }

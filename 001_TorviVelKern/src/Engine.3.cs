@@ -338,4 +338,25 @@ public static partial class Engine
         }
         return new JsonObject { ["durchgaenge"] = durchgaenge.Count, ["bytes"] = laenge, ["geprueft"] = pruefen };
     }
+
+    /// Ein GPT-Kopf mit allen Werten von außen (wie Kopf in MbrNachGpt).
+    static byte[] GptKopf(int s, long meineLba, long andereLba, long ersteNutzbare, long letzteNutzbare,
+        Guid platte, long feldLba, int anzahl, int eintragGroesse, uint feldCrc)
+    {
+        var k = new byte[s];
+        Encoding.ASCII.GetBytes("EFI PART").CopyTo(k, 0);
+        BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(8), 0x00010000);
+        BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(12), 92);
+        BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(24), (ulong)meineLba);
+        BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(32), (ulong)andereLba);
+        BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(40), (ulong)ersteNutzbare);
+        BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(48), (ulong)letzteNutzbare);
+        platte.TryWriteBytes(k.AsSpan(56, 16));
+        BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(72), (ulong)feldLba);
+        BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(80), (uint)anzahl);
+        BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(84), (uint)eintragGroesse);
+        BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(88), feldCrc);
+        KopfCrc(k);
+        return k;
+    }
 }

@@ -295,6 +295,25 @@ public static partial class Engine
         _ => 131072,
     };
 
+    // Die Großschreibtabelle von exFAT, wie sie auf der Platte steht: UTF-16 little-endian,
+    // Läufe ohne Änderung zusammengefasst als 0xFFFF und ihre Länge.
+    private static readonly byte[] ExFatUpcase = ExFatUpcaseBauen();
+
+    private static byte[] ExFatUpcaseBauen()
+    {
+        var w = new List<ushort>();
+        for (int c = 0; c < 0x10000;)
+        {
+            int n = 0;
+            while (c + n < 0x10000 && char.ToUpperInvariant((char)(c + n)) == c + n) n++;
+            if (n > 2) { w.Add(0xFFFF); w.Add((ushort)n); c += n; continue; }
+            w.Add(char.ToUpperInvariant((char)c)); c++;
+        }
+        var b = new byte[w.Count * 2];
+        for (int i = 0; i < w.Count; i++) BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(2 * i), w[i]);
+        return b;
+    }
+
     // Prüfsumme über den Eintragssätzen (exFAT-Spezifikation)
     private static uint ExSumme(uint c, byte b) =>
         ((c & 1) != 0 ? 0x80000000u : 0) + (c >> 1) + b;

@@ -86,6 +86,7 @@ namespace TorviVel.Kern
             public bool Logisch;             // in erweiterter MBR-Partition
             public long EbrLba;              // Kopf des (logischen) Eintrags
             public bool Erweitert => MbrTyp is 0x05 or 0x0F or 0x85;
+            public string Typ => $"0x{MbrTyp:x2}";
             /// <summary>
             /// Ende is inclusive, e.g. Start 2048 and Ende 4095 give 2048 sectors.
             /// </summary>

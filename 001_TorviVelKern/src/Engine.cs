@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using Werkzeuge;
+using static TorviVel.Kern.Werkzeuge;
 
 namespace TorviVel.Kern;
 
@@ -31,6 +31,39 @@ public static partial class Engine
     private const int Block = 8 * 1024 * 1024;
 
     static (List<NtRec> recs, Dictionary<int, byte[]> blobs)? ntVorlage;
+
+    // GPT-Partitionstypen
+    private static readonly Guid GMsr = new("E3C9E316-0B5C-4DB8-817D-F92DF00215AE");
+    private static readonly Guid GWieder = new("DE94BBA4-06D1-4D40-A16A-BFD50179D6AC");
+    private static readonly Guid GEfi = new("C12A7328-F81F-11D2-BA4B-00A0C93EC93B");
+    private static readonly Guid GLinux = new("0FC63DAF-8483-4772-8E79-3D69D8477DE4");
+    private static readonly Guid GSwap = new("0657FD6D-A4AB-43C4-84E5-0933C84B4F4F");
+    private static readonly Guid GDaten = new("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7");
+    private static readonly Guid GLdmMeta = new("5808C8AA-7E8F-42E0-85D2-E1E90434CFB3");
+    private static readonly Guid GLdmDaten = new("AF9B60A0-1431-4F62-BC68-3311714A69AD");
+
+    /// Die Löschverfahren, die Durchgaenge kennt.
+    public static readonly string[] Loeschverfahren = { "nullen", "einsen", "zufall", "dod", "gutmann" };
+
+    /// Datei schreiben und erst zurückkehren, wenn sie auf der Platte steht.
+    private static void SicherSchreiben(string pfad, byte[] daten)
+    {
+        using var f = new FileStream(pfad, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough);
+        f.Write(daten);
+        f.Flush(true);
+    }
+
+    /// Prüfsumme eines exFAT-Bootbereichs (12 Sektoren) neu berechnen und in Sektor 11 eintragen.
+    private static void ExfatPruefsumme(byte[] rumpf, int s)
+    {
+        uint summe = 0;
+        for (int i = 0; i < 11 * s; i++)
+        {
+            if (i == 106 || i == 107 || i == 112) continue;
+            summe = ExSumme(summe, rumpf[i]);
+        }
+        for (int i = 11 * s; i < 12 * s; i += 4) BinaryPrimitives.WriteUInt32LittleEndian(rumpf.AsSpan(i), summe);
+    }
 
     // ============================================================ Sektoren
 
@@ -270,6 +303,14 @@ public static partial class Engine
         d.CopyTo(puffer.Memory.Span);
         g.Schreiben(o, puffer.Memory.Span);
     }
+
+    // CRC-32 nach IEEE 802.3, Polynom 0xEDB88320 (gespiegelt)
+    private static readonly uint[] CrcTab = Enumerable.Range(0, 256).Select(n =>
+    {
+        uint c = (uint)n;
+        for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+        return c;
+    }).ToArray();
 
     public static uint Crc32(ReadOnlySpan<byte> d)
     {

@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Engine;
+using static TorviVel.Kern.Engine;
 using TorviVel;
 
 namespace TorviVel.Kern;

@@ -217,7 +217,7 @@ if($bc -ne 0){{ throw ('bcdboot: ' + (($r | Select-Object -Last 2) -join ' ')) }
             throw new Exception("Das geht bei NTFS, FAT32 und exFAT.");
 
         melden?.Invoke("zaehlen", 0, 100);
-        var (n, gesamt, groesste) = Ordner(laufwerk);
+        var (n, gesamt, groesste) = Belegung(laufwerk);
         // FAT32 stores files only up to 4 GiB minus one byte. 1L << 32 = 4294967296.
         if (neuFs == "FAT32" && groesste >= 1L << 32)
             throw new Exception("Auf der Partition liegt eine Datei mit 4 GB oder mehr. FAT32 kann solche Dateien nicht speichern, bitte exFAT oder NTFS wählen.");
@@ -249,7 +249,7 @@ if($bc -ne 0){{ throw ('bcdboot: ' + (($r | Select-Object -Last 2) -join ' ')) }
         melden?.Invoke("hin", 5, 100);
         var (rc, _, f) = Ps(Kopf + Robo(laufwerk, sicher), 86400);
         if (rc != 0) throw new Exception(f + " Auf der Partition wurde noch nichts verändert.");
-        var (n2, g2, _) = Ordner(sicher);
+        var (n2, g2, _) = Belegung(sicher);
         // The file count and byte total must match before anything is formatted. A mismatch stops
         // the run while the partition is still untouched.
         if (n2 != n || g2 != gesamt)
@@ -278,7 +278,7 @@ if($bc -ne 0){{ throw ('bcdboot: ' + (($r | Select-Object -Last 2) -join ' ')) }
         melden?.Invoke("zurueck", 55, 100);
         var (rc3, _, f3) = Ps(Kopf + Robo(sicher, laufwerk), 86400);
         if (rc3 != 0) throw new Exception(f3 + " Alle Dateien liegen sicher in " + sicher + ".");
-        var (n3, g3, _) = Ordner(laufwerk);
+        var (n3, g3, _) = Belegung(laufwerk);
         // On a mismatch the staging copy is kept and not deleted.
         if (n3 != n || g3 != gesamt)
             throw new Exception($"Es sind nicht alle Dateien zurück ({n3} von {n}). Die Zwischenkopie bleibt in {sicher}.");

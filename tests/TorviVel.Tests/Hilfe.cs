@@ -1,0 +1,30 @@
+using System.Diagnostics;
+
+namespace TorviVel.Tests;
+
+/// Gemeinsame Helfer der Tests: Werkzeuge aufrufen, Abbilder und Ordner anlegen.
+static class Hilfe
+{
+    /// Führt ein Programm aus und gibt Exitcode und Ausgabe (stdout + stderr) zurück.
+    public static (int Code, string Ausgabe) Aufruf(string datei, string argumente, string? ordner = null)
+    {
+        var psi = new ProcessStartInfo(datei, argumente)
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            WorkingDirectory = ordner ?? Environment.CurrentDirectory,
+        };
+        using var p = Process.Start(psi)!;
+        var aus = p.StandardOutput.ReadToEndAsync();
+        var fehler = p.StandardError.ReadToEndAsync();
+        p.WaitForExit();
+        return (p.ExitCode, aus.Result + fehler.Result);
+    }
+
+    /// Ein neuer leerer Ordner unter /tmp.
+    public static string NeuerOrdner()
+    {
+        var o = Path.Combine(Path.GetTempPath(), "torvivel-test-" + Guid.NewGuid().ToString("N")[..12]);
+        Directory.CreateDirectory(o);
+        return o;
+    }
+}
