@@ -14,22 +14,6 @@ public static partial class Engine
     private static byte[] NtDatensatz(int nr, NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, Dictionary<int, long> fp, long ca) => throw new NotImplementedException();
 }
 
-public static class Konsole
-{
-    public static string DatenOrdner = "";
-    public static string Adresse(string a) => throw new NotImplementedException();
-    public static (string Adresse, string Token)? Zugang(string? ordner) => throw new NotImplementedException();
-    public static JsonObject Anfrage(string adresse, string aktion, JsonObject? daten, string token, string extra, int sekunden, CancellationToken abbruch) => throw new NotImplementedException();
-    public static void Auswerten(HttpResponseMessage a) => throw new NotImplementedException();
-    public sealed class KonsoleFehler(string meldung, int status) : Exception(meldung) { public int Status => status; }
-}
-
-public static class SshZugang
-{
-    public static Renci.SshNet.ConnectionInfo Info(string server, int port, string benutzer, JsonObject zugang) => throw new NotImplementedException();
-    public static string Fehlertext(string anmeldung) => throw new NotImplementedException();
-}
-
 public static class Iso
 {
     public static void Schreiben(string datei, string name, List<(string imMedium, string quelle)> dateien, string? biosBild, string? efiBild, Action<long, long> fortschritt, CancellationToken abbruch) => throw new NotImplementedException();

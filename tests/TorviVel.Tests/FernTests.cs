@@ -1,0 +1,97 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using TorviVel.Kern;
+using Xunit;
+
+namespace TorviVel.Tests;
+
+/// Entfernte Ziele: SFTP von rclone und die Konsole aus stubs/Konsole.
+public class FernTests
+{
+    [Fact]
+    public void Sftp_Passwort_Schluessel_und_falsches_Passwort()
+    {
+        string o = Hilfe.NeuerOrdner();
+        Directory.CreateDirectory(Path.Combine(o, "daten", "sich"));
+        File.WriteAllText(Path.Combine(o, "daten", "sich", "alt.lanvedor_backup"), "x");
+        Assert.Equal(0, Hilfe.Aufruf("ssh-keygen", $"-q -t ed25519 -N geheim -f {o}/schluessel").Code);
+        int port = FreierPort();
+        using var p = Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {o}/schluessel.pub", port);
+        try
+        {
+            JsonObject Ziel(string anmeldung, string passwort) => new()
+            {
+                ["art"] = "sftp", ["server"] = "127.0.0.1", ["port"] = port, ["pfad"] = "/sich", ["benutzer"] = "u",
+                ["passwort"] = passwort, ["anmeldung"] = anmeldung, ["schluesselDatei"] = $"{o}/schluessel", ["schluesselKennwort"] = "geheim",
+            };
+            var r = Fern.Testen(Ziel("", "p"));
+            Assert.True((bool)r["ok"]!);
+            Assert.Equal(1, (int)r["sicherungen"]!);
+            Assert.True((bool)Fern.Testen(Ziel("schluessel", ""))["ok"]!);
+            var ex = Assert.Throws<Exception>(() => Fern.Testen(Ziel("", "falsch")));
+            Assert.Equal(SshZugang.Fehlertext(""), ex.Message);
+        }
+        finally { p.Kill(true); }
+    }
+
+    [Fact]
+    public void Konsole_Hochladen_in_Teilen_Liste_Umbenennen_Loeschen()
+    {
+        string o = Hilfe.NeuerOrdner(), ablage = Path.Combine(o, "konsole");
+        string netz = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        string dll = Path.GetFullPath(Path.Combine(netz, "../../../../../stubs/Konsole/bin",
+            Path.GetFileName(Path.GetDirectoryName(netz))!, Path.GetFileName(netz), "Konsole.dll"));
+        int port = FreierPort();
+        // Teile von 1000 Bytes, damit eine Datei von 2500 Bytes in drei Stücken hochgeht.
+        using var p = Starten("dotnet", $"\"{dll}\" {port} \"{ablage}\" t1 1000", port);
+        try
+        {
+            var ziel = new JsonObject { ["art"] = "lanvedor", ["adresse"] = $"http://127.0.0.1:{port}/", ["token"] = "t1" };
+            Assert.True((bool)Fern.Testen(ziel)["ok"]!);
+
+            var daten = new byte[2500];
+            Random.Shared.NextBytes(daten);
+            File.WriteAllBytes(Path.Combine(o, "a"), daten);
+            using (var fern = Fern.Verbinden(ziel))
+            {
+                fern.Hochladen(Path.Combine(o, "a"), "a.lanvedor_backup", _ => { }, CancellationToken.None);
+                Assert.Equal([("a.lanvedor_backup", 2500L)], fern.Liste());
+                Assert.Equal(daten, File.ReadAllBytes(Path.Combine(ablage, "a.lanvedor_backup")));
+                fern.Umbenennen("a.lanvedor_backup", "b.lanvedor_backup");
+                Assert.Equal([("b.lanvedor_backup", 2500L)], fern.Liste());
+                fern.Loeschen("b.lanvedor_backup");
+                Assert.Empty(fern.Liste());
+            }
+
+            ziel["token"] = "falsch";
+            Assert.Equal(403, Assert.Throws<Konsole.KonsoleFehler>(() => Fern.Verbinden(ziel)).Status);
+        }
+        finally { p.Kill(true); }
+    }
+
+    static int FreierPort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// Startet einen Server und wartet, bis er auf dem Port annimmt.
+    static Process Starten(string datei, string argumente, int port)
+    {
+        var p = Process.Start(new ProcessStartInfo(datei, argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        for (var bis = DateTime.Now.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { using var c = new TcpClient("127.0.0.1", port); return p; }
+            catch (SocketException) when (DateTime.Now < bis && !p.HasExited) { }
+        }
+    }
+}
