@@ -30,11 +30,6 @@ public static class SshZugang
     public static string Fehlertext(string anmeldung) => throw new NotImplementedException();
 }
 
-public static class Iso
-{
-    public static void Schreiben(string datei, string name, List<(string imMedium, string quelle)> dateien, string? biosBild, string? efiBild, Action<long, long> fortschritt, CancellationToken abbruch) => throw new NotImplementedException();
-}
-
 public static class SchnellFormat
 {
     public static bool Passt(JsonObject o) => throw new NotImplementedException();
