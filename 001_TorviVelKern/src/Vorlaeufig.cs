@@ -14,11 +14,6 @@ public static partial class Engine
     private static byte[] NtDatensatz(int nr, NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, Dictionary<int, long> fp, long ca) => throw new NotImplementedException();
 }
 
-public static class Iso
-{
-    public static void Schreiben(string datei, string name, List<(string imMedium, string quelle)> dateien, string? biosBild, string? efiBild, Action<long, long> fortschritt, CancellationToken abbruch) => throw new NotImplementedException();
-}
-
 public static class SchnellFormat
 {
     public static bool Passt(JsonObject o) => throw new NotImplementedException();
