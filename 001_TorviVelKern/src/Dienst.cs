@@ -1,0 +1,238 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TorviVel.Kern;
+
+// Nachrichten der Seiten (ui/app.js) an den Dienst; die Seiten benutzen genau diese Namen.
+// Anfrage {"m":"bereich.verb","id":n,"p":{...}}. Antwort {"id":n,"ok":true,"d":...} oder
+// {"id":n,"ok":false,"fehler":"..."} (dazu "passwort":true, wenn einer Sicherung das Passwort fehlt).
+// fenster.* beantwortet das Fenster selbst. Ereignisse kommen als {"e":"...","d":...} über Melden.
+// Lange Aufträge laufen über Lauf: Fortschritt als Ereignis "fortschritt" {auftrag, phase, erledigt,
+// gesamt, extra}; "<bereich>.abbrechen" {auftrag?} bricht die laufenden Aufträge des Bereichs ab.
+//
+// -- Programm und Einstellungen --
+// programm.info              Name, Version, Shop-Adresse und "Was ist neu"
+// einstellungen.alle         alle Einstellungen (ohne die Sicherungsaufträge)
+// einstellungen.setzen       {name, wert}: eine Einstellung (sprache, fensterBeimStart, imHintergrund, ...)
+// -- Dienste des Fensters (IHost) --
+// host.oeffnen               {ziel}: Datei, Ordner oder Adresse öffnen
+// host.dateiWaehlen          {speichern, filter, vorschlag} → Pfad, null bei Abbruch
+// host.ordnerWaehlen         {vorschlag} → Pfad, null bei Abbruch
+// host.autostart             {an}: mit Windows starten ein/aus → Stand aus Windows
+// host.autostartAn           Stand aus Windows
+// host.kontextmenue          {an}: Explorer-Eintrag ein/aus, gemerkt als "kontextmenue"
+// host.shellMenue            {pfade}: das Windows-Kontextmenü der Pfade
+// host.eigenschaften         {pfad}: das Eigenschaften-Fenster
+// -- Lizenz und Update --
+// lizenz.zustand             Lizenz oder Testzeit (Lizenz.Zustand)
+// lizenz.aktivieren          {token} → Zustand; abgelehnt → Fehler mit dem Grund
+// lizenz.entfernen           Token entfernen → Zustand
+// lizenz.update              geprüfte Versionsauskunft {aktuell, version, neuer, hinweis, download}
+//
+// -- Platten und Vorgänge (Dienst.Platten.cs) --
+//
+// -- Sicherungen (Dienst.Sicherungen.cs) --
+//
+// -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
+//
+// -- Notfall-Medium (Dienst.Notfall.cs) --
+//
+
+/// <summary>
+/// Der Dienst hinter dem Fenster: nimmt die Nachrichten der Seiten an und ruft den Kern auf.
+/// Jede Nachricht läuft auf einem eigenen Faden; Aufruf wirft nie.
+/// </summary>
+public sealed partial class Dienst
+{
+    public Einstellungen Einstellungen { get; }
+    public Lizenz Lizenz { get; }
+    public event Action<string>? Ereignis;
+    private readonly string daten;
+    private readonly IHost host;
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> laeufe = new();
+
+    // Die Sicherung, die dieser Dienst ausführt (setzt Dienst.Sicherungen.cs); bis dahin läuft keine.
+    private volatile bool sicherungLaeuft;
+    private volatile int sProzent = -1;
+    public bool SicherungLaeuft => sicherungLaeuft;
+    public int SProzent => sProzent;
+    public void SicherungAbbrechen() => Abbrechen("sicherungen", null);
+
+    public Dienst(string daten, IHost host)
+    {
+        this.daten = daten;
+        this.host = host;
+        Directory.CreateDirectory(daten);
+        Einstellungen = new Einstellungen(daten);
+        Lizenz = new Lizenz(daten);
+        Konsole.DatenOrdner = daten;
+    }
+
+    /// <summary>Ein Ereignis an die Seiten: kompakt, "e" zuerst.</summary>
+    public void Melden(string e, object? d) => Ereignis?.Invoke(JsonSerializer.Serialize(new { e, d }));
+
+    public bool Schalter(string name, bool vorgabe) =>
+        Einstellungen.Alle()[name] is JsonValue v && v.TryGetValue<bool>(out bool b) ? b : vorgabe;
+
+    public async Task<string> Aufruf(string roh)
+    {
+        JsonNode? id = null;
+        try
+        {
+            var nachricht = JsonNode.Parse(roh)!.AsObject();
+            id = nachricht["id"]?.DeepClone();
+            object? d = await Verteilen((string?)nachricht["m"] ?? "", nachricht["p"] as JsonObject ?? new JsonObject());
+            return JsonSerializer.Serialize(new { id, ok = true, d });
+        }
+        catch (Exception ex)
+        {
+            if (ex is AggregateException { InnerExceptions.Count: 1 } a) ex = a.InnerException!;
+            if (ex is Sicherung.PasswortFehlt)
+                return JsonSerializer.Serialize(new { id, ok = false, fehler = "Die Sicherung ist verschlüsselt. Bitte das Passwort eingeben.", passwort = true });
+            string fehler = ex is OperationCanceledException ? "Abgebrochen." : ex.Message;
+            return JsonSerializer.Serialize(new { id, ok = false, fehler });
+        }
+    }
+
+    private async Task<object?> Verteilen(string m, JsonObject p)
+    {
+        string bereich = m.Split('.')[0];
+        if (m == bereich + ".abbrechen") return Abbrechen(bereich, (string?)p["auftrag"]);
+        switch (bereich)
+        {
+            case "programm": case "einstellungen": case "host": case "lizenz": return await Grund(m, p);
+
+            // -- Platten und Vorgänge --
+
+            // -- Sicherungen --
+
+            // -- Dateien, Retten, Werkzeuge --
+
+            // -- Notfall-Medium --
+
+        }
+        throw Unbekannt(m);
+    }
+
+    private static InvalidOperationException Unbekannt(string m) => new("Unbekannte Nachricht: " + m);
+
+    private async Task<object?> Grund(string m, JsonObject p)
+    {
+        switch (m)
+        {
+            case "programm.info":
+                return new { name = Programm.Name, version = Programm.Version, shop = Programm.Shop, neu = Texte.WasIstNeu };
+            case "einstellungen.alle":
+                var alle = Einstellungen.Alle();
+                alle.Remove("sicherungen");
+                return alle;
+            case "einstellungen.setzen":
+                Einstellungen.Setzen((string?)p["name"] ?? throw new ArgumentException("Der Name der Einstellung fehlt."), p["wert"]);
+                return null;
+            case "host.oeffnen": host.Oeffnen((string?)p["ziel"] ?? ""); return null;
+            case "host.dateiWaehlen": return host.DateiWaehlen((bool?)p["speichern"] == true, (string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? "");
+            case "host.ordnerWaehlen": return host.OrdnerWaehlen((string?)p["vorschlag"] ?? "");
+            case "host.autostart": host.Autostart((bool?)p["an"] == true); return host.AutostartAn;
+            case "host.autostartAn": return host.AutostartAn;
+            case "host.kontextmenue":
+                bool an = (bool?)p["an"] == true;
+                Einstellungen.Setzen("kontextmenue", JsonValue.Create(an));
+                host.Kontextmenue(an);
+                return an;
+            case "host.shellMenue": host.ShellMenue((p["pfade"] as JsonArray ?? new JsonArray()).Select(x => (string?)x ?? "").ToArray()); return null;
+            case "host.eigenschaften": host.Eigenschaften((string?)p["pfad"] ?? ""); return null;
+            case "lizenz.zustand": return Lizenz.Zustand();
+            case "lizenz.aktivieren":
+                var (ok, meldung) = await Lizenz.Aktivieren((string?)p["token"]);
+                if (!ok) throw new InvalidOperationException(meldung);
+                return LizenzGeaendert();
+            case "lizenz.entfernen":
+                Lizenz.TokenEntfernen();
+                return LizenzGeaendert();
+            case "lizenz.update": return await Update();
+        }
+        throw Unbekannt(m);
+    }
+
+    private JsonObject LizenzGeaendert()
+    {
+        var zustand = Lizenz.Zustand();
+        Melden("lizenz", zustand);
+        return zustand;
+    }
+
+    /// <summary>Fragt den Server nach der neuesten Version und nimmt nur eine gültig unterschriebene Auskunft an.</summary>
+    private async Task<object> Update()
+    {
+        await Lizenz.VersionHolen();
+        var (nutzlast, signatur) = Lizenz.VersionsAuskunft();
+        if (nutzlast == "") throw new InvalidOperationException("Der Update-Server war nicht erreichbar. Bitte mit dem Internet verbinden und noch einmal versuchen.");
+        if (!Lizenz.SignaturPruefen(nutzlast, signatur) || JsonNode.Parse(nutzlast) is not JsonObject n)
+            throw new InvalidOperationException("Die Versionsauskunft trägt keine gültige Unterschrift.");
+        string version = (string?)n["version"] ?? "";
+        bool neuer = Version.TryParse(version, out var v) && v > Version.Parse(Programm.Version);
+        return new { aktuell = Programm.Version, version, neuer, hinweis = (string?)n["versionHinweis"] ?? "", download = (string?)n["downloadUrl"] ?? "" };
+    }
+
+    // ---- Helfer der Bereiche ----
+
+    /// <summary>
+    /// Aufträge der Vollversion (Sichern, Abgleich, Partitionen und Platten kopieren, Windows umziehen,
+    /// Dateien retten, Notfall-Medium) rufen das zuerst; Wiederherstellen, Anzeigen, Partitionen und
+    /// Werkzeuge bleiben frei.
+    /// </summary>
+    private void LizenzNoetig()
+    {
+        var zustand = Lizenz.Zustand();
+        if ((bool?)zustand["darf"] == true) return;
+        throw new InvalidOperationException((string?)zustand["art"] == "abgelaufen"
+            ? "Die Testzeit ist abgelaufen. Dafür braucht es eine Lizenz. Wiederherstellen, Anzeigen, Partitionen und Werkzeuge bleiben frei."
+            : (string?)zustand["text"]);
+    }
+
+    /// <summary>Fortschritt eines langen Auftrags (die Form von Werkzeuge.Melder).</summary>
+    private delegate void Fortschritt(string phase, long erledigt, long gesamt, JsonNode? extra);
+
+    /// <summary>
+    /// Ein langer Auftrag auf einem eigenen Faden. Der Name ist die Nachricht (z. B. "retten.suchen");
+    /// "<bereich>.abbrechen" löst das Token aus. Fortschritt geht als Ereignis "fortschritt" hinaus,
+    /// höchstens fünfmal je Sekunde, ein Phasenwechsel und das Ende immer.
+    /// </summary>
+    private async Task<object?> Lauf(string name, Func<Fortschritt, CancellationToken, object?> arbeit)
+    {
+        using var abbruch = new CancellationTokenSource();
+        if (!laeufe.TryAdd(name, abbruch)) throw new InvalidOperationException("Dieser Vorgang läuft bereits.");
+        try
+        {
+            long zuletzt = 0;
+            string letztePhase = "";
+            var sperre = new object();
+            void Melder(string phase, long erledigt, long gesamt, JsonNode? extra)
+            {
+                lock (sperre)
+                {
+                    long jetzt = Environment.TickCount64;
+                    if (phase == letztePhase && erledigt < gesamt && jetzt - zuletzt < 200) return;
+                    zuletzt = jetzt;
+                    letztePhase = phase;
+                }
+                Melden("fortschritt", new { auftrag = name, phase, erledigt, gesamt, extra });
+            }
+            return await Task.Run(() => arbeit(Melder, abbruch.Token));
+        }
+        finally { laeufe.TryRemove(name, out _); }
+    }
+
+    /// <summary>Bricht den Auftrag namens auftrag ab, ohne Namen alle laufenden Aufträge des Bereichs.</summary>
+    private bool Abbrechen(string bereich, string? auftrag)
+    {
+        bool gefunden = false;
+        foreach (var (name, abbruch) in laeufe)
+            if (auftrag != null ? name == auftrag : name == bereich || name.StartsWith(bereich + "."))
+            {
+                try { abbruch.Cancel(); gefunden = true; } catch (ObjectDisposedException) { }
+            }
+        return gefunden;
+    }
+}
