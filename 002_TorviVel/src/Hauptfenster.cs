@@ -289,7 +289,7 @@ internal sealed class Hauptfenster : Form, IHost
         }
         // WebView2-Benutzerdaten unter LocalAppData; ist TORVIVEL_DATEN gesetzt, im Datenordner
         string datenverzeichnis = (Environment.GetEnvironmentVariable("TORVIVEL_DATEN") is { Length: > 0 })
-            ? Path.Combine(daten, "WebView2")
+            ? Path.Combine(daten, konsole ? "WebView2-Backup" : "WebView2")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "TorviVel", konsole ? "WebView2-Backup" : "WebView2");    // das Backup-Programm getrennt, sonst sperren sich beide ihren WebView2-Ordner
         var umgebung = await CoreWebView2Environment.CreateAsync(null, datenverzeichnis,
