@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using TorviVel.Kern;
 
 namespace TorviVel.Tests;
 
@@ -27,4 +30,32 @@ static class Hilfe
         Directory.CreateDirectory(o);
         return o;
     }
+
+    /// Ein Dienst auf einem frischen Datenordner (neue Testzeit). Der Lizenzserver lehnt jeden Token ab.
+    public static (Dienst Dienst, TestHost Host, string Ordner) NeuerDienst()
+    {
+        Lizenz.Ersatz = (_, _) => Task.FromResult((403, JsonNode.Parse("{\"gueltig\":false,\"grund\":\"Token unbekannt.\"}") as JsonObject, (string?)null));
+        var host = new TestHost();
+        var ordner = NeuerOrdner();
+        return (new Dienst(ordner, host), host, ordner);
+    }
+
+    /// Eine Nachricht wie von der Seite; die Antwort als Objekt.
+    public static async Task<JsonObject> Rufen(this Dienst d, string m, object? p = null) =>
+        JsonNode.Parse(await d.Aufruf(JsonSerializer.Serialize(new { m, id = 7, p })))!.AsObject();
+}
+
+/// Ein Fenster zum Testen: merkt sich, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
+sealed class TestHost : TorviVel.Kern.IHost
+{
+    public readonly List<string> Aufrufe = new();
+    public bool AutostartAn { get; set; }
+    public string Exe => "TorviVel.exe";
+    public void Oeffnen(string ziel) => Aufrufe.Add("oeffnen " + ziel);
+    public void Autostart(bool an) => AutostartAn = an;
+    public void Kontextmenue(bool an) => Aufrufe.Add("kontextmenue " + an);
+    public string DateiWaehlen(bool speichern, string filter, string vorschlag) => vorschlag;
+    public string OrdnerWaehlen(string vorschlag) => vorschlag;
+    public void ShellMenue(string[] pfade) => Aufrufe.Add("shellmenue " + string.Join("|", pfade));
+    public void Eigenschaften(string pfad) => Aufrufe.Add("eigenschaften " + pfad);
 }
