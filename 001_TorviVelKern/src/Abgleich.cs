@@ -248,11 +248,11 @@ public static class Abgleich
     }
 
     /// <summary>
-    /// A trailing backslash is added before comparing, so "C:\Daten" counts as inside "C:\Daten\X"
+    /// A trailing separator is added before comparing, so "C:\Daten" counts as inside "C:\Daten\X"
     /// but not inside "C:\Daten2".
     /// </summary>
     private static bool Innen(string a, string b)
-        => (b.TrimEnd('\\') + "\\").StartsWith(a.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        => (b.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(a.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private static Dictionary<string, FileInfo> Lesen(string wurzel, List<string> ausschluss,
                                                       List<string> fehler, CancellationToken abbruch)
@@ -280,7 +280,7 @@ public static class Abgleich
                         continue;
                     if (f is DirectoryInfo d)
                     {
-                        if (d.Name != "System Volume Information" && d.Name != "$RECYCLE.BIN")
+                        if (d.Name != "System Volume Information" && !d.Name.Equals("$RECYCLE.BIN", StringComparison.OrdinalIgnoreCase))
                             kellerei.Push(d);
                     }
                     else if (f is FileInfo fi)

@@ -33,6 +33,19 @@ namespace TorviVel.Kern;
 // -- Platten und Vorgänge (Dienst.Platten.cs) --
 //
 // -- Sicherungen (Dienst.Sicherungen.cs) --
+// Ein Auftrag ist {id} (gespeichert) oder {auftrag} (wie ihn die Seite schickt, mit Passwörtern, ungespeichert).
+// sicherungen.liste          die Aufträge mit ihrem letzten Ergebnis "zuletzt" (Sicherungen.FuerAnzeige)
+// sicherungen.speichern      die Felder des Auftrags (Sicherungen.Speichern) → id; plant den Zeitplan
+// sicherungen.entfernen      {id}
+// sicherungen.ausfuehren     {id} oder {auftrag}: jetzt sichern oder abgleichen (Lizenz) → Ergebnis, gemerkt
+// sicherungen.stand          {laeuft, prozent} der Sicherung, die gerade läuft
+// sicherung.liste            {ordner} oder ein Auftrag: seine Sicherungsdateien (vom Server: Sicherung.FernListe)
+// sicherung.ordner           {datei, passwort, pfad}: ein Ordner in der Sicherung
+// sicherung.suchen           {datei, passwort, text}
+// sicherung.wiederherstellen {datei, passwort, auswahl[], ziel ("" = ursprünglicher Ort), modus}
+// sicherung.pruefen          {datei, passwort}
+// sicherung.fernHolen        Auftrag und {name}: die Sicherung vom Server holen → örtlicher Pfad
+// fern.testen                {fern}: Verbindung zum Server testen
 //
 // -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
 //
@@ -106,6 +119,7 @@ public sealed partial class Dienst
             // -- Platten und Vorgänge --
 
             // -- Sicherungen --
+            case "sicherungen": case "sicherung": case "fern": return await Sichern(m, p);
 
             // -- Dateien, Retten, Werkzeuge --
 

@@ -270,8 +270,9 @@ public abstract class Fern : IDisposable {
                 // Es gibt Server, die den Namen mit Pfad liefern.
                 string n = name.Contains('/') ? name[(name.LastIndexOf('/') + 1)..] : name;
                 long groesse = 0;
+                // SIZE geht ohne TYPE I hinaus; wer es im ASCII-Modus ablehnt, nennt keine Größe, der Name zählt trotzdem.
                 try { using var g = (FtpWebResponse)Anfrage(basis + Uri.EscapeDataString(n), "SIZE").GetResponse(); groesse = g.ContentLength; }
-                catch { continue; }
+                catch { }
                 staffel.Add((n, groesse));
             }
             return staffel;
@@ -312,7 +313,7 @@ public abstract class Fern : IDisposable {
         /// <c>files/&lt;Benutzer&gt;/</c>.
         /// </summary>
         private void OrdnerAnlegen() {
-            string[] glieder = basis.AbsolutePath.Trim('/').Split('/');
+            string[] glieder = basis.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
             // For Nextcloud, start at the user folder: two segments after "files". Example:
             // "/remote.php/dav/files/anna/sich/" creates ".../anna/" (already there, 405) and then
             // ".../sich/". For plain WebDAV, start at the first segment.

@@ -910,26 +910,28 @@ public static class Sicherung {
         Dictionary<string, Datei> quellen = Kette(d, passwort);
         List<string> qu = (d.Kopf["quellen"] as JsonArray)?.Select(x => (string?)x ?? "").ToList() ?? [];
         string art = (string?)d.Kopf["art"] ?? "ordner";
+        var namen = new List<string>(); // die Wurzelnamen wie beim Anlegen, ein zweiter gleicher heißt "Name (2)"
+        foreach (string q in qu) { string g = Path.GetFileName(q.TrimEnd('\\')), e = g; for (int z = 2; namen.Contains(e, StringComparer.OrdinalIgnoreCase); z++) e = g + " (" + z + ")"; namen.Add(e); }
         string Zielpfad(string p) {
             string erste = p.Split('\\')[0];
             string rest = p.Length > erste.Length ? p[(erste.Length + 1)..] : "";
             string? q2;
             if (art == "ordner")
-                q2 = qu.FirstOrDefault(q => Path.GetFileName(q.TrimEnd('\\')).Equals(erste, StringComparison.OrdinalIgnoreCase))
+                q2 = qu.ElementAtOrDefault(namen.FindIndex(x => x.Equals(erste, StringComparison.OrdinalIgnoreCase)))
                     ?? qu.FirstOrDefault();
             else
                 q2 = qu.FirstOrDefault(q => q.StartsWith(erste, StringComparison.OrdinalIgnoreCase)) ?? erste + @":\";
             if (q2 == null) throw new Exception("Der ursprüngliche Ort ist unbekannt. Bitte einen Zielordner wählen.");
-            string ort = Path.GetFullPath(Path.Combine(q2, rest));
+            string ort = Path.GetFullPath(Path.Combine(q2, rest.Replace('\\', Path.DirectorySeparatorChar)));
             if (!Innerhalb(ort, q2))
                 throw new Exception("Ungültiger Pfad in der Sicherung: " + p);
             return ort;
         }
         string Ziel(string p) {
             if (string.IsNullOrWhiteSpace(ziel)) return Zielpfad(p);
-            string? basis = auswahl.FirstOrDefault(x => p.StartsWith(x.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
-            string rel = basis == null ? p : Path.GetFileName(basis.TrimEnd('\\')) + p[basis.TrimEnd('\\').Length..];
-            string der = Path.GetFullPath(Path.Combine(ziel, rel.TrimStart('\\')));
+            string? basis = auswahl.FirstOrDefault(x => p.Equals(x.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || p.StartsWith(x.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+            string rel = basis == null ? p : Letzter(basis.TrimEnd('\\')) + p[basis.TrimEnd('\\').Length..];
+            string der = Path.GetFullPath(Path.Combine(ziel, rel.TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar)));
             if (!Innerhalb(der, ziel))
                 throw new Exception("Ungültiger Pfad in der Sicherung: " + p);
             return der;
@@ -1194,9 +1196,6 @@ public static class Sicherung {
         long lage, reserviert;
         readonly Queue<(Task Arbeit, byte[] Puffer)> offen = new();
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool FlushFileBuffers(SafeFileHandle h);
-
         public Ablage(string pfad) {
             h = File.OpenHandle(pfad, FileMode.Create, FileAccess.ReadWrite, FileShare.None, FileOptions.Asynchronous);
             puf = ArrayPool<byte>.Shared.Rent(Stueck);
@@ -1241,8 +1240,8 @@ public static class Sicherung {
             Leeren();
             while (offen.Count > 0) Warten();
             RandomAccess.SetLength(h, lage);
-            if (!FlushFileBuffers(h))
-                throw new IOException("Die Sicherung ließ sich nicht vollständig auf das Ziel schreiben (Windows-Code " + Marshal.GetLastWin32Error() + ").");
+            try { RandomAccess.FlushToDisk(h); }
+            catch (IOException ex) { throw new IOException("Die Sicherung ließ sich nicht vollständig auf das Ziel schreiben (Windows-Code " + (ex.HResult & 0xFFFF) + ").", ex); }
         }
 
         public void Dispose() {

@@ -186,7 +186,7 @@ public static class Sicherungen
             {
                 string q2 = Path.GetFullPath(quelle).TrimEnd('\\') + "\\";
                 // Ziel innerhalb der Quelle: bläht sich jeden Lauf auf.
-                if ((art == "ordner" || art == "sync") && ziel2.StartsWith(q2, StringComparison.OrdinalIgnoreCase))
+                if (art != "partition" && ziel2.StartsWith(q2, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("Das Ziel liegt im Ordner, der gesichert wird. Bitte ein anderes Ziel wählen.");
                 // Beim Abgleich dürfen die beiden Ordner auch umgekehrt nicht ineinander liegen.
                 if (art == "sync" && q2.StartsWith(ziel2, StringComparison.OrdinalIgnoreCase))

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using TorviVel.Kern;
 using Xunit;
@@ -17,8 +14,8 @@ public class FernTests
         Directory.CreateDirectory(Path.Combine(o, "daten", "sich"));
         File.WriteAllText(Path.Combine(o, "daten", "sich", "alt.lanvedor_backup"), "x");
         Assert.Equal(0, Hilfe.Aufruf("ssh-keygen", $"-q -t ed25519 -N geheim -f {o}/schluessel").Code);
-        int port = FreierPort();
-        using var p = Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {o}/schluessel.pub", port);
+        int port = Hilfe.FreierPort();
+        using var p = Hilfe.Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {o}/schluessel.pub", port);
         try
         {
             JsonObject Ziel(string anmeldung, string passwort) => new()
@@ -40,12 +37,9 @@ public class FernTests
     public void Konsole_Hochladen_in_Teilen_Liste_Umbenennen_Loeschen()
     {
         string o = Hilfe.NeuerOrdner(), ablage = Path.Combine(o, "konsole");
-        string netz = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        string dll = Path.GetFullPath(Path.Combine(netz, "../../../../../stubs/Konsole/bin",
-            Path.GetFileName(Path.GetDirectoryName(netz))!, Path.GetFileName(netz), "Konsole.dll"));
-        int port = FreierPort();
+        int port = Hilfe.FreierPort();
         // Teile von 1000 Bytes, damit eine Datei von 2500 Bytes in drei Stücken hochgeht.
-        using var p = Starten("dotnet", $"\"{dll}\" {port} \"{ablage}\" t1 1000", port);
+        using var p = Hilfe.Starten("dotnet", $"\"{Hilfe.KonsoleDll}\" {port} \"{ablage}\" t1 1000", port);
         try
         {
             var ziel = new JsonObject { ["art"] = "lanvedor", ["adresse"] = $"http://127.0.0.1:{port}/", ["token"] = "t1" };
@@ -69,29 +63,5 @@ public class FernTests
             Assert.Equal(403, Assert.Throws<Konsole.KonsoleFehler>(() => Fern.Verbinden(ziel)).Status);
         }
         finally { p.Kill(true); }
-    }
-
-    static int FreierPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    /// Startet einen Server und wartet, bis er auf dem Port annimmt.
-    static Process Starten(string datei, string argumente, int port)
-    {
-        var p = Process.Start(new ProcessStartInfo(datei, argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        p.OutputDataReceived += (_, _) => { };
-        p.ErrorDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
-        for (var bis = DateTime.Now.AddSeconds(30); ; Thread.Sleep(100))
-        {
-            try { using var c = new TcpClient("127.0.0.1", port); return p; }
-            catch (SocketException) when (DateTime.Now < bis && !p.HasExited) { }
-        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TorviVel.Kern;
@@ -29,6 +31,41 @@ static class Hilfe
         var o = Path.Combine(Path.GetTempPath(), "torvivel-test-" + Guid.NewGuid().ToString("N")[..12]);
         Directory.CreateDirectory(o);
         return o;
+    }
+
+    public static int FreierPort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// Startet einen Server und wartet, bis er auf dem Port annimmt.
+    public static Process Starten(string datei, string argumente, int port)
+    {
+        var p = Process.Start(new ProcessStartInfo(datei, argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        for (var bis = DateTime.Now.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { using var c = new TcpClient("127.0.0.1", port); return p; }
+            catch (SocketException) when (DateTime.Now < bis && !p.HasExited) { }
+        }
+    }
+
+    /// Der Stand-in der Konsole (stubs/Konsole), gebaut in derselben Konfiguration wie die Tests.
+    public static string KonsoleDll
+    {
+        get
+        {
+            string netz = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+            return Path.GetFullPath(Path.Combine(netz, "../../../../../stubs/Konsole/bin",
+                Path.GetFileName(Path.GetDirectoryName(netz))!, Path.GetFileName(netz), "Konsole.dll"));
+        }
     }
 
     /// Ein Dienst auf einem frischen Datenordner (neue Testzeit). Der Lizenzserver lehnt jeden Token ab.
