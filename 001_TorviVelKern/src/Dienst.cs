@@ -196,7 +196,7 @@ public sealed partial class Dienst
 
     /// <summary>
     /// Ein langer Auftrag auf einem eigenen Faden. Der Name ist die Nachricht (z. B. "retten.suchen");
-    /// "<bereich>.abbrechen" löst das Token aus. Fortschritt geht als Ereignis "fortschritt" hinaus,
+    /// "bereich.abbrechen" löst das Token aus. Fortschritt geht als Ereignis "fortschritt" hinaus,
     /// höchstens fünfmal je Sekunde, ein Phasenwechsel und das Ende immer.
     /// </summary>
     private async Task<object?> Lauf(string name, Func<Fortschritt, CancellationToken, object?> arbeit)
