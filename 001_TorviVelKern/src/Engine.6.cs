@@ -380,6 +380,9 @@ public static partial class Engine
 
 #region Formatieren
 
+  /// <summary>Die Dateisysteme, die <see cref="LinuxFormatieren"/> selbst anlegt.</summary>
+  public static readonly string[] LinuxDateisysteme = { "Ext2", "Ext3", "Ext4", "Linux-Swap" };
+
   /// <summary>
   /// Legt in einer vorhandenen Partition ein frisches Linux-Dateisystem an oder richtet
   /// ein Auslagerungsband ein (mkswap) und vermerkt den passenden Typ in der Tabelle.
@@ -453,12 +456,15 @@ public static partial class Engine
       var fs = (incompat & 0x0340) != 0 || (ro & 0x0388) != 0 ? "Ext4"
              : (compat & 0x0004) != 0              ? "Ext3"
              : "Ext2";
-      return (fs, ns(b.Slice(1024 + 104, 16)));
+      return (fs, ns(b.Slice(1024 + 120, 16)));
     }
     // Swap: Kennzeichnung am Ende der ersten 4096-Byte-Seite
     if (Encoding.ASCII.GetString(b.Slice(4096 - 10, 10)) == "SWAPSPACE2")
       return ("Linux-Swap", ns(b.Slice(1024 + 28, 16)));
     return null;
+
+    // Die Bezeichnung steht als UTF-8, mit Nullen aufgefüllt.
+    static string ns(ReadOnlySpan<byte> b) => Encoding.UTF8.GetString(b).TrimEnd('\0');
   }
 
   /// <summary>

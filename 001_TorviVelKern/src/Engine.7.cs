@@ -43,6 +43,11 @@ public static partial class Engine
         // MiB).
         d = !journal ? 0 : bl < 32768 ? 1024 : bl < 262144 ? 4096 : bl < 524288 ? 8192 :
             bl < 4194304 ? 16384 : 32768;
+        // Die Hilfen unten arbeiten auf k; diese Namen stehen für dessen Felder.
+        var k = new ek { g = g, basis = basis, ext4 = ext4, ngr = ngr, bl = bl, gdtB = gdtB, itb = itb };
+        ref var plan = ref k.plan; ref var gruppe = ref k.gruppe; ref var pos = ref k.pos; ref var wurzelB = ref k.wurzelB;
+        ref var lfB = ref k.lfB; ref var jMeta = ref k.jMeta; ref var jDaten = ref k.jDaten; ref var jBloecke = ref k.jBloecke;
+        ref var jetzt = ref k.jetzt; ref var zeiger = ref k.zeiger; ref var letzterBlock = ref k.letzterBlock;
         plan = new List<(long, long)>(); gruppe = 0; pos = ErsterFreier(0);
         wurzelB = Belege(1)[0].Item1; lfB = Belege(1)[0].Item1;
         jMeta = new List<long>(); jDaten = new List<(long, long)>();
@@ -194,5 +199,37 @@ public static partial class Engine
         melden("Ext", meldMax, meldMax);
         return new JsonObject { ["bloecke"] = bl, ["gruppen"] = ngr, ["inodes"] = inProGr * ngr,
             ["journal"] = d, ["uuid"] = new Guid(uuid, true).ToString() };
+        long GruppenGroesse(long gr) => k.GruppenGroesse(gr);
+        long KopfBloecke(long gr) => k.KopfBloecke(gr);
+        long BitmapBlock(long gr) => k.BitmapBlock(gr);
+        long ErsterFreier(long gr) => k.ErsterFreier(gr);
+        List<(long Pos, long Dauer)> Belege(long n) => k.Belege(n);
+        byte[] Inode(int modus, long groesse, int links, long bloecke512, Action<byte[]> blockfeld)
+            => k.Inode(modus, groesse, links, bloecke512, blockfeld);
+        void WurzelZeiger(byte[] i) => k.WurzelZeiger(i);
+        void LostFoundZeiger(byte[] i) => k.LostFoundZeiger(i);
+        void JournalZeiger(byte[] i) => k.JournalZeiger(i);
+        void SchreibBlock(long block, ReadOnlySpan<byte> d) => k.SchreibBlock(block, d);
+        bool DecktLetztenBlock((long Pos, long Dauer) p) => k.DecktLetztenBlock(p);
+    }
+
+    /// <summary>Erster Block der Gruppe: 32768 Blöcke je Gruppe, der erste Datenblock ist 0.</summary>
+    private static long GruppenAnfang(long gr) => gr * 32768L;
+    private static void Setz32(byte[] b, int o, long v) => BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(o), (uint)v);
+    private static void Setz16(byte[] b, int o, long v) => BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(o), (ushort)v);
+
+    /// <summary>Ein Verzeichnisblock; die Satzlängen der Einträge füllen zusammen die 4096 Byte.</summary>
+    private static byte[] Verzeichnis(params (int inode, string name, int satz)[] e)
+    {
+        var b = new byte[4096];
+        int o = 0;
+        foreach (var (inode, name, satz) in e)
+        {
+            // Typ 2 = Verzeichnis; das filetype-Merkmal ist gesetzt.
+            Setz32(b, o, inode); Setz16(b, o + 4, satz); b[o + 6] = (byte)name.Length; b[o + 7] = 2;
+            System.Text.Encoding.ASCII.GetBytes(name).CopyTo(b, o + 8);
+            o += satz;
+        }
+        return b;
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using TorviVel.Kern;
 
 namespace TorviVel.Tests;
 
@@ -18,6 +19,16 @@ static class Hilfe
         var fehler = p.StandardError.ReadToEndAsync();
         p.WaitForExit();
         return (p.ExitCode, aus.Result + fehler.Result);
+    }
+
+    /// Öffnet ein Abbild als Platte: PlattenGeraet öffnet "\\.\PhysicalDriveN" im aktuellen Ordner,
+    /// dort steht dafür kurz ein Verweis auf das Abbild.
+    public static Engine.PlattenGeraet Platte(string bild, int sektor = 512)
+    {
+        var nr = (uint)Random.Shared.Next(1000, int.MaxValue);
+        File.CreateSymbolicLink(Werkzeuge.Geraet(nr), bild);
+        try { return new Engine.PlattenGeraet(nr, sektor); }
+        finally { File.Delete(Werkzeuge.Geraet(nr)); }
     }
 
     /// Ein neuer leerer Ordner unter /tmp.
