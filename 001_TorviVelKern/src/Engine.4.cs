@@ -133,6 +133,13 @@ public static partial class Engine
         _ => 32768,
     };
 
+    /// Startcode eines FAT32-Datenträgers ab Offset 90, übersetzt aus Fat32Startcode.asm
+    /// (nasm -f bin): meldet "nicht startbar" und gibt an das nächste Startgerät ab.
+    private static readonly byte[] Fat32Startcode = Convert.FromHexString(
+        "FA31C08ED88ED0BC007CFBFCBE7F7CAC84C07409B40EBB0700CD10EBF230E4CD16CD18CD194469657365722044617465"
+        + "6E74728467657220697374206E696368742073746172746261722E0D0A576569746572206D69742065696E6572205461"
+        + "7374652E0D0A00");
+
     /// <summary>Legt auf der Partition ein FAT32-Dateisystem an.</summary>
     public static JsonObject Fat32Formatieren(IGeraet g, long start, int cluster, string name,
         Melder? melden = null, CancellationToken ct = default)
