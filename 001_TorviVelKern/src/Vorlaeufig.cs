@@ -4,8 +4,6 @@ namespace TorviVel.Kern;
 
 public static partial class Engine
 {
-    private static readonly byte[] LanvedorStartcode = new byte[440];
-    private static readonly byte[] Fat32Startcode = new byte[420];
     private static (List<NtRec> recs, Dictionary<int, byte[]> blobs) NtVorlage() => throw new NotImplementedException();
     private static (long, long) NtGroessen(NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, long ca) => throw new NotImplementedException();
     private static byte[] NtDatensatz(int nr, NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, Dictionary<int, long> fp, long ca) => throw new NotImplementedException();
