@@ -264,7 +264,7 @@ sealed class Notfallfenster : Form
         // fifth find is "partial".
         rFunde = Enumerable.Range(0, 14).Select(i => new Retten.Fund(1000 + i,
             new[] { "Urlaub_001.jpg", "Urlaub_002.jpg", "Rechnung.pdf", "Notizen.txt", "Lebenslauf.docx", "Video.mp4", "Musik.mp3" }[i % 7],
-            "Benutzer\\Muster\\Bilder\\" + new[] { "Urlaub_001.jpg", "Urlaub_002.jpg", "Rechnung.pdf", "Notizen.txt", "Lebenslauf.docx", "Video.mp4", "Musik.mp3" }[i % 7],
+            "Benutzer\\Muster\\Bilder",
             234_567L * (i + 1) * (i + 3), DateTime.Now.AddDays(-i), i % 5 == 4 ? "teilweise" : "gut")).ToList();
         rHaken.Add(1000);
         rHaken.Add(1001);
@@ -977,6 +977,7 @@ sealed class Notfallfenster : Form
         var l = new Label { Text = text, AutoSize = true, MaximumSize = new Size(530, 0),
             ForeColor = gefahr ? Th.Schlecht : Th.Text, Margin = new Padding(0, 0, 0, 12) };
         tab.Controls.Add(l, 0, zeile); tab.SetColumnSpan(l, 2); zeile++;
+        tab.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         foreach ((string txt, string hilfe, Control wert) in felder)
         {
             tab.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
@@ -1491,12 +1492,12 @@ sealed class Notfallfenster : Form
         if (rListe == null || rListe.IsDisposed) return;
         string filter = rSuche?.Text.Trim() ?? "";
         // Filters on the whole path, so both the file name and folder names match.
-        List<Retten.Fund> sicht = filter == "" ? rFunde : rFunde.Where(f => f.Pfad.Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
+        List<Retten.Fund> sicht = filter == "" ? rFunde : rFunde.Where(f => Path.Combine(f.Pfad, f.Name).Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
         rListe.BeginUpdate();
         rListe.Items.Clear();
         foreach (Retten.Fund f in sicht.Take(RAnzeige))
         {
-            var it = new ListViewItem(new[] { f.Name, Path.GetDirectoryName(f.Pfad) ?? "", Groesse(f.Groesse), f.Geaendert > DateTime.MinValue ? f.Geaendert.ToString("yyyy-MM-dd HH:mm") : "", Zustand(f.Zustand) }) { Tag = f.Nr, Checked = rHaken.Contains(f.Nr) };
+            var it = new ListViewItem(new[] { f.Name, f.Pfad, Groesse(f.Groesse), f.Geaendert > DateTime.MinValue ? f.Geaendert.ToString("yyyy-MM-dd HH:mm") : "", Zustand(f.Zustand) }) { Tag = f.Nr, Checked = rHaken.Contains(f.Nr) };
             if (f.Zustand != "gut") it.ForeColor = Th.Warn;
             rListe.Items.Add(it);
         }
