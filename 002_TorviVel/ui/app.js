@@ -184,6 +184,7 @@ async function starten() {
   programm = info;
   zustand.admin = bereit.admin;
   zustand.konsole = bereit.konsole;
+  if (bereit.konsole) { document.body.classList.add('konsole'); document.title = document.getElementById('name').textContent = 'LANVEDOR Backup'; }
   fensterZeigen(bereit);
   if (bereit.aufruf) aufrufZeigen(bereit.aufruf);
   else if (!offeneSeite) zeigen(bereit.konsole ? 'backups' : 'partitionen');
@@ -200,10 +201,224 @@ const seiten = {
   gesundheit: function (el) {},
 
   // ---- Sicherungen ----
-  backups: function (el) {},
-  backupJetzt: function (el) {},
-  backupOeffnen: function (el) {},
-  laufAnzeigen: function (el) {},
+  ...(() => {
+    const liste = s => s.split(';').map(x => x.trim()).filter(x => x);
+    const groesse = b => b >= 1 << 30 ? (b / (1 << 30)).toFixed(1) + ' GB' : b >= 1 << 20 ? (b / (1 << 20)).toFixed(1) + ' MB' : b >= 1024 ? (b / 1024).toFixed(1) + ' KB' : b + ' Bytes';
+    const fehlerListe = d => d.fehlerAnzahl ? knoten('pre', { className: 'fehler', text: d.fehlerAnzahl + ' Fehler:\n' + d.fehler.join('\n') }) : null;
+    const zurueck = el => el.append(knoten('button', { text: '← Backups', onclick: () => zeigen('backups') }));
+
+    /// Ein langer Auftrag mit Balken in box; danach steht das Ergebnis dort.
+    function mitBalken(box, m, p, darstellen) {
+      box.replaceChildren();
+      const b = balken(box, m);
+      const e = knoten('div');
+      box.append(e);
+      return ergebnis(e, rufen(m, p), darstellen).then(d => { b.remove(); return d; });
+    }
+
+    const laufErgebnis = d => knoten('div', {},
+      knoten('p', { className: 'gut', text: d.sync
+        ? `Abgeglichen: ${d.dateien} Dateien kopiert (${groesse(d.bytes)}), ${d.geloeschtAnzahl} gelöscht, ${d.konflikte} Konflikte.`
+        : `Gesichert: ${d.dateien} Dateien (${groesse(d.bytes)}, Sicherung ${groesse(d.groesse)}) in ${d.datei}.` }),
+      d.geloescht && d.geloescht.length ? knoten('p', { className: 'leise', text: 'Alte Versionen entfernt: ' + d.geloescht.join(', ') }) : null,
+      fehlerListe(d));
+
+    const jetzt = (box, p) => mitBalken(box, 'sicherungen.ausfuehren', p, laufErgebnis);
+
+    /// Das Formular eines Auftrags (a: gespeicherter aus sicherungen.liste, sonst neu). fertig() nach dem Speichern.
+    function auftragFormular(el, a, fertig) {
+      a = a || { art: 'ordner', typ: 'voll', komprimieren: true, behalten: 0, plan: 'aus', zeit: '02:00', tag: 'mo', monatstag: 1, quellen: [], ausschluss: [] };
+      const f = a.fern || {};
+      const felder = [
+        { name: 'name', text: 'Name', art: 'text', wert: a.name || '' },
+        { name: 'art', text: 'Art', art: 'auswahl', wert: a.art, optionen: [['ordner', 'Ordner'], ['partition', 'Partition (Laufwerk)'], ['system', 'System (ganzes Systemlaufwerk)'], ['sync', 'Ordner abgleichen']] },
+        { name: 'quellen', text: 'Quellen (mehrere mit ; trennen)', art: 'ordner', wert: (a.quellen || []).join('; ') },
+        { name: 'ziel', text: 'Zielordner (beim Abgleich: der zweite Ordner; bei Server leer)', art: 'ordner', wert: a.fern ? '' : a.ziel || '' },
+        { name: 'typ', text: 'Typ', art: 'auswahl', wert: a.typ, optionen: [['voll', 'Voll'], ['inkrementell', 'Inkrementell'], ['differentiell', 'Differentiell']] },
+        { name: 'passwort', text: a.hatPasswort ? 'Passwort (leer: bleibt wie es ist)' : 'Passwort (leer: unverschlüsselt)', art: 'passwort' },
+        { name: 'passwortWeg', text: 'Passwort entfernen', art: 'schalter', wert: false },
+        { name: 'komprimieren', text: 'Komprimieren', art: 'schalter', wert: a.komprimieren },
+        { name: 'behalten', text: 'Volle Sicherungen behalten (0 = alle)', art: 'zahl', wert: a.behalten },
+        { name: 'plan', text: 'Zeitplan', art: 'auswahl', wert: a.plan, optionen: [['aus', 'Aus'], ['taeglich', 'Täglich'], ['woechentlich', 'Wöchentlich'], ['monatlich', 'Monatlich'], ['anmeldung', 'Bei der Anmeldung'], ['abmeldung', 'Bei der Abmeldung']] },
+        { name: 'zeit', text: 'Uhrzeit (HH:mm)', art: 'text', wert: a.zeit },
+        { name: 'tag', text: 'Wochentag', art: 'auswahl', wert: a.tag, optionen: [['mo', 'Montag'], ['di', 'Dienstag'], ['mi', 'Mittwoch'], ['do', 'Donnerstag'], ['fr', 'Freitag'], ['sa', 'Samstag'], ['so', 'Sonntag']] },
+        { name: 'monatstag', text: 'Tag im Monat (1–28)', art: 'zahl', wert: a.monatstag },
+        { name: 'ausschluss', text: 'Ausschließen (z. B. *.tmp; \\Cache\\)', art: 'text', wert: (a.ausschluss || []).join('; ') },
+        { name: 'schatten', text: 'Schattenkopie (Dateien in Benutzung)', art: 'schalter', wert: a.schatten },
+        { name: 'richtung', text: 'Abgleich: Richtung', art: 'auswahl', wert: a.richtung || 'einseitig', optionen: [['einseitig', 'Einseitig (Quelle → Ziel)'], ['beidseitig', 'Beidseitig']] },
+        { name: 'spiegeln', text: 'Abgleich: Spiegeln (im Ziel löschen, was in der Quelle fehlt)', art: 'schalter', wert: a.spiegeln },
+        { name: 'fernArt', text: 'Server als Ziel', art: 'auswahl', wert: f.art || '', optionen: [['', 'Kein Server'], ['sftp', 'SFTP'], ['ftp', 'FTP'], ['ftps', 'FTPS'], ['webdav', 'WebDAV'], ['nextcloud', 'Nextcloud'], ['lanvedor', 'LANVEDOR-Konsole']] },
+        { name: 'server', text: 'Server', art: 'text', wert: f.server || '' },
+        { name: 'port', text: 'Port (0 = üblicher)', art: 'zahl', wert: f.port || 0 },
+        { name: 'pfad', text: 'Ordner auf dem Server', art: 'text', wert: f.pfad || '' },
+        { name: 'benutzer', text: 'Benutzer', art: 'text', wert: f.benutzer || '' },
+        { name: 'fernPasswort', text: f.hatPasswort ? 'Server-Passwort (leer: bleibt)' : 'Server-Passwort', art: 'passwort' },
+        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei'], ['lanvedor', 'TorviVel-Schlüssel']] },
+        { name: 'schluesselDatei', text: 'Schlüsseldatei', art: 'datei', wert: f.schluesselDatei || '' },
+        { name: 'schluesselKennwort', text: 'Kennwort des Schlüssels', art: 'passwort' },
+        { name: 'adresse', text: 'Konsole: Adresse (nur ohne Speichern; sonst die Verbindung dieses PCs)', art: 'text' },
+        { name: 'token', text: 'Konsole: Geräte-Token (nur ohne Speichern)', art: 'passwort' },
+      ];
+      let wahl = 'speichern';
+      const auftrag = w => {
+        const n = { name: w.name, art: w.art, quellen: liste(w.quellen), ziel: w.ziel, typ: w.typ, komprimieren: w.komprimieren, behalten: w.behalten,
+          plan: w.plan, zeit: w.zeit, tag: w.tag, monatstag: w.monatstag, ausschluss: liste(w.ausschluss), schatten: w.schatten, richtung: w.richtung, spiegeln: w.spiegeln };
+        if (a.id) n.id = a.id;
+        if (w.passwort || w.passwortWeg) n.passwort = w.passwortWeg ? '' : w.passwort;
+        if (w.fernArt) {
+          n.fern = { art: w.fernArt, server: w.server || (w.fernArt === 'lanvedor' ? w.adresse || 'LANVEDOR-Konsole' : ''), port: w.port, pfad: w.pfad, benutzer: w.benutzer,
+            anmeldung: w.anmeldung, schluesselDatei: w.schluesselDatei, adresse: w.adresse, token: w.token };
+          if (w.fernPasswort) n.fern.passwort = w.fernPasswort;
+          if (w.schluesselKennwort) n.fern.schluesselKennwort = w.schluesselKennwort;
+        }
+        return n;
+      };
+      const box = knoten('div');
+      const eingaben = formular(el, felder, 'Speichern', w => {
+        const n = auftrag(w);
+        if (wahl === 'testen') return rufen('fern.testen', { fern: n.fern || {} }).then(t => `Verbindung in Ordnung (${t.ms} ms), ${t.sicherungen} Sicherungen auf dem Server.`);
+        if (wahl === 'jetzt') return jetzt(box, { auftrag: n }).then(() => 'Siehe unten.');
+        return rufen('sicherungen.speichern', n).then(id => { a.id = id; if (fertig) fertig(); return 'Gespeichert.'; });
+      });
+      const form = eingaben.name.closest('form');
+      const knopf = form.querySelector('button[type=submit]');
+      knopf.onclick = () => { wahl = 'speichern'; };
+      knopf.after(knoten('button', { type: 'submit', text: 'Jetzt ausführen (ohne Speichern)', onclick: () => { wahl = 'jetzt'; } }),
+        knoten('button', { type: 'submit', text: 'Server-Verbindung testen', onclick: () => { wahl = 'testen'; } }));
+      form.after(box);
+      return eingaben;
+    }
+
+    /// Die gespeicherten Aufträge als Karten; mit bearbeiten/ansehen, wenn voll.
+    async function auftraege(el, voll, neuLaden) {
+      const alle = await rufen('sicherungen.liste');
+      if (!alle.length) el.append(knoten('p', { className: 'leise', text: 'Noch keine Sicherung eingerichtet.' }));
+      for (const a of alle) {
+        const box = knoten('div'), z = a.zuletzt;
+        const arten = { ordner: 'Ordner', partition: 'Partition', system: 'System', sync: 'Abgleich' };
+        el.append(knoten('div', { className: 'karte' },
+          knoten('h2', { text: a.name }),
+          knoten('p', { className: 'leise', text: `${arten[a.art]}${a.art === 'sync' ? ' ' + a.richtung : ', ' + a.typ}: ${a.quellen.join('; ') || 'Systemlaufwerk'} → ${a.zielText || a.ziel}`
+            + (a.plan !== 'aus' ? `, Zeitplan ${a.plan} ${a.zeit}` : '') + (a.hatPasswort ? ', verschlüsselt' : '') }),
+          z ? knoten('p', { className: z.ok ? 'gut' : 'fehler', text: `Zuletzt ${z.zeit.replace('T', ' ')}: ` + (z.ok ? `${z.dateien} Dateien, ${groesse(z.bytes)}` + (z.fehlerAnzahl ? `, ${z.fehlerAnzahl} Fehler` : '') : z.fehler) }) : null,
+          knoten('button', { className: 'haupt', text: 'Jetzt ausführen', onclick: () => jetzt(box, { id: a.id }) }),
+          voll ? knoten('button', { text: 'Bearbeiten', onclick: () => { box.replaceChildren(); auftragFormular(box, a, neuLaden); } }) : null,
+          voll && a.art !== 'sync' ? knoten('button', { text: 'Sicherungsdateien', onclick: () => { zustand.sicherungAuftrag = a; zeigen('backupOeffnen'); } }) : null,
+          voll ? knoten('button', { text: 'Entfernen', onclick: () => confirm(`„${a.name}“ entfernen? Die Sicherungsdateien bleiben.`) && rufen('sicherungen.entfernen', { id: a.id }).then(neuLaden, f => fehlerZeigen(box, f)) }) : null,
+          box));
+      }
+    }
+
+    return {
+      backups: function (el) {
+        const liste = knoten('div'), neu = knoten('div');
+        const neuLaden = () => { liste.replaceChildren(); neu.replaceChildren(); return auftraege(liste, true, neuLaden); };
+        el.append(knoten('button', { className: 'haupt', text: 'Neue Sicherung', onclick: () => { neu.replaceChildren(knoten('h2', { text: 'Neue Sicherung' })); auftragFormular(neu, null, neuLaden); } }),
+          knoten('button', { text: 'Backup öffnen …', onclick: () => zeigen('backupOeffnen') }), neu, liste);
+        return neuLaden();
+      },
+
+      backupJetzt: async function (el) {
+        zurueck(el);
+        const a = zustand.aufruf;
+        zustand.aufruf = null;
+        const liste = knoten('div');
+        el.append(liste);
+        await auftraege(liste, false, () => {});
+        el.append(knoten('h2', { text: 'Einmalig sichern' }));
+        auftragFormular(el, null, () => zeigen('backups')).quellen.value = a && a.laufwerk || '';
+      },
+
+      backupOeffnen: function (el) {
+        zurueck(el);
+        const a = zustand.sicherungAuftrag, aufruf = zustand.aufruf;
+        zustand.sicherungAuftrag = zustand.aufruf = null;
+        const ansicht = knoten('div');
+        let datei = '', passwort = null;
+        const auswahl = new Set();
+
+        const haken = p => knoten('input', { type: 'checkbox', checked: auswahl.has(p), onchange: e => e.target.checked ? auswahl.add(p) : auswahl.delete(p) });
+        const zeile = (e, ordner) => knoten('div', {}, haken(e.p), ordner
+          ? knoten('button', { text: '📁 ' + e.n, onclick: () => ordnerZeigen(e.p) })
+          : knoten('span', { text: ` ${e.z ? e.n : e.p}  ` }, knoten('span', { className: 'leise', text: groesse(e.g) + (e.z ? '  ' + e.z : '') })));
+
+        function ordnerZeigen(pfad) {
+          return rufen('sicherung.ordner', { datei, passwort, pfad }).then(o => {
+            const k = o.kopf;
+            const oben = pfad.includes('\\') ? pfad.slice(0, pfad.lastIndexOf('\\')) : '';
+            ansicht.replaceChildren(knoten('div', {},
+              knoten('div', { className: 'karte' }, knoten('p', { text: `${k.name}: ${k.typ}, erstellt ${k.erstellt.replace('T', ' ')} auf ${k.rechner}` + (k.verschluesselt ? ', verschlüsselt' : '') + (k.fern ? ', liegt auf dem Server' : '') }),
+                knoten('p', { className: 'leise', text: `Gesichert: ${k.quellen.join('; ')} – ${o.anzahl} Dateien, ${groesse(o.bytes)}` })),
+              knoten('p', {}, knoten('b', { text: 'Ordner: \\' + o.pfad + '  ' }), pfad ? knoten('button', { text: '↑ Nach oben', onclick: () => ordnerZeigen(oben) }) : null),
+              ...o.ordner.map(e => zeile(e, true)), ...o.dateien.map(e => zeile(e, false)),
+              o.ordner.length + o.dateien.length ? null : knoten('p', { className: 'leise', text: 'Leer.' })));
+            return 'Geöffnet: ' + datei;
+          }, f => {
+            if (!f.passwort) throw f;
+            ansicht.replaceChildren(knoten('p', { text: 'Diese Sicherung ist verschlüsselt.' }));
+            formular(ansicht, [{ name: 'passwort', text: 'Passwort', art: 'passwort' }], 'Öffnen', w => { passwort = w.passwort; return ordnerZeigen(''); });
+            return 'Bitte das Passwort eingeben.';
+          });
+        }
+        const oeffnen = d => { datei = d; passwort = null; auswahl.clear(); werkzeug.hidden = false; return ordnerZeigen(''); };
+
+        const sicherungen = l => l.length ? knoten('div', {}, ...l.map(k => knoten('div', {},
+          knoten('button', { text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
+            const box = ev.target.parentElement.lastChild;
+            if (!k.fernName) return ergebnis(box, oeffnen(k.datei));
+            mitBalken(box, 'sicherung.fernHolen', { id: a.id, name: k.fernName }, d => d).then(d => d && ergebnis(box, oeffnen(d)));
+          } }),
+          knoten('span', { text: ` ${k.name} – ${k.typ}, ${k.erstellt.replace('T', ' ')}, ${groesse(k.groesse)}` + (k.verschluesselt ? ', verschlüsselt' : '') }),
+          knoten('div')))) : 'Hier liegen keine Sicherungen.';
+
+        if (a) {
+          el.append(knoten('h2', { text: 'Sicherungen von „' + a.name + '“' }));
+          const box = knoten('div');
+          el.append(box);
+          ergebnis(box, rufen('sicherung.liste', { id: a.id }), sicherungen);
+        }
+        formular(el, [{ name: 'datei', text: 'Sicherungsdatei', art: 'datei', filter: 'Sicherungen (*.lanvedor_backup)|*.lanvedor_backup', wert: aufruf && aufruf.datei || '' }], 'Öffnen', w => oeffnen(w.datei));
+        formular(el, [{ name: 'ordner', text: 'Oder ein Ordner mit Sicherungen', art: 'ordner' }], 'Auflisten', w => rufen('sicherung.liste', { ordner: w.ordner }), sicherungen);
+
+        const werkzeug = knoten('div', { hidden: true });
+        el.append(ansicht, werkzeug);
+        werkzeug.append(knoten('h2', { text: 'Suchen' }));
+        formular(werkzeug, [{ name: 'text', text: 'Dateiname enthält', art: 'text' }], 'Suchen', w => rufen('sicherung.suchen', { datei, passwort, text: w.text }),
+          l => l.length ? knoten('div', {}, ...l.map(e => zeile(e, false))) : 'Nichts gefunden.');
+        werkzeug.append(knoten('h2', { text: 'Wiederherstellen' }), knoten('p', { className: 'leise', text: 'Angehakte Ordner und Dateien, ohne Haken alles.' }));
+        const box = knoten('div');
+        formular(werkzeug, [
+          { name: 'ziel', text: 'Zielordner (leer: an den ursprünglichen Ort)', art: 'ordner' },
+          { name: 'modus', text: 'Vorhandene Dateien', art: 'auswahl', wert: 'ueberschreiben', optionen: [['ueberschreiben', 'Überschreiben'], ['neuer', 'Nur wenn die gesicherte neuer ist'], ['ueberspringen', 'Behalten']] },
+        ], 'Wiederherstellen', w => mitBalken(box, 'sicherung.wiederherstellen', { datei, passwort, auswahl: [...auswahl], ziel: w.ziel, modus: w.modus },
+          d => knoten('div', {}, knoten('p', { className: 'gut', text: `${d.dateien} Dateien wiederhergestellt (${groesse(d.bytes)}), ${d.uebersprungen} übersprungen.` }), fehlerListe(d)))
+          .then(() => 'Fertig.'));
+        werkzeug.append(box, knoten('h2', { text: 'Prüfen' }));
+        const pbox = knoten('div');
+        werkzeug.append(knoten('button', { text: 'Sicherung prüfen', onclick: () => mitBalken(pbox, 'sicherung.pruefen', { datei, passwort },
+          d => knoten('div', {}, knoten('p', { className: d.ok ? 'gut' : 'fehler', text: (d.ok ? 'In Ordnung: ' : 'Beschädigt: ') + `${d.geprueft} Dateien nachgerechnet, ${d.verweise} in früheren Teilen der Kette.` }), fehlerListe(d))) }), pbox);
+        if (aufruf && aufruf.datei) ergebnis(knoten('div'), oeffnen(aufruf.datei));
+      },
+
+      laufAnzeigen: function (el) {
+        const text = knoten('p'), box = knoten('div');
+        el.append(text, box);
+        let war = false, beendet = false;
+        const sehen = () => {
+          if (!el.isConnected) return;
+          rufen('sicherungen.stand').then(s => {
+            if (s.laeuft && !war) { box.replaceChildren(); balken(box, 'sicherungen.ausfuehren'); }
+            if (!s.laeuft && war) { box.replaceChildren(); beendet = true; }
+            text.textContent = s.laeuft ? 'Ein Backup läuft' + (s.prozent >= 0 ? ` (${s.prozent} %).` : '.') : beendet ? 'Das Backup ist beendet. Das Ergebnis steht unter Backups verwalten.' : 'Es läuft gerade kein Backup.';
+            war = s.laeuft;
+            setTimeout(sehen, 1000);
+          }, () => {});
+        };
+        zurueck(el);
+        sehen();
+      },
+    };
+  })(),
 
   // ---- Dateien ----
   dateien: function (el) {},
