@@ -704,6 +704,33 @@ public static partial class Retten
     static long EintragLage(Fat f, List<long> lagen, int i)
         => lagen.Count == 1 ? lagen[0] + i : lagen[Math.Min(lagen.Count - 1, i / (int)f.CB)] + i % (int)f.CB;
 
+    /// <summary>Eine FAT-Datei anhand ihres kurzen Ordnereintrags an der Plattenlage <paramref name="nr"/> nach <paramref name="aus"/> schreiben.</summary>
+    static void FatHolen(Engine.IGeraet g, long basis, long nr, Stream aus, out long groesse)
+    {
+        var f = new Fat(new Leser(g, basis));
+        var e = f.L.Lies(nr, 32);
+        long erster = BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(26)) | (f.Typ == 32 ? (long)BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(20)) << 16 : 0);
+        // The entry at nr is checked again: no end mark, long name, label or folder, and a valid
+        // first cluster.
+        if (e[0] == 0 || (e[11] & 0x18) != 0 || erster < 2 || erster >= f.ClCount + 2)
+            throw new Exception("Der Ordnereintrag wurde inzwischen neu vergeben.");
+        groesse = BinaryPrimitives.ReadUInt32LittleEndian(e.AsSpan(28));
+        long cn = (groesse + f.CB - 1) / f.CB;
+        // A deleted file's chain is zeroed, so its clusters are read as consecutive. A live file
+        // inside a deleted folder keeps its chain when that is whole.
+        var k = e[0] == 0xE5 ? new List<long>() : f.Kette(erster, cn);
+        if (k.Count != cn) { k.Clear(); for (long c = erster; c < erster + cn && c < f.ClCount + 2; c++) k.Add(c); }
+        long übrig = groesse;
+        foreach (long c in k)
+        {
+            int m = (int)Math.Min(f.CB, übrig);
+            aus.Write(f.L.Lies(f.Lage(c), m));
+            übrig -= m;
+        }
+        // This keeps the output at the stored file size.
+        if (übrig > 0) aus.Write(new byte[übrig]);   // kann am Rand des Dateisystems passieren
+    }
+
     // ------------------------------------------------------------------ exFAT
 
     sealed class ExFat

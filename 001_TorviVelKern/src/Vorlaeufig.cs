@@ -40,8 +40,3 @@ public static class SchnellFormat
     public static bool Passt(JsonObject o) => throw new NotImplementedException();
     public static JsonObject? Ausfuehren(JsonObject o, Engine.Melder melden) => throw new NotImplementedException();
 }
-
-public static partial class Retten
-{
-    static void FatHolen(Engine.IGeraet g, long basis, long nr, Stream aus, out long groesse) => throw new NotImplementedException();
-}
