@@ -103,7 +103,7 @@ if($bc -ne 0){{ throw ('bcdboot: ' + (($r | Select-Object -Last 2) -join ' ')) }
             // die letzte NTFS- oder ReFS-Partition bis zum größten möglichen Wert vergrößert.
             if (zielAnpassen && erg["wachsen"] is JsonArray wachsen)
                 foreach (JsonNode w in wachsen)
-                    sb.Append($"try {{ $p = Teil {nach} {Inv((ulong)(long)w["offset"])}; if($p.Size -lt {Inv((ulong)(long)w["groesse"])}){{ Resize-Partition -InputObject $p -Size {Inv((ulong)(long)w["groesse"])} }} }} catch {{ $global:wachsFehler = $_.Exception.Message }}\n");
+                    sb.Append($"try {{ $p = Teil {nach} {Inv((ulong)(long)w["von"] * (ulong)s)}; if($p.Size -lt {Inv((ulong)(long)w["sektoren"] * (ulong)s)}){{ Resize-Partition -InputObject $p -Size {Inv((ulong)(long)w["sektoren"] * (ulong)s)} }} }} catch {{ $global:wachsFehler = $_.Exception.Message }}\n");
             // This also runs when adjusting was asked for but the engine named no partition to
             // grow.
             if (vergroessern || (zielAnpassen && ((erg["wachsen"] as JsonArray)?.Count ?? 0) == 0))

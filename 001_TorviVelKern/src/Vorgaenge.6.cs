@@ -13,7 +13,7 @@ public static partial class Vorgaenge
         if (p.Gesperrt) throw new Exception("Die Platte ist schreibgeschützt oder offline.");
 
         // Die Volumes werden nach Plattennummer und Offset zugeordnet, nicht nach der Diskpart-Laufnummer.
-        var (rc, aus, fehler) = Ps("", 120);
+        var (rc, aus, fehler) = Ps(Kopf + "Get-Volume | Where-Object { $_.Path } | ForEach-Object { \"V|$($_.Path)|$(Bst $_)\" }", 120);
         if (rc != 0) throw new Exception(fehler != "" ? fehler : "Die Volumes ließen sich nicht lesen.");
         var vols = new List<(string Name, string Buchst, ulong Anfang, ulong Groesse)>();
         foreach (var zeile in aus.Split('\n').Select(x => x.Trim()).Where(x => x.StartsWith("V|")))
