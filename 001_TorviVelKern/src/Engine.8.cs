@@ -21,7 +21,7 @@ namespace TorviVel.Kern
             {
                 uint b;
                 // The result is ignored, so the handle is always disposed even if this call fails.
-                DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out b, IntPtr.Zero);
+                if (OperatingSystem.IsWindows()) DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out b, IntPtr.Zero);
                 h.Dispose();
             }
         }
@@ -86,7 +86,8 @@ namespace TorviVel.Kern
             public bool Logisch;             // in erweiterter MBR-Partition
             public long EbrLba;              // Kopf des (logischen) Eintrags
             public bool Erweitert => MbrTyp is 0x05 or 0x0F or 0x85;
-            public string Typ => $"0x{MbrTyp:x2}";
+            // GPT entries carry no MBR type; basic data and recovery count as 0x07 and 0x27.
+            public string Typ => $"0x{(MbrTyp != 0 ? MbrTyp : TypGuid == GDaten ? 0x07 : TypGuid == GWieder ? 0x27 : 0):x2}";
             /// <summary>
             /// Ende is inclusive, e.g. Start 2048 and Ende 4095 give 2048 sectors.
             /// </summary>
