@@ -20,6 +20,19 @@ static class Hilfe
         return (p.ExitCode, aus.Result + fehler.Result);
     }
 
+    static int naechste = 100 + Random.Shared.Next(100_000);
+
+    /// Ein leeres Abbild der Größe <paramref name="bytes"/> als `\\.\PhysicalDriveN` im Arbeitsordner: es steht
+    /// für Platte N, mit N eindeutig, damit Tests parallel laufen. Wird beim Ende des Prozesses gelöscht.
+    public static (uint Nummer, string Pfad) Platte(long bytes)
+    {
+        uint n = (uint)Interlocked.Increment(ref naechste);
+        string pfad = Path.GetFullPath(TorviVel.Kern.Werkzeuge.Geraet(n));
+        using (var f = File.Create(pfad)) f.SetLength(bytes);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pfad);
+        return (n, pfad);
+    }
+
     /// Ein neuer leerer Ordner unter /tmp.
     public static string NeuerOrdner()
     {
