@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using TorviVel.Kern;
 
 namespace TorviVel.Tests;
 
@@ -22,15 +23,26 @@ static class Hilfe
 
     static int naechste = 100 + Random.Shared.Next(100_000);
 
-    /// Ein leeres Abbild der Größe <paramref name="bytes"/> als `\\.\PhysicalDriveN` im Arbeitsordner: es steht
-    /// für Platte N, mit N eindeutig, damit Tests parallel laufen. Wird beim Ende des Prozesses gelöscht.
+    /// Ein leeres Abbild in einem neuen Ordner, das für Platte N steht: "\\.\PhysicalDriveN" im
+    /// Arbeitsordner zeigt darauf, bis der Prozess endet. N ist eindeutig, so laufen Tests parallel.
     public static (uint Nummer, string Pfad) Platte(long bytes)
     {
         uint n = (uint)Interlocked.Increment(ref naechste);
-        string pfad = Path.GetFullPath(TorviVel.Kern.Werkzeuge.Geraet(n));
+        string pfad = Path.Combine(NeuerOrdner(), "platte.img"), verweis = Path.GetFullPath(Werkzeuge.Geraet(n));
         using (var f = File.Create(pfad)) f.SetLength(bytes);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pfad);
+        File.CreateSymbolicLink(verweis, pfad);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(verweis);
         return (n, pfad);
+    }
+
+    /// Öffnet ein Abbild als Platte: PlattenGeraet öffnet "\\.\PhysicalDriveN" im aktuellen Ordner,
+    /// dort steht dafür kurz ein Verweis auf das Abbild.
+    public static Engine.PlattenGeraet Platte(string bild, int sektor = 512)
+    {
+        var nr = (uint)Random.Shared.Next(1000, int.MaxValue);
+        File.CreateSymbolicLink(Werkzeuge.Geraet(nr), bild);
+        try { return new Engine.PlattenGeraet(nr, sektor); }
+        finally { File.Delete(Werkzeuge.Geraet(nr)); }
     }
 
     /// Ein neuer leerer Ordner unter /tmp.

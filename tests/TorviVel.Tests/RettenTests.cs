@@ -14,9 +14,7 @@ public class RettenTests
     public void GeloeschteFatDateiKommtZurueck(int fat, int cluster)
     {
         var (n, pfad) = Hilfe.Platte(64 * MiB);
-        string ordner = Hilfe.NeuerOrdner(), bild = Path.Combine(ordner, "platte.img");
-        // mtools liest keine Backslashes im Dateinamen, darum über einen Verweis.
-        File.CreateSymbolicLink(bild, pfad);
+        string ordner = Path.GetDirectoryName(pfad)!;
         var inhalt = new byte[10000];
         new Random(5).NextBytes(inhalt);
         File.WriteAllBytes(Path.Combine(ordner, "quelle.bin"), inhalt);
