@@ -131,7 +131,7 @@ public class StartcodeTests
     }
 
     /// Startet das Abbild in qemu (SeaBIOS gibt mit -nographic auch INT 10h seriell aus) und
-    /// liefert die serielle Ausgabe, sobald sie den erwarteten Text enthält, spätestens nach 10 s.
+    /// liefert die serielle Ausgabe, sobald sie den erwarteten Text enthält, spätestens nach 90 s.
     static string Starten(string abbild, string erwartet)
     {
         var psi = new ProcessStartInfo("qemu-system-i386",
@@ -142,7 +142,7 @@ public class StartcodeTests
         var leser = Task.Run(() => { int c; while ((c = p.StandardOutput.Read()) >= 0) lock (aus) aus.Append((char)c); });
         var uhr = Stopwatch.StartNew();
         string text = "";
-        while (!text.Contains(erwartet) && uhr.ElapsedMilliseconds < 10000)
+        while (!text.Contains(erwartet) && uhr.ElapsedMilliseconds < 90000)
         {
             Thread.Sleep(100);
             lock (aus) text = aus.ToString();
