@@ -159,6 +159,7 @@ public static partial class Engine
     var groesse = new Dictionary<int, (long Bytes, long Anzahl)>
     {
       [8] = (8192, Cluster(8192)),                    // Boot-Sektoren
+      [9] = (clusterZahl * ca, clusterZahl),          // $BadClus:$Bad, ohne eigene Cluster
       [2] = (8, 1),                                   // Belegung der $MFT-Datensätze
       [1] = (mftZhl, Cluster(mftZhl)),                // $MFT
       [3] = (idxZhl, Cluster(idxZhl)),                // Spiegel der ersten Datensätze
@@ -214,9 +215,9 @@ public static partial class Engine
             // Names whose flags carry 0x10000000 get sizes of 0; all others take their sizes from
             // the layout.
             var nichtRes = (BinaryPrimitives.ReadUInt32LittleEndian(a.Wert.AsSpan(56)) & 0x10000000) == 0;
-            var (echt, reserviert) = nichtRes ? NtGroessen(r, groesse, ca) : (0L, 0L);
-            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(40), echt);
-            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(48), reserviert);
+            var (reserviert, echt) = nichtRes ? NtGroessen(r, groesse, ca) : (0L, 0L);
+            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(40), reserviert);
+            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(48), echt);
             break;
           case 0x60:   // VolumeName
             a.Wert = Encoding.Unicode.GetBytes(bz);

@@ -9,9 +9,6 @@ public static partial class Engine
     public static readonly string[] LinuxDateisysteme = { "Ext2", "Ext3", "Ext4", "Linux-Swap" };
     private static readonly byte[] LanvedorStartcode = new byte[440];
     private static readonly byte[] Fat32Startcode = new byte[420];
-    private static (List<NtRec> recs, Dictionary<int, byte[]> blobs) NtVorlage() => throw new NotImplementedException();
-    private static (long, long) NtGroessen(NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, long ca) => throw new NotImplementedException();
-    private static byte[] NtDatensatz(int nr, NtRec r, Dictionary<int, (long Bytes, long Anzahl)> groesse, Dictionary<int, long> fp, long ca) => throw new NotImplementedException();
 }
 
 public static class Konsole
