@@ -13,16 +13,10 @@ public class NtfsTests
     public void FormatiertesVolumeTaugtFuerNtfs3g(int cluster, int erwartet)
     {
         var o = Hilfe.NeuerOrdner();
-        var bild = Path.Combine(o, @"\\.\PhysicalDrive7");
-        Assert.Equal(0, Hilfe.Aufruf("truncate", $"-s 64M \"{bild}\"").Code);
-        Assert.Equal(0, Hilfe.Aufruf("sh", $"-c \"echo 'start=2048, type=83' | sfdisk '{bild}'\"").Code);
-        // Die Platte 7 ist die Datei dieses Namens im Arbeitsordner.
-        var alt = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = o;
-        Engine.PlattenGeraet g;
-        try { g = new Engine.PlattenGeraet(7, 512); }
-        finally { Environment.CurrentDirectory = alt; }
-        using (g) Assert.Equal(erwartet, (int)Engine.NtfsFormatieren(g, 2048, cluster, "Torvi Test")["cluster"]!);
+        var bild = Path.Combine(o, "platte.img");
+        Assert.Equal(0, Hilfe.Aufruf("truncate", $"-s 64M {bild}").Code);
+        Assert.Equal(0, Hilfe.Aufruf("sh", $"-c \"echo 'start=2048, type=83' | sfdisk {bild}\"").Code);
+        using (var g = Hilfe.Platte(bild)) Assert.Equal(erwartet, (int)Engine.NtfsFormatieren(g, 2048, cluster, "Torvi Test")["cluster"]!);
         // Die ntfs-Werkzeuge lesen nur ganze Volumes: die Partition herausschneiden.
         Assert.Equal(0, Hilfe.Aufruf("dd", $"if={bild} of=teil bs=1M skip=1", o).Code);
 
