@@ -172,7 +172,12 @@ public sealed partial class Dienst
             throw new InvalidOperationException("Die Versionsauskunft trägt keine gültige Unterschrift.");
         string version = (string?)n["version"] ?? "";
         bool neuer = Version.TryParse(version, out var v) && v > Version.Parse(Programm.Version);
-        return new { aktuell = Programm.Version, version, neuer, hinweis = (string?)n["versionHinweis"] ?? "", download = (string?)n["downloadUrl"] ?? "" };
+        string download = (string?)n["downloadUrl"] ?? "";
+        // Ein lizenzierter Rechner lädt mit seinem Token.
+        if (download != "" && Lizenz.UpdateParameter() is var (produkt, token, rechner))
+            download += (download.Contains('?') ? "&" : "?") + "produkt=" + Uri.EscapeDataString(produkt)
+                + "&token=" + Uri.EscapeDataString(token) + "&rechner=" + Uri.EscapeDataString(rechner);
+        return new { aktuell = Programm.Version, version, neuer, hinweis = (string?)n["versionHinweis"] ?? "", download };
     }
 
     // ---- Helfer der Bereiche ----
