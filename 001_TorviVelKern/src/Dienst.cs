@@ -37,6 +37,13 @@ namespace TorviVel.Kern;
 // -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
+// notfall.pruefen            ob ein Medium möglich ist: {winre, groesse} oder {fehler}, dazu {bios, uefi}
+// notfall.sticks             die USB-Platten der Plattenübersicht (bus USB, SD, MMC)
+// notfall.iso                {ziel}: das Medium als ISO-Datei (Lizenz) → {datei, groesse, bios, uefi, warnung}
+// notfall.usb                {platte}: das Medium auf den Stick, der dabei gelöscht wird (Lizenz) → {laufwerk, groesse, bios, uefi, warnung}
+// notfall.startEintragStatus Rettung beim PC-Start: {uefi, eingerichtet, laufwerk, erstellt}
+// notfall.startEintragErstellen {laufwerk}: Rettung beim PC-Start einrichten (Lizenz) → {laufwerk, uefi, groesse}
+// notfall.startEintragEntfernen  Eintrag und Ablage entfernen → {entfernt}
 //
 
 /// <summary>
@@ -110,6 +117,7 @@ public sealed partial class Dienst
             // -- Dateien, Retten, Werkzeuge --
 
             // -- Notfall-Medium --
+            case "notfall": return await NotfallMedium(m, p);
 
         }
         throw Unbekannt(m);
