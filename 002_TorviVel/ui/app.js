@@ -215,7 +215,43 @@ const seiten = {
   werkzeuge: function (el) {},
 
   // ---- Notfall-Medium ----
-  notfall: function (el) {},
+  notfall: function (el) {
+    const mb = b => Math.round(b / 1048576) + ' MB';
+    const pruefung = knoten('div', { className: 'karte' });
+    el.append(knoten('p', { className: 'leise', text: 'Das Notfall-Medium ist die Windows-Wiederherstellungsumgebung dieses PCs mit TorviVel als Oberfläche: '
+      + 'der PC startet davon auch dann, wenn Windows nicht mehr startet. Erstellen braucht nach der Testzeit eine Lizenz.' }), pruefung);
+    ergebnis(pruefung, rufen('notfall.pruefen'), i => knoten('p', { className: i.fehler ? 'fehler' : 'gut', text: (i.fehler || 'Windows RE gefunden (' + mb(i.groesse) + ').')
+      + ' Startdateien für BIOS: ' + (i.bios ? 'ja' : 'nein') + ', für UEFI: ' + (i.uefi ? 'ja' : 'nein') + '.' }));
+    const fertig = d => 'Fertig: ' + (d.datei || 'Laufwerk ' + d.laufwerk + ':') + ', ' + mb(d.groesse) + '.' + (d.warnung ? ' ' + d.warnung : '');
+
+    el.append(knoten('h2', { text: 'ISO-Datei' }));
+    formular(el, [{ name: 'ziel', text: 'Zieldatei', art: 'datei', speichern: true, filter: 'ISO-Datei|*.iso', wert: 'TorviVel-Notfall.iso' }],
+      'ISO erstellen', w => rufen('notfall.iso', w), fertig);
+    balken(el, 'notfall.iso');
+
+    const sticks = knoten('div');
+    el.append(knoten('h2', { text: 'USB-Stick' }), knoten('p', { className: 'leise', text: 'Der Stick wird dabei ganz gelöscht; er braucht mindestens 2 GB.' }), sticks);
+    rufen('notfall.sticks').then(liste => {
+      if (!liste.length) { sticks.append(knoten('p', { text: 'Kein USB-Stick angesteckt.' })); return; }
+      formular(sticks, [{ name: 'platte', text: 'Stick', art: 'auswahl', wert: String(liste[0].nr),
+        optionen: liste.map(s => [String(s.nr), 'Platte ' + s.nr + ': ' + (s.name || s.modell) + ', ' + (s.groesse / 1e9).toFixed(1) + ' GB']) }],
+        'Auf den Stick schreiben', w => rufen('notfall.usb', { platte: Number(w.platte) }), fertig);
+      balken(sticks, 'notfall.usb');
+    }, f => fehlerZeigen(sticks, f));
+
+    const eintrag = knoten('div', { className: 'karte' });
+    const eintragZeigen = () => ergebnis(eintrag, rufen('notfall.startEintragStatus'), s => (s.eingerichtet
+      ? 'Eingerichtet auf Laufwerk ' + s.laufwerk + ': seit ' + s.erstellt + '.' : 'Nicht eingerichtet.') + ' Der PC startet mit ' + (s.uefi ? 'UEFI.' : 'BIOS.'));
+    el.append(knoten('h2', { text: 'Rettung beim PC-Start' }), knoten('p', { className: 'leise', text: 'Legt das Rettungssystem auf ein eingebautes NTFS-Laufwerk '
+      + '(mindestens 3 GB frei, ohne BitLocker) und nimmt „TorviVel Rettung“ in die Startauswahl auf.' }), eintrag);
+    eintragZeigen();
+    formular(el, [{ name: 'laufwerk', text: 'Laufwerk', art: 'text', wert: 'C' }], 'Einrichten',
+      w => rufen('notfall.startEintragErstellen', w).then(d => { eintragZeigen(); return d; }), d => 'Eingerichtet auf Laufwerk ' + d.laufwerk + ':, ' + mb(d.groesse) + '.');
+    balken(el, 'notfall.startEintragErstellen');
+    const box = knoten('div');
+    el.append(knoten('p', {}, knoten('button', { text: 'Eintrag entfernen', onclick: () => ergebnis(box,
+      rufen('notfall.startEintragEntfernen').then(d => { eintragZeigen(); return d; }), d => d.entfernt ? 'Entfernt.' : 'Es war kein Eintrag eingerichtet.') })), box);
+  },
 
   // ---- Lizenz ----
   lizenz: function (el) {
