@@ -261,6 +261,38 @@ public static partial class Engine
         }
     }
 
+    /// <summary>Für SchnellFormat: eine Partition ab start eintragen (GPT als Basisdaten).</summary>
+    internal static void EintragAnlegen(IGeraet g, long start, long laenge, byte mbrTyp)
+    {
+        Tabelle t = Lesen(g);
+        long ende = start + laenge - 1;
+        Pruefe(start >= t.ErsteLba && ende <= t.LetzteLba && t.Eintraege.All(z => z.Start > ende || start > z.Ende),
+            "Dort ist kein freier Platz für die Partition.");
+        EintragSchreiben(g, t, FreierPlatz(t, ende, laenge), start, ende, mbrTyp, GDaten, 0, "Basic data partition");
+        g.Sichern();
+    }
+
+    /// <summary>Für SchnellFormat: den Eintrag ab start leeren; false bei logischen und erweiterten Partitionen.</summary>
+    internal static bool EintragLeeren(IGeraet g, long start)
+    {
+        Tabelle t = Lesen(g);
+        var e = t.Eintraege.FirstOrDefault(x => x.Start == start)
+            ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
+        if (e.Logisch || e.Erweitert) return false;
+        if (t.Stil == "MBR")
+        {
+            t.Mbr.AsSpan(446 + e.Platz * 16, 16).Clear();
+            Schreib(g, 0, t.Mbr);
+        }
+        else
+        {
+            t.Feld.AsSpan(e.Platz * t.EintragGroesse, t.EintragGroesse).Clear();
+            GptFeldSchreiben(g, t);
+        }
+        g.Sichern();
+        return true;
+    }
+
     /// <summary>
     /// A null pass means random data, refilled for every chunk.
     /// </summary>

@@ -87,7 +87,7 @@ public static partial class Vorgaenge
         throw new Exception("Ungültige Zahl: " + n.ToJsonString());
     }
 
-    private static uint Zahl(JsonObject o, string k)
+    internal static uint Zahl(JsonObject o, string k)
     {
         var g = Ganz(o[k] ?? throw new Exception("Angabe fehlt: " + k));
         // Example: 4294967296 throws instead of wrapping to 0.
@@ -95,9 +95,9 @@ public static partial class Vorgaenge
         return (uint)g;
     }
 
-    private static ulong Gross(JsonObject o, string k) => Ganz(o[k] ?? throw new Exception("Angabe fehlt: " + k));
+    internal static ulong Gross(JsonObject o, string k) => Ganz(o[k] ?? throw new Exception("Angabe fehlt: " + k));
 
-    private static string Buchstabe(JsonObject o, string k)
+    internal static string Buchstabe(JsonObject o, string k)
     {
         // A missing or blank value gives null, meaning no letter. "d:" becomes "D". A and B are
         // rejected.

@@ -19,12 +19,6 @@ public static class Iso
     public static void Schreiben(string datei, string name, List<(string imMedium, string quelle)> dateien, string? biosBild, string? efiBild, Action<long, long> fortschritt, CancellationToken abbruch) => throw new NotImplementedException();
 }
 
-public static class SchnellFormat
-{
-    public static bool Passt(JsonObject o) => throw new NotImplementedException();
-    public static JsonObject? Ausfuehren(JsonObject o, Engine.Melder melden) => throw new NotImplementedException();
-}
-
 public static partial class Retten
 {
     static void FatHolen(Engine.IGeraet g, long basis, long nr, Stream aus, out long groesse) => throw new NotImplementedException();
