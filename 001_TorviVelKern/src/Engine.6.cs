@@ -159,6 +159,7 @@ public static partial class Engine
     var groesse = new Dictionary<int, (long Bytes, long Anzahl)>
     {
       [8] = (8192, Cluster(8192)),                    // Boot-Sektoren
+      [9] = (clusterZahl * ca, clusterZahl),          // $BadClus:$Bad, ohne eigene Cluster
       [2] = (8, 1),                                   // Belegung der $MFT-Datensätze
       [1] = (mftZhl, Cluster(mftZhl)),                // $MFT
       [3] = (idxZhl, Cluster(idxZhl)),                // Spiegel der ersten Datensätze
@@ -214,9 +215,9 @@ public static partial class Engine
             // Names whose flags carry 0x10000000 get sizes of 0; all others take their sizes from
             // the layout.
             var nichtRes = (BinaryPrimitives.ReadUInt32LittleEndian(a.Wert.AsSpan(56)) & 0x10000000) == 0;
-            var (echt, reserviert) = nichtRes ? NtGroessen(r, groesse, ca) : (0L, 0L);
-            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(40), echt);
-            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(48), reserviert);
+            var (reserviert, echt) = nichtRes ? NtGroessen(r, groesse, ca) : (0L, 0L);
+            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(40), reserviert);
+            BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(48), echt);
             break;
           case 0x60:   // VolumeName
             a.Wert = Encoding.Unicode.GetBytes(bz);
@@ -380,6 +381,9 @@ public static partial class Engine
 
 #region Formatieren
 
+  /// <summary>Die Dateisysteme, die <see cref="LinuxFormatieren"/> selbst anlegt.</summary>
+  public static readonly string[] LinuxDateisysteme = { "Ext2", "Ext3", "Ext4", "Linux-Swap" };
+
   /// <summary>
   /// Legt in einer vorhandenen Partition ein frisches Linux-Dateisystem an oder richtet
   /// ein Auslagerungsband ein (mkswap) und vermerkt den passenden Typ in der Tabelle.
@@ -453,12 +457,15 @@ public static partial class Engine
       var fs = (incompat & 0x0340) != 0 || (ro & 0x0388) != 0 ? "Ext4"
              : (compat & 0x0004) != 0              ? "Ext3"
              : "Ext2";
-      return (fs, ns(b.Slice(1024 + 104, 16)));
+      return (fs, ns(b.Slice(1024 + 120, 16)));
     }
     // Swap: Kennzeichnung am Ende der ersten 4096-Byte-Seite
     if (Encoding.ASCII.GetString(b.Slice(4096 - 10, 10)) == "SWAPSPACE2")
       return ("Linux-Swap", ns(b.Slice(1024 + 28, 16)));
     return null;
+
+    // Die Bezeichnung steht als UTF-8, mit Nullen aufgefüllt.
+    static string ns(ReadOnlySpan<byte> b) => Encoding.UTF8.GetString(b).TrimEnd('\0');
   }
 
   /// <summary>

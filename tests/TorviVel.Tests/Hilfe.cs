@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using TorviVel.Kern;
 
 namespace TorviVel.Tests;
 
@@ -20,6 +23,30 @@ static class Hilfe
         return (p.ExitCode, aus.Result + fehler.Result);
     }
 
+    static int naechste = 100 + Random.Shared.Next(100_000);
+
+    /// Ein leeres Abbild in einem neuen Ordner, das für Platte N steht: "\\.\PhysicalDriveN" im
+    /// Arbeitsordner zeigt darauf, bis der Prozess endet. N ist eindeutig, so laufen Tests parallel.
+    public static (uint Nummer, string Pfad) Platte(long bytes)
+    {
+        uint n = (uint)Interlocked.Increment(ref naechste);
+        string pfad = Path.Combine(NeuerOrdner(), "platte.img"), verweis = Path.GetFullPath(Werkzeuge.Geraet(n));
+        using (var f = File.Create(pfad)) f.SetLength(bytes);
+        File.CreateSymbolicLink(verweis, pfad);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(verweis);
+        return (n, pfad);
+    }
+
+    /// Öffnet ein Abbild als Platte: PlattenGeraet öffnet "\\.\PhysicalDriveN" im aktuellen Ordner,
+    /// dort steht dafür kurz ein Verweis auf das Abbild.
+    public static Engine.PlattenGeraet Platte(string bild, int sektor = 512)
+    {
+        var nr = (uint)Random.Shared.Next(1000, int.MaxValue);
+        File.CreateSymbolicLink(Werkzeuge.Geraet(nr), bild);
+        try { return new Engine.PlattenGeraet(nr, sektor); }
+        finally { File.Delete(Werkzeuge.Geraet(nr)); }
+    }
+
     /// Ein neuer leerer Ordner unter /tmp.
     public static string NeuerOrdner()
     {
@@ -27,4 +54,32 @@ static class Hilfe
         Directory.CreateDirectory(o);
         return o;
     }
+
+    /// Ein Dienst auf einem frischen Datenordner (neue Testzeit). Der Lizenzserver lehnt jeden Token ab.
+    public static (Dienst Dienst, TestHost Host, string Ordner) NeuerDienst()
+    {
+        Lizenz.Ersatz = (_, _) => Task.FromResult((403, JsonNode.Parse("{\"gueltig\":false,\"grund\":\"Token unbekannt.\"}") as JsonObject, (string?)null));
+        var host = new TestHost();
+        var ordner = NeuerOrdner();
+        return (new Dienst(ordner, host), host, ordner);
+    }
+
+    /// Eine Nachricht wie von der Seite; die Antwort als Objekt.
+    public static async Task<JsonObject> Rufen(this Dienst d, string m, object? p = null) =>
+        JsonNode.Parse(await d.Aufruf(JsonSerializer.Serialize(new { m, id = 7, p })))!.AsObject();
+}
+
+/// Ein Fenster zum Testen: merkt sich, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
+sealed class TestHost : TorviVel.Kern.IHost
+{
+    public readonly List<string> Aufrufe = new();
+    public bool AutostartAn { get; set; }
+    public string Exe => "TorviVel.exe";
+    public void Oeffnen(string ziel) => Aufrufe.Add("oeffnen " + ziel);
+    public void Autostart(bool an) => AutostartAn = an;
+    public void Kontextmenue(bool an) => Aufrufe.Add("kontextmenue " + an);
+    public string DateiWaehlen(bool speichern, string filter, string vorschlag) => vorschlag;
+    public string OrdnerWaehlen(string vorschlag) => vorschlag;
+    public void ShellMenue(string[] pfade) => Aufrufe.Add("shellmenue " + string.Join("|", pfade));
+    public void Eigenschaften(string pfad) => Aufrufe.Add("eigenschaften " + pfad);
 }

@@ -10,18 +10,6 @@ public class SchnellFormatTests
 {
     const long MiB = 1 << 20;
 
-    static int naechste = 200_000 + Random.Shared.Next(100_000);
-
-    /// Bis Hilfe.Platte (Zweig kernrest) auf main ist: ein leeres Abbild als `\\.\PhysicalDriveN` im Arbeitsordner.
-    static (uint Nummer, string Pfad) Platte(long bytes)
-    {
-        uint n = (uint)Interlocked.Increment(ref naechste);
-        string pfad = Path.GetFullPath(Werkzeuge.Geraet(n));
-        using (var f = File.Create(pfad)) f.SetLength(bytes);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pfad);
-        return (n, pfad);
-    }
-
     static async Task<List<string>> Ausfuehren(JsonObject auftrag)
     {
         var skripte = new List<string>();
@@ -41,7 +29,7 @@ public class SchnellFormatTests
     [InlineData("gpt", "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7")]
     public async Task Anlegen_Formatieren_Loeschen(string stil, string typ)
     {
-        var (n, pfad) = Platte(64 * MiB);
+        var (n, pfad) = Hilfe.Platte(64 * MiB);
         Assert.Equal(0, Hilfe.Aufruf("sh", $"-c \"echo 'label: {stil}' | sfdisk -q '{pfad}'\"").Code);
         string teil = Path.Combine(Hilfe.NeuerOrdner(), "teil.img");
         JsonNode Tabelle()
