@@ -25,6 +25,20 @@ static class Hilfe
         return (p.ExitCode, aus.Result + fehler.Result);
     }
 
+    static int naechste = 100 + Random.Shared.Next(100_000);
+
+    /// Ein leeres Abbild in einem neuen Ordner, das für Platte N steht: "\\.\PhysicalDriveN" im
+    /// Arbeitsordner zeigt darauf, bis der Prozess endet. N ist eindeutig, so laufen Tests parallel.
+    public static (uint Nummer, string Pfad) Platte(long bytes)
+    {
+        uint n = (uint)Interlocked.Increment(ref naechste);
+        string pfad = Path.Combine(NeuerOrdner(), "platte.img"), verweis = Path.GetFullPath(Werkzeuge.Geraet(n));
+        using (var f = File.Create(pfad)) f.SetLength(bytes);
+        File.CreateSymbolicLink(verweis, pfad);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(verweis);
+        return (n, pfad);
+    }
+
     /// Öffnet ein Abbild als Platte: PlattenGeraet öffnet "\\.\PhysicalDriveN" im aktuellen Ordner,
     /// dort steht dafür kurz ein Verweis auf das Abbild.
     public static Engine.PlattenGeraet Platte(string bild, int sektor = 512)
