@@ -35,6 +35,25 @@ namespace TorviVel.Kern;
 // -- Sicherungen (Dienst.Sicherungen.cs) --
 //
 // -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
+// dateien.laufwerke          Laufwerke mit Art, Größe und freiem Platz
+// dateien.liste              {pfad, versteckte} → {pfad, eintraege:[{n, o, z, g?, v?, s?}], eltern, frei?}
+// dateien.neuerOrdner        {ordner, name} → neuer Pfad
+// dateien.umbenennen         {pfad, neu} → neuer Pfad
+// dateien.loeschen           {pfade, endgueltig} → {ok, papierkorb}
+// dateien.info               {pfade} → {groesse, dateien, ordner}
+// dateien.konflikte          {quellen, ziel} → Namen, die es im Ziel schon gibt
+// dateien.kopieren           {quellen, ziel, verschieben, modus (ueberschreiben|neuere|ueberspringen|umbenennen), pruefen}
+//                            → Stand; Fortschritt mit extra = Stand (id, phase, pause, ...); dateien.abbrechen bricht ab
+// dateien.anhalten           {id}: die laufende Kopie anhalten → Stand
+// dateien.weiter             {id}: die angehaltene Kopie weiterlaufen lassen → Stand
+// retten.suchen              {platte, offset, sektor}: gelöschte Dateien der Partition → [{nr, name, pfad, groesse, geaendert, zustand}] (Lizenz)
+// retten.holen               {platte, offset, sektor, funde:[{nr, pfad}], ziel} → {dateien, bytes, fehler, fehlerAnzahl, ziel} (Lizenz)
+// werkzeuge.belegung         {pfad} → {baum, groesste, arten, fehler}
+// werkzeuge.benchmark        {laufwerk, mib} → {seqSchreiben, seqLesen, zufallLesenIops, ...}
+// werkzeuge.sektoren         {platte, lba, anzahl, sektor} → {lba, sektor, gesamt, daten (Base64)}
+// werkzeuge.oberflaeche      {platte, von, laenge, sektor, felder} → {felder, block, defekt, langsam, sekunden, stufen};
+//                            Fortschritt "pruefen" mit extra = {neu:[[feld, stufe]], defekt, langsam}
+// werkzeuge.gesundheit       jede Platte der Plattenkarte {nr, name, groesse, gesundheit, werte (SMART)}
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
 //
@@ -108,6 +127,7 @@ public sealed partial class Dienst
             // -- Sicherungen --
 
             // -- Dateien, Retten, Werkzeuge --
+            case "dateien": case "retten": case "werkzeuge": return await DateienRetten(m, p);
 
             // -- Notfall-Medium --
 
