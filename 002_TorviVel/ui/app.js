@@ -197,7 +197,15 @@ const seiten = {
 
   // ---- Partitionen ----
   partitionen: function (el) {},
-  gesundheit: function (el) {},
+  gesundheit: async function (el) {
+    const platten = await rufen('werkzeuge.gesundheit');
+    if (!platten.length) el.append(knoten('p', { className: 'leise', text: 'Keine Platten gefunden.' }));
+    for (const p of platten)
+      el.append(knoten('div', { className: 'karte' },
+        knoten('h2', { text: 'Platte ' + p.nr + ': ' + p.name + ' (' + (p.groesse / 1e9).toFixed(1) + ' GB)' + (p.gesundheit ? ' – ' + p.gesundheit : '') }),
+        p.werte.fehler ? knoten('p', { className: 'fehler', text: p.werte.fehler }) : null,
+        ...Object.entries(p.werte).filter(([k]) => k !== 'fehler').map(([k, w]) => knoten('div', { text: k + ': ' + w }))));
+  },
 
   // ---- Sicherungen ----
   backups: function (el) {},
@@ -206,13 +214,162 @@ const seiten = {
   laufAnzeigen: function (el) {},
 
   // ---- Dateien ----
-  dateien: function (el) {},
+  dateien: function (el) {
+    let stand = { pfad: '', eltern: null };
+    let kopie = '';                                   // id der laufenden Kopie, aus ihrem Fortschritt
+    const box = knoten('div'), fortschritt = knoten('div'), laufwerke = knoten('p');
+    const liste = knoten('table');
+    const pfadFeld = knoten('input', { type: 'text', size: 60 });
+    const versteckte = knoten('input', { type: 'checkbox', onchange: () => laden(stand.pfad) });
+    const name = knoten('input', { type: 'text', placeholder: 'Name' });
+    const endgueltig = knoten('input', { type: 'checkbox' });
+    const ziel = knoten('input', { type: 'text', size: 50, placeholder: 'Zielordner' });
+    const modus = knoten('select', {}, ...[['ueberschreiben', 'Überschreiben'], ['neuere', 'Nur neuere'], ['ueberspringen', 'Überspringen'], ['umbenennen', 'Umbenennen']]
+      .map(([w, t]) => knoten('option', { value: w, text: t })));
+    const pruefen = knoten('input', { type: 'checkbox' });
+    const knopf = (text, f) => knoten('button', { type: 'button', text, onclick: f });
+    const voll = n => stand.pfad + (/[\\/]$/.test(stand.pfad) ? '' : stand.pfad.includes('\\') ? '\\' : '/') + n;
+    const gewaehlt = () => [...liste.querySelectorAll('input:checked')].map(c => c.value);
+    const laden = p => rufen('dateien.liste', { pfad: p, versteckte: versteckte.checked }).then(l => {
+      stand = l;
+      pfadFeld.value = l.pfad;
+      liste.replaceChildren(...l.eintraege.sort((a, b) => b.o - a.o || a.n.localeCompare(b.n)).map(e => knoten('tr', {},
+        knoten('td', {}, knoten('input', { type: 'checkbox', value: voll(e.n) })),
+        knoten('td', {}, e.o ? knoten('a', { href: '#', style: 'color:var(--akzent)', text: e.n + '\\', onclick: ev => { ev.preventDefault(); laden(voll(e.n)); } }) : e.n),
+        knoten('td', { text: e.o ? '' : Math.ceil(e.g / 1024) + ' KB' }),
+        knoten('td', { className: 'leise', text: e.z ? new Date(e.z).toLocaleString('de') : '' }))));
+    }, f => fehlerZeigen(box, f));
+    const tun = (versprechen, darstellen) => ergebnis(box, versprechen, darstellen).then(d => { laden(stand.pfad); return d; });
+    const kopieren = async verschieben => {
+      const quellen = gewaehlt();
+      try {
+        const schon = await rufen('dateien.konflikte', { quellen, ziel: ziel.value });
+        if (schon.length && !confirm('Im Ziel gibt es schon: ' + schon.join(', ') + '\nWeiter mit „' + modus.selectedOptions[0].text + '“?')) return;
+      } catch (f) { fehlerZeigen(box, f); return; }
+      fortschritt.replaceChildren();
+      balken(fortschritt, 'dateien.kopieren');
+      fortschritt.append(knopf('Anhalten', () => rufen('dateien.anhalten', { id: kopie })), knopf('Weiter', () => rufen('dateien.weiter', { id: kopie })));
+      await tun(rufen('dateien.kopieren', { quellen, ziel: ziel.value, verschieben, modus: modus.value, pruefen: pruefen.checked }), s =>
+        (s.phase === 'fertig' ? 'Fertig: ' : 'Abgebrochen: ') + s.dateienFertig + ' von ' + s.dateienGesamt + ' Dateien, ' + s.uebersprungen + ' übersprungen'
+        + (s.fehlerAnzahl ? '\n' + s.fehlerAnzahl + ' Fehler:\n' + s.fehler.join('\n') : ''));
+      fortschritt.replaceChildren();
+    };
+    seiteHoeren('fortschritt', d => { if (d.auftrag === 'dateien.kopieren') kopie = d.extra.id; });
+    el.append(laufwerke,
+      knoten('p', {}, knopf('Hoch', () => stand.eltern && laden(stand.eltern)), pfadFeld, knopf('Öffnen', () => laden(pfadFeld.value)),
+        knoten('label', {}, versteckte, ' versteckte zeigen')),
+      liste,
+      knoten('p', {}, name, knopf('Neuer Ordner', () => tun(rufen('dateien.neuerOrdner', { ordner: stand.pfad, name: name.value }))),
+        knopf('Umbenennen', () => tun(rufen('dateien.umbenennen', { pfad: gewaehlt()[0] || '', neu: name.value })))),
+      knoten('p', {}, knopf('Löschen', () => confirm(gewaehlt().length + ' Einträge löschen?') && tun(rufen('dateien.loeschen', { pfade: gewaehlt(), endgueltig: endgueltig.checked }),
+          d => d.papierkorb ? 'In den Papierkorb gelegt.' : 'Gelöscht.')),
+        knoten('label', {}, endgueltig, ' endgültig'),
+        knopf('Größe', () => ergebnis(box, rufen('dateien.info', { pfade: gewaehlt() }), i => (i.groesse / 1048576).toFixed(1) + ' MB in ' + i.dateien + ' Dateien und ' + i.ordner + ' Ordnern')),
+        knopf('Kontextmenü', () => ergebnis(box, rufen('host.shellMenue', { pfade: gewaehlt() }))),
+        knopf('Eigenschaften', () => ergebnis(box, rufen('host.eigenschaften', { pfad: gewaehlt()[0] || stand.pfad })))),
+      knoten('p', {}, ziel, knopf('…', () => rufen('host.ordnerWaehlen', { vorschlag: ziel.value }).then(w => { if (w) ziel.value = w; })), modus,
+        knoten('label', {}, pruefen, ' prüfen'), knopf('Kopieren', () => kopieren(false)), knopf('Verschieben', () => kopieren(true))),
+      fortschritt, box);
+    rufen('dateien.laufwerke').then(lw => {
+      laufwerke.replaceChildren(...lw.map(l => knopf(l.pfad + (l.name && l.name !== l.pfad ? ' ' + l.name : ''), () => laden(l.pfad))));
+      if (lw.length) laden(lw[0].pfad);
+    }, f => fehlerZeigen(box, f));
+  },
 
   // ---- Retten ----
-  retten: function (el) {},
+  retten: function (el) {
+    let funde = [], quelle = null;
+    const wahl = knoten('select', {}, knoten('option', { text: 'Partition wählen …', value: '' }));
+    el.append(knoten('p', {}, wahl));
+    const e = formular(el, [
+      { name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
+      { name: 'offset', text: 'Beginn der Partition (Byte)', art: 'zahl', wert: 0 },
+      { name: 'sektor', text: 'Sektorgröße', art: 'auswahl', wert: '512', optionen: [['512', '512'], ['4096', '4096']] },
+    ], 'Gelöschte Dateien suchen', w => {
+      w.sektor = Number(w.sektor);
+      return rufen('retten.suchen', w).then(f => { funde = f; quelle = w; anzeigen(); return f.length + ' gelöschte Dateien gefunden.'; });
+    });
+    rufen('platten.lesen').then(k => {
+      for (const p of k.platten || []) for (const t of p.partitionen || [])
+        wahl.append(knoten('option', { value: JSON.stringify([p.nr, t.offset, p.sektorLogisch || 512]),
+          text: 'Platte ' + p.nr + ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.art || '') + ' ' + (t.groesse / 1e9).toFixed(1) + ' GB' }));
+    }, () => {});
+    wahl.onchange = () => { if (wahl.value) [e.platte.value, e.offset.value, e.sektor.value] = JSON.parse(wahl.value); };
+    balken(el, 'retten.suchen');
+    const filter = knoten('input', { type: 'text', placeholder: 'Filter (Name oder Ordner)', oninput: () => anzeigen() });
+    const liste = knoten('table');
+    const anzeigen = () => {
+      const f = filter.value.toLowerCase();
+      liste.replaceChildren(...funde.map((x, i) => [x, i]).filter(([x]) => (x.pfad + '\\' + x.name).toLowerCase().includes(f)).slice(0, 1000).map(([x, i]) => knoten('tr', {},
+        knoten('td', {}, knoten('input', { type: 'checkbox', value: i })),
+        knoten('td', { text: (x.pfad ? x.pfad + '\\' : '') + x.name }),
+        knoten('td', { text: Math.ceil(x.groesse / 1024) + ' KB' }),
+        knoten('td', { className: 'leise', text: new Date(x.geaendert).toLocaleString('de') }),
+        knoten('td', { className: x.zustand === 'gut' ? 'gut' : 'fehler', text: x.zustand }))));
+    };
+    el.append(knoten('p', {}, filter, knoten('button', { type: 'button', text: 'Alle anhaken', onclick: () => liste.querySelectorAll('input').forEach(c => c.checked = true) })), liste);
+    formular(el, [{ name: 'ziel', text: 'Retten nach (anderes Laufwerk)', art: 'ordner', wert: '' }], 'Angehakte retten', w => {
+      const gewaehlt = [...liste.querySelectorAll('input:checked')].map(c => funde[c.value]);
+      if (!quelle || !gewaehlt.length) return Promise.reject(new Error('Bitte erst suchen und Dateien anhaken.'));
+      return rufen('retten.holen', { ...quelle, funde: gewaehlt.map(x => ({ nr: x.nr, pfad: x.pfad })), ziel: w.ziel });
+    }, r => r.dateien + ' Dateien (' + Math.ceil(r.bytes / 1024) + ' KB) nach ' + r.ziel + ' gerettet.' + (r.fehlerAnzahl ? '\nFehler:\n' + r.fehler.join('\n') : ''));
+    balken(el, 'retten.holen');
+  },
 
   // ---- Werkzeuge ----
-  werkzeuge: function (el) {},
+  werkzeuge: function (el) {
+    const mb = g => (g / 1048576).toFixed(1) + ' MB';
+    const tabelle = zeilen => knoten('table', {}, ...zeilen.map(z => knoten('tr', {}, ...z.map(w => knoten('td', { text: w })))));
+
+    el.append(knoten('h2', { text: 'Speicherbelegung' }));
+    formular(el, [{ name: 'pfad', text: 'Ordner oder Laufwerk', art: 'ordner', wert: 'C:\\' }], 'Belegung lesen', w => rufen('werkzeuge.belegung', w), b => knoten('div', {},
+      knoten('p', { text: b.baum.n + ': ' + mb(b.baum.g) + ' in ' + b.baum.d + ' Dateien, ' + b.baum.o + ' Ordnern' + (b.fehler ? ', ' + b.fehler + ' nicht lesbar' : '') }),
+      tabelle((b.baum.k || []).map(k => [k.n + (k.rest ? ' (' + k.rest + ' weitere)' : ''), mb(k.g)])),
+      knoten('h2', { text: 'Größte Dateien' }), tabelle(b.groesste.slice(0, 20).map(x => [x.p, mb(x.g), x.z])),
+      knoten('h2', { text: 'Dateiarten' }), tabelle(b.arten.map(a => [a.e || '(ohne)', mb(a.g), a.n + ' Dateien']))));
+    balken(el, 'werkzeuge.belegung');
+
+    el.append(knoten('h2', { text: 'Geschwindigkeit' }));
+    formular(el, [{ name: 'laufwerk', text: 'Laufwerk', art: 'text', wert: 'C:' }, { name: 'mib', text: 'Größe der Testdatei (MB, ab 64)', art: 'zahl', wert: 1024 }],
+      'Messen', w => rufen('werkzeuge.benchmark', w), b => tabelle([
+        ['Sequenziell schreiben', b.seqSchreiben + ' MB/s'], ['Sequenziell lesen', b.seqLesen + ' MB/s'],
+        ['4K zufällig lesen', b.zufallLesen + ' MB/s (' + b.zufallLesenIops + ' IOPS)'], ['4K zufällig schreiben', b.zufallSchreiben + ' MB/s (' + b.zufallSchreibenIops + ' IOPS)']]));
+    balken(el, 'werkzeuge.benchmark');
+
+    el.append(knoten('h2', { text: 'Sektoren' }));
+    const sektorFelder = () => [{ name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
+      { name: 'sektor', text: 'Sektorgröße', art: 'auswahl', wert: '512', optionen: [['512', '512'], ['4096', '4096']] }];
+    formular(el, [...sektorFelder(), { name: 'lba', text: 'LBA', art: 'zahl', wert: 0 }, { name: 'anzahl', text: 'Anzahl (bis 16)', art: 'zahl', wert: 1 }], 'Anzeigen',
+      w => rufen('werkzeuge.sektoren', { ...w, sektor: Number(w.sektor) }), s => {
+        const b = Uint8Array.from(atob(s.daten), c => c.charCodeAt(0));
+        const zeilen = [];
+        for (let i = 0; i < b.length; i += 16) {
+          const teil = [...b.slice(i, i + 16)];
+          zeilen.push((s.lba * s.sektor + i).toString(16).padStart(10, '0') + '  ' + teil.map(x => x.toString(16).padStart(2, '0')).join(' ').padEnd(48)
+            + ' ' + teil.map(x => x >= 32 && x < 127 ? String.fromCharCode(x) : '.').join(''));
+        }
+        return knoten('div', {}, knoten('p', { className: 'leise', text: 'LBA ' + s.lba + ' von ' + s.gesamt }), knoten('pre', { text: zeilen.join('\n') }));
+      });
+
+    el.append(knoten('h2', { text: 'Oberflächentest' }));
+    const karte = knoten('div');
+    const farbe = ['var(--gut)', 'orange', 'var(--schlecht)'];
+    const feld = (i, stufe) => { if (karte.children[i]) karte.children[i].style.background = farbe[stufe]; };
+    const karteAnlegen = n => { if (karte.children.length !== n) karte.replaceChildren(...Array.from({ length: n }, () => knoten('span', { style: 'display:inline-block;width:8px;height:8px;margin:1px;background:var(--rand)' }))); };
+    seiteHoeren('fortschritt', d => {
+      if (d.auftrag !== 'werkzeuge.oberflaeche') return;
+      karteAnlegen(d.gesamt);
+      for (const [i, stufe] of d.extra.neu) feld(i, stufe);
+    });
+    formular(el, [...sektorFelder(), { name: 'von', text: 'Ab Byte', art: 'zahl', wert: 0 }, { name: 'laenge', text: 'Länge (Byte, 0 = bis zum Ende)', art: 'zahl', wert: 0 },
+      { name: 'felder', text: 'Felder', art: 'zahl', wert: 1000 }], 'Prüfen', w => { karte.replaceChildren(); return rufen('werkzeuge.oberflaeche', { ...w, sektor: Number(w.sektor) }); }, o => {
+        karteAnlegen(o.felder);
+        Uint8Array.from(atob(o.stufen), c => c.charCodeAt(0)).forEach((stufe, i) => feld(i, stufe));
+        return o.defekt + ' defekte Sektoren, ' + o.langsam + ' langsame Stellen, ' + o.sekunden + ' s (' + o.felder + ' Felder zu ' + mb(o.block) + ')';
+      });
+    balken(el, 'werkzeuge.oberflaeche');
+    el.append(karte);
+  },
 
   // ---- Notfall-Medium ----
   notfall: function (el) {},
