@@ -56,6 +56,13 @@ namespace TorviVel.Kern;
 // werkzeuge.gesundheit       jede Platte der Plattenkarte {nr, name, groesse, gesundheit, werte (SMART)}
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
+// notfall.pruefen            ob ein Medium möglich ist: {winre, groesse} oder {fehler}, dazu {bios, uefi}
+// notfall.sticks             die USB-Platten der Plattenübersicht (bus USB, SD, MMC)
+// notfall.iso                {ziel}: das Medium als ISO-Datei (Lizenz) → {datei, groesse, bios, uefi, warnung}
+// notfall.usb                {platte}: das Medium auf den Stick, der dabei gelöscht wird (Lizenz) → {laufwerk, groesse, bios, uefi, warnung}
+// notfall.startEintragStatus Rettung beim PC-Start: {uefi, eingerichtet, laufwerk, erstellt}
+// notfall.startEintragErstellen {laufwerk}: Rettung beim PC-Start einrichten (Lizenz) → {laufwerk, uefi, groesse}
+// notfall.startEintragEntfernen  Eintrag und Ablage entfernen → {entfernt}
 //
 
 /// <summary>
@@ -130,6 +137,7 @@ public sealed partial class Dienst
             case "dateien": case "retten": case "werkzeuge": return await DateienRetten(m, p);
 
             // -- Notfall-Medium --
+            case "notfall": return await NotfallMedium(m, p);
 
         }
         throw Unbekannt(m);
@@ -192,7 +200,12 @@ public sealed partial class Dienst
             throw new InvalidOperationException("Die Versionsauskunft trägt keine gültige Unterschrift.");
         string version = (string?)n["version"] ?? "";
         bool neuer = Version.TryParse(version, out var v) && v > Version.Parse(Programm.Version);
-        return new { aktuell = Programm.Version, version, neuer, hinweis = (string?)n["versionHinweis"] ?? "", download = (string?)n["downloadUrl"] ?? "" };
+        string download = (string?)n["downloadUrl"] ?? "";
+        // Ein lizenzierter Rechner lädt mit seinem Token.
+        if (download != "" && Lizenz.UpdateParameter() is var (produkt, token, rechner))
+            download += (download.Contains('?') ? "&" : "?") + "produkt=" + Uri.EscapeDataString(produkt)
+                + "&token=" + Uri.EscapeDataString(token) + "&rechner=" + Uri.EscapeDataString(rechner);
+        return new { aktuell = Programm.Version, version, neuer, hinweis = (string?)n["versionHinweis"] ?? "", download };
     }
 
     // ---- Helfer der Bereiche ----
