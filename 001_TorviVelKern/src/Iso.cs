@@ -60,6 +60,7 @@ public static class Iso
             }
         }
         var zeit = DateTime.UtcNow;
+        // Hier nur für die Längen; geschrieben werden die Tabellen unten mit den Lagen der Verzeichnisse.
         var pfadtabellen = new byte[2][];
         for (int j = 0; j < 2; j++) pfadtabellen[j] = Pfadtabelle(ordner[j], j, false);
 
@@ -153,7 +154,7 @@ public static class Iso
 
         for (int j = 0; j < 2; j++)
         {
-            pfadtabellen[j].CopyTo(kopf, tabelle[j, 0] * Block);
+            Pfadtabelle(ordner[j], j, false).CopyTo(kopf, tabelle[j, 0] * Block);
             Pfadtabelle(ordner[j], j, true).CopyTo(kopf, tabelle[j, 1] * Block);
             foreach (var o in ordner[j]) Verzeichnis(kopf, (int)o.Lage[j] * Block, o, j, zeit);
         }

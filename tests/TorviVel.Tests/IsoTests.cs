@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using TorviVel.Kern;
 using Xunit;
 
@@ -45,6 +46,14 @@ public class IsoTests
         }
         Assert.Matches(@"El Torito boot img :\s+1\s+BIOS\s+y\s+none\s+0x0000\s+0x00\s+8\s+\d+", aus);
         Assert.Matches(@"El Torito boot img :\s+2\s+UEFI\s+y\s+none\s+0x0000\s+0x00\s+10\s+\d+", aus);
+        // Die Pfadtabellen L und M nennen die Wurzel an derselben Lage wie der Deskriptor (ISO 9660 und Joliet).
+        var bild = File.ReadAllBytes(iso);
+        foreach (int d in new[] { 16 * 2048, 18 * 2048 })
+        {
+            int wurzel = BinaryPrimitives.ReadInt32LittleEndian(bild.AsSpan(d + 158));
+            Assert.Equal(wurzel, BinaryPrimitives.ReadInt32LittleEndian(bild.AsSpan(BinaryPrimitives.ReadInt32LittleEndian(bild.AsSpan(d + 140)) * 2048 + 2)));
+            Assert.Equal(wurzel, BinaryPrimitives.ReadInt32BigEndian(bild.AsSpan(BinaryPrimitives.ReadInt32BigEndian(bild.AsSpan(d + 148)) * 2048 + 2)));
+        }
 
         // nur UEFI: das EFI-Abbild wird der Standardeintrag; Abbruch vor den Daten
         Iso.Schreiben(iso, "x", dateien, null, "efi/microsoft/boot/efisys.bin", (e, g) => { }, CancellationToken.None);
