@@ -61,23 +61,7 @@ public static partial class Engine
         // The parameters are this header's LBA, the other header's LBA and the LBA of this copy's
         // array.
         byte[] Kopf(long mein, long ander, long feldLba)
-        {
-            var k = new byte[s];
-            Encoding.ASCII.GetBytes("EFI PART").CopyTo(k, 0);
-            BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(8),  0x00010000);
-            BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(12), 92);
-            BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(24), (ulong)mein);
-            BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(32), (ulong)ander);
-            BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(40), (ulong)erste);
-            BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(48), (ulong)letzte);
-            platte.TryWriteBytes(k.AsSpan(56, 16));
-            BinaryPrimitives.WriteUInt64LittleEndian(k.AsSpan(72), (ulong)feldLba);
-            BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(80), 128);
-            BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(84), 128);
-            BinaryPrimitives.WriteUInt32LittleEndian(k.AsSpan(88), feldCrc);
-            KopfCrc(k);
-            return k;
-        }
+            => GptKopf(s, mein, ander, erste, letzte, platte, feldLba, 128, 128, feldCrc);
 
         var feldDatei = new byte[m * s]; feld.CopyTo(feldDatei, 0);
         Schreib(g,               (gross - 1 - m) * s, feldDatei);

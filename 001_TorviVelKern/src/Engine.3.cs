@@ -339,7 +339,7 @@ public static partial class Engine
         return new JsonObject { ["durchgaenge"] = durchgaenge.Count, ["bytes"] = laenge, ["geprueft"] = pruefen };
     }
 
-    /// Ein GPT-Kopf mit allen Werten von außen (wie Kopf in MbrNachGpt).
+    /// Ein GPT-Kopf mit allen Werten von außen.
     static byte[] GptKopf(int s, long meineLba, long andereLba, long ersteNutzbare, long letzteNutzbare,
         Guid platte, long feldLba, int anzahl, int eintragGroesse, uint feldCrc)
     {
