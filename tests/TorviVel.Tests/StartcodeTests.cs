@@ -83,7 +83,8 @@ public class StartcodeTests
     /// Werkzeuge.Geraet(nr) im Arbeitsordner bereit.
     static (string Ordner, uint Nr) Abbild()
     {
-        string ordner = Hilfe.NeuerOrdner(), abbild = Path.Combine(ordner, "platte.img");
+        var (nr, abbild) = Hilfe.Platte(40 << 20);
+        string ordner = Path.GetDirectoryName(abbild)!;
         var mbr = new byte[512];
         mbr.AsSpan(0, 440).Fill(0xCC);
         BinaryPrimitives.WriteUInt32LittleEndian(mbr.AsSpan(440), 0x12345678);
@@ -97,15 +98,12 @@ public class StartcodeTests
         }
         mbr[510] = 0x55; mbr[511] = 0xAA;
         File.WriteAllText(Path.Combine(ordner, "marke.asm"), Marke);
-        using (var f = new FileStream(abbild, FileMode.Create))
+        using (var f = new FileStream(abbild, FileMode.Open))
         {
-            f.SetLength(40 << 20);
             f.Write(mbr);
             f.Position = B * 512;
             f.Write(Nasm(ordner, "marke.asm"));
         }
-        uint nr = (uint)Random.Shared.Next(9000, 1 << 30);
-        File.CreateSymbolicLink(Werkzeuge.Geraet(nr), abbild);
         return (ordner, nr);
     }
 
