@@ -31,6 +31,17 @@ namespace TorviVel.Kern;
 // lizenz.update              geprüfte Versionsauskunft {aktuell, version, neuer, hinweis, download}
 //
 // -- Platten und Vorgänge (Dienst.Platten.cs) --
+// platten.lesen              Platten und Partitionen (Platten.Lesen), dazu freieBuchstaben und offen
+//                            (unterbrochene Verschiebungen)
+// platten.suchen             {p, sektor, gruendlich} → verlorene Partitionen [{offset, groesse, fs, name, ...}] (lang)
+// vorgaenge.pruefen          ein Vorgang {art, p, ...} → das Skript dazu, sonst der Fehler, warum er abgelehnt ist
+// vorgaenge.ausfuehren       {liste: [Vorgang, ...]} → {ok, erledigt} (lang; extra = Stand des Vorgangs
+//                            {i, n, text, zustand, warnung, hinweis, fehler}); abbrechen hält nach dem laufenden an
+// vorgaenge.grenzen          {p, offset} → {min, max} für das Ändern der Größe
+// vorgaenge.fortsetzen       {p}: ein unterbrochenes Verschieben fortsetzen (lang)
+// vorgaenge.laufwerkPruefen  {buchstabe, reparieren} → {ergebnis}
+// vorgaenge.optimieren       {buchstabe}
+// vorgaenge.vhdErstellen     {pfad, mb, fest}; vorgaenge.vhdAnhaengen, vorgaenge.vhdTrennen {pfad}
 //
 // -- Sicherungen (Dienst.Sicherungen.cs) --
 //
@@ -104,6 +115,7 @@ public sealed partial class Dienst
             case "programm": case "einstellungen": case "host": case "lizenz": return await Grund(m, p);
 
             // -- Platten und Vorgänge --
+            case "platten": case "vorgaenge": return await Partitionen(m, p);
 
             // -- Sicherungen --
 
