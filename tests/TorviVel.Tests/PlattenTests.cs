@@ -11,7 +11,6 @@ namespace TorviVel.Tests;
 public class PlattenTests : IDisposable
 {
     const long MiB = 1 << 20;
-    static int naechste = 300_000 + Random.Shared.Next(100_000);
     readonly Dienst d = Hilfe.NeuerDienst().Dienst;
     readonly List<string> skripte = new();
     Func<string, string?> antwort = _ => null;
@@ -37,14 +36,10 @@ public class PlattenTests : IDisposable
         return $"K|512|0|0|{t.Stil}" + string.Concat(t.Eintraege.Where(e => !e.Erweitert).Select(e => $"\nP|{e.Start * 512}|||0|0|||{e.Platz + 1}|0"));
     }
 
-    /// Ein Abbild als Platte N (ein Verweis \\.\PhysicalDriveN im Arbeitsordner), mit einer Tabelle nach sfdisk-Skript.
+    /// Hilfe.Platte mit einer Tabelle nach sfdisk-Skript.
     static (uint Nr, string Pfad) Platte(long bytes, string tabelle = "")
     {
-        uint n = (uint)Interlocked.Increment(ref naechste);
-        string pfad = Path.Combine(Hilfe.NeuerOrdner(), "platte.img");
-        using (var f = File.Create(pfad)) f.SetLength(bytes);
-        File.CreateSymbolicLink(Werkzeuge.Geraet(n), pfad);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { File.Delete(Werkzeuge.Geraet(n)); File.Delete(pfad); };
+        var (n, pfad) = Hilfe.Platte(bytes);
         if (tabelle != "") Sh($"printf '{tabelle}' | sfdisk -q '{pfad}'");
         return (n, pfad);
     }
@@ -79,7 +74,7 @@ public class PlattenTests : IDisposable
     async Task<JsonNode?> Ok(string m, object? p = null)
     {
         var a = await d.Rufen(m, p);
-        Assert.True((bool)a["ok"]!, a.ToJsonString());
+        Assert.True((bool)a["ok"]!, (string?)a["fehler"]);
         return a["d"];
     }
 
@@ -138,12 +133,12 @@ public class PlattenTests : IDisposable
         Assert.NotEqual(Blkid(pq, 2 * MiB), Blkid(pz, MiB));   // neue Seriennummer
         Fsck(pz, MiB, 16 * MiB);
 
-        // Der Klon: gleiche Partition, neue Datenträgerkennung; "an das Ziel anpassen" vergrößert danach.
+        // Der Klon: gleiche Partition, neue Datenträgerkennung; "an das Ziel anpassen" lässt Windows sie danach vergrößern.
         var klon = Sfdisk(pk);
         Assert.Equal(4096, (int)klon["partitions"]![0]!["start"]!);
         Assert.NotEqual((string)Sfdisk(pq)["id"]!, (string)klon["id"]!);
         Assert.Equal("TorviVel", Datei(pk, 2 * MiB));
-        Assert.Contains(skripte, s => s.Contains($"Update-Disk -Number {k}") && s.Contains("Get-PartitionSupportedSize"));
+        Assert.Contains(skripte, s => s.Contains($"$p = Teil {k} {2 * MiB}; if($p.Size -lt") && s.Contains("Resize-Partition"));
     }
 
     [Fact]
