@@ -196,7 +196,209 @@ async function starten() {
 const seiten = {
 
   // ---- Partitionen ----
-  partitionen: function (el) {},
+  partitionen: function (el) {
+    const gr = b => b >= 1073741824 ? (b / 1073741824).toFixed(1) + ' GB' : Math.round(b / 1048576) + ' MB';
+    const MB = 1048576;
+    const karte = knoten('div'), auswahl = knoten('div'), listeEl = knoten('div'), lauf = knoten('div');
+    const liste = [];                 // die Vorgänge in der Warteschlange, je { v: Vorgang, zustand, text }
+    let daten = { platten: [], freieBuchstaben: [], offen: [] }, gewaehlt = null, laufend = [];
+
+    // Felder, wie die Vorgänge sie lesen. mb: in MB eingegeben, in Bytes gesendet; zahl: als Zahl gesendet.
+    const fsListe = ['NTFS', 'FAT32', 'exFAT', 'ReFS', 'FAT', 'Ext2', 'Ext3', 'Ext4', 'Linux-Swap'];
+    const F = {
+      fs: (ohne) => ({ name: 'fs', text: 'Dateisystem', art: 'auswahl', wert: ohne ? '' : 'NTFS', optionen: (ohne ? [['', '(keines)']] : []).concat(fsListe.map(f => [f, f])) }),
+      name: (w) => ({ name: 'name', text: 'Bezeichnung', art: 'text', wert: w || '' }),
+      cluster: { name: 'cluster', text: 'Clustergröße', art: 'auswahl', zahl: true, wert: '0', optionen: [['0', 'Standard']].concat([512, 1024, 2048, 4096, 8192, 16384, 32768, 65536].map(c => [String(c), c >= 1024 ? c / 1024 + ' KB' : c + ' Bytes'])) },
+      voll: { name: 'voll', text: 'Vollständig formatieren', art: 'schalter' },
+      buchstabe: (name, text) => ({ name, text: text || 'Laufwerksbuchstabe', art: 'auswahl', wert: '', optionen: [['', '(keiner)']].concat(daten.freieBuchstaben.map(b => [b, b + ':'])) }),
+      verfahren: { name: 'verfahren', text: 'Verfahren', art: 'auswahl', wert: 'nullen', optionen: [['nullen', 'Nullen (1 Durchgang)'], ['einsen', 'Einsen'], ['zufall', 'Zufall'], ['dod', 'DoD 5220.22-M (3 Durchgänge)'], ['gutmann', 'Gutmann (35 Durchgänge)']] },
+      stil: (leer) => ({ name: 'stil', text: 'Partitionsstil', art: 'auswahl', wert: 'GPT', optionen: [['GPT', 'GPT'], ['MBR', 'MBR']].concat(leer ? [['', 'nicht initialisieren']] : []) }),
+      an: (text, wert) => ({ name: 'an', text, art: 'schalter', wert }),
+      ziel: () => ({ name: 'ziel', text: 'Zielplatte', art: 'auswahl', zahl: true, wert: '', optionen: daten.platten.filter(p => p.nr !== gewaehlt.platte.nr).map(p => [String(p.nr), 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ', ' + gr(p.groesse)]) }),
+    };
+    // Je Vorgang: wofür (platte, teil, frei, dyn), ob er passt, seine Felder und was die Auswahl festlegt.
+    const arten = [
+      { art: 'formatieren', text: 'Formatieren', fuer: 'teil', felder: t => [F.fs(), F.name(t.name), F.cluster, F.voll], fest: t => ({ offset: t.offset, groesse: t.groesse }) },
+      { art: 'loeschen', text: 'Löschen', fuer: 'teil', fest: t => ({ offset: t.offset }) },
+      { art: 'sicherLoeschen', text: 'Sicher löschen (überschreiben)', fuer: 'teil', felder: () => [F.verfahren], fest: t => ({ offset: t.offset }) },
+      { art: 'buchstabe', text: 'Laufwerksbuchstabe', fuer: 'teil', felder: () => [F.buchstabe('neu', 'Neuer Buchstabe')], fest: t => ({ offset: t.offset }) },
+      { art: 'bezeichnung', text: 'Bezeichnung', fuer: 'teil', felder: t => [F.name(t.name)], fest: t => ({ offset: t.offset }) },
+      { art: 'groesse', text: 'Größe ändern', fuer: 'teil', grenzen: true, felder: t => [{ name: 'neu', text: 'Neue Größe (MB)', art: 'zahl', mb: true, wert: Math.floor(t.groesse / MB) }], fest: t => ({ offset: t.offset }) },
+      { art: 'verschieben', text: 'Verschieben', fuer: 'teil', felder: t => [{ name: 'neuOffset', text: 'Neuer Start (MB)', art: 'zahl', mb: true, wert: t.offset / MB }], fest: t => ({ offset: t.offset }) },
+      { art: 'kopieren', text: 'Kopieren (Lizenz)', fuer: 'teil', felder: () => [F.ziel(), { name: 'zielOffset', text: 'Start am Ziel (MB)', art: 'zahl', mb: true, wert: 1 }, { name: 'neueSerie', text: 'Neue Seriennummer', art: 'schalter', wert: true }, F.buchstabe('buchstabe')], fest: t => ({ offset: t.offset }) },
+      { art: 'typ', text: 'Typ-ID', fuer: 'teil', felder: t => [{ name: 'typ', text: 'GUID oder MBR-Typ (hex)', art: 'text', wert: t.gptTyp || (t.mbrTyp || 0).toString(16) }], fest: t => ({ offset: t.offset }) },
+      { art: 'aktiv', text: 'Aktiv', fuer: 'teil', wann: (t, p) => p.stil === 'MBR', felder: t => [F.an('Aktiv', !t.aktiv)], fest: t => ({ offset: t.offset }) },
+      { art: 'versteckt', text: 'Versteckt', fuer: 'teil', felder: t => [F.an('Versteckt', !t.versteckt)], fest: t => ({ offset: t.offset }) },
+      { art: 'zusammenfuehren', text: 'Zusammenführen', fuer: 'teil', wann: t => !!t.buchstabe,
+        felder: (t, p) => [{ name: 'offsetB', text: 'Zweite Partition (wird gelöscht)', art: 'auswahl', zahl: true, wert: '', optionen: p.partitionen.filter(x => x.buchstabe && x !== t).map(x => [String(x.offset), x.buchstabe + ': ' + (x.name || '') + ' ' + gr(x.groesse)]) },
+          { name: 'ordner', text: 'Ordner für ihre Dateien', art: 'text', wert: 'Zusammengefuehrt' }],
+        fest: (t, p, w) => ({ offset: t.offset, buchstabeA: t.buchstabe, buchstabeB: (p.partitionen.find(x => x.offset === w.offsetB) || {}).buchstabe }) },
+      { art: 'primaerLogisch', text: 'In primär / logisch umwandeln', fuer: 'teil', wann: (t, p) => p.stil === 'MBR', fest: t => ({ offset: t.offset, logisch: !t.logisch }) },
+      { art: 'seriennummer', text: 'Seriennummer', fuer: 'teil', felder: () => [{ name: 'neu', text: 'Neue Seriennummer (hex)', art: 'text', wert: '' }], fest: t => ({ offset: t.offset }) },
+      { art: 'fsWechsel', text: 'Dateisystem wechseln (Daten bleiben)', fuer: 'teil', wann: t => !!t.buchstabe,
+        felder: () => [F.fs(), F.cluster, { name: 'zwischen', text: 'Ordner für die Zwischenkopie', art: 'ordner', wert: '' }], fest: t => ({ offset: t.offset, buchstabe: t.buchstabe, groesse: t.groesse }) },
+      { art: 'nachNtfs', text: 'Nach NTFS umwandeln', fuer: 'teil', wann: t => !!t.buchstabe && /^FAT/.test(t.dateisystem || ''), fest: t => ({ buchstabe: t.buchstabe }) },
+      { art: 'erstellen', text: 'Partition erstellen', fuer: 'frei', felder: (f, p) => [{ name: 'groesse', text: 'Größe (MB)', art: 'zahl', mb: true, wert: Math.floor(f.groesse / MB) },
+          { name: 'max', text: 'Den ganzen Bereich nutzen', art: 'schalter' }, F.fs(true), F.name(), F.cluster, F.buchstabe('buchstabe')].concat(p.stil === 'MBR'
+          ? [{ name: 'logisch', text: 'Logisches Laufwerk', art: 'schalter' }, { name: 'aktiv', text: 'Aktiv', art: 'schalter' }] : [], [F.voll]),
+        fest: (f, p) => ({ offset: f.offset, stil: p.stil }) },
+      { art: 'dynErstellen', text: 'Dynamisches Volume erstellen', fuer: 'frei', wann: (f, p) => p.dynamisch,
+        felder: f => [{ name: 'groesse', text: 'Größe (MB)', art: 'zahl', mb: true, wert: Math.floor(f.groesse / MB) }, F.buchstabe('buchstabe'), F.fs(true), F.name(), F.cluster] },
+      { art: 'dynLoeschen', text: 'Volume löschen', fuer: 'dyn', fest: t => ({ volPfad: t.volPfad }) },
+      { art: 'dynSicherLoeschen', text: 'Volume sicher löschen', fuer: 'dyn', felder: () => [F.verfahren], fest: t => ({ volPfad: t.volPfad }) },
+      { art: 'dynBuchstabe', text: 'Laufwerksbuchstabe', fuer: 'dyn', felder: () => [F.buchstabe('neu', 'Neuer Buchstabe')], fest: t => ({ volPfad: t.volPfad, alt: t.buchstabe || '' }) },
+      { art: 'dynFormatieren', text: 'Formatieren', fuer: 'dyn', felder: t => [F.fs(), F.name(t.name), F.cluster], fest: t => ({ volPfad: t.volPfad }) },
+      { art: 'dynName', text: 'Bezeichnung', fuer: 'dyn', felder: t => [F.name(t.name)], fest: t => ({ volPfad: t.volPfad }) },
+      { art: 'dynGroesse', text: 'Größe ändern', fuer: 'dyn', felder: t => [{ name: 'neu', text: 'Neue Größe (MB)', art: 'zahl', mb: true, wert: Math.floor(t.groesse / MB) }], fest: t => ({ volPfad: t.volPfad, alt: t.groesse }) },
+      { art: 'bereinigen', text: 'Bereinigen (alles löschen)', fuer: 'platte', felder: () => [F.stil(true)] },
+      { art: 'initialisieren', text: 'Initialisieren', fuer: 'platte', wann: p => p.stil === 'RAW', felder: () => [F.stil()] },
+      { art: 'umwandeln', text: 'MBR / GPT umwandeln', fuer: 'platte', felder: p => [F.stil(), { name: 'daten', text: 'Daten behalten', art: 'schalter', wert: true }], fest: p => ({ system: !!p.system }) },
+      { art: 'offline', text: 'Offline', fuer: 'platte', felder: p => [F.an('Offline', !p.offline)] },
+      { art: 'schreibschutz', text: 'Schreibschutz', fuer: 'platte', felder: p => [F.an('Schreibgeschützt', !p.schreibgeschuetzt)] },
+      { art: 'sicherLeeren', text: 'Ganze Platte überschreiben', fuer: 'platte', felder: () => [F.verfahren] },
+      { art: 'platteKopieren', text: 'Platte klonen / Windows umziehen (Lizenz)', fuer: 'platte',
+        felder: () => [F.ziel(), { name: 'nur', text: 'Nur die Partitionen Nr. (leer: alle)', art: 'text', wert: '' }, { name: 'anpassen', text: 'An das Ziel anpassen', art: 'schalter', wert: true },
+          { name: 'vergroessern', text: 'Letzte Partition vergrößern', art: 'schalter' }, { name: 'kennungenBehalten', text: 'Kennungen behalten', art: 'schalter' }],
+        fest: (p, _, w) => ({ nur: w.nur.trim() ? w.nur.split(/[ ,;]+/).map(n => (p.partitionen.find(x => String(x.nr) === n) || {}).offset) : null }) },
+      { art: 'mbrNeu', text: 'MBR neu aufbauen', fuer: 'platte' },
+      { art: 'nachDynamisch', text: 'In dynamisch umwandeln', fuer: 'platte', wann: p => !p.dynamisch },
+      { art: 'nachBasis', text: 'In Basisplatte umwandeln', fuer: 'platte', wann: p => p.dynamisch },
+    ];
+
+    function beschreiben(v) {
+      const p = gewaehlt.platte, w = gewaehlt.teil || gewaehlt.frei;
+      return (arten.find(a => a.art === v.art) || { text: v.art }).text + ' – Platte ' + p.nr
+        + (gewaehlt.teil ? ', ' + (gewaehlt.teil.buchstabe ? gewaehlt.teil.buchstabe + ': ' : '') + gr(gewaehlt.teil.groesse) : gewaehlt.frei ? ', freier Bereich ' + gr(w.groesse) : '');
+    }
+
+    // Prüft den Vorgang mit dem Skript, wie Windows es bekäme, und stellt ihn dann in die Liste.
+    function einreihen(v, text) {
+      v.text = text;
+      return rufen('vorgaenge.pruefen', v).then(() => { liste.push({ v, zustand: 'wartet', text }); listeZeigen(); return 'In der Liste.'; });
+    }
+
+    function listeZeigen() {
+      listeEl.replaceChildren(knoten('h2', { text: 'Vorgänge' }), ...(liste.length ? liste.map((e, i) => knoten('div', { className: 'karte' },
+        knoten('span', { className: e.zustand === 'fehler' ? 'fehler' : e.zustand === 'ok' ? 'gut' : '', text: (i + 1) + '. ' + e.text + ' – ' + e.zustand + (e.meldung ? ': ' + e.meldung : '') }),
+        e.zustand === 'laeuft' ? null : knoten('button', { text: 'Entfernen', onclick: () => { liste.splice(i, 1); listeZeigen(); } })))
+        : [knoten('p', { className: 'leise', text: 'Noch keine Vorgänge. Wähle oben eine Platte, eine Partition oder einen freien Bereich.' })]));
+      if (liste.length) listeEl.append(knoten('button', { className: 'haupt', text: 'Ausführen', onclick: ausfuehren }));
+    }
+
+    function ausfuehren() {
+      laufend = liste.filter(e => e.zustand !== 'ok');
+      laufend.forEach(e => { e.zustand = 'wartet'; e.meldung = ''; });
+      listeZeigen();
+      // Ein Fehler außerhalb eines Vorgangs (etwa Windows nicht erreichbar) kommt nur mit der Antwort.
+      const antwort = rufen('vorgaenge.ausfuehren', { liste: laufend.map(e => e.v) }).catch(f => {
+        laufend.filter(e => e.zustand === 'laeuft').forEach(e => { e.zustand = 'fehler'; e.meldung = f.message; });
+        throw f;
+      });
+      ergebnis(lauf, antwort, d => 'Alle ' + d.erledigt + ' Vorgänge erledigt.')
+        .then(() => { for (let i = liste.length - 1; i >= 0; i--) if (liste[i].zustand === 'ok') liste.splice(i, 1); listeZeigen(); laden(); });
+    }
+
+    // Der Stand jedes Vorgangs kommt mit dem Fortschritt (extra.i zählt in der gesendeten Liste).
+    seiteHoeren('fortschritt', d => {
+      const e = d.auftrag === 'vorgaenge.ausfuehren' && d.extra && laufend[d.extra.i];
+      if (!e) return;
+      e.zustand = d.extra.zustand;
+      e.meldung = d.extra.fehler || d.extra.warnung || d.extra.hinweis || '';
+      listeZeigen();
+    });
+
+    // Die Formulare der Vorgänge, die zur Auswahl passen.
+    function auswahlZeigen() {
+      auswahl.replaceChildren();
+      if (!gewaehlt) return;
+      const p = gewaehlt.platte, t = gewaehlt.teil, f = gewaehlt.frei;
+      const fuer = f ? 'frei' : t ? (t.dynamisch ? 'dyn' : 'teil') : 'platte', ding = f || t || p;
+      auswahl.append(knoten('h2', { text: t ? 'Partition ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.name || '') + ' (' + (t.dateisystem || t.art || '') + ', ' + gr(t.groesse) + ')'
+        : f ? 'Freier Bereich, ' + gr(f.groesse) + ' ab ' + gr(f.offset) : 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') }));
+      for (const a of arten.filter(a => a.fuer === fuer && (!a.wann || a.wann(ding, p)))) {
+        const box = knoten('details', {}, knoten('summary', { text: a.text }));
+        auswahl.append(box);
+        if (a.grenzen) rufen('vorgaenge.grenzen', { p: p.nr, offset: t.offset }).then(g => box.append(knoten('p', { className: 'leise', text: 'Möglich: ' + gr(g.min) + ' bis ' + gr(g.max) })),
+          e => box.append(knoten('p', { className: 'leise', text: 'Grenzen: ' + e.message })));
+        const felder = a.felder ? a.felder(ding, p) : [];
+        formular(box, felder, 'In die Liste', w => {
+          for (const x of felder) if (x.mb) w[x.name] = Math.round(w[x.name] * MB); else if (x.zahl) w[x.name] = Number(w[x.name]);
+          const v = Object.assign({ art: a.art, p: p.nr }, w, a.fest ? a.fest(ding, p, w) : {});
+          if (['formatieren', 'erstellen', 'loeschen'].includes(a.art) && p.bus === 'USB') v.usb = true;
+          return einreihen(v, beschreiben(v));
+        });
+      }
+      if (t && t.buchstabe && !t.dynamisch) {
+        const box = knoten('details', {}, knoten('summary', { text: 'Prüfen und optimieren' }));
+        formular(box, [{ name: 'reparieren', text: 'Fehler reparieren', art: 'schalter' }], 'Prüfen', w => rufen('vorgaenge.laufwerkPruefen', { buchstabe: t.buchstabe, reparieren: w.reparieren }), d => d.ergebnis);
+        formular(box, [], 'Optimieren', () => rufen('vorgaenge.optimieren', { buchstabe: t.buchstabe }));
+        auswahl.append(box);
+      }
+      if (!t && !f) {
+        const box = knoten('details', {}, knoten('summary', { text: 'Verlorene Partitionen suchen' }));
+        const funde = knoten('div');
+        formular(box, [{ name: 'gruendlich', text: 'Gründlich (jeder Sektor)', art: 'schalter' }], 'Suchen',
+          w => rufen('platten.suchen', { p: p.nr, sektor: p.sektorLogisch || 512, gruendlich: w.gruendlich }).then(l => { fundeZeigen(funde, l); return l.length + ' gefunden.'; }));
+        balken(box, 'platten.suchen');
+        box.append(funde);
+        auswahl.append(box);
+        if (daten.offen.length) {
+          const box2 = knoten('details', { open: true }, knoten('summary', { text: 'Unterbrochenes Verschieben fortsetzen' }));
+          formular(box2, [], 'Fortsetzen', () => rufen('vorgaenge.fortsetzen', { p: p.nr }).then(d => { laden(); return d; }));
+          balken(box2, 'vorgaenge.fortsetzen');
+          auswahl.append(box2);
+        }
+      }
+    }
+
+    function fundeZeigen(el2, l) {
+      el2.replaceChildren(...l.map(x => {
+        const k = knoten('div', { className: 'karte' }, knoten('p', { text: x.fs + ' ' + (x.name || '') + ', ' + gr(x.groesse) + ' ab ' + gr(x.offset) + (x.ausKopie ? ' (aus der Sicherungskopie des Startsektors)' : '') }));
+        formular(k, [F.buchstabe('buchstabe')], 'Wiederherstellen in die Liste',
+          w => einreihen(Object.assign({ art: 'wiederherstellen', p: gewaehlt.platte.nr, offset: x.offset, groesse: x.groesse }, w), 'Wiederherstellen – Platte ' + gewaehlt.platte.nr + ', ' + x.fs + ' ab ' + gr(x.offset)));
+        return k;
+      }));
+    }
+
+    // Die Karte: je Platte ihre Partitionen und freien Bereiche in Reihenfolge, jedes wählbar.
+    function karteZeigen() {
+      karte.replaceChildren(...daten.platten.map(p => {
+        const stuecke = (p.partitionen || []).filter(t => !t.erweitert).map(t => ({ t, offset: t.offset })).concat((p.frei || []).map(f => ({ f, offset: f.offset }))).sort((a, b) => a.offset - b.offset);
+        return knoten('div', { className: 'karte' },
+          knoten('button', { className: gewaehlt && gewaehlt.platte === p && !gewaehlt.teil && !gewaehlt.frei ? 'haupt' : '', onclick: () => waehlen({ platte: p }),
+            text: 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ' – ' + gr(p.groesse) + ', ' + p.stil + (p.bus ? ', ' + p.bus : '') + (p.system ? ', Windows' : '') + (p.dynamisch ? ', dynamisch' : '') }),
+          knoten('div', { className: 'teile' }, ...stuecke.map(s => knoten('button', {
+            className: gewaehlt && (gewaehlt.teil === s.t && s.t || gewaehlt.frei === s.f && s.f) ? 'haupt' : s.f ? 'leise' : '',
+            style: 'flex-grow:' + Math.max(1, Math.round(100 * (s.t || s.f).groesse / p.groesse)),
+            onclick: () => waehlen({ platte: p, teil: s.t, frei: s.f }),
+            text: s.f ? 'frei ' + gr(s.f.groesse) : (s.t.buchstabe ? s.t.buchstabe + ': ' : '') + (s.t.name || '') + ' ' + (s.t.dateisystem || s.t.art || '') + ' ' + gr(s.t.groesse) + (s.t.logisch ? ' (logisch)' : '') }))));
+      }), ...(daten.offen.length ? [knoten('p', { className: 'fehler', text: daten.offen.length + ' unterbrochenes Verschieben: die Platte wählen und fortsetzen.' })] : []),
+        ...(daten.fehler || []).map(x => knoten('p', { className: 'fehler', text: x })));
+    }
+
+    function waehlen(w) { gewaehlt = w; karteZeigen(); auswahlZeigen(); }
+
+    function laden() {
+      return rufen('platten.lesen').then(d => {
+        daten = Object.assign({ platten: [], freieBuchstaben: [], offen: [] }, d);
+        gewaehlt = null;
+        karteZeigen(); auswahlZeigen();
+      }, f => fehlerZeigen(karte, f));
+    }
+
+    el.append(knoten('button', { text: 'Neu einlesen', onclick: laden }), karte, auswahl, listeEl);
+    balken(el, 'vorgaenge.ausfuehren');
+    el.append(lauf);
+    const vhd = knoten('details', {}, knoten('summary', { text: 'Virtuelle Festplatte (VHD)' }));
+    formular(vhd, [{ name: 'pfad', text: 'Datei', art: 'datei', speichern: true, filter: 'Virtuelle Festplatte|*.vhdx;*.vhd', wert: '' }, { name: 'mb', text: 'Größe (MB)', art: 'zahl', wert: 1024 },
+      { name: 'fest', text: 'Feste Größe', art: 'schalter' }], 'Erstellen und anhängen', w => rufen('vorgaenge.vhdErstellen', w).then(d => { laden(); return d; }));
+    formular(vhd, [{ name: 'pfad', text: 'Datei', art: 'datei', filter: 'Virtuelle Festplatte|*.vhdx;*.vhd', wert: '' }], 'Anhängen', w => rufen('vorgaenge.vhdAnhaengen', w).then(d => { laden(); return d; }));
+    formular(vhd, [{ name: 'pfad', text: 'Datei', art: 'datei', filter: 'Virtuelle Festplatte|*.vhdx;*.vhd', wert: '' }], 'Trennen', w => rufen('vorgaenge.vhdTrennen', w).then(d => { laden(); return d; }));
+    el.append(vhd);
+    seiteHoeren('geraete', laden);
+    listeZeigen();
+    return laden();
+  },
   gesundheit: function (el) {},
 
   // ---- Sicherungen ----
