@@ -44,8 +44,40 @@ namespace TorviVel.Kern;
 // vorgaenge.vhdErstellen     {pfad, mb, fest}; vorgaenge.vhdAnhaengen, vorgaenge.vhdTrennen {pfad}
 //
 // -- Sicherungen (Dienst.Sicherungen.cs) --
+// Ein Auftrag ist {id} (gespeichert) oder {auftrag} (wie ihn die Seite schickt, mit Passwörtern, ungespeichert).
+// sicherungen.liste          die Aufträge mit ihrem letzten Ergebnis "zuletzt" (Sicherungen.FuerAnzeige)
+// sicherungen.speichern      die Felder des Auftrags (Sicherungen.Speichern) → id; plant den Zeitplan
+// sicherungen.entfernen      {id}
+// sicherungen.ausfuehren     {id} oder {auftrag}: jetzt sichern oder abgleichen (Lizenz) → Ergebnis, gemerkt
+// sicherungen.stand          {laeuft, prozent} der Sicherung, die gerade läuft
+// sicherung.liste            {ordner} oder ein Auftrag: seine Sicherungsdateien (vom Server: Sicherung.FernListe)
+// sicherung.ordner           {datei, passwort, pfad}: ein Ordner in der Sicherung
+// sicherung.suchen           {datei, passwort, text}
+// sicherung.wiederherstellen {datei, passwort, auswahl[], ziel ("" = ursprünglicher Ort), modus}
+// sicherung.pruefen          {datei, passwort}
+// sicherung.fernHolen        Auftrag und {name}: die Sicherung vom Server holen → örtlicher Pfad
+// fern.testen                {fern}: Verbindung zum Server testen
 //
 // -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
+// dateien.laufwerke          Laufwerke mit Art, Größe und freiem Platz
+// dateien.liste              {pfad, versteckte} → {pfad, eintraege:[{n, o, z, g?, v?, s?}], eltern, frei?}
+// dateien.neuerOrdner        {ordner, name} → neuer Pfad
+// dateien.umbenennen         {pfad, neu} → neuer Pfad
+// dateien.loeschen           {pfade, endgueltig} → {ok, papierkorb}
+// dateien.info               {pfade} → {groesse, dateien, ordner}
+// dateien.konflikte          {quellen, ziel} → Namen, die es im Ziel schon gibt
+// dateien.kopieren           {quellen, ziel, verschieben, modus (ueberschreiben|neuere|ueberspringen|umbenennen), pruefen}
+//                            → Stand; Fortschritt mit extra = Stand (id, phase, pause, ...); dateien.abbrechen bricht ab
+// dateien.anhalten           {id}: die laufende Kopie anhalten → Stand
+// dateien.weiter             {id}: die angehaltene Kopie weiterlaufen lassen → Stand
+// retten.suchen              {platte, offset, sektor}: gelöschte Dateien der Partition → [{nr, name, pfad, groesse, geaendert, zustand}] (Lizenz)
+// retten.holen               {platte, offset, sektor, funde:[{nr, pfad}], ziel} → {dateien, bytes, fehler, fehlerAnzahl, ziel} (Lizenz)
+// werkzeuge.belegung         {pfad} → {baum, groesste, arten, fehler}
+// werkzeuge.benchmark        {laufwerk, mib} → {seqSchreiben, seqLesen, zufallLesenIops, ...}
+// werkzeuge.sektoren         {platte, lba, anzahl, sektor} → {lba, sektor, gesamt, daten (Base64)}
+// werkzeuge.oberflaeche      {platte, von, laenge, sektor, felder} → {felder, block, defekt, langsam, sekunden, stufen};
+//                            Fortschritt "pruefen" mit extra = {neu:[[feld, stufe]], defekt, langsam}
+// werkzeuge.gesundheit       jede Platte der Plattenkarte {nr, name, groesse, gesundheit, werte (SMART)}
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
 // notfall.pruefen            ob ein Medium möglich ist: {winre, groesse} oder {fehler}, dazu {bios, uefi}
@@ -125,8 +157,10 @@ public sealed partial class Dienst
             case "platten": case "vorgaenge": return await Partitionen(m, p);
 
             // -- Sicherungen --
+            case "sicherungen": case "sicherung": case "fern": return await Sichern(m, p);
 
             // -- Dateien, Retten, Werkzeuge --
+            case "dateien": case "retten": case "werkzeuge": return await DateienRetten(m, p);
 
             // -- Notfall-Medium --
             case "notfall": return await NotfallMedium(m, p);

@@ -184,6 +184,7 @@ async function starten() {
   programm = info;
   zustand.admin = bereit.admin;
   zustand.konsole = bereit.konsole;
+  if (bereit.konsole) { document.body.classList.add('konsole'); document.title = document.getElementById('name').textContent = 'LANVEDOR Backup'; }
   fensterZeigen(bereit);
   if (bereit.aufruf) aufrufZeigen(bereit.aufruf);
   else if (!offeneSeite) zeigen(bereit.konsole ? 'backups' : 'partitionen');
@@ -399,22 +400,393 @@ const seiten = {
     listeZeigen();
     return laden();
   },
-  gesundheit: function (el) {},
+  gesundheit: async function (el) {
+    const platten = await rufen('werkzeuge.gesundheit');
+    if (!platten.length) el.append(knoten('p', { className: 'leise', text: 'Keine Platten gefunden.' }));
+    for (const p of platten)
+      el.append(knoten('div', { className: 'karte' },
+        knoten('h2', { text: 'Platte ' + p.nr + ': ' + p.name + ' (' + (p.groesse / 1e9).toFixed(1) + ' GB)' + (p.gesundheit ? ' – ' + p.gesundheit : '') }),
+        p.werte.fehler ? knoten('p', { className: 'fehler', text: p.werte.fehler }) : null,
+        ...Object.entries(p.werte).filter(([k]) => k !== 'fehler').map(([k, w]) => knoten('div', { text: k + ': ' + w }))));
+  },
 
   // ---- Sicherungen ----
-  backups: function (el) {},
-  backupJetzt: function (el) {},
-  backupOeffnen: function (el) {},
-  laufAnzeigen: function (el) {},
+  ...(() => {
+    const liste = s => s.split(';').map(x => x.trim()).filter(x => x);
+    const groesse = b => b >= 1 << 30 ? (b / (1 << 30)).toFixed(1) + ' GB' : b >= 1 << 20 ? (b / (1 << 20)).toFixed(1) + ' MB' : b >= 1024 ? (b / 1024).toFixed(1) + ' KB' : b + ' Bytes';
+    const fehlerListe = d => d.fehlerAnzahl ? knoten('pre', { className: 'fehler', text: d.fehlerAnzahl + ' Fehler:\n' + d.fehler.join('\n') }) : null;
+    const zurueck = el => el.append(knoten('button', { text: '← Backups', onclick: () => zeigen('backups') }));
+
+    /// Ein langer Auftrag mit Balken in box; danach steht das Ergebnis dort.
+    function mitBalken(box, m, p, darstellen) {
+      box.replaceChildren();
+      const b = balken(box, m);
+      const e = knoten('div');
+      box.append(e);
+      return ergebnis(e, rufen(m, p), darstellen).then(d => { b.remove(); return d; });
+    }
+
+    const laufErgebnis = d => knoten('div', {},
+      knoten('p', { className: 'gut', text: d.sync
+        ? `Abgeglichen: ${d.dateien} Dateien kopiert (${groesse(d.bytes)}), ${d.geloeschtAnzahl} gelöscht, ${d.konflikte} Konflikte.`
+        : `Gesichert: ${d.dateien} Dateien (${groesse(d.bytes)}, Sicherung ${groesse(d.groesse)}) in ${d.datei}.` }),
+      d.geloescht && d.geloescht.length ? knoten('p', { className: 'leise', text: 'Alte Versionen entfernt: ' + d.geloescht.join(', ') }) : null,
+      fehlerListe(d));
+
+    const jetzt = (box, p) => mitBalken(box, 'sicherungen.ausfuehren', p, laufErgebnis);
+
+    /// Das Formular eines Auftrags (a: gespeicherter aus sicherungen.liste, sonst neu). fertig() nach dem Speichern.
+    function auftragFormular(el, a, fertig) {
+      a = a || { art: 'ordner', typ: 'voll', komprimieren: true, behalten: 0, plan: 'aus', zeit: '02:00', tag: 'mo', monatstag: 1, quellen: [], ausschluss: [] };
+      const f = a.fern || {};
+      const felder = [
+        { name: 'name', text: 'Name', art: 'text', wert: a.name || '' },
+        { name: 'art', text: 'Art', art: 'auswahl', wert: a.art, optionen: [['ordner', 'Ordner'], ['partition', 'Partition (Laufwerk)'], ['system', 'System (ganzes Systemlaufwerk)'], ['sync', 'Ordner abgleichen']] },
+        { name: 'quellen', text: 'Quellen (mehrere mit ; trennen)', art: 'ordner', wert: (a.quellen || []).join('; ') },
+        { name: 'ziel', text: 'Zielordner (beim Abgleich: der zweite Ordner; bei Server leer)', art: 'ordner', wert: a.fern ? '' : a.ziel || '' },
+        { name: 'typ', text: 'Typ', art: 'auswahl', wert: a.typ, optionen: [['voll', 'Voll'], ['inkrementell', 'Inkrementell'], ['differentiell', 'Differentiell']] },
+        { name: 'passwort', text: a.hatPasswort ? 'Passwort (leer: bleibt wie es ist)' : 'Passwort (leer: unverschlüsselt)', art: 'passwort' },
+        { name: 'passwortWeg', text: 'Passwort entfernen', art: 'schalter', wert: false },
+        { name: 'komprimieren', text: 'Komprimieren', art: 'schalter', wert: a.komprimieren },
+        { name: 'behalten', text: 'Volle Sicherungen behalten (0 = alle)', art: 'zahl', wert: a.behalten },
+        { name: 'plan', text: 'Zeitplan', art: 'auswahl', wert: a.plan, optionen: [['aus', 'Aus'], ['taeglich', 'Täglich'], ['woechentlich', 'Wöchentlich'], ['monatlich', 'Monatlich'], ['anmeldung', 'Bei der Anmeldung'], ['abmeldung', 'Bei der Abmeldung']] },
+        { name: 'zeit', text: 'Uhrzeit (HH:mm)', art: 'text', wert: a.zeit },
+        { name: 'tag', text: 'Wochentag', art: 'auswahl', wert: a.tag, optionen: [['mo', 'Montag'], ['di', 'Dienstag'], ['mi', 'Mittwoch'], ['do', 'Donnerstag'], ['fr', 'Freitag'], ['sa', 'Samstag'], ['so', 'Sonntag']] },
+        { name: 'monatstag', text: 'Tag im Monat (1–28)', art: 'zahl', wert: a.monatstag },
+        { name: 'ausschluss', text: 'Ausschließen (z. B. *.tmp; \\Cache\\)', art: 'text', wert: (a.ausschluss || []).join('; ') },
+        { name: 'schatten', text: 'Schattenkopie (Dateien in Benutzung)', art: 'schalter', wert: a.schatten },
+        { name: 'richtung', text: 'Abgleich: Richtung', art: 'auswahl', wert: a.richtung || 'einseitig', optionen: [['einseitig', 'Einseitig (Quelle → Ziel)'], ['beidseitig', 'Beidseitig']] },
+        { name: 'spiegeln', text: 'Abgleich: Spiegeln (im Ziel löschen, was in der Quelle fehlt)', art: 'schalter', wert: a.spiegeln },
+        { name: 'fernArt', text: 'Server als Ziel', art: 'auswahl', wert: f.art || '', optionen: [['', 'Kein Server'], ['sftp', 'SFTP'], ['ftp', 'FTP'], ['ftps', 'FTPS'], ['webdav', 'WebDAV'], ['nextcloud', 'Nextcloud'], ['lanvedor', 'LANVEDOR-Konsole']] },
+        { name: 'server', text: 'Server', art: 'text', wert: f.server || '' },
+        { name: 'port', text: 'Port (0 = üblicher)', art: 'zahl', wert: f.port || 0 },
+        { name: 'pfad', text: 'Ordner auf dem Server', art: 'text', wert: f.pfad || '' },
+        { name: 'benutzer', text: 'Benutzer', art: 'text', wert: f.benutzer || '' },
+        { name: 'fernPasswort', text: f.hatPasswort ? 'Server-Passwort (leer: bleibt)' : 'Server-Passwort', art: 'passwort' },
+        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei'], ['lanvedor', 'TorviVel-Schlüssel']] },
+        { name: 'schluesselDatei', text: 'Schlüsseldatei', art: 'datei', wert: f.schluesselDatei || '' },
+        { name: 'schluesselKennwort', text: 'Kennwort des Schlüssels', art: 'passwort' },
+        { name: 'adresse', text: 'Konsole: Adresse (nur ohne Speichern; sonst die Verbindung dieses PCs)', art: 'text' },
+        { name: 'token', text: 'Konsole: Geräte-Token (nur ohne Speichern)', art: 'passwort' },
+      ];
+      let wahl = 'speichern';
+      const auftrag = w => {
+        const n = { name: w.name, art: w.art, quellen: liste(w.quellen), ziel: w.ziel, typ: w.typ, komprimieren: w.komprimieren, behalten: w.behalten,
+          plan: w.plan, zeit: w.zeit, tag: w.tag, monatstag: w.monatstag, ausschluss: liste(w.ausschluss), schatten: w.schatten, richtung: w.richtung, spiegeln: w.spiegeln };
+        if (a.id) n.id = a.id;
+        if (w.passwort || w.passwortWeg) n.passwort = w.passwortWeg ? '' : w.passwort;
+        if (w.fernArt) {
+          n.fern = { art: w.fernArt, server: w.server || (w.fernArt === 'lanvedor' ? w.adresse || 'LANVEDOR-Konsole' : ''), port: w.port, pfad: w.pfad, benutzer: w.benutzer,
+            anmeldung: w.anmeldung, schluesselDatei: w.schluesselDatei, adresse: w.adresse, token: w.token };
+          if (w.fernPasswort) n.fern.passwort = w.fernPasswort;
+          if (w.schluesselKennwort) n.fern.schluesselKennwort = w.schluesselKennwort;
+        }
+        return n;
+      };
+      const box = knoten('div');
+      const eingaben = formular(el, felder, 'Speichern', w => {
+        const n = auftrag(w);
+        if (wahl === 'testen') return rufen('fern.testen', { fern: n.fern || {} }).then(t => `Verbindung in Ordnung (${t.ms} ms), ${t.sicherungen} Sicherungen auf dem Server.`);
+        if (wahl === 'jetzt') return jetzt(box, { auftrag: n }).then(() => 'Siehe unten.');
+        return rufen('sicherungen.speichern', n).then(id => { a.id = id; if (fertig) fertig(); return 'Gespeichert.'; });
+      });
+      const form = eingaben.name.closest('form');
+      const knopf = form.querySelector('button[type=submit]');
+      knopf.onclick = () => { wahl = 'speichern'; };
+      knopf.after(knoten('button', { type: 'submit', text: 'Jetzt ausführen (ohne Speichern)', onclick: () => { wahl = 'jetzt'; } }),
+        knoten('button', { type: 'submit', text: 'Server-Verbindung testen', onclick: () => { wahl = 'testen'; } }));
+      form.after(box);
+      return eingaben;
+    }
+
+    /// Die gespeicherten Aufträge als Karten; mit bearbeiten/ansehen, wenn voll.
+    async function auftraege(el, voll, neuLaden) {
+      const alle = await rufen('sicherungen.liste');
+      if (!alle.length) el.append(knoten('p', { className: 'leise', text: 'Noch keine Sicherung eingerichtet.' }));
+      for (const a of alle) {
+        const box = knoten('div'), z = a.zuletzt;
+        const arten = { ordner: 'Ordner', partition: 'Partition', system: 'System', sync: 'Abgleich' };
+        el.append(knoten('div', { className: 'karte' },
+          knoten('h2', { text: a.name }),
+          knoten('p', { className: 'leise', text: `${arten[a.art]}${a.art === 'sync' ? ' ' + a.richtung : ', ' + a.typ}: ${a.quellen.join('; ') || 'Systemlaufwerk'} → ${a.zielText || a.ziel}`
+            + (a.plan !== 'aus' ? `, Zeitplan ${a.plan} ${a.zeit}` : '') + (a.hatPasswort ? ', verschlüsselt' : '') }),
+          z ? knoten('p', { className: z.ok ? 'gut' : 'fehler', text: `Zuletzt ${z.zeit.replace('T', ' ')}: ` + (z.ok ? `${z.dateien} Dateien, ${groesse(z.bytes)}` + (z.fehlerAnzahl ? `, ${z.fehlerAnzahl} Fehler` : '') : z.fehler) }) : null,
+          knoten('button', { className: 'haupt', text: 'Jetzt ausführen', onclick: () => jetzt(box, { id: a.id }) }),
+          voll ? knoten('button', { text: 'Bearbeiten', onclick: () => { box.replaceChildren(); auftragFormular(box, a, neuLaden); } }) : null,
+          voll && a.art !== 'sync' ? knoten('button', { text: 'Sicherungsdateien', onclick: () => { zustand.sicherungAuftrag = a; zeigen('backupOeffnen'); } }) : null,
+          voll ? knoten('button', { text: 'Entfernen', onclick: () => confirm(`„${a.name}“ entfernen? Die Sicherungsdateien bleiben.`) && rufen('sicherungen.entfernen', { id: a.id }).then(neuLaden, f => fehlerZeigen(box, f)) }) : null,
+          box));
+      }
+    }
+
+    return {
+      backups: function (el) {
+        const liste = knoten('div'), neu = knoten('div');
+        const neuLaden = () => { liste.replaceChildren(); neu.replaceChildren(); return auftraege(liste, true, neuLaden); };
+        el.append(knoten('button', { className: 'haupt', text: 'Neue Sicherung', onclick: () => { neu.replaceChildren(knoten('h2', { text: 'Neue Sicherung' })); auftragFormular(neu, null, neuLaden); } }),
+          knoten('button', { text: 'Backup öffnen …', onclick: () => zeigen('backupOeffnen') }), neu, liste);
+        return neuLaden();
+      },
+
+      backupJetzt: async function (el) {
+        zurueck(el);
+        const a = zustand.aufruf;
+        zustand.aufruf = null;
+        const liste = knoten('div');
+        el.append(liste);
+        await auftraege(liste, false, () => {});
+        el.append(knoten('h2', { text: 'Einmalig sichern' }));
+        auftragFormular(el, null, () => zeigen('backups')).quellen.value = a && a.laufwerk || '';
+      },
+
+      backupOeffnen: function (el) {
+        zurueck(el);
+        const a = zustand.sicherungAuftrag, aufruf = zustand.aufruf;
+        zustand.sicherungAuftrag = zustand.aufruf = null;
+        const ansicht = knoten('div');
+        let datei = '', passwort = null;
+        const auswahl = new Set();
+
+        const haken = p => knoten('input', { type: 'checkbox', checked: auswahl.has(p), onchange: e => e.target.checked ? auswahl.add(p) : auswahl.delete(p) });
+        const zeile = (e, ordner) => knoten('div', {}, haken(e.p), ordner
+          ? knoten('button', { text: '📁 ' + e.n, onclick: () => ordnerZeigen(e.p) })
+          : knoten('span', { text: ` ${e.z ? e.n : e.p}  ` }, knoten('span', { className: 'leise', text: groesse(e.g) + (e.z ? '  ' + e.z : '') })));
+
+        function ordnerZeigen(pfad) {
+          return rufen('sicherung.ordner', { datei, passwort, pfad }).then(o => {
+            const k = o.kopf;
+            const oben = pfad.includes('\\') ? pfad.slice(0, pfad.lastIndexOf('\\')) : '';
+            ansicht.replaceChildren(knoten('div', {},
+              knoten('div', { className: 'karte' }, knoten('p', { text: `${k.name}: ${k.typ}, erstellt ${k.erstellt.replace('T', ' ')} auf ${k.rechner}` + (k.verschluesselt ? ', verschlüsselt' : '') + (k.fern ? ', liegt auf dem Server' : '') }),
+                knoten('p', { className: 'leise', text: `Gesichert: ${k.quellen.join('; ')} – ${o.anzahl} Dateien, ${groesse(o.bytes)}` })),
+              knoten('p', {}, knoten('b', { text: 'Ordner: \\' + o.pfad + '  ' }), pfad ? knoten('button', { text: '↑ Nach oben', onclick: () => ordnerZeigen(oben) }) : null),
+              ...o.ordner.map(e => zeile(e, true)), ...o.dateien.map(e => zeile(e, false)),
+              o.ordner.length + o.dateien.length ? null : knoten('p', { className: 'leise', text: 'Leer.' })));
+            return 'Geöffnet: ' + datei;
+          }, f => {
+            if (!f.passwort) throw f;
+            ansicht.replaceChildren(knoten('p', { text: 'Diese Sicherung ist verschlüsselt.' }));
+            formular(ansicht, [{ name: 'passwort', text: 'Passwort', art: 'passwort' }], 'Öffnen', w => { passwort = w.passwort; return ordnerZeigen(''); });
+            return 'Bitte das Passwort eingeben.';
+          });
+        }
+        const oeffnen = d => { datei = d; passwort = null; auswahl.clear(); werkzeug.hidden = false; return ordnerZeigen(''); };
+
+        const sicherungen = l => l.length ? knoten('div', {}, ...l.map(k => knoten('div', {},
+          knoten('button', { text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
+            const box = ev.target.parentElement.lastChild;
+            if (!k.fernName) return ergebnis(box, oeffnen(k.datei));
+            mitBalken(box, 'sicherung.fernHolen', { id: a.id, name: k.fernName }, d => d).then(d => d && ergebnis(box, oeffnen(d)));
+          } }),
+          knoten('span', { text: ` ${k.name} – ${k.typ}, ${k.erstellt.replace('T', ' ')}, ${groesse(k.groesse)}` + (k.verschluesselt ? ', verschlüsselt' : '') }),
+          knoten('div')))) : 'Hier liegen keine Sicherungen.';
+
+        if (a) {
+          el.append(knoten('h2', { text: 'Sicherungen von „' + a.name + '“' }));
+          const box = knoten('div');
+          el.append(box);
+          ergebnis(box, rufen('sicherung.liste', { id: a.id }), sicherungen);
+        }
+        formular(el, [{ name: 'datei', text: 'Sicherungsdatei', art: 'datei', filter: 'Sicherungen (*.lanvedor_backup)|*.lanvedor_backup', wert: aufruf && aufruf.datei || '' }], 'Öffnen', w => oeffnen(w.datei));
+        formular(el, [{ name: 'ordner', text: 'Oder ein Ordner mit Sicherungen', art: 'ordner' }], 'Auflisten', w => rufen('sicherung.liste', { ordner: w.ordner }), sicherungen);
+
+        const werkzeug = knoten('div', { hidden: true });
+        el.append(ansicht, werkzeug);
+        werkzeug.append(knoten('h2', { text: 'Suchen' }));
+        formular(werkzeug, [{ name: 'text', text: 'Dateiname enthält', art: 'text' }], 'Suchen', w => rufen('sicherung.suchen', { datei, passwort, text: w.text }),
+          l => l.length ? knoten('div', {}, ...l.map(e => zeile(e, false))) : 'Nichts gefunden.');
+        werkzeug.append(knoten('h2', { text: 'Wiederherstellen' }), knoten('p', { className: 'leise', text: 'Angehakte Ordner und Dateien, ohne Haken alles.' }));
+        const box = knoten('div');
+        formular(werkzeug, [
+          { name: 'ziel', text: 'Zielordner (leer: an den ursprünglichen Ort)', art: 'ordner' },
+          { name: 'modus', text: 'Vorhandene Dateien', art: 'auswahl', wert: 'ueberschreiben', optionen: [['ueberschreiben', 'Überschreiben'], ['neuer', 'Nur wenn die gesicherte neuer ist'], ['ueberspringen', 'Behalten']] },
+        ], 'Wiederherstellen', w => mitBalken(box, 'sicherung.wiederherstellen', { datei, passwort, auswahl: [...auswahl], ziel: w.ziel, modus: w.modus },
+          d => knoten('div', {}, knoten('p', { className: 'gut', text: `${d.dateien} Dateien wiederhergestellt (${groesse(d.bytes)}), ${d.uebersprungen} übersprungen.` }), fehlerListe(d)))
+          .then(() => 'Fertig.'));
+        werkzeug.append(box, knoten('h2', { text: 'Prüfen' }));
+        const pbox = knoten('div');
+        werkzeug.append(knoten('button', { text: 'Sicherung prüfen', onclick: () => mitBalken(pbox, 'sicherung.pruefen', { datei, passwort },
+          d => knoten('div', {}, knoten('p', { className: d.ok ? 'gut' : 'fehler', text: (d.ok ? 'In Ordnung: ' : 'Beschädigt: ') + `${d.geprueft} Dateien nachgerechnet, ${d.verweise} in früheren Teilen der Kette.` }), fehlerListe(d))) }), pbox);
+        if (aufruf && aufruf.datei) ergebnis(knoten('div'), oeffnen(aufruf.datei));
+      },
+
+      laufAnzeigen: function (el) {
+        const text = knoten('p'), box = knoten('div');
+        el.append(text, box);
+        let war = false, beendet = false;
+        const sehen = () => {
+          if (!el.isConnected) return;
+          rufen('sicherungen.stand').then(s => {
+            if (s.laeuft && !war) { box.replaceChildren(); balken(box, 'sicherungen.ausfuehren'); }
+            if (!s.laeuft && war) { box.replaceChildren(); beendet = true; }
+            text.textContent = s.laeuft ? 'Ein Backup läuft' + (s.prozent >= 0 ? ` (${s.prozent} %).` : '.') : beendet ? 'Das Backup ist beendet. Das Ergebnis steht unter Backups verwalten.' : 'Es läuft gerade kein Backup.';
+            war = s.laeuft;
+            setTimeout(sehen, 1000);
+          }, () => {});
+        };
+        zurueck(el);
+        sehen();
+      },
+    };
+  })(),
 
   // ---- Dateien ----
-  dateien: function (el) {},
+  dateien: function (el) {
+    let stand = { pfad: '', eltern: null };
+    let kopie = '';                                   // id der laufenden Kopie, aus ihrem Fortschritt
+    const box = knoten('div'), fortschritt = knoten('div'), laufwerke = knoten('p');
+    const liste = knoten('table');
+    const pfadFeld = knoten('input', { type: 'text', size: 60 });
+    const versteckte = knoten('input', { type: 'checkbox', onchange: () => laden(stand.pfad) });
+    const name = knoten('input', { type: 'text', placeholder: 'Name' });
+    const endgueltig = knoten('input', { type: 'checkbox' });
+    const ziel = knoten('input', { type: 'text', size: 50, placeholder: 'Zielordner' });
+    const modus = knoten('select', {}, ...[['ueberschreiben', 'Überschreiben'], ['neuere', 'Nur neuere'], ['ueberspringen', 'Überspringen'], ['umbenennen', 'Umbenennen']]
+      .map(([w, t]) => knoten('option', { value: w, text: t })));
+    const pruefen = knoten('input', { type: 'checkbox' });
+    const knopf = (text, f) => knoten('button', { type: 'button', text, onclick: f });
+    const voll = n => stand.pfad + (/[\\/]$/.test(stand.pfad) ? '' : stand.pfad.includes('\\') ? '\\' : '/') + n;
+    const gewaehlt = () => [...liste.querySelectorAll('input:checked')].map(c => c.value);
+    const laden = p => rufen('dateien.liste', { pfad: p, versteckte: versteckte.checked }).then(l => {
+      stand = l;
+      pfadFeld.value = l.pfad;
+      liste.replaceChildren(...l.eintraege.sort((a, b) => b.o - a.o || a.n.localeCompare(b.n)).map(e => knoten('tr', {},
+        knoten('td', {}, knoten('input', { type: 'checkbox', value: voll(e.n) })),
+        knoten('td', {}, e.o ? knoten('a', { href: '#', style: 'color:var(--akzent)', text: e.n + '\\', onclick: ev => { ev.preventDefault(); laden(voll(e.n)); } }) : e.n),
+        knoten('td', { text: e.o ? '' : Math.ceil(e.g / 1024) + ' KB' }),
+        knoten('td', { className: 'leise', text: e.z ? new Date(e.z).toLocaleString('de') : '' }))));
+    }, f => fehlerZeigen(box, f));
+    const tun = (versprechen, darstellen) => ergebnis(box, versprechen, darstellen).then(d => { laden(stand.pfad); return d; });
+    const kopieren = async verschieben => {
+      const quellen = gewaehlt();
+      try {
+        const schon = await rufen('dateien.konflikte', { quellen, ziel: ziel.value });
+        if (schon.length && !confirm('Im Ziel gibt es schon: ' + schon.join(', ') + '\nWeiter mit „' + modus.selectedOptions[0].text + '“?')) return;
+      } catch (f) { fehlerZeigen(box, f); return; }
+      fortschritt.replaceChildren();
+      balken(fortschritt, 'dateien.kopieren');
+      fortschritt.append(knopf('Anhalten', () => rufen('dateien.anhalten', { id: kopie })), knopf('Weiter', () => rufen('dateien.weiter', { id: kopie })));
+      await tun(rufen('dateien.kopieren', { quellen, ziel: ziel.value, verschieben, modus: modus.value, pruefen: pruefen.checked }), s =>
+        (s.phase === 'fertig' ? 'Fertig: ' : 'Abgebrochen: ') + s.dateienFertig + ' von ' + s.dateienGesamt + ' Dateien, ' + s.uebersprungen + ' übersprungen'
+        + (s.fehlerAnzahl ? '\n' + s.fehlerAnzahl + ' Fehler:\n' + s.fehler.join('\n') : ''));
+      fortschritt.replaceChildren();
+    };
+    seiteHoeren('fortschritt', d => { if (d.auftrag === 'dateien.kopieren') kopie = d.extra.id; });
+    el.append(laufwerke,
+      knoten('p', {}, knopf('Hoch', () => stand.eltern && laden(stand.eltern)), pfadFeld, knopf('Öffnen', () => laden(pfadFeld.value)),
+        knoten('label', {}, versteckte, ' versteckte zeigen')),
+      liste,
+      knoten('p', {}, name, knopf('Neuer Ordner', () => tun(rufen('dateien.neuerOrdner', { ordner: stand.pfad, name: name.value }))),
+        knopf('Umbenennen', () => tun(rufen('dateien.umbenennen', { pfad: gewaehlt()[0] || '', neu: name.value })))),
+      knoten('p', {}, knopf('Löschen', () => confirm(gewaehlt().length + ' Einträge löschen?') && tun(rufen('dateien.loeschen', { pfade: gewaehlt(), endgueltig: endgueltig.checked }),
+          d => d.papierkorb ? 'In den Papierkorb gelegt.' : 'Gelöscht.')),
+        knoten('label', {}, endgueltig, ' endgültig'),
+        knopf('Größe', () => ergebnis(box, rufen('dateien.info', { pfade: gewaehlt() }), i => (i.groesse / 1048576).toFixed(1) + ' MB in ' + i.dateien + ' Dateien und ' + i.ordner + ' Ordnern')),
+        knopf('Kontextmenü', () => ergebnis(box, rufen('host.shellMenue', { pfade: gewaehlt() }))),
+        knopf('Eigenschaften', () => ergebnis(box, rufen('host.eigenschaften', { pfad: gewaehlt()[0] || stand.pfad })))),
+      knoten('p', {}, ziel, knopf('…', () => rufen('host.ordnerWaehlen', { vorschlag: ziel.value }).then(w => { if (w) ziel.value = w; })), modus,
+        knoten('label', {}, pruefen, ' prüfen'), knopf('Kopieren', () => kopieren(false)), knopf('Verschieben', () => kopieren(true))),
+      fortschritt, box);
+    rufen('dateien.laufwerke').then(lw => {
+      laufwerke.replaceChildren(...lw.map(l => knopf(l.pfad + (l.name && l.name !== l.pfad ? ' ' + l.name : ''), () => laden(l.pfad))));
+      if (lw.length) laden(lw[0].pfad);
+    }, f => fehlerZeigen(box, f));
+  },
 
   // ---- Retten ----
-  retten: function (el) {},
+  retten: function (el) {
+    let funde = [], quelle = null;
+    const wahl = knoten('select', {}, knoten('option', { text: 'Partition wählen …', value: '' }));
+    el.append(knoten('p', {}, wahl));
+    const e = formular(el, [
+      { name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
+      { name: 'offset', text: 'Beginn der Partition (Byte)', art: 'zahl', wert: 0 },
+      { name: 'sektor', text: 'Sektorgröße', art: 'auswahl', wert: '512', optionen: [['512', '512'], ['4096', '4096']] },
+    ], 'Gelöschte Dateien suchen', w => {
+      w.sektor = Number(w.sektor);
+      return rufen('retten.suchen', w).then(f => { funde = f; quelle = w; anzeigen(); return f.length + ' gelöschte Dateien gefunden.'; });
+    });
+    rufen('platten.lesen').then(k => {
+      for (const p of k.platten || []) for (const t of p.partitionen || [])
+        wahl.append(knoten('option', { value: JSON.stringify([p.nr, t.offset, p.sektorLogisch || 512]),
+          text: 'Platte ' + p.nr + ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.art || '') + ' ' + (t.groesse / 1e9).toFixed(1) + ' GB' }));
+    }, () => {});
+    wahl.onchange = () => { if (wahl.value) [e.platte.value, e.offset.value, e.sektor.value] = JSON.parse(wahl.value); };
+    balken(el, 'retten.suchen');
+    const filter = knoten('input', { type: 'text', placeholder: 'Filter (Name oder Ordner)', oninput: () => anzeigen() });
+    const liste = knoten('table');
+    const anzeigen = () => {
+      const f = filter.value.toLowerCase();
+      liste.replaceChildren(...funde.map((x, i) => [x, i]).filter(([x]) => (x.pfad + '\\' + x.name).toLowerCase().includes(f)).slice(0, 1000).map(([x, i]) => knoten('tr', {},
+        knoten('td', {}, knoten('input', { type: 'checkbox', value: i })),
+        knoten('td', { text: (x.pfad ? x.pfad + '\\' : '') + x.name }),
+        knoten('td', { text: Math.ceil(x.groesse / 1024) + ' KB' }),
+        knoten('td', { className: 'leise', text: new Date(x.geaendert).toLocaleString('de') }),
+        knoten('td', { className: x.zustand === 'gut' ? 'gut' : 'fehler', text: x.zustand }))));
+    };
+    el.append(knoten('p', {}, filter, knoten('button', { type: 'button', text: 'Alle anhaken', onclick: () => liste.querySelectorAll('input').forEach(c => c.checked = true) })), liste);
+    formular(el, [{ name: 'ziel', text: 'Retten nach (anderes Laufwerk)', art: 'ordner', wert: '' }], 'Angehakte retten', w => {
+      const gewaehlt = [...liste.querySelectorAll('input:checked')].map(c => funde[c.value]);
+      if (!quelle || !gewaehlt.length) return Promise.reject(new Error('Bitte erst suchen und Dateien anhaken.'));
+      return rufen('retten.holen', { ...quelle, funde: gewaehlt.map(x => ({ nr: x.nr, pfad: x.pfad })), ziel: w.ziel });
+    }, r => r.dateien + ' Dateien (' + Math.ceil(r.bytes / 1024) + ' KB) nach ' + r.ziel + ' gerettet.' + (r.fehlerAnzahl ? '\nFehler:\n' + r.fehler.join('\n') : ''));
+    balken(el, 'retten.holen');
+  },
 
   // ---- Werkzeuge ----
-  werkzeuge: function (el) {},
+  werkzeuge: function (el) {
+    const mb = g => (g / 1048576).toFixed(1) + ' MB';
+    const tabelle = zeilen => knoten('table', {}, ...zeilen.map(z => knoten('tr', {}, ...z.map(w => knoten('td', { text: w })))));
+
+    el.append(knoten('h2', { text: 'Speicherbelegung' }));
+    formular(el, [{ name: 'pfad', text: 'Ordner oder Laufwerk', art: 'ordner', wert: 'C:\\' }], 'Belegung lesen', w => rufen('werkzeuge.belegung', w), b => knoten('div', {},
+      knoten('p', { text: b.baum.n + ': ' + mb(b.baum.g) + ' in ' + b.baum.d + ' Dateien, ' + b.baum.o + ' Ordnern' + (b.fehler ? ', ' + b.fehler + ' nicht lesbar' : '') }),
+      tabelle((b.baum.k || []).map(k => [k.n + (k.rest ? ' (' + k.rest + ' weitere)' : ''), mb(k.g)])),
+      knoten('h2', { text: 'Größte Dateien' }), tabelle(b.groesste.slice(0, 20).map(x => [x.p, mb(x.g), x.z])),
+      knoten('h2', { text: 'Dateiarten' }), tabelle(b.arten.map(a => [a.e || '(ohne)', mb(a.g), a.n + ' Dateien']))));
+    balken(el, 'werkzeuge.belegung');
+
+    el.append(knoten('h2', { text: 'Geschwindigkeit' }));
+    formular(el, [{ name: 'laufwerk', text: 'Laufwerk', art: 'text', wert: 'C:' }, { name: 'mib', text: 'Größe der Testdatei (MB, ab 64)', art: 'zahl', wert: 1024 }],
+      'Messen', w => rufen('werkzeuge.benchmark', w), b => tabelle([
+        ['Sequenziell schreiben', b.seqSchreiben + ' MB/s'], ['Sequenziell lesen', b.seqLesen + ' MB/s'],
+        ['4K zufällig lesen', b.zufallLesen + ' MB/s (' + b.zufallLesenIops + ' IOPS)'], ['4K zufällig schreiben', b.zufallSchreiben + ' MB/s (' + b.zufallSchreibenIops + ' IOPS)']]));
+    balken(el, 'werkzeuge.benchmark');
+
+    el.append(knoten('h2', { text: 'Sektoren' }));
+    const sektorFelder = () => [{ name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
+      { name: 'sektor', text: 'Sektorgröße', art: 'auswahl', wert: '512', optionen: [['512', '512'], ['4096', '4096']] }];
+    formular(el, [...sektorFelder(), { name: 'lba', text: 'LBA', art: 'zahl', wert: 0 }, { name: 'anzahl', text: 'Anzahl (bis 16)', art: 'zahl', wert: 1 }], 'Anzeigen',
+      w => rufen('werkzeuge.sektoren', { ...w, sektor: Number(w.sektor) }), s => {
+        const b = Uint8Array.from(atob(s.daten), c => c.charCodeAt(0));
+        const zeilen = [];
+        for (let i = 0; i < b.length; i += 16) {
+          const teil = [...b.slice(i, i + 16)];
+          zeilen.push((s.lba * s.sektor + i).toString(16).padStart(10, '0') + '  ' + teil.map(x => x.toString(16).padStart(2, '0')).join(' ').padEnd(48)
+            + ' ' + teil.map(x => x >= 32 && x < 127 ? String.fromCharCode(x) : '.').join(''));
+        }
+        return knoten('div', {}, knoten('p', { className: 'leise', text: 'LBA ' + s.lba + ' von ' + s.gesamt }), knoten('pre', { text: zeilen.join('\n') }));
+      });
+
+    el.append(knoten('h2', { text: 'Oberflächentest' }));
+    const karte = knoten('div');
+    const farbe = ['var(--gut)', 'orange', 'var(--schlecht)'];
+    const feld = (i, stufe) => { if (karte.children[i]) karte.children[i].style.background = farbe[stufe]; };
+    const karteAnlegen = n => { if (karte.children.length !== n) karte.replaceChildren(...Array.from({ length: n }, () => knoten('span', { style: 'display:inline-block;width:8px;height:8px;margin:1px;background:var(--rand)' }))); };
+    seiteHoeren('fortschritt', d => {
+      if (d.auftrag !== 'werkzeuge.oberflaeche') return;
+      karteAnlegen(d.gesamt);
+      for (const [i, stufe] of d.extra.neu) feld(i, stufe);
+    });
+    formular(el, [...sektorFelder(), { name: 'von', text: 'Ab Byte', art: 'zahl', wert: 0 }, { name: 'laenge', text: 'Länge (Byte, 0 = bis zum Ende)', art: 'zahl', wert: 0 },
+      { name: 'felder', text: 'Felder', art: 'zahl', wert: 1000 }], 'Prüfen', w => { karte.replaceChildren(); return rufen('werkzeuge.oberflaeche', { ...w, sektor: Number(w.sektor) }); }, o => {
+        karteAnlegen(o.felder);
+        Uint8Array.from(atob(o.stufen), c => c.charCodeAt(0)).forEach((stufe, i) => feld(i, stufe));
+        return o.defekt + ' defekte Sektoren, ' + o.langsam + ' langsame Stellen, ' + o.sekunden + ' s (' + o.felder + ' Felder zu ' + mb(o.block) + ')';
+      });
+    balken(el, 'werkzeuge.oberflaeche');
+    el.append(karte);
+  },
 
   // ---- Notfall-Medium ----
   notfall: function (el) {
