@@ -18,7 +18,7 @@ public sealed partial class Dienst
             case "platten.suchen":
             {
                 uint nr = (uint)Angabe(p, "p");
-                int sektor = (int?)p["sektor"] ?? 512;
+                int sektor = Sektor(p);
                 bool gruendlich = (bool?)p["gruendlich"] == true;
                 return await Lauf(m, (melder, abbruch) =>
                 {

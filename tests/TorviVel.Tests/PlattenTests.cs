@@ -96,9 +96,6 @@ public class PlattenTests : IDisposable
             kennung = Engine.Kennung(g);
             Assert.ThrowsAny<OperationCanceledException>(() => Engine.Verschieben(g, 49152, 4096, kennung, (_, _, _) => abbruch.Cancel(), abbruch.Token));
         }
-        string probe = Path.Combine(Hilfe.NeuerOrdner(), "probe.json");
-        File.WriteAllText(probe, "{\"platten\":[]}");
-        Environment.SetEnvironmentVariable("TORVIVEL_PROBE", probe);
         var karte = (await Ok("platten.lesen"))!;
         Assert.Contains(karte["offen"]!.AsArray(), o => (string?)o!["kennung"] == kennung && (long)o["neu"]! == 4096);
         Assert.Contains("Z", karte["freieBuchstaben"]!.AsArray().Select(b => (string?)b));
