@@ -6,7 +6,7 @@ using Xunit;
 namespace TorviVel.Tests;
 
 /// Dateien, Retten, Werkzeuge und Gesundheit über die Nachrichten der Seiten.
-[Collection("TORVIVEL_PROBE")]
+[Collection("Vorgaenge.Ersatz")]   // TORVIVEL_PROBE gilt für den ganzen Prozess, also nicht neben den anderen Plattentests
 public class DateienTests
 {
     const long MiB = 1 << 20;
