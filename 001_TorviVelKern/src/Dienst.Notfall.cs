@@ -14,9 +14,6 @@ public sealed partial class Dienst
         switch (m)
         {
             case "notfall.pruefen": return Notfall.Pruefen();
-            case "notfall.sticks":
-                return new JsonArray((Platten.Lesen()["platten"] as JsonArray ?? new JsonArray())
-                    .Where(x => (string?)x?["bus"] is "USB" or "SD" or "MMC").Select(x => x!.DeepClone()).ToArray());
             case "notfall.iso":
                 LizenzNoetig();
                 return await Lauf(m, (melder, abbruch) => Notfall.IsoErstellen((string?)p["ziel"] ?? "", arbeit, sprache, design,

@@ -81,7 +81,6 @@ namespace TorviVel.Kern;
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
 // notfall.pruefen            ob ein Medium möglich ist: {winre, groesse} oder {fehler}, dazu {bios, uefi}
-// notfall.sticks             die USB-Platten der Plattenübersicht (bus USB, SD, MMC)
 // notfall.iso                {ziel}: das Medium als ISO-Datei (Lizenz) → {datei, groesse, bios, uefi, warnung}
 // notfall.usb                {platte}: das Medium auf den Stick, der dabei gelöscht wird (Lizenz) → {laufwerk, groesse, bios, uefi, warnung}
 // notfall.startEintragStatus Rettung beim PC-Start: {uefi, eingerichtet, laufwerk, erstellt}

@@ -805,7 +805,8 @@ const seiten = {
 
     const sticks = knoten('div');
     el.append(knoten('h2', { text: 'USB-Stick' }), knoten('p', { className: 'leise', text: 'Der Stick wird dabei ganz gelöscht; er braucht mindestens 2 GB.' }), sticks);
-    rufen('notfall.sticks').then(liste => {
+    rufen('platten.lesen').then(k => {
+      const liste = (k.platten || []).filter(p => ['USB', 'SD', 'MMC'].includes(p.bus));
       if (!liste.length) { sticks.append(knoten('p', { text: 'Kein USB-Stick angesteckt.' })); return; }
       formular(sticks, [{ name: 'platte', text: 'Stick', art: 'auswahl', wert: String(liste[0].nr),
         optionen: liste.map(s => [String(s.nr), 'Platte ' + s.nr + ': ' + (s.name || s.modell) + ', ' + (s.groesse / 1e9).toFixed(1) + ' GB']) }],
