@@ -51,9 +51,9 @@ public sealed partial class Dienst
                 });
 
             case "werkzeuge.belegung":
-                return await Lauf(m, (melden, abbruch) => Werkzeuge.Belegung((string?)p["pfad"] ?? "", (phase, e, g, x) => melden(phase, e, g, x), abbruch));
+                return await Lauf(m, (melden, abbruch) => Werkzeuge.Belegung((string?)p["pfad"] ?? "", melden.Invoke, abbruch));
             case "werkzeuge.benchmark":
-                return await Lauf(m, (melden, abbruch) => Werkzeuge.Benchmark((string?)p["laufwerk"] ?? "", (int?)p["mib"] ?? 1024, (phase, e, g, x) => melden(phase, e, g, x), abbruch));
+                return await Lauf(m, (melden, abbruch) => Werkzeuge.Benchmark((string?)p["laufwerk"] ?? "", (int?)p["mib"] ?? 1024, melden.Invoke, abbruch));
             case "werkzeuge.sektoren":
                 return Werkzeuge.Sektoren(Werkzeuge.Geraet((uint?)p["platte"] ?? 0), (ulong?)p["lba"] ?? 0, (int?)p["anzahl"] ?? 1, Sektor(p));
             case "werkzeuge.oberflaeche":
@@ -61,11 +61,9 @@ public sealed partial class Dienst
                 return await Lauf(m, (_, abbruch) => Werkzeuge.Oberflaeche(Werkzeuge.Geraet((uint?)p["platte"] ?? 0), (ulong?)p["von"] ?? 0, (ulong?)p["laenge"] ?? 0,
                     Sektor(p), (int?)p["felder"] ?? 1000, (phase, erledigt, gesamt, extra) => Melden("fortschritt", new { auftrag = m, phase, erledigt, gesamt, extra }), abbruch));
             case "werkzeuge.gesundheit":
-                return (Platten.Lesen()["platten"] as JsonArray ?? new JsonArray()).Select(x => new
-                {
-                    nr = (uint?)x!["nr"] ?? 0, name = (string?)x["name"] ?? "", groesse = (ulong?)x["groesse"] ?? 0, gesundheit = (string?)x["gesundheit"] ?? "",
-                    werte = Platten.Gesundheitswerte((uint?)x["nr"] ?? 0),
-                }).ToList();
+                var platten = Platten.Lesen()["platten"] as JsonArray ?? new JsonArray();
+                foreach (var x in platten) x!["werte"] = Platten.Gesundheitswerte((uint?)x["nr"] ?? 0);
+                return platten;
         }
         throw Unbekannt(m);
     }

@@ -77,7 +77,7 @@ namespace TorviVel.Kern;
 // werkzeuge.sektoren         {platte, lba, anzahl, sektor} → {lba, sektor, gesamt, daten (Base64)}
 // werkzeuge.oberflaeche      {platte, von, laenge, sektor, felder} → {felder, block, defekt, langsam, sekunden, stufen};
 //                            Fortschritt "pruefen" mit extra = {neu:[[feld, stufe]], defekt, langsam}
-// werkzeuge.gesundheit       jede Platte der Plattenkarte {nr, name, groesse, gesundheit, werte (SMART)}
+// werkzeuge.gesundheit       die Platten der Plattenkarte (Platten.Lesen), jede mit werte (SMART)
 //
 // -- Notfall-Medium (Dienst.Notfall.cs) --
 // notfall.pruefen            ob ein Medium möglich ist: {winre, groesse} oder {fehler}, dazu {bios, uefi}
