@@ -104,19 +104,20 @@ public class DateienTests
     }
 
     [Theory]
+    [InlineData("fat16")]
     [InlineData("fat32")]
     [InlineData("exfat")]
     [InlineData("ntfs")]
     public async Task GeloeschteDateiGefundenUndGerettet(string art)
     {
         var (n, platte) = Hilfe.Platte(42 * MiB);
-        string o = Path.GetDirectoryName(platte)!, name = "Lange Notiz 2026.bin", pfad = art == "fat32" ? "Ordner" : "";
+        string o = Path.GetDirectoryName(platte)!, name = "Lange Notiz 2026.bin", pfad = art.StartsWith("fat") ? "Ordner" : "";
         var inhalt = new byte[10000];
         new Random(3).NextBytes(inhalt);
         File.WriteAllBytes(Path.Combine(o, "quelle.bin"), inhalt);
         var schritte = art switch
         {
-            "fat32" => new[] { ("mkfs.vfat", "-C -F 32 -s 1 fs.img 40960"), ("mmd", "-i fs.img ::/Ordner"),
+            "fat16" or "fat32" => new[] { ("mkfs.vfat", $"-C -F {art[3..]} -s {(art == "fat16" ? 4 : 1)} fs.img 40960"), ("mmd", "-i fs.img ::/Ordner"),
                 ("mcopy", $"-i fs.img quelle.bin \"::/Ordner/{name}\""), ("mdel", $"-i fs.img \"::/Ordner/{name}\"") },
             "exfat" => new[] { ("truncate", "-s 40M fs.img"), ("mkfs.exfat", "fs.img") },
             _ => new[] { ("truncate", "-s 40M fs.img"), ("mkntfs", "-F -q -Q fs.img"), ("ntfscp", $"-f fs.img quelle.bin \"{name}\"") },
