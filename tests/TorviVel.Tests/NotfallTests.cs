@@ -26,10 +26,10 @@ public class NotfallTests
         var (d, _, ordner) = Hilfe.NeuerDienst();
         var ereignisse = new List<string>();
         d.Ereignis += ereignisse.Add;
-        Assert.Contains("Winre.wim", (string)(await d.Rufen("notfall.pruefen"))["d"]!["fehler"]!);
         string[] windows = { "Recovery/Winre.wim", "Boot/DVD/PCAT/etfsboot.com", "Boot/PCAT/bootmgr", "Boot/DVD/PCAT/boot.sdi" };
         try
         {
+            Assert.Contains("Winre.wim", (string)(await d.Rufen("notfall.pruefen"))["d"]!["fehler"]!);
             foreach (var f in windows) { Directory.CreateDirectory(Path.GetDirectoryName(f)!); File.WriteAllBytes(f, new byte[5000]); }
             var pruefen = (await d.Rufen("notfall.pruefen"))["d"]!;
             Assert.Equal("Recovery/Winre.wim", (string)pruefen["winre"]!);
@@ -45,7 +45,8 @@ public class NotfallTests
         }
         finally
         {
-            foreach (var o in new[] { "Recovery", "Boot" }) Directory.Delete(o, true);
+            // Auch Reste eines abgebrochenen Laufs; andere Tests nutzen diese Namen im Arbeitsordner nicht.
+            foreach (var o in new[] { "Recovery", "Boot" }) if (Directory.Exists(o)) Directory.Delete(o, true);
         }
     }
 }
