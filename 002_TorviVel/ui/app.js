@@ -754,9 +754,9 @@ const seiten = {
     balken(el, 'werkzeuge.benchmark');
 
     el.append(knoten('h2', { text: 'Sektoren' }));
-    const sektorFelder = () => [{ name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
+    const sektorFelder = [{ name: 'platte', text: 'Platte', art: 'zahl', wert: 0 },
       { name: 'sektor', text: 'Sektorgröße', art: 'auswahl', wert: '512', optionen: [['512', '512'], ['4096', '4096']] }];
-    formular(el, [...sektorFelder(), { name: 'lba', text: 'LBA', art: 'zahl', wert: 0 }, { name: 'anzahl', text: 'Anzahl (bis 16)', art: 'zahl', wert: 1 }], 'Anzeigen',
+    formular(el, [...sektorFelder, { name: 'lba', text: 'LBA', art: 'zahl', wert: 0 }, { name: 'anzahl', text: 'Anzahl (bis 16)', art: 'zahl', wert: 1 }], 'Anzeigen',
       w => rufen('werkzeuge.sektoren', { ...w, sektor: Number(w.sektor) }), s => {
         const b = Uint8Array.from(atob(s.daten), c => c.charCodeAt(0));
         const zeilen = [];
@@ -778,7 +778,7 @@ const seiten = {
       karteAnlegen(d.gesamt);
       for (const [i, stufe] of d.extra.neu) feld(i, stufe);
     });
-    formular(el, [...sektorFelder(), { name: 'von', text: 'Ab Byte', art: 'zahl', wert: 0 }, { name: 'laenge', text: 'Länge (Byte, 0 = bis zum Ende)', art: 'zahl', wert: 0 },
+    formular(el, [...sektorFelder, { name: 'von', text: 'Ab Byte', art: 'zahl', wert: 0 }, { name: 'laenge', text: 'Länge (Byte, 0 = bis zum Ende)', art: 'zahl', wert: 0 },
       { name: 'felder', text: 'Felder', art: 'zahl', wert: 1000 }], 'Prüfen', w => { karte.replaceChildren(); return rufen('werkzeuge.oberflaeche', { ...w, sektor: Number(w.sektor) }); }, o => {
         karteAnlegen(o.felder);
         Uint8Array.from(atob(o.stufen), c => c.charCodeAt(0)).forEach((stufe, i) => feld(i, stufe));
