@@ -87,7 +87,7 @@ public class DateienTests
             var n = JsonNode.Parse(e)!;
             if ((string?)n["d"]?["auftrag"] != "dateien.kopieren" || angehalten.Task.IsCompleted) return;
             var stand = D(d, "dateien.anhalten", new { id = (string)n["d"]!["extra"]!["id"]! }).Result;
-            Task.Delay(300).ContinueWith(_ => d.Aufruf($"{{\"m\":\"{danach}\",\"id\":1,\"p\":{{\"id\":\"{stand["id"]}\"}}}}"));
+            Task.Delay(300).ContinueWith(_ => d.Rufen(danach, new { id = (string)stand["id"]! }));
             angehalten.SetResult(stand);
         };
         var lauf = D(d, "dateien.kopieren", new { quellen = new[] { datei }, ziel = z });
