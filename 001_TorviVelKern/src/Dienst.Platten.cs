@@ -29,7 +29,10 @@ public sealed partial class Dienst
                         .ToList();
                 });
             }
-            case "vorgaenge.pruefen": return Vorgaenge.Skript(p);
+            case "vorgaenge.pruefen":
+                // Linux-Dateisysteme prüft Ausfuehren ohne Skript.
+                if (Vorgaenge.LinuxFs(p)) { Vorgaenge.LinuxPruefen(p); return null; }
+                return Vorgaenge.Skript(p);
             case "vorgaenge.ausfuehren":
             {
                 var liste = (p["liste"] as JsonArray ?? throw new ArgumentException("Die Liste der Vorgänge fehlt.")).Select(x => x!.AsObject()).ToList();

@@ -220,7 +220,9 @@ public class PlattenTests : IDisposable
     public async Task LinuxDateisysteme(string fs, string typ, string blkid)
     {
         var (n, pfad) = Platte(64 * MiB, "label: dos\\nstart=2048, size=65536, type=7\\n");
-        await Ausfuehren(new { art = "formatieren", p = n, offset = MiB, groesse = 32 * MiB, fs, name = "LINUX" });
+        var auftrag = new { art = "formatieren", p = n, offset = MiB, groesse = 32 * MiB, fs, name = "LINUX" };
+        await Ok("vorgaenge.pruefen", auftrag);
+        await Ausfuehren(auftrag);
         Assert.Equal(typ, (string)Sfdisk(pfad)["partitions"]![0]!["type"]!);
         Assert.Equal((blkid, "LINUX"), (Blkid(pfad, MiB, "TYPE"), Blkid(pfad, MiB, "LABEL")));
         if (fs == "Ext4") Fsck(pfad, MiB, 32 * MiB, "e2fsck -fn");
