@@ -17,7 +17,7 @@ public sealed partial class Dienst
                 return alles;
             case "platten.suchen":
             {
-                uint nr = (uint)Angabe(p, "p");
+                uint nr = Vorgaenge.Zahl(p, "p");
                 int sektor = Sektor(p);
                 bool gruendlich = (bool?)p["gruendlich"] == true;
                 return await Lauf(m, (melder, abbruch) =>
@@ -51,20 +51,18 @@ public sealed partial class Dienst
                 if ((bool?)ergebnis["ok"] != true) throw new InvalidOperationException((string?)ergebnis["fehler"]);
                 return ergebnis;
             }
-            case "vorgaenge.grenzen": return Vorgaenge.Grenzen((uint)Angabe(p, "p"), Angabe(p, "offset"));
+            case "vorgaenge.grenzen": return Vorgaenge.Grenzen(Vorgaenge.Zahl(p, "p"), Vorgaenge.Gross(p, "offset"));
             case "vorgaenge.fortsetzen":
             {
-                uint nr = (uint)Angabe(p, "p");
+                uint nr = Vorgaenge.Zahl(p, "p");
                 return await Lauf(m, (melder, _) => Vorgaenge.Fortsetzen(nr, (phase, a, b) => melder(phase, a, b, null)));
             }
             case "vorgaenge.laufwerkPruefen": return Vorgaenge.Pruefen((string?)p["buchstabe"] ?? "", (bool?)p["reparieren"] == true);
             case "vorgaenge.optimieren": return Vorgaenge.Optimieren((string?)p["buchstabe"] ?? "");
-            case "vorgaenge.vhdErstellen": return Vorgaenge.VhdErstellen((string?)p["pfad"] ?? "", Angabe(p, "mb"), (bool?)p["fest"] == true);
+            case "vorgaenge.vhdErstellen": return Vorgaenge.VhdErstellen((string?)p["pfad"] ?? "", Vorgaenge.Gross(p, "mb"), (bool?)p["fest"] == true);
             case "vorgaenge.vhdAnhaengen": return Vorgaenge.VhdAnhaengen((string?)p["pfad"] ?? "");
             case "vorgaenge.vhdTrennen": return Vorgaenge.VhdTrennen((string?)p["pfad"] ?? "");
         }
         throw Unbekannt(m);
     }
-
-    private static ulong Angabe(JsonObject p, string name) => (ulong?)p[name] ?? throw new ArgumentException("Angabe fehlt: " + name);
 }
