@@ -215,7 +215,7 @@ const seiten = {
       verfahren: { name: 'verfahren', text: 'Verfahren', art: 'auswahl', wert: 'nullen', optionen: [['nullen', 'Nullen (1 Durchgang)'], ['einsen', 'Einsen'], ['zufall', 'Zufall'], ['dod', 'DoD 5220.22-M (3 Durchgänge)'], ['gutmann', 'Gutmann (35 Durchgänge)']] },
       stil: (leer) => ({ name: 'stil', text: 'Partitionsstil', art: 'auswahl', wert: 'GPT', optionen: [['GPT', 'GPT'], ['MBR', 'MBR']].concat(leer ? [['', 'nicht initialisieren']] : []) }),
       an: (text, wert) => ({ name: 'an', text, art: 'schalter', wert }),
-      ziel: () => ({ name: 'ziel', text: 'Zielplatte', art: 'auswahl', zahl: true, wert: '', optionen: daten.platten.filter(p => p.nr !== gewaehlt.platte.nr).map(p => [String(p.nr), 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ', ' + gr(p.groesse)]) }),
+      ziel: (selbst) => ({ name: 'ziel', text: 'Zielplatte', art: 'auswahl', zahl: true, wert: '', optionen: daten.platten.filter(p => selbst || p.nr !== gewaehlt.platte.nr).map(p => [String(p.nr), 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ', ' + gr(p.groesse)]) }),
     };
     // Je Vorgang: wofür (platte, teil, frei, dyn), ob er passt, seine Felder und was die Auswahl festlegt.
     const arten = [
@@ -226,7 +226,7 @@ const seiten = {
       { art: 'bezeichnung', text: 'Bezeichnung', fuer: 'teil', felder: t => [F.name(t.name)], fest: t => ({ offset: t.offset }) },
       { art: 'groesse', text: 'Größe ändern', fuer: 'teil', grenzen: true, felder: t => [{ name: 'neu', text: 'Neue Größe (MB)', art: 'zahl', mb: true, wert: Math.floor(t.groesse / MB) }], fest: t => ({ offset: t.offset }) },
       { art: 'verschieben', text: 'Verschieben', fuer: 'teil', felder: t => [{ name: 'neuOffset', text: 'Neuer Start (MB)', art: 'zahl', mb: true, wert: t.offset / MB }], fest: t => ({ offset: t.offset }) },
-      { art: 'kopieren', text: 'Kopieren (Lizenz)', fuer: 'teil', felder: () => [F.ziel(), { name: 'zielOffset', text: 'Start am Ziel (MB)', art: 'zahl', mb: true, wert: 1 }, { name: 'neueSerie', text: 'Neue Seriennummer', art: 'schalter', wert: true }, F.buchstabe('buchstabe')], fest: t => ({ offset: t.offset }) },
+      { art: 'kopieren', text: 'Kopieren (Lizenz)', fuer: 'teil', felder: () => [F.ziel(true), { name: 'zielOffset', text: 'Start am Ziel (MB)', art: 'zahl', mb: true, wert: 1 }, { name: 'neueSerie', text: 'Neue Seriennummer', art: 'schalter', wert: true }, F.buchstabe('buchstabe')], fest: t => ({ offset: t.offset }) },
       { art: 'typ', text: 'Typ-ID', fuer: 'teil', felder: t => [{ name: 'typ', text: 'GUID oder MBR-Typ (hex)', art: 'text', wert: t.gptTyp || (t.mbrTyp || 0).toString(16) }], fest: t => ({ offset: t.offset }) },
       { art: 'aktiv', text: 'Aktiv', fuer: 'teil', wann: (t, p) => p.stil === 'MBR', felder: t => [F.an('Aktiv', !t.aktiv)], fest: t => ({ offset: t.offset }) },
       { art: 'versteckt', text: 'Versteckt', fuer: 'teil', felder: t => [F.an('Versteckt', !t.versteckt)], fest: t => ({ offset: t.offset }) },
