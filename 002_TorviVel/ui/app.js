@@ -267,9 +267,9 @@ const seiten = {
     ];
 
     function beschreiben(v) {
-      const p = gewaehlt.platte, w = gewaehlt.teil || gewaehlt.frei;
+      const p = gewaehlt.platte, t = gewaehlt.teil, f = gewaehlt.frei;
       return (arten.find(a => a.art === v.art) || { text: v.art }).text + ' – Platte ' + p.nr
-        + (gewaehlt.teil ? ', ' + (gewaehlt.teil.buchstabe ? gewaehlt.teil.buchstabe + ': ' : '') + gr(gewaehlt.teil.groesse) : gewaehlt.frei ? ', freier Bereich ' + gr(w.groesse) : '');
+        + (t ? ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + gr(t.groesse) : f ? ', freier Bereich ' + gr(f.groesse) : '');
     }
 
     // Prüft den Vorgang mit dem Skript, wie Windows es bekäme, und stellt ihn dann in die Liste.
