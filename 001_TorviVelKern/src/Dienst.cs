@@ -34,7 +34,7 @@ namespace TorviVel.Kern;
 // platten.lesen              Platten und Partitionen (Platten.Lesen), dazu freieBuchstaben und offen
 //                            (unterbrochene Verschiebungen)
 // platten.suchen             {p, sektor, gruendlich} → verlorene Partitionen [{offset, groesse, fs, name, ...}] (lang)
-// vorgaenge.pruefen          ein Vorgang {art, p, ...} → das Skript dazu, sonst der Fehler, warum er abgelehnt ist
+// vorgaenge.pruefen          ein Vorgang {art, p, ...} → das Skript dazu (bei Ext und Linux-Swap nichts), sonst der Fehler, warum er abgelehnt ist
 // vorgaenge.ausfuehren       {liste: [Vorgang, ...]} → {ok, erledigt} (lang; extra = Stand des Vorgangs
 //                            {i, n, text, zustand, warnung, hinweis, fehler}); abbrechen hält nach dem laufenden an
 // vorgaenge.grenzen          {p, offset} → {min, max} für das Ändern der Größe
