@@ -573,7 +573,7 @@ const seiten = {
         const oeffnen = d => { datei = d; passwort = null; auswahl.clear(); werkzeug.hidden = false; return ordnerZeigen(''); };
 
         const sicherungen = l => l.length ? knoten('div', {}, ...l.map(k => knoten('div', {},
-          knoten('button', { text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
+          knoten('button', { type: 'button', text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
             const box = ev.target.parentElement.lastChild;
             if (!k.fernName) return ergebnis(box, oeffnen(k.datei));
             mitBalken(box, 'sicherung.fernHolen', { id: a.id, name: k.fernName }, d => d).then(d => d && ergebnis(box, oeffnen(d)));
