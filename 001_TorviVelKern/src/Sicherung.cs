@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Management;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Principal;

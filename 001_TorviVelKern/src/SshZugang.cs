@@ -15,7 +15,6 @@ public static class SshZugang {
             "schluessel" => new PrivateKeyConnectionInfo(server, port, benutzer, new PrivateKeyFile((string?)zugang["schluesselDatei"] ?? "", kennwort)),
             // Der private Schlüssel von TorviVel liegt im Datenordner, mit "schluesselKennwort" verschlüsselt.
             "lanvedor" => new PrivateKeyConnectionInfo(server, port, benutzer, new PrivateKeyFile(Path.Combine(Konsole.DatenOrdner, "torvivel-ssh"), kennwort)),
-            // Mit Passwort und, wo der Server das verlangt, per Tastatur-Abfrage.
             _ => new PasswordConnectionInfo(server, port, benutzer, (string?)zugang["passwort"] ?? ""),
         };
     }
