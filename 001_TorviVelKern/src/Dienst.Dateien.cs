@@ -51,9 +51,9 @@ public sealed partial class Dienst
                 });
 
             case "werkzeuge.belegung":
-                return await Lauf(m, (melden, abbruch) => Werkzeuge.Belegung((string?)p["pfad"] ?? "", (phase, e, g, x) => melden(phase, e, g, x), abbruch));
+                return await Lauf(m, (melden, abbruch) => Werkzeuge.Belegung((string?)p["pfad"] ?? "", melden, abbruch));
             case "werkzeuge.benchmark":
-                return await Lauf(m, (melden, abbruch) => Werkzeuge.Benchmark((string?)p["laufwerk"] ?? "", (int?)p["mib"] ?? 1024, (phase, e, g, x) => melden(phase, e, g, x), abbruch));
+                return await Lauf(m, (melden, abbruch) => Werkzeuge.Benchmark((string?)p["laufwerk"] ?? "", (int?)p["mib"] ?? 1024, melden, abbruch));
             case "werkzeuge.sektoren":
                 return Werkzeuge.Sektoren(Werkzeuge.Geraet((uint?)p["platte"] ?? 0), (ulong?)p["lba"] ?? 0, (int?)p["anzahl"] ?? 1, Sektor(p));
             case "werkzeuge.oberflaeche":

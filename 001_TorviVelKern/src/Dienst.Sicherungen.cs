@@ -36,7 +36,7 @@ public sealed partial class Dienst
 
     private static string Datei(JsonObject p) => (string?)p["datei"] is { Length: > 0 } d ? d : throw new ArgumentException("Bitte eine Sicherung wählen.");
 
-    private static Sicherung.Melder Melder(Fortschritt f) => (phase, datei, erledigt, gesamt) => f(phase, erledigt, gesamt, datei);
+    private static Sicherung.Melder Melder(Werkzeuge.Melder f) => (phase, datei, erledigt, gesamt) => f(phase, erledigt, gesamt, datei);
 
     /// <summary>Der Auftrag {id} aus den Einstellungen oder {auftrag}, so wie ihn die Seite schickt (ungespeichert).</summary>
     private JsonObject Gespeichert(JsonObject p) => p["auftrag"] is JsonObject a ? (JsonObject)a.DeepClone()

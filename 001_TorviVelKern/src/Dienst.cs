@@ -250,15 +250,12 @@ public sealed partial class Dienst
             : (string?)zustand["text"]);
     }
 
-    /// <summary>Fortschritt eines langen Auftrags (die Form von Werkzeuge.Melder).</summary>
-    private delegate void Fortschritt(string phase, long erledigt, long gesamt, JsonNode? extra);
-
     /// <summary>
     /// Ein langer Auftrag auf einem eigenen Faden. Der Name ist die Nachricht (z. B. "retten.suchen");
     /// "bereich.abbrechen" löst das Token aus. Fortschritt geht als Ereignis "fortschritt" hinaus,
     /// höchstens fünfmal je Sekunde, ein Phasenwechsel und das Ende immer.
     /// </summary>
-    private async Task<object?> Lauf(string name, Func<Fortschritt, CancellationToken, object?> arbeit)
+    private async Task<object?> Lauf(string name, Func<Werkzeuge.Melder, CancellationToken, object?> arbeit)
     {
         using var abbruch = new CancellationTokenSource();
         if (!laeufe.TryAdd(name, abbruch)) throw new InvalidOperationException("Dieser Vorgang läuft bereits.");
