@@ -179,6 +179,7 @@ public class SicherungTests
         {
             if (art == "webdav") { fern["server"] = $"http://127.0.0.1:{port}"; fern["pfad"] = ""; }   // leerer Ordner: die Wurzel
             if (art == "lanvedor") { fern["adresse"] = $"http://127.0.0.1:{port}"; fern["token"] = "t1"; }
+            Assert.True((bool)Ok(await d.Rufen("fern.testen", new { fern }))["ok"]!);
             var auftrag = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = "Docs", ["quellen"] = new JsonArray(q), ["ziel"] = "", ["fern"] = fern };
             Assert.True((bool)Ok(await d.Rufen("sicherungen.ausfuehren", new { auftrag }))["fern"]!);
             string name = (string)Ok(await d.Rufen("sicherung.liste", new { auftrag }))[0]!["fernName"]!;
