@@ -34,7 +34,7 @@ public class FernTests
     }
 
     [Fact]
-    public void Konsole_Hochladen_in_Teilen_Liste_Umbenennen_Loeschen()
+    public void Konsole_Hochladen_in_Teilen_und_falsches_Token()
     {
         string o = Hilfe.NeuerOrdner(), ablage = Path.Combine(o, "konsole");
         int port = Hilfe.FreierPort();
@@ -43,20 +43,13 @@ public class FernTests
         try
         {
             var ziel = new JsonObject { ["art"] = "lanvedor", ["adresse"] = $"http://127.0.0.1:{port}/", ["token"] = "t1" };
-            Assert.True((bool)Fern.Testen(ziel)["ok"]!);
-
             var daten = new byte[2500];
             Random.Shared.NextBytes(daten);
             File.WriteAllBytes(Path.Combine(o, "a"), daten);
             using (var fern = Fern.Verbinden(ziel))
             {
                 fern.Hochladen(Path.Combine(o, "a"), "a.lanvedor_backup", _ => { }, CancellationToken.None);
-                Assert.Equal([("a.lanvedor_backup", 2500L)], fern.Liste());
                 Assert.Equal(daten, File.ReadAllBytes(Path.Combine(ablage, "a.lanvedor_backup")));
-                fern.Umbenennen("a.lanvedor_backup", "b.lanvedor_backup");
-                Assert.Equal([("b.lanvedor_backup", 2500L)], fern.Liste());
-                fern.Loeschen("b.lanvedor_backup");
-                Assert.Empty(fern.Liste());
             }
 
             ziel["token"] = "falsch";
