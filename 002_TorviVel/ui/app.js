@@ -602,7 +602,7 @@ const seiten = {
           { name: 'modus', text: 'Vorhandene Dateien', art: 'auswahl', wert: 'ueberschreiben', optionen: [['ueberschreiben', 'Überschreiben'], ['neuer', 'Nur wenn die gesicherte neuer ist'], ['ueberspringen', 'Behalten']] },
         ], 'Wiederherstellen', w => mitBalken(box, 'sicherung.wiederherstellen', { datei, passwort, auswahl: [...auswahl], ziel: w.ziel, modus: w.modus },
           d => knoten('div', {}, knoten('p', { className: 'gut', text: `${d.dateien} Dateien wiederhergestellt (${groesse(d.bytes)}), ${d.uebersprungen} übersprungen.` }), fehlerListe(d)))
-          .then(() => 'Fertig.'));
+          .then(() => 'Siehe unten.'));
         werkzeug.append(box, knoten('h2', { text: 'Prüfen' }));
         const pbox = knoten('div');
         werkzeug.append(knoten('button', { text: 'Sicherung prüfen', onclick: () => mitBalken(pbox, 'sicherung.pruefen', { datei, passwort },
