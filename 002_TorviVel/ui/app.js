@@ -573,7 +573,7 @@ const seiten = {
         const oeffnen = d => { datei = d; passwort = null; auswahl.clear(); werkzeug.hidden = false; return ordnerZeigen(''); };
 
         const sicherungen = l => l.length ? knoten('div', {}, ...l.map(k => knoten('div', {},
-          knoten('button', { text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
+          knoten('button', { type: 'button', text: k.fernName ? 'Vom Server holen und öffnen' : 'Öffnen', onclick: ev => {
             const box = ev.target.parentElement.lastChild;
             if (!k.fernName) return ergebnis(box, oeffnen(k.datei));
             mitBalken(box, 'sicherung.fernHolen', { id: a.id, name: k.fernName }, d => d).then(d => d && ergebnis(box, oeffnen(d)));
@@ -602,7 +602,7 @@ const seiten = {
           { name: 'modus', text: 'Vorhandene Dateien', art: 'auswahl', wert: 'ueberschreiben', optionen: [['ueberschreiben', 'Überschreiben'], ['neuer', 'Nur wenn die gesicherte neuer ist'], ['ueberspringen', 'Behalten']] },
         ], 'Wiederherstellen', w => mitBalken(box, 'sicherung.wiederherstellen', { datei, passwort, auswahl: [...auswahl], ziel: w.ziel, modus: w.modus },
           d => knoten('div', {}, knoten('p', { className: 'gut', text: `${d.dateien} Dateien wiederhergestellt (${groesse(d.bytes)}), ${d.uebersprungen} übersprungen.` }), fehlerListe(d)))
-          .then(() => 'Fertig.'));
+          .then(() => 'Siehe unten.'));
         werkzeug.append(box, knoten('h2', { text: 'Prüfen' }));
         const pbox = knoten('div');
         werkzeug.append(knoten('button', { text: 'Sicherung prüfen', onclick: () => mitBalken(pbox, 'sicherung.pruefen', { datei, passwort },
