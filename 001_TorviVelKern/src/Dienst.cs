@@ -98,11 +98,10 @@ public sealed partial class Dienst
     public Einstellungen Einstellungen { get; }
     public Lizenz Lizenz { get; }
     public event Action<string>? Ereignis;
-    private readonly string daten;
     private readonly IHost host;
     private readonly ConcurrentDictionary<string, CancellationTokenSource> laeufe = new();
 
-    // Die Sicherung, die dieser Dienst ausführt (setzt Dienst.Sicherungen.cs); bis dahin läuft keine.
+    // Die Sicherung, die dieser Dienst gerade ausführt (gesetzt in Dienst.Sicherungen.cs).
     private volatile bool sicherungLaeuft;
     private volatile int sProzent = -1;
     public bool SicherungLaeuft => sicherungLaeuft;
@@ -111,7 +110,6 @@ public sealed partial class Dienst
 
     public Dienst(string daten, IHost host)
     {
-        this.daten = daten;
         this.host = host;
         Directory.CreateDirectory(daten);
         Einstellungen = new Einstellungen(daten);
