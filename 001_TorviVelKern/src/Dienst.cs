@@ -34,7 +34,7 @@ namespace TorviVel.Kern;
 // platten.lesen              Platten und Partitionen (Platten.Lesen), dazu freieBuchstaben und offen
 //                            (unterbrochene Verschiebungen)
 // platten.suchen             {p, sektor, gruendlich} → verlorene Partitionen [{offset, groesse, fs, name, ...}] (lang)
-// vorgaenge.pruefen          ein Vorgang {art, p, ...} → das Skript dazu, sonst der Fehler, warum er abgelehnt ist
+// vorgaenge.pruefen          ein Vorgang {art, p, ...} → das Skript dazu (bei Ext und Linux-Swap nichts), sonst der Fehler, warum er abgelehnt ist
 // vorgaenge.ausfuehren       {liste: [Vorgang, ...]} → {ok, erledigt} (lang; extra = Stand des Vorgangs
 //                            {i, n, text, zustand, warnung, hinweis, fehler}); abbrechen hält nach dem laufenden an
 // vorgaenge.grenzen          {p, offset} → {min, max} für das Ändern der Größe
@@ -97,11 +97,10 @@ public sealed partial class Dienst
     public Einstellungen Einstellungen { get; }
     public Lizenz Lizenz { get; }
     public event Action<string>? Ereignis;
-    private readonly string daten;
     private readonly IHost host;
     private readonly ConcurrentDictionary<string, CancellationTokenSource> laeufe = new();
 
-    // Die Sicherung, die dieser Dienst ausführt (setzt Dienst.Sicherungen.cs); bis dahin läuft keine.
+    // Die Sicherung, die dieser Dienst gerade ausführt (gesetzt in Dienst.Sicherungen.cs).
     private volatile bool sicherungLaeuft;
     private volatile int sProzent = -1;
     public bool SicherungLaeuft => sicherungLaeuft;
@@ -110,7 +109,6 @@ public sealed partial class Dienst
 
     public Dienst(string daten, IHost host)
     {
-        this.daten = daten;
         this.host = host;
         Directory.CreateDirectory(daten);
         Einstellungen = new Einstellungen(daten);
@@ -249,15 +247,12 @@ public sealed partial class Dienst
             : (string?)zustand["text"]);
     }
 
-    /// <summary>Fortschritt eines langen Auftrags (die Form von Werkzeuge.Melder).</summary>
-    private delegate void Fortschritt(string phase, long erledigt, long gesamt, JsonNode? extra);
-
     /// <summary>
     /// Ein langer Auftrag auf einem eigenen Faden. Der Name ist die Nachricht (z. B. "retten.suchen");
     /// "bereich.abbrechen" löst das Token aus. Fortschritt geht als Ereignis "fortschritt" hinaus,
     /// höchstens fünfmal je Sekunde, ein Phasenwechsel und das Ende immer.
     /// </summary>
-    private async Task<object?> Lauf(string name, Func<Fortschritt, CancellationToken, object?> arbeit)
+    private async Task<object?> Lauf(string name, Func<Werkzeuge.Melder, CancellationToken, object?> arbeit)
     {
         using var abbruch = new CancellationTokenSource();
         if (!laeufe.TryAdd(name, abbruch)) throw new InvalidOperationException("Dieser Vorgang läuft bereits.");
