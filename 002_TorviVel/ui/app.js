@@ -69,6 +69,11 @@ function ergebnis(box, versprechen, darstellen) {
   }, f => { fehlerZeigen(box, f); return null; });
 }
 
+/// Bytes lesbar: 1.5 GB, 300.0 MB, 12.0 KB.
+function groesse(b) {
+  return b >= 1 << 30 ? (b / (1 << 30)).toFixed(1) + ' GB' : b >= 1 << 20 ? (b / (1 << 20)).toFixed(1) + ' MB' : b >= 1024 ? (b / 1024).toFixed(1) + ' KB' : b + ' Bytes';
+}
+
 function fehlerZeigen(box, f) {
   box.className = 'ergebnis fehler';
   box.textContent = f && f.message ? f.message : String(f);
@@ -198,7 +203,6 @@ const seiten = {
 
   // ---- Partitionen ----
   partitionen: function (el) {
-    const gr = b => b >= 1073741824 ? (b / 1073741824).toFixed(1) + ' GB' : Math.round(b / 1048576) + ' MB';
     const MB = 1048576;
     const karte = knoten('div'), auswahl = knoten('div'), listeEl = knoten('div'), lauf = knoten('div');
     const liste = [];                 // die Vorgänge in der Warteschlange, je { v: Vorgang, zustand, text }
@@ -215,7 +219,7 @@ const seiten = {
       verfahren: { name: 'verfahren', text: 'Verfahren', art: 'auswahl', wert: 'nullen', optionen: [['nullen', 'Nullen (1 Durchgang)'], ['einsen', 'Einsen'], ['zufall', 'Zufall'], ['dod', 'DoD 5220.22-M (3 Durchgänge)'], ['gutmann', 'Gutmann (35 Durchgänge)']] },
       stil: (leer) => ({ name: 'stil', text: 'Partitionsstil', art: 'auswahl', wert: 'GPT', optionen: [['GPT', 'GPT'], ['MBR', 'MBR']].concat(leer ? [['', 'nicht initialisieren']] : []) }),
       an: (text, wert) => ({ name: 'an', text, art: 'schalter', wert }),
-      ziel: (selbst) => ({ name: 'ziel', text: 'Zielplatte', art: 'auswahl', zahl: true, wert: '', optionen: daten.platten.filter(p => selbst || p.nr !== gewaehlt.platte.nr).map(p => [String(p.nr), 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ', ' + gr(p.groesse)]) }),
+      ziel: (selbst) => ({ name: 'ziel', text: 'Zielplatte', art: 'auswahl', zahl: true, wert: '', optionen: daten.platten.filter(p => selbst || p.nr !== gewaehlt.platte.nr).map(p => [String(p.nr), 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ', ' + groesse(p.groesse)]) }),
     };
     // Je Vorgang: wofür (platte, teil, frei, dyn), ob er passt, seine Felder und was die Auswahl festlegt.
     const arten = [
@@ -231,7 +235,7 @@ const seiten = {
       { art: 'aktiv', text: 'Aktiv', fuer: 'teil', wann: (t, p) => p.stil === 'MBR', felder: t => [F.an('Aktiv', !t.aktiv)], fest: t => ({ offset: t.offset }) },
       { art: 'versteckt', text: 'Versteckt', fuer: 'teil', felder: t => [F.an('Versteckt', !t.versteckt)], fest: t => ({ offset: t.offset }) },
       { art: 'zusammenfuehren', text: 'Zusammenführen', fuer: 'teil', wann: t => !!t.buchstabe,
-        felder: (t, p) => [{ name: 'offsetB', text: 'Zweite Partition (wird gelöscht)', art: 'auswahl', zahl: true, wert: '', optionen: p.partitionen.filter(x => x.buchstabe && x !== t).map(x => [String(x.offset), x.buchstabe + ': ' + (x.name || '') + ' ' + gr(x.groesse)]) },
+        felder: (t, p) => [{ name: 'offsetB', text: 'Zweite Partition (wird gelöscht)', art: 'auswahl', zahl: true, wert: '', optionen: p.partitionen.filter(x => x.buchstabe && x !== t).map(x => [String(x.offset), x.buchstabe + ': ' + (x.name || '') + ' ' + groesse(x.groesse)]) },
           { name: 'ordner', text: 'Ordner für ihre Dateien', art: 'text', wert: 'Zusammengefuehrt' }],
         fest: (t, p, w) => ({ offset: t.offset, buchstabeA: t.buchstabe, buchstabeB: (p.partitionen.find(x => x.offset === w.offsetB) || {}).buchstabe }) },
       { art: 'primaerLogisch', text: 'In primär / logisch umwandeln', fuer: 'teil', wann: (t, p) => p.stil === 'MBR', fest: t => ({ offset: t.offset, logisch: !t.logisch }) },
@@ -269,7 +273,7 @@ const seiten = {
     function beschreiben(v) {
       const p = gewaehlt.platte, t = gewaehlt.teil, f = gewaehlt.frei;
       return (arten.find(a => a.art === v.art) || { text: v.art }).text + ' – Platte ' + p.nr
-        + (t ? ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + gr(t.groesse) : f ? ', freier Bereich ' + gr(f.groesse) : '');
+        + (t ? ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + groesse(t.groesse) : f ? ', freier Bereich ' + groesse(f.groesse) : '');
     }
 
     // Prüft den Vorgang mit dem Skript, wie Windows es bekäme, und stellt ihn dann in die Liste.
@@ -314,12 +318,12 @@ const seiten = {
       if (!gewaehlt) return;
       const p = gewaehlt.platte, t = gewaehlt.teil, f = gewaehlt.frei;
       const fuer = f ? 'frei' : t ? (t.dynamisch ? 'dyn' : 'teil') : 'platte', ding = f || t || p;
-      auswahl.append(knoten('h2', { text: t ? 'Partition ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.name || '') + ' (' + (t.dateisystem || t.art || '') + ', ' + gr(t.groesse) + ')'
-        : f ? 'Freier Bereich, ' + gr(f.groesse) + ' ab ' + gr(f.offset) : 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') }));
+      auswahl.append(knoten('h2', { text: t ? 'Partition ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.name || '') + ' (' + (t.dateisystem || t.art || '') + ', ' + groesse(t.groesse) + ')'
+        : f ? 'Freier Bereich, ' + groesse(f.groesse) + ' ab ' + groesse(f.offset) : 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') }));
       for (const a of arten.filter(a => a.fuer === fuer && (!a.wann || a.wann(ding, p)))) {
         const box = knoten('details', {}, knoten('summary', { text: a.text }));
         auswahl.append(box);
-        if (a.grenzen) rufen('vorgaenge.grenzen', { p: p.nr, offset: t.offset }).then(g => box.append(knoten('p', { className: 'leise', text: 'Möglich: ' + gr(g.min) + ' bis ' + gr(g.max) })),
+        if (a.grenzen) rufen('vorgaenge.grenzen', { p: p.nr, offset: t.offset }).then(g => box.append(knoten('p', { className: 'leise', text: 'Möglich: ' + groesse(g.min) + ' bis ' + groesse(g.max) })),
           e => box.append(knoten('p', { className: 'leise', text: 'Grenzen: ' + e.message })));
         const felder = a.felder ? a.felder(ding, p) : [];
         formular(box, felder, 'In die Liste', w => {
@@ -354,9 +358,9 @@ const seiten = {
 
     function fundeZeigen(el2, l) {
       el2.replaceChildren(...l.map(x => {
-        const k = knoten('div', { className: 'karte' }, knoten('p', { text: x.fs + ' ' + (x.name || '') + ', ' + gr(x.groesse) + ' ab ' + gr(x.offset) + (x.ausKopie ? ' (aus der Sicherungskopie des Startsektors)' : '') }));
+        const k = knoten('div', { className: 'karte' }, knoten('p', { text: x.fs + ' ' + (x.name || '') + ', ' + groesse(x.groesse) + ' ab ' + groesse(x.offset) + (x.ausKopie ? ' (aus der Sicherungskopie des Startsektors)' : '') }));
         formular(k, [F.buchstabe('buchstabe')], 'Wiederherstellen in die Liste',
-          w => einreihen(Object.assign({ art: 'wiederherstellen', p: gewaehlt.platte.nr, offset: x.offset, groesse: x.groesse }, w), 'Wiederherstellen – Platte ' + gewaehlt.platte.nr + ', ' + x.fs + ' ab ' + gr(x.offset)));
+          w => einreihen(Object.assign({ art: 'wiederherstellen', p: gewaehlt.platte.nr, offset: x.offset, groesse: x.groesse }, w), 'Wiederherstellen – Platte ' + gewaehlt.platte.nr + ', ' + x.fs + ' ab ' + groesse(x.offset)));
         return k;
       }));
     }
@@ -367,12 +371,12 @@ const seiten = {
         const stuecke = (p.partitionen || []).filter(t => !t.erweitert).map(t => ({ t, offset: t.offset })).concat((p.frei || []).map(f => ({ f, offset: f.offset }))).sort((a, b) => a.offset - b.offset);
         return knoten('div', { className: 'karte' },
           knoten('button', { className: gewaehlt && gewaehlt.platte === p && !gewaehlt.teil && !gewaehlt.frei ? 'haupt' : '', onclick: () => waehlen({ platte: p }),
-            text: 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ' – ' + gr(p.groesse) + ', ' + p.stil + (p.bus ? ', ' + p.bus : '') + (p.system ? ', Windows' : '') + (p.dynamisch ? ', dynamisch' : '') }),
+            text: 'Platte ' + p.nr + ': ' + (p.name || p.modell || '') + ' – ' + groesse(p.groesse) + ', ' + p.stil + (p.bus ? ', ' + p.bus : '') + (p.system ? ', Windows' : '') + (p.dynamisch ? ', dynamisch' : '') }),
           knoten('div', { className: 'teile' }, ...stuecke.map(s => knoten('button', {
             className: gewaehlt && (gewaehlt.teil === s.t && s.t || gewaehlt.frei === s.f && s.f) ? 'haupt' : s.f ? 'leise' : '',
             style: 'flex-grow:' + Math.max(1, Math.round(100 * (s.t || s.f).groesse / p.groesse)),
             onclick: () => waehlen({ platte: p, teil: s.t, frei: s.f }),
-            text: s.f ? 'frei ' + gr(s.f.groesse) : (s.t.buchstabe ? s.t.buchstabe + ': ' : '') + (s.t.name || '') + ' ' + (s.t.dateisystem || s.t.art || '') + ' ' + gr(s.t.groesse) + (s.t.logisch ? ' (logisch)' : '') }))));
+            text: s.f ? 'frei ' + groesse(s.f.groesse) : (s.t.buchstabe ? s.t.buchstabe + ': ' : '') + (s.t.name || '') + ' ' + (s.t.dateisystem || s.t.art || '') + ' ' + groesse(s.t.groesse) + (s.t.logisch ? ' (logisch)' : '') }))));
       }), ...(daten.offen.length ? [knoten('p', { className: 'fehler', text: daten.offen.length + ' unterbrochenes Verschieben: die Platte wählen und fortsetzen.' })] : []),
         ...(daten.fehler || []).map(x => knoten('p', { className: 'fehler', text: x })));
     }
@@ -405,7 +409,7 @@ const seiten = {
     if (!platten.length) el.append(knoten('p', { className: 'leise', text: 'Keine Platten gefunden.' }));
     for (const p of platten)
       el.append(knoten('div', { className: 'karte' },
-        knoten('h2', { text: 'Platte ' + p.nr + ': ' + p.name + ' (' + (p.groesse / 1e9).toFixed(1) + ' GB)' + (p.gesundheit ? ' – ' + p.gesundheit : '') }),
+        knoten('h2', { text: 'Platte ' + p.nr + ': ' + p.name + ' (' + groesse(p.groesse) + ')' + (p.gesundheit ? ' – ' + p.gesundheit : '') }),
         p.werte.fehler ? knoten('p', { className: 'fehler', text: p.werte.fehler }) : null,
         ...Object.entries(p.werte).filter(([k]) => k !== 'fehler').map(([k, w]) => knoten('div', { text: k + ': ' + w }))));
   },
@@ -413,7 +417,6 @@ const seiten = {
   // ---- Sicherungen ----
   ...(() => {
     const liste = s => s.split(';').map(x => x.trim()).filter(x => x);
-    const groesse = b => b >= 1 << 30 ? (b / (1 << 30)).toFixed(1) + ' GB' : b >= 1 << 20 ? (b / (1 << 20)).toFixed(1) + ' MB' : b >= 1024 ? (b / 1024).toFixed(1) + ' KB' : b + ' Bytes';
     const fehlerListe = d => d.fehlerAnzahl ? knoten('pre', { className: 'fehler', text: d.fehlerAnzahl + ' Fehler:\n' + d.fehler.join('\n') }) : null;
     const zurueck = el => el.append(knoten('button', { text: '← Backups', onclick: () => zeigen('backups') }));
 
@@ -681,7 +684,7 @@ const seiten = {
       knoten('p', {}, knopf('Löschen', () => confirm(gewaehlt().length + ' Einträge löschen?') && tun(rufen('dateien.loeschen', { pfade: gewaehlt(), endgueltig: endgueltig.checked }),
           d => d.papierkorb ? 'In den Papierkorb gelegt.' : 'Gelöscht.')),
         knoten('label', {}, endgueltig, ' endgültig'),
-        knopf('Größe', () => ergebnis(box, rufen('dateien.info', { pfade: gewaehlt() }), i => (i.groesse / 1048576).toFixed(1) + ' MB in ' + i.dateien + ' Dateien und ' + i.ordner + ' Ordnern')),
+        knopf('Größe', () => ergebnis(box, rufen('dateien.info', { pfade: gewaehlt() }), i => groesse(i.groesse) + ' in ' + i.dateien + ' Dateien und ' + i.ordner + ' Ordnern')),
         knopf('Kontextmenü', () => ergebnis(box, rufen('host.shellMenue', { pfade: gewaehlt() }))),
         knopf('Eigenschaften', () => ergebnis(box, rufen('host.eigenschaften', { pfad: gewaehlt()[0] || stand.pfad })))),
       knoten('p', {}, ziel, knopf('…', () => rufen('host.ordnerWaehlen', { vorschlag: ziel.value }).then(w => { if (w) ziel.value = w; })), modus,
@@ -709,7 +712,7 @@ const seiten = {
     rufen('platten.lesen').then(k => {
       for (const p of k.platten || []) for (const t of p.partitionen || [])
         wahl.append(knoten('option', { value: JSON.stringify([p.nr, t.offset, p.sektorLogisch || 512]),
-          text: 'Platte ' + p.nr + ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.art || '') + ' ' + (t.groesse / 1e9).toFixed(1) + ' GB' }));
+          text: 'Platte ' + p.nr + ', ' + (t.buchstabe ? t.buchstabe + ': ' : '') + (t.art || '') + ' ' + groesse(t.groesse) }));
     }, () => {});
     wahl.onchange = () => { if (wahl.value) [e.platte.value, e.offset.value, e.sektor.value] = JSON.parse(wahl.value); };
     balken(el, 'retten.suchen');
@@ -735,15 +738,14 @@ const seiten = {
 
   // ---- Werkzeuge ----
   werkzeuge: function (el) {
-    const mb = g => (g / 1048576).toFixed(1) + ' MB';
     const tabelle = zeilen => knoten('table', {}, ...zeilen.map(z => knoten('tr', {}, ...z.map(w => knoten('td', { text: w })))));
 
     el.append(knoten('h2', { text: 'Speicherbelegung' }));
     formular(el, [{ name: 'pfad', text: 'Ordner oder Laufwerk', art: 'ordner', wert: 'C:\\' }], 'Belegung lesen', w => rufen('werkzeuge.belegung', w), b => knoten('div', {},
-      knoten('p', { text: b.baum.n + ': ' + mb(b.baum.g) + ' in ' + b.baum.d + ' Dateien, ' + b.baum.o + ' Ordnern' + (b.fehler ? ', ' + b.fehler + ' nicht lesbar' : '') }),
-      tabelle((b.baum.k || []).map(k => [k.n + (k.rest ? ' (' + k.rest + ' weitere)' : ''), mb(k.g)])),
-      knoten('h2', { text: 'Größte Dateien' }), tabelle(b.groesste.slice(0, 20).map(x => [x.p, mb(x.g), x.z])),
-      knoten('h2', { text: 'Dateiarten' }), tabelle(b.arten.map(a => [a.e || '(ohne)', mb(a.g), a.n + ' Dateien']))));
+      knoten('p', { text: b.baum.n + ': ' + groesse(b.baum.g) + ' in ' + b.baum.d + ' Dateien, ' + b.baum.o + ' Ordnern' + (b.fehler ? ', ' + b.fehler + ' nicht lesbar' : '') }),
+      tabelle((b.baum.k || []).map(k => [k.n + (k.rest ? ' (' + k.rest + ' weitere)' : ''), groesse(k.g)])),
+      knoten('h2', { text: 'Größte Dateien' }), tabelle(b.groesste.slice(0, 20).map(x => [x.p, groesse(x.g), x.z])),
+      knoten('h2', { text: 'Dateiarten' }), tabelle(b.arten.map(a => [a.e || '(ohne)', groesse(a.g), a.n + ' Dateien']))));
     balken(el, 'werkzeuge.belegung');
 
     el.append(knoten('h2', { text: 'Geschwindigkeit' }));
@@ -782,7 +784,7 @@ const seiten = {
       { name: 'felder', text: 'Felder', art: 'zahl', wert: 1000 }], 'Prüfen', w => { karte.replaceChildren(); return rufen('werkzeuge.oberflaeche', { ...w, sektor: Number(w.sektor) }); }, o => {
         karteAnlegen(o.felder);
         Uint8Array.from(atob(o.stufen), c => c.charCodeAt(0)).forEach((stufe, i) => feld(i, stufe));
-        return o.defekt + ' defekte Sektoren, ' + o.langsam + ' langsame Stellen, ' + o.sekunden + ' s (' + o.felder + ' Felder zu ' + mb(o.block) + ')';
+        return o.defekt + ' defekte Sektoren, ' + o.langsam + ' langsame Stellen, ' + o.sekunden + ' s (' + o.felder + ' Felder zu ' + groesse(o.block) + ')';
       });
     balken(el, 'werkzeuge.oberflaeche');
     el.append(karte);
@@ -790,13 +792,12 @@ const seiten = {
 
   // ---- Notfall-Medium ----
   notfall: function (el) {
-    const mb = b => Math.round(b / 1048576) + ' MB';
     const pruefung = knoten('div', { className: 'karte' });
     el.append(knoten('p', { className: 'leise', text: 'Das Notfall-Medium ist die Windows-Wiederherstellungsumgebung dieses PCs mit TorviVel als Oberfläche: '
       + 'der PC startet davon auch dann, wenn Windows nicht mehr startet. Erstellen braucht nach der Testzeit eine Lizenz.' }), pruefung);
-    ergebnis(pruefung, rufen('notfall.pruefen'), i => knoten('p', { className: i.fehler ? 'fehler' : 'gut', text: (i.fehler || 'Windows RE gefunden (' + mb(i.groesse) + ').')
+    ergebnis(pruefung, rufen('notfall.pruefen'), i => knoten('p', { className: i.fehler ? 'fehler' : 'gut', text: (i.fehler || 'Windows RE gefunden (' + groesse(i.groesse) + ').')
       + ' Startdateien für BIOS: ' + (i.bios ? 'ja' : 'nein') + ', für UEFI: ' + (i.uefi ? 'ja' : 'nein') + '.' }));
-    const fertig = d => 'Fertig: ' + (d.datei || 'Laufwerk ' + d.laufwerk + ':') + ', ' + mb(d.groesse) + '.' + (d.warnung ? ' ' + d.warnung : '');
+    const fertig = d => 'Fertig: ' + (d.datei || 'Laufwerk ' + d.laufwerk + ':') + ', ' + groesse(d.groesse) + '.' + (d.warnung ? ' ' + d.warnung : '');
 
     el.append(knoten('h2', { text: 'ISO-Datei' }));
     formular(el, [{ name: 'ziel', text: 'Zieldatei', art: 'datei', speichern: true, filter: 'ISO-Datei|*.iso', wert: 'TorviVel-Notfall.iso' }],
@@ -809,7 +810,7 @@ const seiten = {
       const liste = (k.platten || []).filter(p => ['USB', 'SD', 'MMC'].includes(p.bus));
       if (!liste.length) { sticks.append(knoten('p', { text: 'Kein USB-Stick angesteckt.' })); return; }
       formular(sticks, [{ name: 'platte', text: 'Stick', art: 'auswahl', wert: String(liste[0].nr),
-        optionen: liste.map(s => [String(s.nr), 'Platte ' + s.nr + ': ' + (s.name || s.modell) + ', ' + (s.groesse / 1e9).toFixed(1) + ' GB']) }],
+        optionen: liste.map(s => [String(s.nr), 'Platte ' + s.nr + ': ' + (s.name || s.modell) + ', ' + groesse(s.groesse)]) }],
         'Auf den Stick schreiben', w => rufen('notfall.usb', { platte: Number(w.platte) }), fertig);
       balken(sticks, 'notfall.usb');
     }, f => fehlerZeigen(sticks, f));
@@ -821,7 +822,7 @@ const seiten = {
       + '(mindestens 3 GB frei, ohne BitLocker) und nimmt „TorviVel Rettung“ in die Startauswahl auf.' }), eintrag);
     eintragZeigen();
     formular(el, [{ name: 'laufwerk', text: 'Laufwerk', art: 'text', wert: 'C' }], 'Einrichten',
-      w => rufen('notfall.startEintragErstellen', w).then(d => { eintragZeigen(); return d; }), d => 'Eingerichtet auf Laufwerk ' + d.laufwerk + ':, ' + mb(d.groesse) + '.');
+      w => rufen('notfall.startEintragErstellen', w).then(d => { eintragZeigen(); return d; }), d => 'Eingerichtet auf Laufwerk ' + d.laufwerk + ':, ' + groesse(d.groesse) + '.');
     balken(el, 'notfall.startEintragErstellen');
     const box = knoten('div');
     el.append(knoten('p', {}, knoten('button', { text: 'Eintrag entfernen', onclick: () => ergebnis(box,
