@@ -19,8 +19,6 @@ public class EngineTests
         return (n, pfad);
     }
 
-    static JsonNode Sfdisk(string pfad) => JsonNode.Parse(Hilfe.Aufruf("sfdisk", $"--json \"{pfad}\"").Ausgabe)!["partitiontable"]!;
-
     [Fact]
     public void MbrNachGptUndZurueck()
     {
@@ -34,13 +32,13 @@ public class EngineTests
         }
         var v = Hilfe.Aufruf("sfdisk", $"--verify \"{pfad}\"");
         Assert.True(v.Code == 0 && v.Ausgabe.Contains("No errors detected"), v.Ausgabe);
-        var t = Sfdisk(pfad);
+        var t = Hilfe.Sfdisk(pfad);
         Assert.Equal(("gpt", 2048, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"),
             ((string)t["label"]!, (int)t["partitions"]![0]!["start"]!, (string)t["partitions"]![0]!["type"]!));
 
         // Zurück nach MBR: der Typ kommt aus dem FAT32-Startsektor.
         using (var g = new Engine.PlattenGeraet(n, 512)) Engine.GptNachMbr(g);
-        t = Sfdisk(pfad);
+        t = Hilfe.Sfdisk(pfad);
         Assert.Equal(("dos", "c"), ((string)t["label"]!, (string)t["partitions"]![0]!["type"]!));
     }
 

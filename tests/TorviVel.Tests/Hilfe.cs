@@ -49,6 +49,9 @@ static class Hilfe
         finally { File.Delete(Werkzeuge.Geraet(nr)); }
     }
 
+    /// Die Partitionstabelle eines Abbilds, wie sfdisk sie liest.
+    public static JsonNode Sfdisk(string pfad) => JsonNode.Parse(Aufruf("sfdisk", $"--json \"{pfad}\"").Ausgabe)!["partitiontable"]!;
+
     /// Ein neuer leerer Ordner unter /tmp.
     public static string NeuerOrdner()
     {

@@ -59,7 +59,6 @@ public class PlattenTests : IDisposable
         return r.Ausgabe.Trim();
     }
 
-    static JsonNode Sfdisk(string pfad) => JsonNode.Parse(Sh($"sfdisk --json '{pfad}'"))!["partitiontable"]!;
     static string Datei(string pfad, long offset) => Sh($"mtype -i '{pfad}@@{offset}' ::A.TXT");
     static string Blkid(string pfad, long offset, string was = "UUID") => Sh($"blkid -p -O {offset} -o value -s {was} '{pfad}'");
 
@@ -85,7 +84,7 @@ public class PlattenTests : IDisposable
     {
         var (n, pfad) = FatPlatte();
         await Ausfuehren(new { art = "verschieben", p = n, offset = 2 * MiB, neuOffset = 24 * MiB });
-        Assert.Equal(49152, (int)Sfdisk(pfad)["partitions"]![0]!["start"]!);
+        Assert.Equal(49152, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
         Assert.Equal("TorviVel", Datei(pfad, 24 * MiB));
 
         // Zurück, nach dem ersten Block unterbrochen: die Karte nennt das Protokoll, fortsetzen bringt es zu Ende.
@@ -100,7 +99,7 @@ public class PlattenTests : IDisposable
         Assert.Contains(karte["offen"]!.AsArray(), o => (string?)o!["kennung"] == kennung && (long)o["neu"]! == 4096);
         Assert.Contains("Z", karte["freieBuchstaben"]!.AsArray().Select(b => (string?)b));
         await Ok("vorgaenge.fortsetzen", new { p = n });
-        Assert.Equal(4096, (int)Sfdisk(pfad)["partitions"]![0]!["start"]!);
+        Assert.Equal(4096, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
         Assert.Equal("TorviVel", Datei(pfad, 2 * MiB));
         Fsck(pfad, 2 * MiB, 16 * MiB);
     }
@@ -120,20 +119,20 @@ public class PlattenTests : IDisposable
             var a = await abgelaufen.Rufen("vorgaenge.ausfuehren", new { liste = new[] { new { art, p = q, offset = 2 * MiB, ziel = z, zielOffset = MiB } } });
             Assert.Contains("Testzeit ist abgelaufen", (string)a["fehler"]!);
         }
-        Assert.Empty(Sfdisk(pz)["partitions"]?.AsArray() ?? []);
+        Assert.Empty(Hilfe.Sfdisk(pz)["partitions"]?.AsArray() ?? []);
 
         await Ausfuehren(new { art = "kopieren", p = q, offset = 2 * MiB, ziel = z, zielOffset = MiB },
                          new { art = "platteKopieren", p = q, ziel = k, anpassen = true });
-        var teil = Sfdisk(pz)["partitions"]![0]!;
+        var teil = Hilfe.Sfdisk(pz)["partitions"]![0]!;
         Assert.Equal((2048, 32768), ((int)teil["start"]!, (int)teil["size"]!));
         Assert.Equal("TorviVel", Datei(pz, MiB));
         Assert.NotEqual(Blkid(pq, 2 * MiB), Blkid(pz, MiB));   // neue Seriennummer
         Fsck(pz, MiB, 16 * MiB);
 
         // Der Klon: gleiche Partition, neue Datenträgerkennung; "an das Ziel anpassen" lässt Windows sie danach vergrößern.
-        var klon = Sfdisk(pk);
+        var klon = Hilfe.Sfdisk(pk);
         Assert.Equal(4096, (int)klon["partitions"]![0]!["start"]!);
-        Assert.NotEqual((string)Sfdisk(pq)["id"]!, (string)klon["id"]!);
+        Assert.NotEqual((string)Hilfe.Sfdisk(pq)["id"]!, (string)klon["id"]!);
         Assert.Equal("TorviVel", Datei(pk, 2 * MiB));
         Assert.Contains(skripte, s => s.Contains($"$p = Teil {k} {2 * MiB}; if($p.Size -lt") && s.Contains("Resize-Partition"));
     }
@@ -145,7 +144,7 @@ public class PlattenTests : IDisposable
         Sh($"sfdisk -q --delete '{pfad}' 1");
         var fund = (await Ok("platten.suchen", new { p = n }))!.AsArray().Single(f => (long)f!["offset"]! == 2 * MiB)!;
         await Ausfuehren(new { art = "wiederherstellen", p = n, offset = 2 * MiB, groesse = (long)fund["groesse"]! });
-        var teil = Sfdisk(pfad)["partitions"]![0]!;
+        var teil = Hilfe.Sfdisk(pfad)["partitions"]![0]!;
         Assert.Equal((4096, 32768, "e"), ((int)teil["start"]!, (int)teil["size"]!, (string)teil["type"]!));
         Assert.Equal("TorviVel", Datei(pfad, 2 * MiB));
     }
@@ -158,7 +157,7 @@ public class PlattenTests : IDisposable
         d.Ereignis += e => { lock (ereignisse) ereignisse.Add(e); };
         await Ausfuehren(new { art = "primaerLogisch", p = n, offset = 2 * MiB, logisch = true },
                          new { art = "seriennummer", p = n, offset = 2 * MiB, neu = "1234-abcd" });
-        var teile = Sfdisk(pfad)["partitions"]!.AsArray();
+        var teile = Hilfe.Sfdisk(pfad)["partitions"]!.AsArray();
         Assert.Equal(new[] { ("f", 2048), ("e", 4096) }, teile.Select(t => ((string)t!["type"]!, (int)t["start"]!)));
         Assert.Equal("1234-ABCD", Blkid(pfad, 2 * MiB));
         Assert.Contains(ereignisse, e => e.Contains("\"auftrag\":\"vorgaenge.ausfuehren\"") && e.Contains("\"i\":1,\"n\":2,\"text\":\"seriennummer\",\"zustand\":\"ok\""));
@@ -173,10 +172,10 @@ public class PlattenTests : IDisposable
 
         // Mit Daten nach GPT, dann zurück: das logische Laufwerk bleibt mit Datei und Seriennummer an seinem Platz.
         await Ausfuehren(new { art = "umwandeln", p = n, stil = "GPT", daten = true });
-        var gpt = Sfdisk(pfad);
+        var gpt = Hilfe.Sfdisk(pfad);
         Assert.Equal(("gpt", 4096), ((string)gpt["label"]!, (int)Assert.Single(gpt["partitions"]!.AsArray())!["start"]!));
         await Ausfuehren(new { art = "umwandeln", p = n, stil = "MBR", daten = true });
-        Assert.Equal("dos", (string)Sfdisk(pfad)["label"]!);
+        Assert.Equal("dos", (string)Hilfe.Sfdisk(pfad)["label"]!);
         Assert.Equal(("TorviVel", "1234-ABCD"), (Datei(pfad, 2 * MiB), Blkid(pfad, 2 * MiB)));
         Fsck(pfad, 2 * MiB, 16 * MiB);
     }
@@ -209,7 +208,7 @@ public class PlattenTests : IDisposable
     {
         var (n, pfad) = Platte(36L << 30, "label: dos\\nstart=2048, size=71303168, type=7\\n");
         await Ausfuehren(new { art = "formatieren", p = n, offset = MiB, groesse = 34L << 30, fs = "FAT32", name = "GROSS" });
-        Assert.Equal("c", (string)Sfdisk(pfad)["partitions"]![0]!["type"]!);
+        Assert.Equal("c", (string)Hilfe.Sfdisk(pfad)["partitions"]![0]!["type"]!);
         Assert.Equal("GROSS", Blkid(pfad, MiB, "LABEL"));
         Fsck(pfad, MiB, 34L << 30);
     }
@@ -223,7 +222,7 @@ public class PlattenTests : IDisposable
         var auftrag = new { art = "formatieren", p = n, offset = MiB, groesse = 32 * MiB, fs, name = "LINUX" };
         await Ok("vorgaenge.pruefen", auftrag);
         await Ausfuehren(auftrag);
-        Assert.Equal(typ, (string)Sfdisk(pfad)["partitions"]![0]!["type"]!);
+        Assert.Equal(typ, (string)Hilfe.Sfdisk(pfad)["partitions"]![0]!["type"]!);
         Assert.Equal((blkid, "LINUX"), (Blkid(pfad, MiB, "TYPE"), Blkid(pfad, MiB, "LABEL")));
         if (fs == "Ext4") Fsck(pfad, MiB, 32 * MiB, "e2fsck -fn");
     }
