@@ -3,7 +3,8 @@
 // (postMessage per POST /nachricht, Antworten als Antwort darauf, Ereignisse per Server-Sent Events auf
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
 // spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
-// Aufruf: dotnet run --project stubs/Fenster [-- <port>]   (Datenordner: TORVIVEL_DATEN)
+// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole]]   (Datenordner: TORVIVEL_DATEN;
+// --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole)
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -11,6 +12,7 @@ using System.Text.Json.Nodes;
 using TorviVel.Kern;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
+bool konsole = args.Contains("--konsole");
 string daten = Environment.GetEnvironmentVariable("TORVIVEL_DATEN") is { Length: > 0 } d ? d : Path.Combine(Path.GetTempPath(), "torvivel-fenster");
 string ui = Oberflaeche();
 var host = new ErsatzHost();
@@ -91,7 +93,7 @@ async Task<string> Nachricht(string roh)
     long id = (long?)n["id"] ?? 0;
     Console.WriteLine("Fenster: " + m[8..] + " " + n["p"]?.ToJsonString());
     object werte = m == "fenster.bereit"
-        ? new { max = false, admin = false, aufruf = (object?)null, konsole = false }
+        ? new { max = false, admin = false, aufruf = (object?)null, konsole }
         : new { max = false };
     return JsonSerializer.Serialize(new { id, ok = true, d = werte });
 }
