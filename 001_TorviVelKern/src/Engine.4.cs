@@ -127,6 +127,9 @@ public static partial class Engine
     /// <summary>Cluster-Größe wie Windows sie nimmt.</summary>
     public static int Fat32Cluster(long bytes) => bytes switch
     {
+        <= 67_108_864L => 512,
+        <= 134_217_728L => 1024,
+        <= 268_435_456L => 2048,
         <= 8_589_934_592L => 4096,
         <= 17_179_869_184L => 8192,
         <= 34_359_738_368L => 16384,

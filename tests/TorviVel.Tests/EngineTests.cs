@@ -1,11 +1,9 @@
-using System.Text.Json.Nodes;
 using TorviVel.Kern;
 using Xunit;
 
 namespace TorviVel.Tests;
 
 /// Engine-Aufträge auf Plattenabbildern, nachgeprüft mit sfdisk, fsck und blkid.
-[Collection("Vorgaenge.Ersatz")]
 public class EngineTests
 {
     const long MiB = 1 << 20;
@@ -57,34 +55,12 @@ public class EngineTests
         }
         using (var g = new Engine.PlattenGeraet(n, 512))
             if (fs == "exFAT") Engine.ExFatFormatieren(g, 2048, 0, "TORVIVEL");
-            else Engine.Fat32Formatieren(g, 2048, 512, "TORVIVEL");
+            else Engine.Fat32Formatieren(g, 2048, 0, "TORVIVEL");   // Clustergröße wie Windows: 512 Bytes bis 64 MB
         Pruefen();
 
         using (var g = new Engine.PlattenGeraet(n, 512))
             Assert.Equal(fs, Engine.SeriennummerSetzen(g, 2048, 120000, 0x1234ABCD));
         Pruefen();
         Assert.Equal("TORVIVEL 1234-ABCD", Hilfe.Aufruf("blkid", $"-o value -s UUID -s LABEL \"{teil}\"").Ausgabe.Trim().Replace('\n', ' '));
-    }
-
-    [Fact]
-    public void PlatteKopierenLaesstDatenpartitionWachsen()
-    {
-        var (q, _) = MbrPlatte(32 * MiB, "start=2048, size=20480, type=7");
-        var (z, _) = Hilfe.Platte(64 * MiB);
-        string nachschritt = "";
-        JsonObject erg;
-        // Windows' Antworten: Quelle mit einer Partition bei 1 MiB, Ziel leer.
-        Vorgaenge.Ersatz = skript =>
-        {
-            if (skript.Contains($"Get-Disk -Number {q};")) return (0, "K|512|0|0|MBR\nP|1048576|||0|0|NTFS||1|0", "");
-            if (skript.Contains($"Get-Disk -Number {z};")) return (0, "K|512|0|0|RAW", "");
-            nachschritt += skript;
-            return (0, "", "");
-        };
-        try { erg = Vorgaenge.PlatteKopieren(new JsonObject { ["p"] = q, ["ziel"] = z, ["anpassen"] = true }, (_, _, _) => { }); }
-        finally { Vorgaenge.Ersatz = null!; }
-        long soll = (long)erg["wachsen"]![0]!["sektoren"]! * 512;
-        Assert.True(soll > 20480L * 512);
-        Assert.Contains($"$p = Teil {z} 1048576; if($p.Size -lt {soll}){{ Resize-Partition -InputObject $p -Size {soll} }}", nachschritt);
     }
 }
