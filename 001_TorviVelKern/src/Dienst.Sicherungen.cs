@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace TorviVel.Kern;
@@ -55,14 +57,19 @@ public sealed partial class Dienst
             Sicherungen.ErgebnisMerken(Einstellungen, id, ergebnis);
         }
         try { LizenzNoetig(); }
-        catch { Merken(DateTime.Now, new JsonObject { ["ok"] = false, ["fehler"] = "Die Testzeit ist abgelaufen." }); throw; }
+        catch (Exception ex) { Merken(DateTime.Now, new JsonObject { ["ok"] = false, ["fehler"] = ex.Message }); throw; }
         return await Lauf(m, (melden, abbruch) =>
         {
             DateTime k = DateTime.Now;
             sicherungLaeuft = true;
             try
             {
-                var ergebnis = Sicherungen.Ausfuehren(Auftrag(p), (phase, datei, erledigt, gesamt) =>
+                var auftrag = Auftrag(p);
+                // Ein ungespeicherter Abgleich merkt seinen Stand unter einer id aus seinen beiden Ordnern,
+                // nie unter der eines anderen Ordnerpaars.
+                if (p["auftrag"] != null && (string?)auftrag["art"] == "sync")
+                    auftrag["id"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(auftrag["quellen"]?.ToJsonString() + "|" + auftrag["ziel"]?.ToJsonString())));
+                var ergebnis = Sicherungen.Ausfuehren(auftrag, (phase, datei, erledigt, gesamt) =>
                 {
                     sProzent = gesamt > 0 ? (int)(erledigt * 100 / gesamt) : -1;
                     melden(phase, erledigt, gesamt, datei);

@@ -15,6 +15,9 @@ namespace TorviVel.Kern;
 // programm.info              Name, Version, Shop-Adresse und "Was ist neu"
 // einstellungen.alle         alle Einstellungen (ohne die Sicherungsaufträge)
 // einstellungen.setzen       {name, wert}: eine Einstellung (sprache, fensterBeimStart, imHintergrund, ...)
+// einstellungen.server       {adresse, token}: diesen PC mit der TorviVel Konsole verbinden, gemerkt als "konsole"
+//                            (das Token geschützt wie die Passwörter der Sicherungen; Konsole.Zugang liest es)
+// einstellungen.serverTrennen die Verbindung zur Konsole entfernen
 // -- Dienste des Fensters (IHost) --
 // host.oeffnen               {ziel}: Datei, Ordner oder Adresse öffnen
 // host.dateiWaehlen          {speichern, filter, vorschlag} → Pfad, null bei Abbruch
@@ -181,6 +184,11 @@ public sealed partial class Dienst
             case "einstellungen.setzen":
                 Einstellungen.Setzen((string?)p["name"] ?? throw new ArgumentException("Der Name der Einstellung fehlt."), p["wert"]);
                 return null;
+            case "einstellungen.server":
+                Einstellungen.Setzen("konsole", new JsonObject { ["adresse"] = ((string?)p["adresse"] ?? "").Trim(),
+                    ["tokenGeschuetzt"] = Sicherungen.Verschluesseln((string?)p["token"] ?? "") });
+                return null;
+            case "einstellungen.serverTrennen": Einstellungen.Setzen("konsole", null!); return null;
             case "host.oeffnen": host.Oeffnen((string?)p["ziel"] ?? ""); return null;
             case "host.dateiWaehlen": return host.DateiWaehlen((bool?)p["speichern"] == true, (string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? "");
             case "host.ordnerWaehlen": return host.OrdnerWaehlen((string?)p["vorschlag"] ?? "");

@@ -466,7 +466,7 @@ const seiten = {
         { name: 'pfad', text: 'Ordner auf dem Server', art: 'text', wert: f.pfad || '' },
         { name: 'benutzer', text: 'Benutzer', art: 'text', wert: f.benutzer || '' },
         { name: 'fernPasswort', text: f.hatPasswort ? 'Server-Passwort (leer: bleibt)' : 'Server-Passwort', art: 'passwort' },
-        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei'], ['lanvedor', 'TorviVel-Schlüssel']] },
+        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei']] },
         { name: 'schluesselDatei', text: 'Schlüsseldatei', art: 'datei', wert: f.schluesselDatei || '' },
         { name: 'schluesselKennwort', text: 'Kennwort des Schlüssels', art: 'passwort' },
         { name: 'adresse', text: 'Konsole: Adresse (nur ohne Speichern; sonst die Verbindung dieses PCs)', art: 'text' },
@@ -484,6 +484,8 @@ const seiten = {
           if (w.fernPasswort) n.fern.passwort = w.fernPasswort;
           if (w.schluesselKennwort) n.fern.schluesselKennwort = w.schluesselKennwort;
         }
+        // Leere Felder gehen nicht mit, so meldet der Kern selbst, was fehlt; mit Server bleibt das Ziel leer.
+        for (const k in n) if (n[k] === '' && !(k === 'ziel' && n.fern)) delete n[k];
         return n;
       };
       const box = knoten('div');
@@ -870,6 +872,14 @@ const seiten = {
       document.documentElement.style.setProperty('--akzent', w.akzent);
       return 'Gespeichert.';
     });
+    el.append(knoten('h2', { text: 'Server' }), knoten('p', { className: 'leise', text: e.konsole && e.konsole.adresse
+      ? 'Verbunden mit der TorviVel Konsole ' + e.konsole.adresse + '.' : 'Dieser PC ist mit keiner TorviVel Konsole verbunden.' }));
+    formular(el, [
+      { name: 'adresse', text: 'Adresse der Konsole', art: 'text', wert: e.konsole && e.konsole.adresse || '' },
+      { name: 'token', text: 'Geräte-Token', art: 'passwort' },
+    ], 'Server verbinden', w => rufen('einstellungen.server', w).then(() => 'Verbunden.'));
+    const box = knoten('div');
+    el.append(knoten('button', { text: 'Verbindung trennen', onclick: () => ergebnis(box, rufen('einstellungen.serverTrennen'), () => 'Getrennt.') }), box);
   },
 
   update: function (el) {

@@ -157,6 +157,18 @@ public class SicherungTests
         Assert.Equal("x von a", File.ReadAllText(Assert.Single(Directory.GetFiles(a, "x (Konflikt *).txt"))));
     }
 
+    [Fact]
+    public async Task Beidseitig_ohne_Speichern_hat_jedes_Ordnerpaar_seinen_Stand()
+    {
+        var (d, _, o) = Hilfe.NeuerDienst();
+        string a = o + "/a";
+        Schreiben(a + "/x.txt", "x");
+        Schreiben(a + "/y.txt", "y");
+        foreach (string ziel in new[] { o + "/b", o + "/c" })
+            Ok(await d.Rufen("sicherungen.ausfuehren", new { auftrag = new { art = "sync", quellen = new[] { a }, ziel, richtung = "beidseitig" } }));
+        Assert.Equal(2, Directory.GetFiles(a).Length);
+    }
+
     [Theory]
     [InlineData("sftp")]
     [InlineData("webdav")]
@@ -203,7 +215,7 @@ public class SicherungTests
         File.WriteAllText(o + "/lizenz.json", lizenz.ToJsonString());
 
         Assert.Contains("Testzeit ist abgelaufen", (string)(await d.Rufen("sicherungen.ausfuehren", new { id }))["fehler"]!);
-        Assert.Equal("Die Testzeit ist abgelaufen.", (string)Ok(await d.Rufen("sicherungen.liste"))[0]!["zuletzt"]!["fehler"]!);
+        Assert.Contains("Dafür braucht es eine Lizenz.", (string)Ok(await d.Rufen("sicherungen.liste"))[0]!["zuletzt"]!["fehler"]!);
         Assert.Equal(3, Sicherungen.OhneFenster(o, id));
         File.Delete(q + "/a.txt");
         Assert.Equal(2, (int)Ok(await d.Rufen("sicherung.wiederherstellen", new { datei, ziel = "" }))["dateien"]!);
