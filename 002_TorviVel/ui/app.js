@@ -11,12 +11,15 @@ const hoerer = {};                 // Ereignis → Funktionen
 let seitenHoerer = [];             // [Ereignis, Funktion] der offenen Seite, beim Seitenwechsel entfernt
 let programm = {};                 // programm.info
 let zustand = { admin: false, konsole: false, aufruf: null };   // aufruf: letzter Explorer-Aufruf, die Seiten lesen ihn
+let startDaten = null;             // Versprechen auf fenster.bereit und programm.info; "seite" wartet darauf
+const lange = new Set();           // Aufträge, die Fortschritt gemeldet haben und noch laufen
+let langEnde = false;              // eben kam die Antwort eines langen Auftrags: ergebnis meldet sie am Symbol
 
 /// Eine Nachricht an das Fenster oder den Dienst; das Versprechen liefert "d" oder einen Fehler (f.passwort bei fehlendem Passwort).
 function rufen(m, p) {
   const id = naechsteId++;
   return new Promise((ja, nein) => {
-    offen.set(id, { ja, nein });
+    offen.set(id, { ja, nein, m });
     web.postMessage(JSON.stringify({ m, id, p: p || {} }));
   });
 }
@@ -33,6 +36,7 @@ web.addEventListener('message', ereignis => {
   const w = offen.get(n.id);
   if (!w) return;
   offen.delete(n.id);
+  if (lange.delete(w.m)) { langEnde = true; setTimeout(() => { langEnde = false; }); }
   if (n.ok) w.ja(n.d);
   else { const f = new Error(n.fehler); f.passwort = !!n.passwort; w.nein(f); }
 });
@@ -65,8 +69,16 @@ function ergebnis(box, versprechen, darstellen) {
   return Promise.resolve(versprechen).then(d => {
     box.className = 'ergebnis';
     box.replaceChildren(darstellen ? darstellen(d) : alsText(d));
+    amSymbol(box, true);
     return d;
-  }, f => { fehlerZeigen(box, f); return null; });
+  }, f => { fehlerZeigen(box, f); amSymbol(box, false); return null; });
+}
+
+/// Ist eben ein langer Auftrag zu Ende gegangen, steht sein Ergebnis auch als Sprechblase am Symbol (wenn das Fenster nicht vorn ist).
+function amSymbol(box, ok) {
+  if (!langEnde) return;
+  langEnde = false;
+  rufen('fenster.meldung', { text: box.innerText, ok });
 }
 
 /// Bytes lesbar: 1.5 GB, 300.0 MB, 12.0 KB.
@@ -118,7 +130,8 @@ function balken(el, auftrag) {
   const b = knoten('progress', { max: 100 });
   const t = knoten('span', { className: 'leise' });
   const k = knoten('div', { className: 'balken' }, b, t,
-    knoten('button', { type: 'button', text: 'Abbrechen', onclick: () => rufen(auftrag.split('.')[0] + '.abbrechen', { auftrag }) }));
+    knoten('button', { type: 'button', text: 'Abbrechen', onclick: () => rufen(auftrag.split('.')[0] + '.abbrechen', { auftrag }) }),
+    auftrag === 'sicherungen.ausfuehren' ? knoten('button', { type: 'button', text: 'Im Hintergrund weiter', onclick: () => rufen('fenster.hintergrund') }) : null);
   seiteHoeren('fortschritt', d => {
     if (d.auftrag !== auftrag) return;
     const prozent = d.gesamt > 0 ? Math.floor(d.erledigt * 100 / d.gesamt) : -1;
@@ -156,6 +169,7 @@ function zeigen(name) {
 function aufrufZeigen(a) {
   zustand.aufruf = a;
   zeigen(a.aktion && seiten[a.aktion] ? a.aktion : a.datei ? 'backupOeffnen' : 'partitionen');
+  zustand.aufruf = null;          // die Seite hat ihn beim Aufbau gelesen; ein Aufruf gilt einmal
 }
 
 function lizenzZeigen(z) {
@@ -164,10 +178,18 @@ function lizenzZeigen(z) {
 
 function fensterZeigen(d) { document.body.classList.toggle('max', !!d.max); }
 
-hoeren('seite', zeigen);
+/// Die gemerkten Farben auf der Seite und am Fenster (Hintergrund, Menü am Symbol).
+function farbenSetzen(akzent, hg) {
+  document.documentElement.style.setProperty('--akzent', akzent);
+  document.documentElement.style.setProperty('--hg', hg);
+  return rufen('fenster.farbe', { akzent, hg });
+}
+
+hoeren('seite', name => startDaten.then(() => zeigen(name)));
 hoeren('aufruf', aufrufZeigen);
 hoeren('fenster', fensterZeigen);
 hoeren('lizenz', lizenzZeigen);
+hoeren('fortschritt', d => lange.add(d.auftrag));
 hoeren('geraete', () => {});      // Platten angesteckt oder entfernt: die Seiten hören selbst mit seiteHoeren
 
 function rahmenAufbauen() {
@@ -181,11 +203,13 @@ function rahmenAufbauen() {
   const navi = document.getElementById('navi');
   for (const [name, text] of navigation)
     navi.append(knoten('button', { text, 'data-seite': name, onclick: () => zeigen(name) }));
+  navi.append(knoten('button', { text: 'TorviVel beenden', onclick: () => rufen('fenster.beenden') }));   // fragt, solange ein Backup läuft
 }
 
 async function starten() {
   rahmenAufbauen();
-  const [bereit, info] = await Promise.all([rufen('fenster.bereit'), rufen('programm.info')]);
+  startDaten = Promise.all([rufen('fenster.bereit'), rufen('programm.info')]);
+  const [bereit, info] = await startDaten;
   programm = info;
   zustand.admin = bereit.admin;
   zustand.konsole = bereit.konsole;
@@ -194,6 +218,7 @@ async function starten() {
   if (bereit.aufruf) aufrufZeigen(bereit.aufruf);
   else if (!offeneSeite) zeigen(bereit.konsole ? 'backups' : 'partitionen');
   rufen('lizenz.zustand').then(lizenzZeigen, () => {});
+  rufen('einstellungen.alle').then(e => { if (e.akzentFarbe) farbenSetzen(e.akzentFarbe, e.hgFarbe || '#070d16'); }, () => {});
   requestAnimationFrame(() => rufen('fenster.fertig'));
 }
 
@@ -207,6 +232,7 @@ const seiten = {
     const karte = knoten('div'), auswahl = knoten('div'), listeEl = knoten('div'), lauf = knoten('div');
     const liste = [];                 // die Vorgänge in der Warteschlange, je { v: Vorgang, zustand, text }
     let daten = { platten: [], freieBuchstaben: [], offen: [] }, gewaehlt = null, laufend = [];
+    const aufruf = zustand.aufruf;    // aus dem Explorer auf einem Laufwerk: dessen Partition wählen
 
     // Felder, wie die Vorgänge sie lesen. mb: in MB eingegeben, in Bytes gesendet; zahl: als Zahl gesendet.
     const fsListe = ['NTFS', 'FAT32', 'exFAT', 'ReFS', 'FAT', 'Ext2', 'Ext3', 'Ext4', 'Linux-Swap'];
@@ -402,7 +428,10 @@ const seiten = {
     el.append(vhd);
     seiteHoeren('geraete', laden);
     listeZeigen();
-    return laden();
+    return laden().then(() => {
+      const b = aufruf && aufruf.laufwerk ? aufruf.laufwerk[0].toUpperCase() : '';
+      for (const p of b ? daten.platten : []) for (const t of p.partitionen || []) if (t.buchstabe === b) waehlen({ platte: p, teil: t });
+    });
   },
   gesundheit: async function (el) {
     const platten = await rufen('werkzeuge.gesundheit');
@@ -590,7 +619,7 @@ const seiten = {
           el.append(box);
           ergebnis(box, rufen('sicherung.liste', { id: a.id }), sicherungen);
         }
-        formular(el, [{ name: 'datei', text: 'Sicherungsdatei', art: 'datei', filter: 'Sicherungen (*.lanvedor_backup)|*.lanvedor_backup', wert: aufruf && aufruf.datei || '' }], 'Öffnen', w => oeffnen(w.datei));
+        const dateiFeld = formular(el, [{ name: 'datei', text: 'Sicherungsdatei', art: 'datei', filter: 'Sicherungen (*.lanvedor_backup)|*.lanvedor_backup', wert: aufruf && aufruf.datei || '' }], 'Öffnen', w => oeffnen(w.datei)).datei;
         formular(el, [{ name: 'ordner', text: 'Oder ein Ordner mit Sicherungen', art: 'ordner' }], 'Auflisten', w => rufen('sicherung.liste', { ordner: w.ordner }), sicherungen);
 
         const werkzeug = knoten('div', { hidden: true });
@@ -610,7 +639,7 @@ const seiten = {
         const pbox = knoten('div');
         werkzeug.append(knoten('button', { text: 'Sicherung prüfen', onclick: () => mitBalken(pbox, 'sicherung.pruefen', { datei, passwort },
           d => knoten('div', {}, knoten('p', { className: d.ok ? 'gut' : 'fehler', text: (d.ok ? 'In Ordnung: ' : 'Beschädigt: ') + `${d.geprueft} Dateien nachgerechnet, ${d.verweise} in früheren Teilen der Kette.` }), fehlerListe(d))) }), pbox);
-        if (aufruf && aufruf.datei) ergebnis(knoten('div'), oeffnen(aufruf.datei));
+        if (aufruf && aufruf.datei) dateiFeld.form.requestSubmit();     // wie der Knopf Öffnen, das Ergebnis darunter
       },
 
       laufAnzeigen: function (el) {
@@ -799,9 +828,11 @@ const seiten = {
       + ' Startdateien für BIOS: ' + (i.bios ? 'ja' : 'nein') + ', für UEFI: ' + (i.uefi ? 'ja' : 'nein') + '.' }));
     const fertig = d => 'Fertig: ' + (d.datei || 'Laufwerk ' + d.laufwerk + ':') + ', ' + groesse(d.groesse) + '.' + (d.warnung ? ' ' + d.warnung : '');
 
-    el.append(knoten('h2', { text: 'ISO-Datei' }));
-    formular(el, [{ name: 'ziel', text: 'Zieldatei', art: 'datei', speichern: true, filter: 'ISO-Datei|*.iso', wert: 'TorviVel-Notfall.iso' }],
-      'ISO erstellen', w => rufen('notfall.iso', w), fertig);
+    // Das Ziel kommt aus dem Auswahlfenster, nie als bloßer Name in den Arbeitsordner.
+    const isoBox = knoten('div');
+    el.append(knoten('h2', { text: 'ISO-Datei' }), knoten('button', { className: 'haupt', text: 'ISO erstellen …', onclick: () =>
+      rufen('host.dateiWaehlen', { speichern: true, filter: 'ISO-Datei|*.iso', vorschlag: 'TorviVel-Notfall.iso' })
+        .then(ziel => ziel && ergebnis(isoBox, rufen('notfall.iso', { ziel }), fertig), f => fehlerZeigen(isoBox, f)) }), isoBox);
     balken(el, 'notfall.iso');
 
     const sticks = knoten('div');
@@ -866,8 +897,7 @@ const seiten = {
       await rufen('einstellungen.setzen', { name: 'fensterBeimStart', wert: w.fensterBeimStart });
       await rufen('einstellungen.setzen', { name: 'imHintergrund', wert: w.imHintergrund });
       await rufen('host.kontextmenue', { an: w.kontextmenue });
-      await rufen('fenster.farbe', { akzent: w.akzent, hg: e.hgFarbe || '#070d16' });
-      document.documentElement.style.setProperty('--akzent', w.akzent);
+      await farbenSetzen(w.akzent, e.hgFarbe || '#070d16');
       return 'Gespeichert.';
     });
   },

@@ -3,8 +3,10 @@
 // (postMessage per POST /nachricht, Antworten als Antwort darauf, Ereignisse per Server-Sent Events auf
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
 // spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
-// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole]]   (Datenordner: TORVIVEL_DATEN;
-// --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole)
+// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole] [--laufwerk X:\] [--aktion <seite>] [--datei <backup>] [--seite <seite>]]
+// (Datenordner: TORVIVEL_DATEN; --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole;
+// --laufwerk/--aktion/--datei: der Aufruf, den fenster.bereit einmal übergibt, wie TorviVel.exe ihn bekommt;
+// --seite: eine Seite wie aus dem Menü am Symbol, gesendet gleich hinter der Antwort auf fenster.bereit)
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -13,6 +15,10 @@ using TorviVel.Kern;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
 bool konsole = args.Contains("--konsole");
+string Wert(string name) => Array.IndexOf(args, name) is int i and >= 0 && i + 1 < args.Length ? args[i + 1] : "";
+object? aufruf = Wert("--laufwerk") != "" || Wert("--aktion") != "" || Wert("--datei") != ""
+    ? new { laufwerk = Wert("--laufwerk"), aktion = Wert("--aktion"), datei = Wert("--datei") } : null;
+string seite = Wert("--seite");
 string daten = Environment.GetEnvironmentVariable("TORVIVEL_DATEN") is { Length: > 0 } d ? d : Path.Combine(Path.GetTempPath(), "torvivel-fenster");
 string ui = Oberflaeche();
 var host = new ErsatzHost();
@@ -92,9 +98,17 @@ async Task<string> Nachricht(string roh)
     if (!m.StartsWith("fenster.")) return await dienst.Aufruf(roh);
     long id = (long?)n["id"] ?? 0;
     Console.WriteLine("Fenster: " + m[8..] + " " + n["p"]?.ToJsonString());
+    if (m == "fenster.farbe")   // wie Hauptfenster: die Farben merken
+        foreach (var (name, feld) in new[] { ("akzentFarbe", "akzent"), ("hgFarbe", "hg") })
+            if (n["p"]?[feld] is JsonNode f) dienst.Einstellungen.Setzen(name, f.DeepClone());
     object werte = m == "fenster.bereit"
-        ? new { max = false, admin = false, aufruf = (object?)null, konsole }
+        ? new { max = false, admin = false, aufruf, konsole }
         : new { max = false };
+    if (m == "fenster.bereit")
+    {
+        aufruf = null;
+        if (seite != "") { string s = seite; seite = ""; _ = Task.Delay(100).ContinueWith(_ => Senden(JsonSerializer.Serialize(new { e = "seite", d = s }))); }
+    }
     return JsonSerializer.Serialize(new { id, ok = true, d = werte });
 }
 
