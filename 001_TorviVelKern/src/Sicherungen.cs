@@ -127,13 +127,13 @@ public static class Sicherungen
                 ["benutzer"] = ((string?)f["benutzer"] ?? "").Trim(),
             };
             fern = fernNeu;
-            // The login mode, key file and key password are kept only for sftp with a key file.
-            // Any other server type drops them on save.
+            // The login mode, key file and key password are kept only for sftp with one of these
+            // two modes. Any other server type drops them on save.
             bool sftn = fart == "sftp";
             if (sftn)
             {
                 string? anm = (string?)f["anmeldung"];
-                sftn = anm == "schluessel";
+                sftn = anm == "schluessel" || anm == "lanvedor";
             }
             if (sftn)
             {

@@ -2,7 +2,8 @@
 // Liefert 002_TorviVel/ui/ auf http://127.0.0.1:<port>/ aus, gibt der Seite ein window.chrome.webview
 // (postMessage per POST /nachricht, Antworten als Antwort darauf, Ereignisse per Server-Sent Events auf
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
-// spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
+// spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück
+// (eine Datei mit vollem Pfad, wie der Dialog von Windows).
 // Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole] [--laufwerk X:\] [--aktion <seite>] [--datei <backup>] [--seite <seite>]]
 // (Datenordner: TORVIVEL_DATEN; --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole;
 // --laufwerk/--aktion/--datei: der Aufruf, den fenster.bereit einmal übergibt, wie TorviVel.exe ihn bekommt;
@@ -163,7 +164,7 @@ sealed class ErsatzHost : IHost
     public void Oeffnen(string ziel) => Console.WriteLine("Windows würde öffnen: " + ziel);
     public void Autostart(bool an) { AutostartAn = an; Console.WriteLine("Autostart " + (an ? "eingetragen" : "entfernt")); }
     public void Kontextmenue(bool an) => Console.WriteLine("Explorer-Kontextmenü " + (an ? "eingetragen" : "entfernt"));
-    public string DateiWaehlen(bool speichern, string filter, string vorschlag) { Console.WriteLine("Datei wählen: " + vorschlag); return vorschlag; }
+    public string DateiWaehlen(bool speichern, string filter, string vorschlag) { Console.WriteLine("Datei wählen: " + vorschlag); return vorschlag == "" ? "" : Path.GetFullPath(vorschlag); }
     public string OrdnerWaehlen(string vorschlag) { Console.WriteLine("Ordner wählen: " + vorschlag); return vorschlag; }
     public void ShellMenue(string[] pfade) => Console.WriteLine("Windows-Kontextmenü: " + string.Join(", ", pfade));
     public void Eigenschaften(string pfad) => Console.WriteLine("Eigenschaften: " + pfad);
