@@ -296,7 +296,7 @@ public static partial class Engine
     /// Feststellen, ob der Sektor der Startsektor eines Dateisystems (exFAT, NTFS, FAT32, FAT) ist.
     /// Liefert das Dateisystem, seine Länge in Sektoren, die Seriennummer und die Bezeichnung.
     /// </summary>
-    private static (string fs, long laenge, string serial, string name)? Startsektor(ReadOnlySpan<byte> b, int s)
+    internal static (string fs, long laenge, string serial, string name)? Startsektor(ReadOnlySpan<byte> b, int s)
     {
         if (b[510] != 0x55 || b[511] != 0xAA)
         {

@@ -310,7 +310,7 @@ public static class Platten
     }
 
     /// <summary>Freie Bereiche einer Platte: nur in der Lücke wäre eine Partition anlegbar — also alle Lücken ab 1 MiB.</summary>
-    private static JsonArray FreieBereiche(JsonArray parts, ulong groesse, string stil)
+    internal static JsonArray FreieBereiche(JsonArray parts, ulong groesse, string stil)
     {
         var frei = new JsonArray();
         if (stil == "RAW") // keine Tabelle: die gesamte Platte
@@ -471,7 +471,7 @@ public static class Platten
         _ => "Unbekannt"
     };
 
-    private static string GptArt(string g) => g switch
+    internal static string GptArt(string g) => g switch
     {
         "c12a7328-f81f-11d2-ba4b-00a0c93ec93b" => "efi",
         "e3c9e316-0b5c-4db8-817d-f92df00215ae" => "msr",
@@ -485,7 +485,7 @@ public static class Platten
         _ => "unbekannt"
     };
 
-    private static string MbrArt(ushort t) => t switch
+    internal static string MbrArt(ushort t) => t switch
     {
         1 or 4 or 6 or 7 or 0x0B or 0x0C or 0x0E => "daten",
         0x27 => "wiederherstellung",

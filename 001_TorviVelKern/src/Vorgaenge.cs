@@ -15,7 +15,7 @@ public static partial class Vorgaenge
     /// letter, a dismount, an offline and online cycle (skipped for system or boot disks), then the
     /// first free letter from D to Z. It returns '' if none can be reached.
     /// </summary>
-    private const string Kopf = """
+    internal const string Kopf = """
         $ErrorActionPreference='Stop'; $ProgressPreference='SilentlyContinue'; [Console]::OutputEncoding=[Text.Encoding]::UTF8; $Error.Clear()
         function Teil($d,[UInt64]$o){ $p = Get-Partition -DiskNumber $d -ErrorAction Stop | Where-Object { $_.Offset -eq $o }; if(-not $p){ throw "Die Partition wurde nicht gefunden (Platte $d, Start $o). Bitte neu einlesen." }; $p }
         function Neu($p){ Get-Partition -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -ErrorAction Stop }

@@ -3,8 +3,11 @@
 // (postMessage per POST /nachricht, Antworten als Antwort darauf, Ereignisse per Server-Sent Events auf
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
 // spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück.
-// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole]]   (Datenordner: TORVIVEL_DATEN;
-// --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole)
+// Die Speicherverwaltung von Windows vertritt stubs/Speicherverwaltung: sie beantwortet die Abfragen des Kerns und
+// schreibt vor jeder Nachricht, die die Platten liest, die Plattenkarte aus den Abbildern im Arbeitsordner
+// (außer TORVIVEL_PROBE ist schon gesetzt).
+// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole] [--usb N]]   (Datenordner: TORVIVEL_DATEN;
+// --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole; --usb N: Platte N ist ein USB-Stick)
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -13,7 +16,15 @@ using TorviVel.Kern;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
 bool konsole = args.Contains("--konsole");
+var usb = Enumerable.Range(1, Math.Max(0, args.Length - 1)).Where(i => args[i - 1] == "--usb").Select(i => uint.Parse(args[i])).ToList();
 string daten = Environment.GetEnvironmentVariable("TORVIVEL_DATEN") is { Length: > 0 } d ? d : Path.Combine(Path.GetTempPath(), "torvivel-fenster");
+string? probe = null;
+if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORVIVEL_PROBE")))
+{
+    probe = Path.Combine(daten, "probe.json");
+    Environment.SetEnvironmentVariable("TORVIVEL_PROBE", probe);
+}
+Vorgaenge.Ersatz = Speicherverwaltung.Antwort;
 string ui = Oberflaeche();
 var host = new ErsatzHost();
 var dienst = new Dienst(daten, host);
@@ -89,6 +100,7 @@ async Task<string> Nachricht(string roh)
     JsonObject n;
     try { n = JsonNode.Parse(roh)!.AsObject(); } catch { return ""; }
     string m = (string?)n["m"] ?? "";
+    if (probe != null && m is "platten.lesen" or "werkzeuge.gesundheit") Speicherverwaltung.Probe(probe, usb);
     if (!m.StartsWith("fenster.")) return await dienst.Aufruf(roh);
     long id = (long?)n["id"] ?? 0;
     Console.WriteLine("Fenster: " + m[8..] + " " + n["p"]?.ToJsonString());

@@ -22,19 +22,11 @@ public class PlattenTests : IDisposable
         {
             lock (skripte) skripte.Add(s);
             var k = Regex.Match(s, @"Get-Disk -Number (\d+); ""K\|");
-            return (0, k.Success ? Tabelle(uint.Parse(k.Groups[1].Value)) : antwort(s) ?? "S|512\n512||", "");
+            return (0, k.Success ? Speicherverwaltung.Tabelle(uint.Parse(k.Groups[1].Value)) : antwort(s) ?? "S|512\n512||", "");
         };
     }
 
     public void Dispose() => Vorgaenge.Ersatz = null!;
-
-    static string Tabelle(uint n)
-    {
-        using var g = new Engine.PlattenGeraet(n, 512);
-        Engine.Tabelle t;
-        try { t = Engine.Lesen(g); } catch { return "K|512|0|0|RAW"; }
-        return $"K|512|0|0|{t.Stil}" + string.Concat(t.Eintraege.Where(e => !e.Erweitert).Select(e => $"\nP|{e.Start * 512}|||0|0|||{e.Platz + 1}|0"));
-    }
 
     /// Hilfe.Platte mit einer Tabelle nach sfdisk-Skript.
     static (uint Nr, string Pfad) Platte(long bytes, string tabelle = "")
