@@ -4,8 +4,12 @@
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
 // spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück
 // (eine Datei mit vollem Pfad, wie der Dialog von Windows).
-// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole] [--laufwerk X:\] [--aktion <seite>] [--datei <backup>] [--seite <seite>]]
+// Die Speicherverwaltung von Windows vertritt stubs/Speicherverwaltung: sie beantwortet die Abfragen des Kerns und
+// schreibt vor jeder Nachricht, die die Platten liest, die Plattenkarte aus den Abbildern im Arbeitsordner
+// (außer TORVIVEL_PROBE ist schon gesetzt).
+// Aufruf: dotnet run --project stubs/Fenster [-- <port> [--konsole] [--usb N] [--laufwerk X:\] [--aktion <seite>] [--datei <backup>] [--seite <seite>]]
 // (Datenordner: TORVIVEL_DATEN; --konsole: das Fenster ist das Backup-Programm, wie TorviVel.exe --konsole;
+// --usb N: Platte N ist ein USB-Stick;
 // --laufwerk/--aktion/--datei: der Aufruf, den fenster.bereit einmal übergibt, wie TorviVel.exe ihn bekommt;
 // --seite: eine Seite wie aus dem Menü am Symbol, gesendet gleich hinter der Antwort auf fenster.bereit)
 using System.Net;
@@ -20,7 +24,15 @@ string Wert(string name) => Array.IndexOf(args, name) is int i and >= 0 && i + 1
 object? aufruf = Wert("--laufwerk") != "" || Wert("--aktion") != "" || Wert("--datei") != ""
     ? new { laufwerk = Wert("--laufwerk"), aktion = Wert("--aktion"), datei = Wert("--datei") } : null;
 string seite = Wert("--seite");
+var usb = Enumerable.Range(1, Math.Max(0, args.Length - 1)).Where(i => args[i - 1] == "--usb").Select(i => uint.Parse(args[i])).ToList();
 string daten = Environment.GetEnvironmentVariable("TORVIVEL_DATEN") is { Length: > 0 } d ? d : Path.Combine(Path.GetTempPath(), "torvivel-fenster");
+string? probe = null;
+if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORVIVEL_PROBE")))
+{
+    probe = Path.Combine(daten, "probe.json");
+    Environment.SetEnvironmentVariable("TORVIVEL_PROBE", probe);
+}
+Vorgaenge.Ersatz = Speicherverwaltung.Antwort;
 string ui = Oberflaeche();
 var host = new ErsatzHost();
 var dienst = new Dienst(daten, host);
@@ -96,6 +108,7 @@ async Task<string> Nachricht(string roh)
     JsonObject n;
     try { n = JsonNode.Parse(roh)!.AsObject(); } catch { return ""; }
     string m = (string?)n["m"] ?? "";
+    if (probe != null && m is "platten.lesen" or "werkzeuge.gesundheit") Speicherverwaltung.Probe(probe, usb);
     if (!m.StartsWith("fenster.")) return await dienst.Aufruf(roh);
     long id = (long?)n["id"] ?? 0;
     Console.WriteLine("Fenster: " + m[8..] + " " + n["p"]?.ToJsonString());
