@@ -32,6 +32,7 @@ public sealed partial class Dienst
             case "sicherung.fernHolen":
                 return await Lauf(m, (melden, abbruch) => Sicherung.FernHolen(Auftrag(p), (string?)p["name"], (string?)p["passwort"], Melder(melden), abbruch));
             case "fern.testen": return Fern.Testen(p["fern"] as JsonObject ?? throw new ArgumentException("Der Server fehlt."));
+            case "fern.schluessel": return SshZugang.SchluesselAufServer(p["fern"] as JsonObject ?? throw new ArgumentException("Der Server fehlt."));
         }
         throw Unbekannt(m);
     }

@@ -60,6 +60,7 @@ namespace TorviVel.Kern;
 // sicherung.pruefen          {datei, passwort}
 // sicherung.fernHolen        Auftrag und {name}: die Sicherung vom Server holen → örtlicher Pfad
 // fern.testen                {fern}: Verbindung zum Server testen
+// fern.schluessel            {fern}: den TorviVel-Schlüssel (SFTP "lanvedor") neu erzeugen und mit dem Passwort auf den Server legen
 //
 // -- Dateien, Retten, Werkzeuge (Dienst.Dateien.cs) --
 // dateien.laufwerke          Laufwerke mit Art, Größe und freiem Platz

@@ -495,7 +495,7 @@ const seiten = {
         { name: 'pfad', text: 'Ordner auf dem Server', art: 'text', wert: f.pfad || '' },
         { name: 'benutzer', text: 'Benutzer', art: 'text', wert: f.benutzer || '' },
         { name: 'fernPasswort', text: f.hatPasswort ? 'Server-Passwort (leer: bleibt)' : 'Server-Passwort', art: 'passwort' },
-        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei']] },
+        { name: 'anmeldung', text: 'SFTP-Anmeldung', art: 'auswahl', wert: f.anmeldung || '', optionen: [['', 'Passwort'], ['schluessel', 'Schlüsseldatei'], ['lanvedor', 'TorviVel-Schlüssel']] },
         { name: 'schluesselDatei', text: 'Schlüsseldatei', art: 'datei', wert: f.schluesselDatei || '' },
         { name: 'schluesselKennwort', text: 'Kennwort des Schlüssels', art: 'passwort' },
         { name: 'adresse', text: 'Konsole: Adresse (nur ohne Speichern; sonst die Verbindung dieses PCs)', art: 'text' },
@@ -521,12 +521,15 @@ const seiten = {
       const eingaben = formular(el, felder, 'Speichern', w => {
         const n = auftrag(w);
         if (wahl === 'testen') return rufen('fern.testen', { fern: n.fern || {} }).then(t => `Verbindung in Ordnung (${t.ms} ms), ${t.sicherungen} Sicherungen auf dem Server.`);
+        if (wahl === 'schluessel') return rufen('fern.schluessel', { fern: n.fern || {} });
         if (wahl === 'jetzt') return jetzt(box, { auftrag: n }).then(() => 'Siehe unten.');
         return rufen('sicherungen.speichern', n).then(id => { a.id = id; if (fertig) fertig(); return 'Gespeichert.'; });
       });
       const form = eingaben.name.closest('form');
       const knopf = form.querySelector('button[type=submit]');
       knopf.onclick = () => { wahl = 'speichern'; };
+      // Kein Submit-Knopf, sonst wäre er der erste im Formular und Enter erzeugte einen Schlüssel.
+      eingaben.anmeldung.after(knoten('button', { type: 'button', text: 'Schlüssel erzeugen und auf den Server legen', onclick: () => { wahl = 'schluessel'; form.requestSubmit(); } }));
       knopf.after(knoten('button', { type: 'submit', text: 'Jetzt ausführen (ohne Speichern)', onclick: () => { wahl = 'jetzt'; } }),
         knoten('button', { type: 'submit', text: 'Server-Verbindung testen', onclick: () => { wahl = 'testen'; } }));
       form.after(box);

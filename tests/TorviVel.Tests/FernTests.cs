@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using TorviVel.Kern;
 using Xunit;
@@ -5,17 +6,25 @@ using Xunit;
 namespace TorviVel.Tests;
 
 /// Entfernte Ziele: SFTP von rclone und die Konsole aus stubs/Konsole.
+/// Konsole.DatenOrdner (dort liegt der TorviVel-Schlüssel) gilt für den ganzen Prozess, also nicht neben Tests, die einen Dienst anlegen.
+[CollectionDefinition(nameof(FernTests), DisableParallelization = true)]
+[Collection(nameof(FernTests))]
 public class FernTests
 {
     [Fact]
-    public void Sftp_Passwort_Schluessel_und_falsches_Passwort()
+    public void Sftp_Passwort_Schluessel_TorviVel_Schluessel_und_falsches_Passwort()
     {
-        string o = Hilfe.NeuerOrdner();
+        string o = Hilfe.NeuerOrdner(), schluessel = Path.Combine(o, "daten", ".ssh", "authorized_keys");
         Directory.CreateDirectory(Path.Combine(o, "daten", "sich"));
+        Directory.CreateDirectory(Path.Combine(o, "daten", ".ssh"));
         File.WriteAllText(Path.Combine(o, "daten", "sich", "alt.lanvedor_backup"), "x");
         Assert.Equal(0, Hilfe.Aufruf("ssh-keygen", $"-q -t ed25519 -N geheim -f {o}/schluessel").Code);
+        File.Copy($"{o}/schluessel.pub", schluessel);
+        string vorher = File.ReadAllText(schluessel);
         int port = Hilfe.FreierPort();
-        using var p = Hilfe.Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {o}/schluessel.pub", port);
+        // rclone liest die Schlüssel nur beim Start.
+        Process Server() => Hilfe.Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {schluessel}", port);
+        var p = Server();
         try
         {
             JsonObject Ziel(string anmeldung, string passwort) => new()
@@ -29,6 +38,17 @@ public class FernTests
             Assert.True((bool)Fern.Testen(Ziel("schluessel", ""))["ok"]!);
             var ex = Assert.Throws<Exception>(() => Fern.Testen(Ziel("", "falsch")));
             Assert.Equal(SshZugang.Fehlertext(""), ex.Message);
+
+            Konsole.DatenOrdner = o;
+            SshZugang.SchluesselAufServer(Ziel("", "p"));
+            Assert.StartsWith(vorher, File.ReadAllText(schluessel));
+            p.Kill(true);
+            p.WaitForExit();
+            p = Server();
+            Assert.True((bool)Fern.Testen(Ziel("lanvedor", ""))["ok"]!);
+            var falsch = Ziel("lanvedor", "");
+            falsch["schluesselKennwort"] = "falsch";
+            Assert.Equal(SshZugang.Fehlertext("lanvedor"), Assert.Throws<Exception>(() => Fern.Testen(falsch)).Message);
         }
         finally { p.Kill(true); }
     }
