@@ -79,7 +79,8 @@ public abstract class Fern : IDisposable {
     public static string Text(JsonObject? e) {
         if (e == null) return "";
         if ((string?)e["art"] == "lanvedor")
-            return "TorviVel Konsole" + (Konsole.Zugang(null) is { } z ? " (" + z.Item1 + ")" : "");
+            return "TorviVel Konsole" + ((string?)e["adresse"] is { Length: > 0 } a && (string?)e["token"] is { Length: > 0 } ? " (" + Konsole.Adresse(a) + ")"
+                : Konsole.Zugang(null) is { } z ? " (" + z.Item1 + ")" : "");
         int port = (int?)e["port"] ?? 0;
         return $"{(string?)e["art"]}://{(string?)e["benutzer"]}@{(string?)e["server"]}{(port == 0 ? "" : ":" + port)}/{((string?)e["pfad"] ?? "").Replace('\\', '/').Trim('/')}";
     }
@@ -145,11 +146,12 @@ public abstract class Fern : IDisposable {
             this.pfad = pfad.TrimEnd('/');
             c = new Renci.SshNet.SftpClient(SshZugang.Info(server, port, benutzer, zugang));
             c.OperationTimeout = TimeSpan.FromMinutes(2);
+            SshZugang.ServerPruefen(c, server, port);
             try { c.Connect(); }
             catch (Renci.SshNet.Common.SshAuthenticationException) {
                 throw new Exception(SshZugang.Fehlertext((string?)zugang["anmeldung"] ?? ""));
             } catch (System.Net.Sockets.SocketException ex) { throw new Exception("Der Server ist nicht erreichbar: " + ex.Message); }
-            OrdnerAnlegen();
+            try { OrdnerAnlegen(); } catch { c.Dispose(); throw; }
         }
 
         private void OrdnerAnlegen() {

@@ -12,6 +12,20 @@ namespace TorviVel.Kern;
 public static class SshZugang {
     // Der private Schlüssel von TorviVel liegt im Datenordner, mit "schluesselKennwort" verschlüsselt.
     private static string Eigener => Path.Combine(Konsole.DatenOrdner, "torvivel-ssh");
+    // Die Schlüssel der Server wie in OpenSSHs known_hosts: beim ersten Verbinden gemerkt, danach muss er gleich bleiben.
+    private static string Bekannte => Path.Combine(Konsole.DatenOrdner, "torvivel-ssh-hosts");
+
+    /// <summary>Lässt <paramref name="c"/> nur mit dem Server verhandeln, dessen Schlüssel beim ersten Verbinden gemerkt wurde.</summary>
+    public static void ServerPruefen(BaseClient c, string server, int port) {
+        c.HostKeyReceived += (_, e) => {
+            string name = $"[{server}]:{port} ", zeile = name + e.HostKeyName + " " + Convert.ToBase64String(e.HostKey);
+            lock (typeof(SshZugang)) {
+                string? alt = File.Exists(Bekannte) ? File.ReadLines(Bekannte).FirstOrDefault(z => z.StartsWith(name)) : null;
+                if (alt == null) File.AppendAllText(Bekannte, zeile + "\n");
+                else if (alt != zeile) throw new Exception($"Der Server {server} weist sich mit einem anderen Schlüssel aus als beim ersten Verbinden. Ist der Server neu eingerichtet, bitte die Zeile „{name}…“ aus {Bekannte} löschen.");
+            }
+        };
+    }
 
     public static ConnectionInfo Info(string server, int port, string benutzer, JsonObject zugang) {
         string? kennwort = (string?)zugang["schluesselKennwort"], anmeldung = (string?)zugang["anmeldung"];
@@ -41,6 +55,7 @@ public static class SshZugang {
         if (kennwort == "") throw new Exception("Bitte ein Kennwort für den Schlüssel angeben.");
         int port = (int?)fern["port"] ?? 0;
         using var c = new SftpClient(new PasswordConnectionInfo(((string?)fern["server"] ?? "").Trim(), port == 0 ? 22 : port, (string?)fern["benutzer"] ?? "", (string?)fern["passwort"] ?? ""));
+        ServerPruefen(c, c.ConnectionInfo.Host, c.ConnectionInfo.Port);
         try { c.Connect(); }
         catch (Renci.SshNet.Common.SshAuthenticationException) { throw new Exception(Fehlertext("")); }
         catch (System.Net.Sockets.SocketException ex) { throw new Exception("Der Server ist nicht erreichbar: " + ex.Message); }

@@ -491,8 +491,9 @@ internal sealed class Hauptfenster : Form, IHost
         }
 
         // A zero result to WM_QUERYENDSESSION asks Windows to hold the sign-out. This happens only
-        // while AbmeldeSicherung reports work still pending.
-        if (m.Msg == WM_QUERYENDSESSION && !konsole && AbmeldeSicherung()) { m.Result = IntPtr.Zero; return; }   // Sperre anmelden, Sicherung laeuft, dann abmelden/herunterfahren
+        // while AbmeldeSicherung reports work still pending. Without ENDSESSION_LOGOFF in lParam
+        // Windows is shutting down or restarting.
+        if (m.Msg == WM_QUERYENDSESSION && !konsole && AbmeldeSicherung(((long)m.LParam & 0x80000000) == 0)) { m.Result = IntPtr.Zero; return; }   // Sperre anmelden, Sicherung laeuft, dann abmelden/herunterfahren
 
         // Device changes reach the interface only once it has reported ready, and only for the
         // three event codes named.
@@ -510,7 +511,7 @@ internal sealed class Hauptfenster : Form, IHost
     private bool abmeldungLaeuft, abmeldungFertig;
 
     /// <summary>Windows will sich abmelden oder herunterfahren — Backups mit Plan „Abmeldung" noch nachholen.</summary>
-    private bool AbmeldeSicherung()
+    private bool AbmeldeSicherung(bool herunterfahren)
     {
         // This is a three-step state. The first query starts the sign-out jobs and blocks. Later
         // queries block while the jobs run. Once they are done, the next query passes.
@@ -530,8 +531,13 @@ internal sealed class Hauptfenster : Form, IHost
                 Kern.Sicherungen.OhneFenster(daten, id);
             // This runs back on the UI thread after every job has returned. It removes the block
             // reason, marks the run as done so the next WM_QUERYENDSESSION is let through, then
-            // starts the sign-out itself with flags 0.
-            BeginInvoke(() => { ShutdownBlockReasonDestroy(Handle); abmeldungFertig = true; ExitWindowsEx(0, 0); });   // danach selbst abmelden
+            // starts the sign-out itself with flags 0, or the shutdown. Windows does not say whether
+            // a shutdown or a restart was asked for, so both end in a shutdown.
+            BeginInvoke(() =>
+            {
+                ShutdownBlockReasonDestroy(Handle); abmeldungFertig = true;
+                if (herunterfahren) Process.Start(new ProcessStartInfo("shutdown.exe", "/s /t 0") { CreateNoWindow = true }); else ExitWindowsEx(0, 0);   // danach selbst abmelden bzw. herunterfahren
+            });
         });
         return true;
     }

@@ -314,6 +314,8 @@ sealed class Notfallfenster : Form
             liste.Enter += (_, _) => Aktivieren(nr);
             liste.MouseDown += (_, _) => Aktivieren(nr);
             liste.DoubleClick += (_, _) => Doppelklick(nr);
+            // Plain Tab would otherwise move the focus as a dialog key and never reach DateienTasten.
+            liste.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Tab && !e.Control && !e.Shift) e.IsInputKey = true; };
             liste.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Doppelklick(nr); } else if (e.KeyCode == Keys.Back) { e.SuppressKeyPress = true; Hoch(nr); } };
             karte.Controls.Add(liste);
             karte.Controls.Add(kopf);

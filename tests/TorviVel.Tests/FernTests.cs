@@ -12,7 +12,7 @@ namespace TorviVel.Tests;
 public class FernTests
 {
     [Fact]
-    public void Sftp_Passwort_Schluessel_TorviVel_Schluessel_und_falsches_Passwort()
+    public void Sftp_Passwort_Schluessel_TorviVel_Schluessel_falsches_Passwort_und_fremder_Server()
     {
         string o = Hilfe.NeuerOrdner(), schluessel = Path.Combine(o, "daten", ".ssh", "authorized_keys");
         Directory.CreateDirectory(Path.Combine(o, "daten", "sich"));
@@ -24,6 +24,7 @@ public class FernTests
         int port = Hilfe.FreierPort();
         // rclone liest die Schlüssel nur beim Start.
         Process Server() => Hilfe.Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --authorized-keys {schluessel}", port);
+        Konsole.DatenOrdner = o;
         var p = Server();
         try
         {
@@ -39,7 +40,6 @@ public class FernTests
             var ex = Assert.Throws<Exception>(() => Fern.Testen(Ziel("", "falsch")));
             Assert.Equal(SshZugang.Fehlertext(""), ex.Message);
 
-            Konsole.DatenOrdner = o;
             SshZugang.SchluesselAufServer(Ziel("", "p"));
             Assert.StartsWith(vorher, File.ReadAllText(schluessel));
             p.Kill(true);
@@ -49,6 +49,13 @@ public class FernTests
             var falsch = Ziel("lanvedor", "");
             falsch["schluesselKennwort"] = "falsch";
             Assert.Equal(SshZugang.Fehlertext("lanvedor"), Assert.Throws<Exception>(() => Fern.Testen(falsch)).Message);
+
+            // Ein anderer Server auf derselben Adresse bekommt das Passwort nicht.
+            p.Kill(true);
+            p.WaitForExit();
+            Assert.Equal(0, Hilfe.Aufruf("ssh-keygen", $"-q -t ed25519 -N \"\" -f {o}/fremd").Code);
+            p = Hilfe.Starten("rclone", $"serve sftp {o}/daten --addr 127.0.0.1:{port} --user u --pass p --key {o}/fremd", port);
+            Assert.StartsWith("Der Server 127.0.0.1 weist sich mit einem anderen Schlüssel aus", Assert.Throws<Exception>(() => Fern.Testen(Ziel("", "p"))).Message);
         }
         finally { p.Kill(true); }
     }
