@@ -87,14 +87,14 @@ public static partial class Engine
                     plan[letzte.Start] = (von, plan[letzte.Start].haben, ((zFrei + 1 - von) / r) * r);
                 }
                 // Shrink the last still-enlarged partition one alignment unit at a time until
-                // every planned end fits. Math.Max stops it at its source length.
-                while (plan.Values.Max(y => y.von + y.soll) > zFrei)
+                // every planned last sector fits. Math.Max stops it at its source length.
+                while (plan.Values.Max(y => y.von + y.soll - 1) > zFrei)
                 {
                     var letzte2 = wachsen.Last(ww => plan[ww.Start].soll > plan[ww.Start].haben);
                     var y = plan[letzte2.Start];
                     plan[letzte2.Start] = (y.von, y.haben, Math.Max(y.haben, y.soll - r));
                 }
-                Pruefe(tq.Stil == "GPT" || plan.Values.All(y => y.von + y.soll <= uint.MaxValue), "Bei MBR geht das nur bis 2 TB.");
+                Pruefe(tq.Stil == "GPT" || plan.Values.All(y => y.von + y.soll - 1 <= uint.MaxValue), "Bei MBR geht das nur bis 2 TB.");
             }
         }
 
@@ -209,7 +209,7 @@ public static partial class Engine
         var wachsend = new JsonArray(auswahl.Where(e => plan[e.Start].soll != plan[e.Start].haben)
             .Select(e => (JsonNode)new JsonObject { ["partition"] = e.Platz, ["von"] = plan[e.Start].von, ["sektoren"] = plan[e.Start].soll }).ToArray());
         var lage = new JsonArray(auswahl.Select(e => (JsonNode)new JsonObject { ["partition"] = e.Platz, ["von"] = plan[e.Start].von, ["sektoren"] = e.Laenge }).ToArray());
-        return new JsonObject { ["partitionen"] = auswahl.Count, ["kopiert"] = fang, ["stil"] = tq.Stil, ["kennung"] = kennung, ["frei"] = (zSektoren - 1 - auswahl[auswahl.Count - 1].Ende) * s, ["wachsen"] = wachsend, ["lage"] = lage };
+        return new JsonObject { ["partitionen"] = auswahl.Count, ["kopiert"] = fang, ["stil"] = tq.Stil, ["kennung"] = kennung, ["frei"] = (zFrei + 1 - plan[auswahl[auswahl.Count - 1].Start].von - plan[auswahl[auswahl.Count - 1].Start].soll) * s, ["wachsen"] = wachsend, ["lage"] = lage };
     }
 
     static int FreierPlatz(Tabelle t, long ende, long laenge)

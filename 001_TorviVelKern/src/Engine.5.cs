@@ -243,7 +243,7 @@ public static partial class Engine
             Pruefe(!p.Aktiv, "Die aktive Partition muss primär bleiben, sonst startet der PC nicht mehr.");
 
             // die Stelle für den EBR: hinter der vorigen Partition bzw. dem letzten logischen Laufwerk
-            long ende0 = t.Eintraege.Where(x => !x.Logisch && !ReferenceEquals(x, p) && x.Ende < p.Start)
+            long ende0 = t.Eintraege.Where(x => !x.Logisch && !x.Erweitert && !ReferenceEquals(x, p) && x.Ende < p.Start)
                 .Select(x => x.Ende).DefaultIfEmpty(0).Max();
             if (erw != null && erw.Ende < p.Start)
             {

@@ -440,7 +440,7 @@ public static partial class Engine
 
   /// <summary>
   /// Stellt anhand des Kopfbereiches fest, ob eine Partition ein Ext-Dateisystem
-  /// oder ein Auslagerungsband enthält, und gibt zugleich dessen Kennung zurück.
+  /// oder ein Auslagerungsband enthält, und gibt zugleich dessen Bezeichnung zurück.
   /// </summary>
   public static (string Fs, string Uuid)? LinuxKennung(ReadOnlySpan<byte> b)
   {

@@ -121,12 +121,13 @@ public class PlattenTests : IDisposable
         Assert.NotEqual(Blkid(pq, 2 * MiB), Blkid(pz, MiB));   // neue Seriennummer
         Fsck(pz, MiB, 16 * MiB);
 
-        // Der Klon: gleiche Partition, neue Datenträgerkennung; "an das Ziel anpassen" lässt Windows sie danach vergrößern.
+        // Der Klon: gleiche Partition, neue Datenträgerkennung; "an das Ziel anpassen" lässt Windows sie danach bis zum
+        // letzten Sektor vergrößern.
         var klon = Hilfe.Sfdisk(pk);
         Assert.Equal(4096, (int)klon["partitions"]![0]!["start"]!);
         Assert.NotEqual((string)Hilfe.Sfdisk(pq)["id"]!, (string)klon["id"]!);
         Assert.Equal("TorviVel", Datei(pk, 2 * MiB));
-        Assert.Contains(skripte, s => s.Contains($"$p = Teil {k} {2 * MiB}; if($p.Size -lt") && s.Contains("Resize-Partition"));
+        Assert.Contains(skripte, s => s.Contains($"$p = Teil {k} {2 * MiB}; if($p.Size -lt {62 * MiB})") && s.Contains("Resize-Partition"));
     }
 
     [Fact]
@@ -170,6 +171,12 @@ public class PlattenTests : IDisposable
         Assert.Equal("dos", (string)Hilfe.Sfdisk(pfad)["label"]!);
         Assert.Equal(("TorviVel", "1234-ABCD"), (Datei(pfad, 2 * MiB), Blkid(pfad, 2 * MiB)));
         Fsck(pfad, 2 * MiB, 16 * MiB);
+
+        // Die erweiterte Partition endet direkt vor der primären, hat aber hinter ihrem logischen Laufwerk Platz für den EBR.
+        var (n2, pfad2) = Platte(32 * MiB, "label: dos\\nstart=2048, size=30720, type=5\\nstart=4096, size=8192, type=c\\nstart=32768, size=16384, type=c\\n");
+        await Ausfuehren(new { art = "primaerLogisch", p = n2, offset = 16 * MiB, logisch = true });
+        teile = Hilfe.Sfdisk(pfad2)["partitions"]!.AsArray();
+        Assert.Equal(new[] { ("5", 2048, 47104), ("c", 4096, 8192), ("c", 32768, 16384) }, teile.Select(t => ((string)t!["type"]!, (int)t["start"]!, (int)t["size"]!)));
     }
 
     [Fact]
