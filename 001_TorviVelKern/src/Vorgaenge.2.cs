@@ -48,9 +48,10 @@ public static partial class Vorgaenge
                         // whole MB.
                         cs.Append($"$s = \"select disk {disk}`ncreate partition logical size={groesse / 1048576} offset={offset / 1024}`n\"; $r = $s | diskpart.exe; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
                         // The new logical drive is found as the partition whose offset was not in
-                        // the snapshot taken before diskpart ran. If there is none, the script
-                        // stops.
-                        cs.Append($"$p = Get-Partition -DiskNumber {disk} | Where-Object {{ $alt -notcontains $_.Offset }} | Select-Object -First 1; if(-not $p){{ throw 'Das logische Laufwerk wurde nicht angelegt.' }}\n");
+                        // the snapshot taken before diskpart ran and that is not the extended
+                        // partition (MBR type 5 or 15) diskpart may have added with it. If there is
+                        // none, the script stops.
+                        cs.Append($"$p = Get-Partition -DiskNumber {disk} | Where-Object {{ $alt -notcontains $_.Offset -and @(5, 15) -notcontains $_.MbrType }} | Select-Object -First 1; if(-not $p){{ throw 'Das logische Laufwerk wurde nicht angelegt.' }}\n");
                     }
                     else
                     {

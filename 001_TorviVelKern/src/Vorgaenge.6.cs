@@ -25,6 +25,8 @@ public static partial class Vorgaenge
                 throw new Exception($"Das Volume {(f[2] != "" ? f[2] + ":" : f[1])} besteht aus mehreren Stücken (übergreifend, Stripeset oder Spiegel). So ein Volume lässt sich nicht ohne Datenverlust in eine Basisplatte umwandeln.");
             vols.Add((f[1], f[2], stuecke[0].Item2, stuecke[0].Item3));
         }
+        // Ohne Volume-Liste schriebe die Engine eine Tabelle ohne die Volumes, ihre Daten wären nicht mehr erreichbar.
+        if (vols.Count == 0) throw new Exception("Windows nennt auf dieser Platte kein Volume. Ohne die Liste der Volumes wandelt TorviVel nicht um.");
 
         ulong sek = (ulong)p.Sektor;
         if (vols.Any(v => v.Anfang % sek != 0 || v.Groesse % sek != 0))

@@ -147,8 +147,13 @@ Optimize-Volume -DriveLetter " + b.ToUpperInvariant(), 7200);
         using var p = global::System.Diagnostics.Process.Start(s)!;
         var aus = p.StandardOutput.ReadToEndAsync();   // sonst hängt der WaitForExit
         var fehl = p.StandardError.ReadToEndAsync();   // bei vollem Zeichenpuffer
-        // Waits at most 600,000 ms, which is ten minutes.
-        p.WaitForExit(600_000);
+        // Waits at most 600,000 ms, which is ten minutes. Then the whole process tree is killed, as
+        // in Ps; a failure, for example because it has just exited, is ignored.
+        if (!p.WaitForExit(600_000))
+        {
+            try { p.Kill(true); } catch { }
+            return (-1, "", $"Zeitüberschreitung: {exe} lief länger als zehn Minuten und wurde beendet.");
+        }
         return (p.ExitCode, aus.Result, fehl.Result);
     }
 

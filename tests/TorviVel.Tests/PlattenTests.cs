@@ -173,6 +173,18 @@ public class PlattenTests : IDisposable
     }
 
     [Fact]
+    public async Task NachBasisNurMitVolumes()
+    {
+        // Windows nennt ein Volume, dessen Bereiche sich nicht lesen lassen: ohne Volume-Liste bleibt die Platte dynamisch.
+        var (n, pfad) = Platte(16 * MiB, "label: dos\\nstart=2048, size=28672, type=42\\n");
+        byte[] vorher = File.ReadAllBytes(pfad);
+        antwort = s => s.Contains("\"V|") ? @"V|\\?\Volume{12345678-1234-1234-1234-123456789abc}\|G" : null;
+        var a = await d.Rufen("vorgaenge.ausfuehren", new { liste = new[] { new { art = "nachBasis", p = n } } });
+        Assert.Contains("kein Volume", (string)a["fehler"]!);
+        Assert.Equal(vorher, File.ReadAllBytes(pfad));
+    }
+
+    [Fact]
     public async Task SicherLoeschenUndPlatteUeberschreiben()
     {
         var (n, pfad) = Platte(16 * MiB, "label: dos\\nstart=2048, size=8192\\nstart=10240, size=8192\\n");
@@ -228,7 +240,8 @@ public class PlattenTests : IDisposable
         {
             (new { art = "erstellen", p = 1, offset = MiB, groesse = 100 * MiB + 5, stil = "MBR", fs = "FAT32", buchstabe = "e:", name = "Daten", aktiv = true },
                 "New-Partition -DiskNumber 1 -Offset 1048576 -Size 104857600 -MbrType FAT32\nSet-Partition -DiskNumber 1 -PartitionNumber $p.PartitionNumber -NewDriveLetter E\nFmt $p 'FAT32' 'Daten' 0 $false\nSet-Partition -DiskNumber 1 -PartitionNumber $p.PartitionNumber -IsActive $true"),
-            (new { art = "erstellen", p = 1, offset = MiB, groesse = 2048 * MiB, logisch = true }, "create partition logical size=2048 offset=1024"),
+            (new { art = "erstellen", p = 1, offset = MiB, groesse = 2048 * MiB, logisch = true },
+                "create partition logical size=2048 offset=1024`n\"; $r = $s | diskpart.exe; if($LASTEXITCODE -ne 0){ throw ($r -join ' ') }\n$p = Get-Partition -DiskNumber 1 | Where-Object { $alt -notcontains $_.Offset -and @(5, 15) -notcontains $_.MbrType }"),
             (new { art = "loeschen", p = 1, offset = MiB }, "Teil 1 1048576 | Remove-Partition -Confirm:$false"),
             (new { art = "formatieren", p = 1, offset = MiB, fs = "exfat", name = "X", cluster = 32768, voll = true }, "Fmt $p 'exFAT' 'X' 32768 $true"),
             (new { art = "buchstabe", p = 1, offset = MiB, neu = "k" }, "Set-Partition -InputObject $p -NewDriveLetter K"),
