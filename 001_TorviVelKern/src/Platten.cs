@@ -360,8 +360,8 @@ public static class Platten
             ergebnis["medium"] = U16(phys["MediaType"]) switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "" };
             ergebnis["status"] = phys["OperationalStatus"] is ushort[] b ? string.Join(", ", b.Select(Betrieb)) : "";
 
-            var smart = phys.GetRelated("MSFT_StorageReliabilityCounter")
-                        .Cast<ManagementObject>().FirstOrDefault();
+            using var verwandt = phys.GetRelated("MSFT_StorageReliabilityCounter");
+            var smart = verwandt.Cast<ManagementObject>().FirstOrDefault();
             if (smart == null) { ergebnis["fehler"] = "Die Platte meldet keine SMART-Zähler."; return ergebnis; }
             foreach (var (feld, schluessel) in new[]
             {
@@ -381,8 +381,13 @@ public static class Platten
         return ergebnis;
     }
 
-    private static ManagementObjectCollection Abfrage(string wql) =>
-        new ManagementObjectSearcher(Ns, wql).Get();
+    private static List<ManagementObject> Abfrage(string wql)
+    {
+        // Searcher and collection hold COM objects and are released here; the objects read stay usable.
+        using var suche = new ManagementObjectSearcher(Ns, wql);
+        using var treffer = suche.Get();
+        return treffer.Cast<ManagementObject>().ToList();
+    }
 
     private static string Txt(object? o) => o?.ToString() ?? "";
 

@@ -22,7 +22,11 @@ public static partial class Vorgaenge
         // Only the last line starting with "S|" counts. If there is none, Last throws.
         var t = aus.Split('\n').Select(x => x.Trim()).Last(x => x.StartsWith("S|")).Split('|');
         if (t.Length < 3 || !t[2].StartsWith(@"\\?\GLOBALROOT\", StringComparison.OrdinalIgnoreCase))
+        {
+            // Without its device path the copy is of no use, so it is removed again.
+            SchattenWeg(t[1]);
             throw new Exception("Windows hat die Schattenkopie nicht bereitgestellt.");
+        }
         return (t[1], t[2]);
     }
 
