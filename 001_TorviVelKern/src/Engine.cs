@@ -379,12 +379,18 @@ public static partial class Engine
                 ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
         if (e.Erweitert)
             throw new Exception("Eine erweiterte Partition lässt sich noch nicht verschieben.");
+        // Setzen refuses these only in the table phase, after every sector has been copied.
+        if (e.Logisch)
+            throw new Exception("Logische Laufwerke lassen sich noch nicht verschieben.");
         if (neuerStart == alterStart)
             return new JsonObject { ["verschoben"] = 0 };
         long laenge = e.Laenge;
         long ende = neuerStart + laenge - 1;
         if (neuerStart < t.ErsteLba || ende > t.LetzteLba)
             throw new Exception("Das Ziel liegt außerhalb des nutzbaren Bereichs der Platte.");
+        // Setzen checks the same 32-bit limit of MBR, but only after the copy.
+        if (t.Stil == "MBR" && neuerStart > 0xFFFFFFFF)
+            throw new Exception("Bei MBR geht das nur bis 2 TB.");
         // Ranges are inclusive at both ends. Any shared sector counts as a collision.
         foreach (var anderer in t.Eintraege)
             if (!ReferenceEquals(anderer, e) && anderer.Start <= ende && neuerStart <= anderer.Ende)

@@ -94,6 +94,16 @@ public class PlattenTests : IDisposable
         Assert.Equal(4096, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
         Assert.Equal("TorviVel", Datei(pfad, 2 * MiB));
         Fsck(pfad, 2 * MiB, 16 * MiB);
+
+        // Ein logisches Laufwerk und ein Ziel hinter 2 TB auf MBR lehnt sie ab, bevor ein Sektor kopiert ist: kein Protokoll bleibt.
+        var (l, pl) = Platte(3L << 40, "label: dos\\nstart=2048, size=36864, type=5\\nstart=4096, size=32768, type=e\\nstart=40960, size=2048, type=83\\n");
+        Sh($"mkfs.vfat -F 16 --offset 4096 '{pl}' 16384");
+        string vorher = Sh($"head -c {64 * MiB} '{pl}' | sha1sum");
+        foreach (var (von, nach, fehler) in new[] { (2 * MiB, 24 * MiB, "Logische Laufwerke"), (20 * MiB, 2L << 40, "2 TB") })
+            Assert.Contains(fehler, (string)(await d.Rufen("vorgaenge.ausfuehren", new { liste = new[] { new { art = "verschieben", p = l, offset = von, neuOffset = nach } } }))["fehler"]!);
+        Assert.Equal(vorher, Sh($"head -c {64 * MiB} '{pl}' | sha1sum"));
+        using (var g = new Engine.PlattenGeraet(l, 512))
+            Assert.Null(Engine.Unterbrochen(Engine.Kennung(g)));
     }
 
     [Fact]
