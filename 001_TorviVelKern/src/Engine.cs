@@ -477,10 +477,11 @@ public static partial class Engine
                 g.Schreiben(p.Neu * s + versatz, stelle);
                 p.Erledigt += m;
                 p.Sicherung = -1;
-                // Without a backup, progress is saved only every fourth full block and at the end.
-                // Example: with n = 8 MiB that is at 32 MiB, 64 MiB and so on. A crash copies the
-                // blocks since then again.
-                if (mitSicherung || p.Erledigt == gesamt || p.Erledigt / n % 4 == 0)
+                // With a shift under four blocks, a block overwrites the source of an earlier block,
+                // so progress is saved after every block. Otherwise it is saved only every fourth
+                // full block and at the end. Example: with n = 8 MiB that is at 32 MiB, 64 MiB and
+                // so on. A crash copies the blocks since then again.
+                if (abstand < 4 * n || p.Erledigt == gesamt || p.Erledigt / n % 4 == 0)
                 {
                     g.Sichern();
                     p.Speichern();

@@ -107,6 +107,23 @@ public class PlattenTests : IDisposable
     }
 
     [Fact]
+    public async Task VerschiebenUmEinenBlockUnterbrochen()
+    {
+        // 24 MiB um einen Block (8 MiB) nach hinten, nach dem zweiten Block unterbrochen: der zweite Block steht schon
+        // über der Quelle des ersten, fortsetzen darf den ersten nicht noch einmal kopieren.
+        var (n, pfad) = Platte(64 * MiB, "label: dos\\nstart=4096, size=49152, type=83\\n");
+        var daten = new byte[24 * MiB];
+        Random.Shared.NextBytes(daten);
+        using (var f = File.OpenWrite(pfad)) { f.Position = 2 * MiB; f.Write(daten); }
+        var abbruch = new CancellationTokenSource();
+        using (var g = new Engine.PlattenGeraet(n, 512))
+            Assert.ThrowsAny<OperationCanceledException>(() => Engine.Verschieben(g, 4096, 20480, Engine.Kennung(g), (_, erledigt, _) => { if (erledigt == 16 * MiB) abbruch.Cancel(); }, abbruch.Token));
+        await Ok("vorgaenge.fortsetzen", new { p = n });
+        Assert.Equal(20480, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
+        Assert.Equal(daten, File.ReadAllBytes(pfad)[(int)(10 * MiB)..(int)(34 * MiB)]);
+    }
+
+    [Fact]
     public async Task PartitionKopierenUndPlatteKlonen()
     {
         var (q, pq) = FatPlatte(32 * MiB);
