@@ -94,6 +94,33 @@ public class PlattenTests : IDisposable
         Assert.Equal(4096, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
         Assert.Equal("TorviVel", Datei(pfad, 2 * MiB));
         Fsck(pfad, 2 * MiB, 16 * MiB);
+
+        // Ein logisches Laufwerk und ein Ziel hinter 2 TB auf MBR lehnt sie ab, bevor ein Sektor kopiert ist: kein Protokoll bleibt.
+        var (l, pl) = Platte(3L << 40, "label: dos\\nstart=2048, size=36864, type=5\\nstart=4096, size=32768, type=e\\nstart=40960, size=2048, type=83\\n");
+        Sh($"mkfs.vfat -F 16 --offset 4096 '{pl}' 16384");
+        string vorher = Sh($"head -c {64 * MiB} '{pl}' | sha1sum");
+        foreach (var (von, nach, fehler) in new[] { (2 * MiB, 24 * MiB, "Logische Laufwerke"), (20 * MiB, 2L << 40, "2 TB") })
+            Assert.Contains(fehler, (string)(await d.Rufen("vorgaenge.ausfuehren", new { liste = new[] { new { art = "verschieben", p = l, offset = von, neuOffset = nach } } }))["fehler"]!);
+        Assert.Equal(vorher, Sh($"head -c {64 * MiB} '{pl}' | sha1sum"));
+        using (var g = new Engine.PlattenGeraet(l, 512))
+            Assert.Null(Engine.Unterbrochen(Engine.Kennung(g)));
+    }
+
+    [Fact]
+    public async Task VerschiebenUmEinenBlockUnterbrochen()
+    {
+        // 24 MiB um einen Block (8 MiB) nach hinten, nach dem zweiten Block unterbrochen: der zweite Block steht schon
+        // über der Quelle des ersten, fortsetzen darf den ersten nicht noch einmal kopieren.
+        var (n, pfad) = Platte(64 * MiB, "label: dos\\nstart=4096, size=49152, type=83\\n");
+        var daten = new byte[24 * MiB];
+        Random.Shared.NextBytes(daten);
+        using (var f = File.OpenWrite(pfad)) { f.Position = 2 * MiB; f.Write(daten); }
+        var abbruch = new CancellationTokenSource();
+        using (var g = new Engine.PlattenGeraet(n, 512))
+            Assert.ThrowsAny<OperationCanceledException>(() => Engine.Verschieben(g, 4096, 20480, Engine.Kennung(g), (_, erledigt, _) => { if (erledigt == 16 * MiB) abbruch.Cancel(); }, abbruch.Token));
+        await Ok("vorgaenge.fortsetzen", new { p = n });
+        Assert.Equal(20480, (int)Hilfe.Sfdisk(pfad)["partitions"]![0]!["start"]!);
+        Assert.Equal(daten, File.ReadAllBytes(pfad)[(int)(10 * MiB)..(int)(34 * MiB)]);
     }
 
     [Fact]
