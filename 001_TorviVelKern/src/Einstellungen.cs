@@ -17,16 +17,17 @@ namespace TorviVel.Kern {
             daten = new JsonObject();
             Frisch();
         }
-        private void Frisch() {
+        private void Frisch(bool werfen = false) {
             try {
                 DateTime neu = File.Exists(datei) ? File.GetLastWriteTimeUtc(datei) : DateTime.MinValue;
                 if (neu == stand)
                     return;
                 // A result that is not an object keeps the old settings; on an error stand stays
-                // unchanged, so the next call retries.
+                // unchanged, so the next call retries. Saving passes werfen, so a file it could not
+                // read is never replaced by the settings in memory.
                 daten = neu == DateTime.MinValue ? new JsonObject() : JsonNode.Parse(File.ReadAllText(datei)) as JsonObject ?? daten;
                 stand = neu;
-            } catch {
+            } catch when (!werfen) {
             }
         }
         public JsonObject Alle() {
@@ -44,7 +45,7 @@ namespace TorviVel.Kern {
         }
         public void Setzen(string s, JsonNode wert) {
             lock (sperre) {
-                Frisch();
+                Frisch(true);
                 daten[s] = wert?.DeepClone();
                 string io = datei + ".neu";
                 File.WriteAllText(io, daten.ToJsonString(new JsonSerializerOptions {

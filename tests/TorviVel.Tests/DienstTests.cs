@@ -24,10 +24,17 @@ public class DienstTests
     [Fact]
     public async Task EinstellungSetzenUndLesen()
     {
-        var (d, _, _) = Hilfe.NeuerDienst();
+        var (d, _, o) = Hilfe.NeuerDienst();
         Assert.True((bool)(await d.Rufen("einstellungen.setzen", new { name = "imHintergrund", wert = false }))["ok"]!);
         Assert.False((bool)(await d.Rufen("einstellungen.alle"))["d"]!["imHintergrund"]!);
         Assert.False(d.Schalter("imHintergrund", true));
+
+        // Eine unlesbare Datei wird beim Speichern nicht durch die Einstellungen im Speicher ersetzt.
+        string datei = Path.Combine(o, "einstellungen.json");
+        File.WriteAllText(datei, "{\"sprache\":\"en\",");
+        File.SetLastWriteTimeUtc(datei, DateTime.UtcNow.AddMinutes(-1));   // nicht die Zeit des letzten Speicherns
+        Assert.False((bool)(await d.Rufen("einstellungen.setzen", new { name = "imHintergrund", wert = true }))["ok"]!);
+        Assert.Equal("{\"sprache\":\"en\",", File.ReadAllText(datei));
     }
 
     [Fact]
