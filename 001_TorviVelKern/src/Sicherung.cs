@@ -658,7 +658,8 @@ public static class Sicherung {
 
     static bool Ausgeschlossen(string name, string pfad, List<string> muster) {
         foreach (string m in muster) {
-            if (m.Contains('\\')) { if (pfad.Contains(m.Trim('\\'), StringComparison.OrdinalIgnoreCase)) return true; continue; }
+            // Mit \ nennt ein Muster ganze Ordner: "\Cache\" trifft den Ordner Cache, nicht "MeinCache.txt".
+            if (m.Contains('\\')) { if ((@"\" + pfad + @"\").Contains(@"\" + m.Trim('\\') + @"\", StringComparison.OrdinalIgnoreCase)) return true; continue; }
             if (System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(m, name, true)) return true;
         }
         return false;

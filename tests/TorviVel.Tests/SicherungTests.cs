@@ -81,6 +81,10 @@ public class SicherungTests
         Assert.Equal("Abgebrochen.", (string)(await lauf)["fehler"]!);
         Assert.False(d.SicherungLaeuft);
         Assert.Empty(Directory.GetFiles(ziel, "*.teil"));
+
+        // "\sub\" schließt den Ordner sub aus, nicht "subnotiz.txt" daneben.
+        File.WriteAllText(q + "/subnotiz.txt", "drei");
+        Assert.Equal(2, (int)Ok(await d.Rufen("sicherungen.ausfuehren", new { auftrag = new { quellen = new[] { q }, ziel, ausschluss = new[] { @"\sub\" } } }))["dateien"]!);
     }
 
     [Fact]
