@@ -389,6 +389,7 @@ public static class Sicherung {
                                 else {
                                     foreach (byte[] satz in st.Saetze!) Einreihen(satz, k.Eintrag);
                                     k.Eintrag.H = st.Hash!;
+                                    k.Eintrag.G = (ulong)st.Laenge; // so lang wie gelesen, auch wenn die Datei seit dem Auflisten wuchs
                                     Fertig(k.Nr, k.Eintrag);
                                 }
                                 Interlocked.Add(ref erledigt, k.Laenge);
@@ -414,6 +415,7 @@ public static class Sicherung {
                                         Interlocked.Add(ref erledigt, n);
                                     }
                                     g.Eintrag.H = Convert.ToHexString(h.GetHashAndReset());
+                                    g.Eintrag.G = (ulong)gelesen;
                                     Fertig(g.Nr, g.Eintrag);
                                 } catch (OperationCanceledException) {
                                     throw;
@@ -466,12 +468,12 @@ public static class Sicherung {
                             } else {
                                 bool packen = komprimieren && !SchonGepackt(zu);
                                 if (info.Length <= KleinGrenze) {
-                                    while (!kleinQ.TryAdd((i, e, voll, (int)info.Length, packen), 200, stopp.Token)) { Nachsehen(); Melden(); }
+                                    while (!kleinQ.TryAdd((i, e, voll, (int)info.Length, packen), 200, abbruch)) { Nachsehen(); Melden(); }
                                 } else {
                                     string pfad = voll;
                                     Task<FileStream> oeffnen = Task.Run(() => QuelleOeffnen(pfad));
                                     try {
-                                        while (!grossQ.TryAdd((i, e, oeffnen, info.Length, packen), 200, stopp.Token)) { Nachsehen(); Melden(); }
+                                        while (!grossQ.TryAdd((i, e, oeffnen, info.Length, packen), 200, abbruch)) { Nachsehen(); Melden(); }
                                     } catch {
                                         oeffnen.ContinueWith(x => { if (x.Status == TaskStatus.RanToCompletion) x.Result.Dispose(); });
                                         throw;
@@ -600,13 +602,15 @@ public static class Sicherung {
             List<byte[]> saetze = new(1);
             byte[] puf = new byte[Math.Min(Blockgroesse, laenge + 1)];
             int n;
+            long gelesen = 0;
             while ((n = LesenVoll(f, puf)) > 0) {
                 h.AppendData(puf, 0, n);
+                gelesen += n;
                 saetze.Add(Packen(puf.AsSpan(0, n), schluessel, packen));
                 if (n < puf.Length) break; // Dateiende
                 if (puf.Length < Blockgroesse) puf = new byte[Blockgroesse];
             }
-            return new Stueck(saetze, Convert.ToHexString(h.GetHashAndReset()), null);
+            return new Stueck(saetze, Convert.ToHexString(h.GetHashAndReset()), null, gelesen);
         }
         catch (Exception ex) { return new Stueck(null, null, ex.Message); }
     }
@@ -910,8 +914,8 @@ public static class Sicherung {
         Dictionary<string, Datei> quellen = Kette(d, passwort);
         List<string> qu = (d.Kopf["quellen"] as JsonArray)?.Select(x => (string?)x ?? "").ToList() ?? [];
         string art = (string?)d.Kopf["art"] ?? "ordner";
-        var namen = new List<string>(); // die Wurzelnamen wie beim Anlegen, ein zweiter gleicher heißt "Name (2)"
-        foreach (string q in qu) { string g = Path.GetFileName(q.TrimEnd('\\')), e = g; for (int z = 2; namen.Contains(e, StringComparer.OrdinalIgnoreCase); z++) e = g + " (" + z + ")"; namen.Add(e); }
+        var namen = new List<string>(); // die Wurzelnamen wie beim Anlegen, ein zweiter gleicher heißt "Name (2)", ein Laufwerk "D"
+        foreach (string q in qu) { string g = Path.GetFileName(q.TrimEnd('\\')) is { Length: > 0 } k ? k : q[..1], e = g; for (int z = 2; namen.Contains(e, StringComparer.OrdinalIgnoreCase); z++) e = g + " (" + z + ")"; namen.Add(e); }
         string Zielpfad(string p) {
             string erste = p.Split('\\')[0];
             string rest = p.Length > erste.Length ? p[(erste.Length + 1)..] : "";
@@ -1253,7 +1257,7 @@ public static class Sicherung {
         }
     }
 
-    sealed record Stueck(List<byte[]>? Saetze, string? Hash, string? Fehler);
+    sealed record Stueck(List<byte[]>? Saetze, string? Hash, string? Fehler, long Laenge = 0);
 
     /// <summary>Meldet beim Zählen höchstens alle 300 ms den Stand.</summary>
     sealed class Zaehler {
