@@ -17,17 +17,16 @@ namespace TorviVel.Kern {
             daten = new JsonObject();
             Frisch();
         }
-        private void Frisch(bool werfen = false) {
+        private void Frisch() {
             try {
                 DateTime neu = File.Exists(datei) ? File.GetLastWriteTimeUtc(datei) : DateTime.MinValue;
                 if (neu == stand)
                     return;
                 // A result that is not an object keeps the old settings; on an error stand stays
-                // unchanged, so the next call retries. Saving passes werfen, so a file it could not
-                // read is never replaced by the settings in memory.
+                // unchanged, so the next call retries.
                 daten = neu == DateTime.MinValue ? new JsonObject() : JsonNode.Parse(File.ReadAllText(datei)) as JsonObject ?? daten;
                 stand = neu;
-            } catch when (!werfen) {
+            } catch {
             }
         }
         public JsonObject Alle() {
@@ -45,7 +44,9 @@ namespace TorviVel.Kern {
         }
         public void Setzen(string s, JsonNode wert) {
             lock (sperre) {
-                Frisch(true);
+                Frisch();
+                // Eine Datei, die sich nicht lesen ließ, bleibt daneben erhalten, statt ersetzt zu werden.
+                if (File.Exists(datei) && File.GetLastWriteTimeUtc(datei) != stand) File.Copy(datei, datei + ".defekt", true);
                 daten[s] = wert?.DeepClone();
                 string io = datei + ".neu";
                 File.WriteAllText(io, daten.ToJsonString(new JsonSerializerOptions {

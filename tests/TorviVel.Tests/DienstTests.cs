@@ -29,12 +29,12 @@ public class DienstTests
         Assert.False((bool)(await d.Rufen("einstellungen.alle"))["d"]!["imHintergrund"]!);
         Assert.False(d.Schalter("imHintergrund", true));
 
-        // Eine unlesbare Datei wird beim Speichern nicht durch die Einstellungen im Speicher ersetzt.
+        // Eine unlesbare Datei geht beim Speichern nicht verloren, sie bleibt daneben erhalten.
         string datei = Path.Combine(o, "einstellungen.json");
         File.WriteAllText(datei, "{\"sprache\":\"en\",");
         File.SetLastWriteTimeUtc(datei, DateTime.UtcNow.AddMinutes(-1));   // nicht die Zeit des letzten Speicherns
-        Assert.False((bool)(await d.Rufen("einstellungen.setzen", new { name = "imHintergrund", wert = true }))["ok"]!);
-        Assert.Equal("{\"sprache\":\"en\",", File.ReadAllText(datei));
+        Assert.True((bool)(await d.Rufen("einstellungen.setzen", new { name = "imHintergrund", wert = true }))["ok"]!);
+        Assert.Equal("{\"sprache\":\"en\",", File.ReadAllText(datei + ".defekt"));
     }
 
     [Fact]
