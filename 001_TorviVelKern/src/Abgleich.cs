@@ -74,12 +74,16 @@ public static class Abgleich
 
         melden("zaehlen", "", 0, 0);
         var fehler = new List<string>();
-        var seite1 = Lesen(a, ausschluss, fehler, abbruch);
-        var seite2 = Lesen(b, ausschluss, fehler, abbruch);
+        var unlesbar = new List<string>();                 // Ordner beider Seiten, die sich nicht lesen ließen
+        var seite1 = Lesen(a, ausschluss, fehler, unlesbar, abbruch);
+        var seite2 = Lesen(b, ausschluss, fehler, unlesbar, abbruch);
+        // Unter einem Ordner, der sich nicht lesen ließ, weiß man nicht, ob eine Datei dort fehlt.
+        bool Ungelesen(string rel) => unlesbar.Any(u => Innen(u, Path.Combine(a, rel)) || Innen(u, Path.Combine(b, rel)));
 
         // Worauf es hinausläuft - (von, nach, relativ, Bytes)
         var kopien = new List<(string Von, string Nach, string Rel, long Gb)>();
         var entfernt = new List<string>();                 // was auf der anderen Seite nicht mehr da ist, fliegt auch hier raus
+        var offen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // was diesmal nicht abgeglichen wurde
         int konflikte = 0;
 
         foreach (var (rel, s1) in seite1)
@@ -90,9 +94,13 @@ public static class Abgleich
             {
                 // Beidseitig: wenn drüben nichts ist und sich an dieser Datei
                 // seit dem letzten Lauf nichts geändert hat, ist sie dort weggeworfen worden -
-                // dann fliegt sie hier auch weg (in den Papierkorb).
+                // dann fliegt sie hier auch weg (in den Papierkorb). Ließ sich ihr Ordner drüben
+                // nicht lesen, bleibt sie.
                 if (beiden && merk is not null && !Verändert(s1, merk))
-                    entfernt.Add(s1.FullName);
+                {
+                    if (!Ungelesen(rel))
+                        entfernt.Add(s1.FullName);
+                }
                 else
                     kopien.Add((s1.FullName, Path.Combine(b, rel), rel, s1.Length));
             }
@@ -122,7 +130,7 @@ public static class Abgleich
                     // from being replaced. If the conflict copy fails, continue skips this pair,
                     // so the older version is not overwritten.
                     try { File.Copy(aelter.FullName, tot, overwrite: false); }
-                    catch (Exception ex) { fehler.Add(rel + ": " + ex.Message); continue; }
+                    catch (Exception ex) { fehler.Add(rel + ": " + ex.Message); offen.Add(rel); continue; }
                 }
                 kopien.Add((neuer.FullName, aelter.FullName, rel, neuer.Length));
             }
@@ -130,8 +138,9 @@ public static class Abgleich
 
         foreach (var (rel, s2) in seite2)
         {
-            // Paths present on both sides were already handled in the first loop.
-            if (seite1.ContainsKey(rel))
+            // Paths present on both sides were already handled in the first loop. Paths beneath a
+            // folder on side a that could not be read are left alone: they may well be there.
+            if (seite1.ContainsKey(rel) || Ungelesen(rel))
                 continue;
             stand.TryGetValue(rel, out var merk);
             // In a one-way run, files only on b stay unless mirroring is on, in which case they
@@ -200,6 +209,7 @@ public static class Abgleich
             catch (Exception ex)
             {
                 fehler.Add(rel + ": " + ex.Message);
+                offen.Add(rel);
                 try { File.Delete(nach + ".lanvedor-teil"); } catch { }
             }
         }
@@ -223,10 +233,14 @@ public static class Abgleich
         if (beiden)
         {
             var neuer = new Dictionary<string, Stand>(StringComparer.OrdinalIgnoreCase);
-            // Side a is rescanned after copies and deletions with a throwaway error list and no
-            // cancel token. State is stored as length plus UTC ticks per relative path.
-            foreach (var (rel, d) in Lesen(a, ausschluss, new List<string>(), CancellationToken.None))
-                neuer[rel] = new Stand(d.Length, d.LastWriteTimeUtc.Ticks);
+            // Side a is rescanned after copies and deletions with throwaway error lists and no
+            // cancel token. State is stored as length plus UTC ticks per relative path. A path that
+            // failed this time keeps its old state, or none, so the next run does not take it for deleted.
+            foreach (var (rel, d) in Lesen(a, ausschluss, new List<string>(), new List<string>(), CancellationToken.None))
+                if (!offen.Contains(rel))
+                    neuer[rel] = new Stand(d.Length, d.LastWriteTimeUtc.Ticks);
+                else if (stand.TryGetValue(rel, out var alt))
+                    neuer[rel] = alt;
             Directory.CreateDirectory(Path.GetDirectoryName(standdatei)!);
             File.WriteAllText(standdatei, JsonSerializer.Serialize(neuer));
         }
@@ -255,7 +269,7 @@ public static class Abgleich
         => (b.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(a.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private static Dictionary<string, FileInfo> Lesen(string wurzel, List<string> ausschluss,
-                                                      List<string> fehler, CancellationToken abbruch)
+                                                      List<string> fehler, List<string> unlesbar, CancellationToken abbruch)
     {
         var liste = new Dictionary<string, FileInfo>(StringComparer.OrdinalIgnoreCase);
         var kellerei = new Stack<DirectoryInfo>();
@@ -294,8 +308,9 @@ public static class Abgleich
             }
             catch (Exception ex)
             {
-                // An unreadable directory is logged and skipped, and the walk goes on.
+                // An unreadable directory is logged, noted in unlesbar and skipped, and the walk goes on.
                 fehler.Add(dir.FullName + ": " + ex.Message);
+                unlesbar.Add(dir.FullName);
             }
         }
         return liste;

@@ -555,12 +555,13 @@ public static class Dateien
                 ct.ThrowIfCancellationRequested();
                 a.Aktuell = d.Q;
 
+                FileInfo? zel = null;
                 try
                 {
                     if (File.Exists(d.Z) || Directory.Exists(d.Z))
                     {
                         if (Directory.Exists(d.Z)) throw new Exception("Im Ziel gibt es einen Ordner mit diesem Namen.");
-                        var zel = new FileInfo(d.Z);
+                        zel = new FileInfo(d.Z);
                         // With "neuere", a target that is the same age or newer wins. Skipped
                         // files still count their bytes and the file as done, so progress reaches
                         // 100%.
@@ -591,8 +592,9 @@ public static class Dateien
                 {
                     a.Fehler.Enqueue(d.Q + ": " + ex.Message);
                     // After a failure, the target is deleted only if its length differs from the
-                    // source. A target of full length stays in place.
-                    try { if (File.Exists(d.Z) && new FileInfo(d.Z).Length != d.G) File.Delete(d.Z); } catch { }
+                    // source. A target of full length stays in place, and so does a target that
+                    // was there before and that the failed copy never wrote (same write time).
+                    try { if (File.Exists(d.Z) && new FileInfo(d.Z).Length != d.G && File.GetLastWriteTimeUtc(d.Z) != zel?.LastWriteTimeUtc) File.Delete(d.Z); } catch { }
                 }
                 // This counter rises for copied and failed files alike. Skipped files count
                 // themselves and return earlier.
@@ -756,7 +758,7 @@ public static class Dateien
             // 1235 is the code for a copy that the callback stopped. Turning it into
             // OperationCanceledException lets kopieAufgabe rethrow it, so the whole job ends
             // instead of logging one file error.
-            if (fehler == 1235) throw new OperationCanceledException();
+            if (fehler == 1235) throw new OperationCanceledException(a.Abbruch.Token);
             throw new Win32Exception(fehler);
         }
     }

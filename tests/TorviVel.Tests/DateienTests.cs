@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using TorviVel.Kern;
@@ -101,6 +102,49 @@ public class DateienTests
         z = Hilfe.NeuerOrdner();
         Assert.Equal("abgebrochen", (string)(await D(d, "dateien.kopieren", new { quellen = new[] { datei }, ziel = z }))["phase"]!);
         Assert.False(File.Exists(Path.Combine(z, "gross.bin")));
+    }
+
+    [DllImport("libc")] static extern int capget(int[] kopf, int[] daten);
+    [DllImport("libc")] static extern int capset(int[] kopf, int[] daten);
+
+    /// Ein Abgleich, für den die Dateirechte gelten wie für einen Benutzer: root legt auf einem eigenen
+    /// Faden CAP_DAC_OVERRIDE und CAP_DAC_READ_SEARCH ab, solange er läuft.
+    static JsonObject AbgleichOhneVorrecht(JsonObject auftrag) => Task.Factory.StartNew(() =>
+    {
+        int[] kopf = { 0x20080522, 0 }, daten = new int[6];
+        Assert.Equal(0, capget(kopf, daten));
+        var vorher = (int[])daten.Clone();
+        daten[0] &= ~0b110;
+        Assert.Equal(0, capset(kopf, daten));
+        try { return Abgleich.Laufen(auftrag, (_, _, _, _) => { }, CancellationToken.None); }
+        finally { capset(kopf, vorher); }
+    }, TaskCreationOptions.LongRunning).Result;
+
+    [Fact]
+    public void AbgleichLoeschtNichtsUnterUnlesbarenOrdnernOderNachFehlgeschlagenerKopie()
+    {
+        string a = Hilfe.NeuerOrdner(), b = Hilfe.NeuerOrdner();
+        foreach (var o in new[] { a, b })
+        {
+            Directory.CreateDirectory(Path.Combine(o, "zu"));
+            File.WriteAllText(Path.Combine(o, "zu", "alt.txt"), "alt");
+        }
+        var auftrag = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["quellen"] = new JsonArray(a), ["ziel"] = b, ["richtung"] = "beidseitig" };
+        Abgleich.Laufen(auftrag, (_, _, _, _) => { }, CancellationToken.None);
+        // Beidseitig: b/zu lässt sich nicht lesen, und die neue Datei kommt nicht nach b - zweimal.
+        File.WriteAllText(Path.Combine(a, "neu.txt"), "neu");
+        File.SetUnixFileMode(Path.Combine(b, "zu"), UnixFileMode.None);
+        File.SetUnixFileMode(b, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        for (int i = 0; i < 2; i++)
+            Assert.Equal(2, (int)AbgleichOhneVorrecht(auftrag)["fehlerAnzahl"]!);
+        Assert.True(File.Exists(Path.Combine(a, "zu", "alt.txt")));
+        Assert.True(File.Exists(Path.Combine(a, "neu.txt")));
+        // Einseitig mit Spiegeln: a/zu lässt sich nicht lesen, b/zu/alt.txt ist dort also nicht überzählig.
+        File.SetUnixFileMode(Path.Combine(b, "zu"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.SetUnixFileMode(Path.Combine(a, "zu"), UnixFileMode.None);
+        (auftrag["richtung"], auftrag["spiegeln"]) = ("einseitig", true);
+        AbgleichOhneVorrecht(auftrag);
+        Assert.True(File.Exists(Path.Combine(b, "zu", "alt.txt")));
     }
 
     [Theory]
