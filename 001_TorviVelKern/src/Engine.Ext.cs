@@ -44,7 +44,7 @@ public static partial class Engine
         d = !journal ? 0 : bl < 32768 ? 1024 : bl < 262144 ? 4096 : bl < 524288 ? 8192 :
             bl < 4194304 ? 16384 : 32768;
         // Die Hilfen unten arbeiten auf k; diese Namen stehen für dessen Felder.
-        var k = new ek { g = g, basis = basis, ext4 = ext4, ngr = ngr, bl = bl, gdtB = gdtB, itb = itb };
+        var k = new ExtAufbau { g = g, basis = basis, ext4 = ext4, ngr = ngr, bl = bl, gdtB = gdtB, itb = itb };
         ref var plan = ref k.plan; ref var gruppe = ref k.gruppe; ref var pos = ref k.pos; ref var wurzelB = ref k.wurzelB;
         ref var lfB = ref k.lfB; ref var jMeta = ref k.jMeta; ref var jDaten = ref k.jDaten; ref var jBloecke = ref k.jBloecke;
         ref var jetzt = ref k.jetzt; ref var zeiger = ref k.zeiger; ref var letzterBlock = ref k.letzterBlock;

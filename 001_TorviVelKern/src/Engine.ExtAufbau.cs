@@ -6,7 +6,7 @@ namespace TorviVel.Kern;
 
 public static partial class Engine
 {
-    private sealed partial class ek
+    private sealed partial class ExtAufbau
     {
         internal IGeraet g; internal bool ext4; internal uint jetzt;
         internal long basis, ngr, bl, gdtB, itb, gruppe, pos, wurzelB, lfB, letzterBlock;
