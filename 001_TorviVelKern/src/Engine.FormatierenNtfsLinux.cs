@@ -457,15 +457,15 @@ public static partial class Engine
       var fs = (incompat & 0x0340) != 0 || (ro & 0x0388) != 0 ? "Ext4"
              : (compat & 0x0004) != 0              ? "Ext3"
              : "Ext2";
-      return (fs, ns(b.Slice(1024 + 120, 16)));
+      return (fs, Bezeichnung(b.Slice(1024 + 120, 16)));
     }
     // Swap: Kennzeichnung am Ende der ersten 4096-Byte-Seite
     if (Encoding.ASCII.GetString(b.Slice(4096 - 10, 10)) == "SWAPSPACE2")
-      return ("Linux-Swap", ns(b.Slice(1024 + 28, 16)));
+      return ("Linux-Swap", Bezeichnung(b.Slice(1024 + 28, 16)));
     return null;
 
     // Die Bezeichnung steht als UTF-8, mit Nullen aufgefüllt.
-    static string ns(ReadOnlySpan<byte> b) => Encoding.UTF8.GetString(b).TrimEnd('\0');
+    static string Bezeichnung(ReadOnlySpan<byte> b) => Encoding.UTF8.GetString(b).TrimEnd('\0');
   }
 
   /// <summary>
