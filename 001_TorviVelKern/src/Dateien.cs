@@ -413,7 +413,7 @@ public static class Dateien
         laufend[a.Id] = a;
         var ct = a.Abbruch.Token;
         var letzte = DateTime.MinValue;
-        void sz(bool immer = false)
+        void StandMelden(bool immer = false)
         {
             var jetzt = DateTime.UtcNow;
             // Progress reports are limited to one every 200 ms unless immer is set. Phase changes
@@ -447,7 +447,7 @@ public static class Dateien
                 }
             }
 
-            sz(true);
+            StandMelden(true);
 
             // Verschieben innerhalb desselben Laufwerks ist ein einziger Handgriff
             if (a.Verschieben)
@@ -518,14 +518,14 @@ public static class Dateien
                             // These running totals only feed the live display while collecting.
                             // The lines after the loop set the exact totals, and these also
                             // include top-level files.
-                            a.DateienGesamt = dateien.Count; a.BytesGesamt += f.Length; sz();
+                            a.DateienGesamt = dateien.Count; a.BytesGesamt += f.Length; StandMelden();
                         }
                     }
                 }
             }
             a.DateienGesamt = dateien.Count;
             a.BytesGesamt = dateien.Sum(d => d.G);
-            a.Phase = "kopieren"; sz(true);
+            a.Phase = "kopieren"; StandMelden(true);
 
             // Every target folder is created before any file is copied. Empty source folders are
             // therefore recreated too. A folder that fails is logged, and its files then fail one
@@ -566,7 +566,7 @@ public static class Dateien
                         // files still count their bytes and the file as done, so progress reaches
                         // 100%.
                         if (a.Modus == "ueberspringen" || (a.Modus == "neuere" && zel.LastWriteTimeUtc >= d.Zeit))
-                        { Interlocked.Increment(ref a.Uebersprungen); Interlocked.Add(ref a.BytesFertig, d.G); Interlocked.Increment(ref a.DateienFertig); sz(); return; }
+                        { Interlocked.Increment(ref a.Uebersprungen); Interlocked.Add(ref a.BytesFertig, d.G); Interlocked.Increment(ref a.DateienFertig); StandMelden(); return; }
                         if (a.Modus == "umbenennen") d.Z = FreierName(d.Z);
                         // Schreibgeschützte oder versteckte Dateien im Ziel werden beim Überschreiben
                         // nicht zum Hindernis
@@ -579,7 +579,7 @@ public static class Dateien
                     // For a 100-byte file reported at 40 and then 100, this adds 40 and then 60.
                     // The line after it adds the remaining d.G - vorher, so each file contributes
                     // exactly d.G in total.
-                    DateiKopieren(d.Q, d.Z, d.G >= 64L << 20 && !netz, n => { Interlocked.Add(ref a.BytesFertig, n - vorher); vorher = n; sz(); }, a);
+                    DateiKopieren(d.Q, d.Z, d.G >= 64L << 20 && !netz, n => { Interlocked.Add(ref a.BytesFertig, n - vorher); vorher = n; StandMelden(); }, a);
                     Interlocked.Add(ref a.BytesFertig, d.G - vorher);
 
                     if (a.Pruefen && !Gleich(d.Q, d.Z, ct))
@@ -599,7 +599,7 @@ public static class Dateien
                 // This counter rises for copied and failed files alike. Skipped files count
                 // themselves and return earlier.
                 Interlocked.Increment(ref a.DateienFertig);
-                sz();
+                StandMelden();
             }
 
             // Folder times are set only after all files are written, because writing files changes
@@ -612,7 +612,7 @@ public static class Dateien
             // Bei "Verschieben" erst jetzt die Quellen wegräumen — was fehlschlug, bleibt stehen.
             if (a.Verschieben)
             {
-                a.Phase = "aufraeumen"; sz(true);
+                a.Phase = "aufraeumen"; StandMelden(true);
                 // Schreibschutz an der Quelle wird vor dem Löschen aufgehoben
                 foreach (var d in fertig)
                 {
@@ -630,12 +630,12 @@ public static class Dateien
                 }
             }
 
-            a.Phase = "fertig"; a.Aktuell = ""; sz(true);
+            a.Phase = "fertig"; a.Aktuell = ""; StandMelden(true);
             return Stand(a);
         }
         catch (OperationCanceledException)
         {
-            a.Phase = "abgebrochen"; sz(true);
+            a.Phase = "abgebrochen"; StandMelden(true);
             return Stand(a);
         }
         finally { laufend.TryRemove(a.Id, out _); }
