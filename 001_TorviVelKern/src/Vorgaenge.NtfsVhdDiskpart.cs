@@ -129,17 +129,17 @@ Optimize-Volume -DriveLetter " + b.ToUpperInvariant(), 7200);
         {
             // When Ersatz is set, diskpart.exe is not started. The commands, prefixed with a
             // diskpart line, go to Ersatz, and its result is checked the same way.
-            var (lauf, raus, fehl) = Ersatz is null ? Lauf("diskpart.exe", $"/s \"{datei}\"")
+            var (code, ausgabe, fehler) = Ersatz is null ? Lauf("diskpart.exe", $"/s \"{datei}\"")
                                                     : Ersatz("diskpart\n" + befehle);
             // Output and error text are joined and reduced to the last meaningful line. The script
             // file is deleted in every case, and a failed delete is swallowed so it cannot hide
             // this exception.
-            if (lauf != 0) throw new Exception(Kurz(raus + " " + fehl));
+            if (code != 0) throw new Exception(Kurz(ausgabe + " " + fehler));
         }
         finally { try { File.Delete(datei); } catch { } }
     }
 
-    static (int lauf, string raus, string fehl) Lauf(string exe, string args)
+    static (int code, string ausgabe, string fehler) Lauf(string exe, string args)
     {
         var s = new ProcessStartInfo(exe, args)
         { UseShellExecute = false, CreateNoWindow = true,

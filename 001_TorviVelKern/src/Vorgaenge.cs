@@ -62,7 +62,7 @@ public static partial class Vorgaenge
     /// </summary>
     private const string Schluss = "if($Error.Count -gt 0){ [Console]::Error.WriteLine($Error[0].ToString()); exit 1 }\n";
 
-    public static Func<string, (int verlust, string zeile, string leer)> Ersatz;
+    public static Func<string, (int Code, string Ausgabe, string Fehler)> Ersatz;
 
     /// <summary>Findet das Volume hinter einem Laufwerksbuchstaben.</summary>
     [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
