@@ -8,13 +8,6 @@ namespace TorviVel.Kern;
 
 public static partial class Engine
 {
-    /// <summary>
-    /// LayoutKind.Auto lets the runtime reorder these fields, so this struct cannot be copied byte
-    /// for byte to or from disk.
-    /// </summary>
-    [StructLayout(LayoutKind.Auto)]
-    private struct dr { public int s; public long erste, letzte; public Guid platte; public uint feldCrc; }
-
     /// <summary>Blockweise les- und beschreibbares Gerät.</summary>
     public interface IGeraet : IDisposable
     {
