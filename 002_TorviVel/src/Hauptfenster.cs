@@ -376,8 +376,7 @@ internal sealed class Hauptfenster : Form, IHost
         // window. Its raw result is posted back as it is.
         _ = Task.Run(async () =>
         {
-            string c = await dienst.Aufruf(roh);
-            Senden(c);
+            Senden(await dienst.Aufruf(roh));
         });
     }
 
