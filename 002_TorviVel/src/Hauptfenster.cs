@@ -257,7 +257,6 @@ internal sealed class Hauptfenster : Form, IHost
                 // Saved bounds are used only if they touch some working area and are at least 800
                 // × 500. Otherwise the centred default stays.
                 if (Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(g)) && g.Width >= 800 && g.Height >= 500) liegt = g;
-                _ = (bool?)f["max"] ?? false;
             }
         }
         catch { }
