@@ -23,16 +23,16 @@ public static partial class Engine
 
         // Sicherungsfläche am Ende der Zielplatte (GPT: Eintragsfeld + Kopfblock) freilassen
         long zFrei;
-        long zEnteFeld = 0;
+        long zFeldSektoren = 0;
         if (tq.Stil == "GPT")
         {
             // Entry array size in whole sectors, rounded up. For example, 128 entries of 128 bytes
             // at 512-byte sectors take 32 sectors.
-            zEnteFeld = (((long)tq.Anzahl * tq.EintragGroesse) + s - 1) / s;
+            zFeldSektoren = (((long)tq.Anzahl * tq.EintragGroesse) + s - 1) / s;
             // This is the last usable LBA. The final sector holds the backup header and the backup
             // array sits just below it. For example, with 1000 sectors and a 32-sector array this
             // gives 966, so the array is 967..998 and the header is 999.
-            zFrei = zSektoren - 1 - 1 - zEnteFeld;
+            zFrei = zSektoren - 1 - 1 - zFeldSektoren;
         }
         else
         {
@@ -41,7 +41,7 @@ public static partial class Engine
             zFrei = Math.Min(zSektoren - 1, uint.MaxValue);
         }
 
-        long belegtBis = auswahl[auswahl.Count - 1].Ende + (tq.Stil == "GPT" ? (2 + zEnteFeld) : 1);
+        long belegtBis = auswahl[auswahl.Count - 1].Ende + (tq.Stil == "GPT" ? (2 + zFeldSektoren) : 1);
         // Only the last selected partition's end is checked, because the unadjusted plan keeps
         // every source start. The MB figure is rounded up.
         Pruefe(auswahl[auswahl.Count - 1].Ende <= zFrei, $"Die Zielplatte ist zu klein. Sie braucht mindestens {(belegtBis * s + 1048575) / 1048576} MB. Bitte vorher die letzte Partition der Quelle verkleinern.");
@@ -73,10 +73,10 @@ public static partial class Engine
                     long von = (e == auswahl[0]) ? e.Start : (vor + r - 1) / r * r;
                     // The grown size is rounded down to the alignment but never drops below the
                     // source length.
-                    long haben = wachsen.Contains(e) ? Math.Max(e.Laenge, (long)(e.Laenge * f) / r * r) : e.Laenge;
+                    long soll = wachsen.Contains(e) ? Math.Max(e.Laenge, (long)(e.Laenge * f) / r * r) : e.Laenge;
                     // The copied sector count stays the source length. Only soll grows.
-                    plan[e.Start] = (von, e.Laenge, haben);
-                    vor = von + haben;
+                    plan[e.Start] = (von, e.Laenge, soll);
+                    vor = von + soll;
                 }
                 var letzte = wachsen[wachsen.Count - 1];
                 if (letzte == auswahl[auswahl.Count - 1])
@@ -104,20 +104,20 @@ public static partial class Engine
         Schreib(z, (zSektoren - 34) * s, nullen);
         z.Sichern();
 
-        long groesse = auswahl.Sum(e => (long)e.Laenge) * s;
-        long fang = 0;
+        long groesse = auswahl.Sum(e => e.Laenge) * s;
+        long erledigt = 0;
         // For MBR, sectors from 1 up to the first source partition are copied too. Sector 0 is
         // written later from the edited copy.
         long spur = tq.Stil == "MBR" ? Math.Min(auswahl[0].Start, tq.Eintraege.Min(e => e.Start)) : 0;
         if (tq.Stil == "MBR" && spur > 1)
         {
             groesse += (spur - 1) * s;
-            Bereich(q, null, s, z, s, (spur - 1) * s, melden, abbruch, ref fang, groesse);
+            Bereich(q, null, s, z, s, (spur - 1) * s, melden, abbruch, ref erledigt, groesse);
         }
 
         foreach (var e in auswahl)
         {
-            Bereich(q, ersatz, e.Start * s, z, plan[e.Start].von * s, e.Laenge * s, melden, abbruch, ref fang, groesse);
+            Bereich(q, ersatz, e.Start * s, z, plan[e.Start].von * s, e.Laenge * s, melden, abbruch, ref erledigt, groesse);
         }
         z.Sichern();
 
@@ -128,14 +128,14 @@ public static partial class Engine
         }
 
         // Edits go to a copy of the source sector 0.
-        var raum = tq.Mbr.ToArray();
+        var mbr = tq.Mbr.ToArray();
         if (!kennungenBehalten)
         {
-            var alte = BinaryPrimitives.ReadUInt32LittleEndian(raum.AsSpan(440));
+            var alte = BinaryPrimitives.ReadUInt32LittleEndian(mbr.AsSpan(440));
             uint neu;
             // The new disk signature is non-zero and differs from the old one.
             do { neu = (uint)Random.Shared.Next(1, int.MaxValue); } while (neu == alte);
-            BinaryPrimitives.WriteUInt32LittleEndian(raum.AsSpan(440), neu);
+            BinaryPrimitives.WriteUInt32LittleEndian(mbr.AsSpan(440), neu);
         }
 
         string kennung;
@@ -143,15 +143,15 @@ public static partial class Engine
         {
             for (int i = 0; i < 4; i++)
             {
-                var platz = raum.AsSpan(446 + i * 16, 16);
+                var platz = mbr.AsSpan(446 + i * 16, 16);
                 uint beginn = BinaryPrimitives.ReadUInt32LittleEndian(platz[8..]);
                 // A non-zero type byte at offset 4 marks a used slot. Used slots that were not
                 // selected are removed.
-                if (raum[446 + i * 16 + 4] != 0 && !auswahl.Any(e => e.Start == beginn))
+                if (mbr[446 + i * 16 + 4] != 0 && !auswahl.Any(e => e.Start == beginn))
                 {
                     platz.Clear();
                 }
-                else if (raum[446 + i * 16 + 4] != 0 && plan[beginn].von != beginn)
+                else if (mbr[446 + i * 16 + 4] != 0 && plan[beginn].von != beginn)
                 {
                     // The length field stays as it is because the copied length equals the source
                     // length.
@@ -161,13 +161,13 @@ public static partial class Engine
                     Chs(platz.Slice(5, 3), von + haben - 1, s);
                 }
             }
-            Schreib(z, 0, raum);
-            kennung = BinaryPrimitives.ReadUInt32LittleEndian(raum.AsSpan(440)).ToString("X8");
+            Schreib(z, 0, mbr);
+            kennung = BinaryPrimitives.ReadUInt32LittleEndian(mbr.AsSpan(440)).ToString("X8");
         }
         else
         {
             int groesseFeld = tq.Anzahl * tq.EintragGroesse;
-            var feldNeu = new byte[zEnteFeld * s];
+            var feldNeu = new byte[zFeldSektoren * s];
             foreach (var e in auswahl)
             {
                 // Each entry keeps its source slot index.
@@ -188,20 +188,20 @@ public static partial class Engine
             var neueKennung = kennungenBehalten ? new Guid(tq.Kopf.AsSpan(56, 16)) : Guid.NewGuid();
             // The backup array and header are written before the primary ones. The backup array
             // starts right after the last usable LBA.
-            Schreib(z, (zSektoren - 1 - zEnteFeld) * s, feldNeu);
-            Schreib(z, (zSektoren - 1) * s, GptKopf(s, zSektoren - 1, 1, tq.ErsteLba, zFrei, neueKennung, zSektoren - 1 - zEnteFeld, tq.Anzahl, tq.EintragGroesse, crc));
+            Schreib(z, (zSektoren - 1 - zFeldSektoren) * s, feldNeu);
+            Schreib(z, (zSektoren - 1) * s, GptKopf(s, zSektoren - 1, 1, tq.ErsteLba, zFrei, neueKennung, zSektoren - 1 - zFeldSektoren, tq.Anzahl, tq.EintragGroesse, crc));
             Schreib(z, 2 * s, feldNeu);
             Schreib(z, 1 * s, GptKopf(s, 1, zSektoren - 1, tq.ErsteLba, zFrei, neueKennung, 2, tq.Anzahl, tq.EintragGroesse, crc));
             z.Sichern();
             // Protective MBR with a single 0xEE entry from LBA 1 over the whole disk. Its length
             // is capped at 32 bits.
-            raum.AsSpan(446, 64).Clear();
-            var platz = raum.AsSpan(446, 16);
+            mbr.AsSpan(446, 64).Clear();
+            var platz = mbr.AsSpan(446, 16);
             platz[1] = 0; platz[2] = 2; platz[3] = 0;
             platz[4] = 0xEE; platz[5] = platz[6] = platz[7] = 0xFF;
             BinaryPrimitives.WriteUInt32LittleEndian(platz[8..], 1);
             BinaryPrimitives.WriteUInt32LittleEndian(platz[12..], (uint)Math.Min(zSektoren - 1, uint.MaxValue));
-            Schreib(z, 0, raum);
+            Schreib(z, 0, mbr);
             kennung = neueKennung.ToString();
         }
         z.Sichern();
@@ -209,7 +209,7 @@ public static partial class Engine
         var wachsend = new JsonArray(auswahl.Where(e => plan[e.Start].soll != plan[e.Start].haben)
             .Select(e => (JsonNode)new JsonObject { ["partition"] = e.Platz, ["von"] = plan[e.Start].von, ["sektoren"] = plan[e.Start].soll }).ToArray());
         var lage = new JsonArray(auswahl.Select(e => (JsonNode)new JsonObject { ["partition"] = e.Platz, ["von"] = plan[e.Start].von, ["sektoren"] = e.Laenge }).ToArray());
-        return new JsonObject { ["partitionen"] = auswahl.Count, ["kopiert"] = fang, ["stil"] = tq.Stil, ["kennung"] = kennung, ["frei"] = (zFrei + 1 - plan[auswahl[auswahl.Count - 1].Start].von - plan[auswahl[auswahl.Count - 1].Start].soll) * s, ["wachsen"] = wachsend, ["lage"] = lage };
+        return new JsonObject { ["partitionen"] = auswahl.Count, ["kopiert"] = erledigt, ["stil"] = tq.Stil, ["kennung"] = kennung, ["frei"] = (zFrei + 1 - plan[auswahl[auswahl.Count - 1].Start].von - plan[auswahl[auswahl.Count - 1].Start].soll) * s, ["wachsen"] = wachsend, ["lage"] = lage };
     }
 
     static int FreierPlatz(Tabelle t, long ende, long laenge)

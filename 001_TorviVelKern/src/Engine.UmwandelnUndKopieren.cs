@@ -8,7 +8,7 @@ namespace TorviVel.Kern;
 
 public static partial class Engine
 {
-    /* ANLEGEN: vom Master-Boot-Record auf die GUID-Partitionstabelle.
+    /* Vom Master-Boot-Record auf die GUID-Partitionstabelle.
      *
      * Die erste Partition muss hinter dem Kopf und dem Eintragsfeld
      * beginnen, die letzte vor dem Feld und dem Kopf der Kopie am Ende
@@ -85,7 +85,7 @@ public static partial class Engine
                                 ["logische"]    = liste.Count(x => x.Logisch), ["platte"] = platte.ToString() };
     }
 
-    /* ANLEGEN: von der GUID- auf die Mastertabelle.
+    /* Von der GUID- auf die Mastertabelle.
      *
      * Die reservierte Partition (MSR) fällt weg; übrig bleiben dürfen
      * höchstens vier Partitionen, alle innerhalb von 2 TB. Danach werden
@@ -122,9 +122,9 @@ public static partial class Engine
             Chs(k.Slice(1, 3), x.Start, s); Chs(k.Slice(5, 3), x.Ende, s);
         }
         Schreib(g, 0, mbr); g.Sichern();
-        var null2 = new byte[s];
+        var nullen = new byte[s];
         // Only the two header sectors are zeroed.
-        Schreib(g, s, null2); Schreib(g, (gross - 1) * s, null2);
+        Schreib(g, s, nullen); Schreib(g, (gross - 1) * s, nullen);
         g.Sichern();
         return new JsonObject { ["partitionen"] = liste.Count, ["msrEntfernt"] = t.Eintraege.Count - liste.Count };
     }
@@ -162,19 +162,19 @@ public static partial class Engine
         while (z.Length > 0)
         {
             // Bis ans Ende dessen lesen, was hier herrscht.
-            int c = z.Length; IGeraet ziel = q; long co = off;
+            int c = z.Length; IGeraet geraet = q; long co = off;
             if (ersatz != null)
             {
                 foreach (var e in ersatz)
                 {
                     long ende = e.StartByte + e.Geraet.Groesse;
-                    if (off >= e.StartByte && off < ende) { ziel = e.Geraet; co = off - e.StartByte;
+                    if (off >= e.StartByte && off < ende) { geraet = e.Geraet; co = off - e.StartByte;
                         c = (int)Math.Min(c, ende - off); break; }
                     // An Ersatz that starts later cuts this piece off at its start.
                     if (e.StartByte > off) c = (int)Math.Min(c, e.StartByte - off);
                 }
             }
-            ziel.Lesen(co, z[..c]); z = z[c..]; off += c;
+            geraet.Lesen(co, z[..c]); z = z[c..]; off += c;
         }
     }
 
@@ -184,7 +184,7 @@ public static partial class Engine
         int s = z.Sektor;
         // The block is a whole number of sectors, at most 8 MiB and at least one sector. bytes =
         // 1,000,000 with s = 512 gives 999,936. bytes = 100 gives 512.
-        int blk = (int)Math.Max(s, Math.Min(8 << 20, bytes) / s * s);
+        int blk = (int)Math.Max(s, Math.Min(Block, bytes) / s * s);
         using var puf = new Ausgerichtet(blk);
         for (long y = 0; y < bytes;)
         {
@@ -202,7 +202,7 @@ public static partial class Engine
 
     static void Pruefe(bool ok, string text) { if (!ok) throw new Exception(text); }
 
-    /* FREMDE PLATTE: eine Partition von Laufwerk zu Laufwerk kopieren -
+    /* Eine Partition von Laufwerk zu Laufwerk kopieren -
      * mit allem, was mitmuss: Inhalt, Tabelleneintrag, Typ, Name.
      *
      * Das Ziel muss im nutzbaren Bereich der Zielplatte liegen und darf

@@ -102,9 +102,9 @@ public static partial class Engine
             if (kopfGroesse < 92 || kopfGroesse > sektor)
                 throw new Exception("Der GPT-Kopf ist ungültig.");
             // The header CRC is computed over HeaderSize bytes with its own CRC field set to zero.
-            var ohneKrc = t.Kopf.AsSpan(0, kopfGroesse).ToArray();
-            BinaryPrimitives.WriteUInt32LittleEndian(ohneKrc.AsSpan(16), 0);
-            if (Crc32(ohneKrc) != BinaryPrimitives.ReadUInt32LittleEndian(t.Kopf.AsSpan(16)))
+            var ohneCrc = t.Kopf.AsSpan(0, kopfGroesse).ToArray();
+            BinaryPrimitives.WriteUInt32LittleEndian(ohneCrc.AsSpan(16), 0);
+            if (Crc32(ohneCrc) != BinaryPrimitives.ReadUInt32LittleEndian(t.Kopf.AsSpan(16)))
                 throw new Exception("Die Prüfsumme des GPT-Kopfes stimmt nicht. TorviVel schreibt nicht auf diese Platte.");
 
             t.ZweitKopfLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(t.Kopf.AsSpan(32));
@@ -243,7 +243,7 @@ public static partial class Engine
         // primary header comes last, so until the end one header still matches its own array.
         int s = t.Sektor;
         int felderBytes = t.Anzahl * t.EintragGroesse;
-        uint krc = Crc32(t.Feld.AsSpan(0, felderBytes));
+        uint crc = Crc32(t.Feld.AsSpan(0, felderBytes));
 
         // Erst den Sicherungskopf mit seiner eigenen Liste …
         var zweit = Lies(g, t.ZweitKopfLba * s, s);
@@ -252,14 +252,14 @@ public static partial class Engine
             // The backup array's location is taken from the backup header itself.
             long zweitListe = (long)BinaryPrimitives.ReadUInt64LittleEndian(zweit.AsSpan(72));
             Schreib(g, zweitListe * s, t.Feld);
-            BinaryPrimitives.WriteUInt32LittleEndian(zweit.AsSpan(88), krc);
+            BinaryPrimitives.WriteUInt32LittleEndian(zweit.AsSpan(88), crc);
             KopfCrc(zweit);
             Schreib(g, t.ZweitKopfLba * s, zweit);
             g.Sichern();
         }
         // … dann die Liste im Haupt-Kopf und der Haupt-Kopf zuletzt.
         Schreib(g, t.FeldLba * s, t.Feld);
-        BinaryPrimitives.WriteUInt32LittleEndian(t.Kopf.AsSpan(88), krc);
+        BinaryPrimitives.WriteUInt32LittleEndian(t.Kopf.AsSpan(88), crc);
         KopfCrc(t.Kopf);
         Schreib(g, s, t.Kopf);
     }
@@ -467,10 +467,10 @@ public static partial class Engine
                     // The order is fixed: data file first, then the journal with the chunk offset,
                     // and only then the disk. A crash before the journal is saved leaves Sicherung
                     // at -1 with the source still untouched.
-                    var innhalt = new byte[8 + m];
-                    BinaryPrimitives.WriteInt64LittleEndian(innhalt, versatz);
-                    stelle.CopyTo(innhalt.AsSpan(8));
-                    SicherSchreiben(p.DatenDatei, innhalt);
+                    var inhalt = new byte[8 + m];
+                    BinaryPrimitives.WriteInt64LittleEndian(inhalt, versatz);
+                    stelle.CopyTo(inhalt.AsSpan(8));
+                    SicherSchreiben(p.DatenDatei, inhalt);
                     p.Sicherung = versatz;
                     p.Speichern();
                 }
