@@ -48,13 +48,13 @@ namespace TorviVel.Kern {
                 // Eine Datei, die sich nicht lesen ließ, bleibt daneben erhalten, statt ersetzt zu werden.
                 if (File.Exists(datei) && File.GetLastWriteTimeUtc(datei) != stand) File.Copy(datei, datei + ".defekt", true);
                 daten[s] = wert?.DeepClone();
-                string io = datei + ".neu";
-                File.WriteAllText(io, daten.ToJsonString(new JsonSerializerOptions {
+                string neueDatei = datei + ".neu";
+                File.WriteAllText(neueDatei, daten.ToJsonString(new JsonSerializerOptions {
                     WriteIndented = true
                 }));
                 // Writing a temporary file and moving it over means the settings file is only ever
                 // replaced whole.
-                File.Move(io, datei, true);
+                File.Move(neueDatei, datei, true);
                 try {
                     // Storing this write time stops the next Frisch from reloading the save just
                     // made.

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace TorviVel.Kern;
 
-/* SCHICHT D: NOTFALLMEDIUM.
+/* NOTFALLMEDIUM.
 
    Die Windows-Wiederherstellungsumgebung (Winre.wim) dieses Rechners, mit diesem
    Programm als Oberfläche. Der Rechner startet davon, der Anwender kommt direkt in
@@ -222,10 +222,10 @@ public static class Notfall
         var vorratJson = Path.Combine(vorrat, "abbild.json");
         var winreInfo = new FileInfo(winre);
         var exeInfo = new FileInfo(exe);
-        // Cache key. A change to the WinRE path, its size or timestamp, the literal program
+        // Cache key. A change to the WinRE path, its size or timestamp, the program
         // version, the executable's size or timestamp, the language or the design forces a
         // rebuild.
-        var schluessel = $"{winre}|{winreInfo.Length}|{winreInfo.LastWriteTimeUtc.Ticks}|1.3.1|{exeInfo.Length}|{exeInfo.LastWriteTimeUtc.Ticks}|{sprache}|{design}";
+        var schluessel = $"{winre}|{winreInfo.Length}|{winreInfo.LastWriteTimeUtc.Ticks}|{Programm.Version}|{exeInfo.Length}|{exeInfo.LastWriteTimeUtc.Ticks}|{sprache}|{design}";
         bool startAusAbbild = string.Equals(Environment.GetEnvironmentVariable("LANVEDOR_NOTFALL_BOOT"), "abbild", StringComparison.OrdinalIgnoreCase);
         System.Text.Json.Nodes.JsonObject? vorhanden = null;
         try
@@ -279,7 +279,7 @@ public static class Notfall
                     ["sprache"] = sprache,
                     ["design"] = design,
                     ["erstellt"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
-                    ["version"] = "1.3.1",
+                    ["version"] = Programm.Version,
                 };
                 File.WriteAllText(Path.Combine(lanvedor, "notfall.json"), notfallJson.ToJsonString());
 

@@ -41,7 +41,7 @@ public static class Selbsttest {
         logDatei ??= Path.Combine(wurzel, "LANVEDOR-Selbsttest.log");
         var log = new StringBuilder();
         int ok = 0, fehler = 0;
-        Zeile("TorviVel 1.3.1 Selbsttest auf " + wurzel);
+        Zeile("TorviVel " + Programm.Version + " Selbsttest auf " + wurzel);
         string pfad = Path.Combine(wurzel, "LANVEDOR-Selbsttest-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".vhdx");
         uint nr = 0; bool angehaengt = false;
         string pfad2 = Path.Combine(wurzel, "LANVEDOR-Selbsttest-Ziel-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".vhdx"); bool angehaengt2 = false;
@@ -109,7 +109,7 @@ public static class Selbsttest {
             Aktion("Partition 1 umbenennen in 'Umbenannt'", new JsonObject { ["art"] = "bezeichnung", ["offset"] = off, ["name"] = "Umbenannt" });
             Hake((string?)PartiBei(off)?["name"] == "Umbenannt", "Name ist 'Umbenannt'", (string?)PartiBei(off)?["name"]);
             try { var gr = Vorgaenge.Grenzen(nr, off); Hake((ulong)gr["min"]! > 0 && (ulong)gr["max"]! >= 628097024, "Grenzen ermittelt", $"min {(ulong)gr["min"]! / MiB} MB, max {(ulong)gr["max"]! / MiB} MB"); }
-            catch (Exception gg) { Hake(false, "Grenzen ermitteln", gg.Message); }
+            catch (Exception e) { Hake(false, "Grenzen ermitteln", e.Message); }
             Aktion("Partition 1 verkleinern auf 400 MB", new JsonObject { ["art"] = "groesse", ["offset"] = off, ["neu"] = 400 * MiB });
             Hake(N<ulong>(PartiBei(off)?["groesse"]) == 400 * MiB, "Partition 1 ist 400 MB", N<ulong>(PartiBei(off)?["groesse"]) / MiB + " MB");
             Aktion("Partition 1 vergrößern auf 500 MB", new JsonObject { ["art"] = "groesse", ["offset"] = off, ["neu"] = 500 * MiB });
@@ -226,9 +226,9 @@ public static class Selbsttest {
             Hake(((string?)PartiBei(off)?["buchstabe"] ?? "") == "", "Partition 1 hat keinen Buchstaben", null);
             // Engine: Partition 1 sicher löschen (DoD, 3 Durchgänge).
             if (NurTestPlatte()) {
-                try { var bvg = new JsonObject { ["art"] = "sicherLoeschen", ["p"] = nr, ["offset"] = off, ["verfahren"] = "dod" };
-                      Vorgaenge.Skript(bvg);
-                      var sl = Vorgaenge.SicherLoeschen(bvg, (_, _, _) => { });
+                try { var vorgang = new JsonObject { ["art"] = "sicherLoeschen", ["p"] = nr, ["offset"] = off, ["verfahren"] = "dod" };
+                      Vorgaenge.Skript(vorgang);
+                      var sl = Vorgaenge.SicherLoeschen(vorgang, (_, _, _) => { });
                       Thread.Sleep(800);
                       Hake(PartiBei(off) == null && (bool?)sl["geprueft"] == true && N<int>(sl["durchgaenge"]) == 3,
                         "Engine: Partition 1 sicher gelöscht (DoD, 3 Durchgänge, letzter geprüft)", N<ulong>(sl["bytes"]) / MiB + " MB");
@@ -826,12 +826,12 @@ public static class Selbsttest {
                 Hake(File.ReadAllText(q + @"\Unter\klein.txt") == "Hallo",
                     "Wiederherstellen an den ursprünglichen Ort (Vollsicherung)", $"{sp["dateien"]} Dateien");
                 // Ordner beidseitig abgleichen
-                var quelle = Path.Combine(dir, "abgleich");
+                var abgleichZiel = Path.Combine(dir, "abgleich");
                 var auf2 = new JsonObject { ["id"] = "selbsttestAbgleich", ["art"] = "sync",
-                    ["quellen"] = new JsonArray(q), ["ziel"] = quelle, ["richtung"] = "beidseitig" };
+                    ["quellen"] = new JsonArray(q), ["ziel"] = abgleichZiel, ["richtung"] = "beidseitig" };
                 var erst = Abgleich.Laufen(auf2, (_, _, _, _) => { }, CancellationToken.None);
-                File.WriteAllText(Path.Combine(quelle, "neu.txt"), "von B");
-                File.Delete(Path.Combine(quelle, "Unter", "klein.txt"));
+                File.WriteAllText(Path.Combine(abgleichZiel, "neu.txt"), "von B");
+                File.Delete(Path.Combine(abgleichZiel, "Unter", "klein.txt"));
                 var zwei = Abgleich.Laufen(auf2, (_, _, _, _) => { }, CancellationToken.None);
                 Hake(N<int>(erst["dateien"]) == 3 && File.Exists(q + @"\neu.txt") && !File.Exists(q + @"\Unter\klein.txt"), "Ordner beidseitig abgleichen, Löschen in den Papierkorb",
                     $"{erst["dateien"]} / {zwei["dateien"]} kopiert, {zwei["geloeschtAnzahl"]} gelöscht, Fehler {zwei["fehlerAnzahl"]}");
