@@ -108,8 +108,7 @@ public static partial class Engine
                 Guid.NewGuid().TryWriteBytes(e.Slice(16, 16));
                 BinaryPrimitives.WriteUInt64LittleEndian(e[32..], (ulong)vs);
                 BinaryPrimitives.WriteUInt64LittleEndian(e[40..], (ulong)(vs + vl - 1));
-                var name = Encoding.Unicode.GetBytes("Basic data partition");
-                name.CopyTo(e[56..]);
+                Encoding.Unicode.GetBytes("Basic data partition").CopyTo(e[56..]);
             }
             GptFeldSchreiben(g, t);
         }
@@ -149,9 +148,9 @@ public static partial class Engine
     {
         var t = Lesen(g);
         int s = t.Sektor;
-        var key = t.Eintraege.FirstOrDefault(x => x.Start == start && !x.Erweitert)
+        var eintrag = t.Eintraege.FirstOrDefault(x => x.Start == start && !x.Erweitert)
             ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
-        long n = key.Laenge;
+        long n = eintrag.Laenge;
         // The total-sector field at boot offset 32 is 32 bits wide.
         Pruefe(n <= uint.MaxValue, "FAT32 geht höchstens bis 2 TB (bei 512-Byte-Sektoren).");
         if (cluster <= 0) cluster = Fat32Cluster(n * s);
@@ -269,19 +268,19 @@ public static partial class Engine
         g.Sichern();
 
         // Only MBR type bytes are updated; GPT entries keep their type.
-        if (t.Stil == "MBR" && key.MbrTyp != 0x0C)
+        if (t.Stil == "MBR" && eintrag.MbrTyp != 0x0C)
         {
-            if (key.Logisch)
+            if (eintrag.Logisch)
             {
                 // For a logical partition the type byte lives in its EBR, in the first entry at
                 // 446 + 4.
-                var ebr = Lies(g, key.EbrLba * s, s);
+                var ebr = Lies(g, eintrag.EbrLba * s, s);
                 ebr[450] = 0x0C;
-                Schreib(g, key.EbrLba * s, ebr);
+                Schreib(g, eintrag.EbrLba * s, ebr);
             }
             else
             {
-                t.Mbr[446 + key.Platz * 16 + 4] = 0x0C;
+                t.Mbr[446 + eintrag.Platz * 16 + 4] = 0x0C;
                 Schreib(g, 0, t.Mbr);
             }
             g.Sichern();
@@ -334,15 +333,15 @@ public static partial class Engine
     {
         var t = Lesen(g);
         int s = t.Sektor;
-        var key = t.Eintraege.FirstOrDefault(x => x.Start == start && !x.Erweitert)
+        var eintrag = t.Eintraege.FirstOrDefault(x => x.Start == start && !x.Erweitert)
             ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
-        long n = key.Laenge;
+        long n = eintrag.Laenge;
         if (cluster <= 0) cluster = ExFatCluster(n * s);
         Pruefe(cluster >= s && cluster <= 32 * 1024 * 1024 && (cluster & (cluster - 1)) == 0,
             "Diese Clustergröße geht bei exFAT nicht.");
         int spc = cluster / s;
 
-        int berSek = BitOperations.Log2((uint)s), berSpc = BitOperations.Log2((uint)spc);
+        int sektorPotenz = BitOperations.Log2((uint)s), clusterPotenz = BitOperations.Log2((uint)spc);
         // The FAT starts after the two 12-sector boot regions and at least 1 MiB in: 2048 sectors
         // at 512 bytes, 256 at 4096.
         long fatOff = Math.Max(24, 1024 * 1024 / s), fatSek = 1, heap = 0, zahl = 0;
@@ -387,7 +386,7 @@ public static partial class Engine
         BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(104), 0x100);
         // Sector size and sectors per cluster are stored as powers of two. The remaining fields
         // are one FAT, drive 0x80, and percent in use 0xFF for unknown.
-        boot[108] = (byte)berSek; boot[109] = (byte)berSpc;
+        boot[108] = (byte)sektorPotenz; boot[109] = (byte)clusterPotenz;
         boot[110] = 1; boot[111] = 0x80; boot[112] = 0xFF;
         // The boot code area is filled with 0xF4 (HLT).
         for (int i = 120; i < 510; i++) boot[i] = 0xF4;
@@ -419,16 +418,16 @@ public static partial class Engine
 
         // Zeroes the boot regions, the FAT and only the used clusters; the rest of the heap is
         // untouched.
-        long bloecke2 = (heap + gesetzt * spc) * s;
+        long bloecke = (heap + gesetzt * spc) * s;
         using (var puffer = new Werkzeuge.Ausgerichtet(4 * 1024 * 1024))
         {
             puffer.Memory.Span.Clear();
-            for (long pos = 0; pos < bloecke2; pos += 4 * 1024 * 1024)
+            for (long pos = 0; pos < bloecke; pos += 4 * 1024 * 1024)
             {
                 ct.ThrowIfCancellationRequested();
-                int stueck = (int)Math.Min(4 * 1024 * 1024, bloecke2 - pos);
+                int stueck = (int)Math.Min(4 * 1024 * 1024, bloecke - pos);
                 g.Schreiben(basis + pos, puffer.Memory.Span[..stueck]);
-                melden?.Invoke("exfat", pos + stueck, bloecke2);
+                melden?.Invoke("exfat", pos + stueck, bloecke);
             }
         }
 
@@ -482,17 +481,17 @@ public static partial class Engine
         for (int i = 11; i >= 0; i--) Schreib(g, basis + (long)i * s, boote[i]);
         g.Sichern();
 
-        if (t.Stil == "MBR" && key.MbrTyp != 0x07)
+        if (t.Stil == "MBR" && eintrag.MbrTyp != 0x07)
         {
-            if (key.Logisch)
+            if (eintrag.Logisch)
             {
-                var ebr = Lies(g, key.EbrLba * s, s);
+                var ebr = Lies(g, eintrag.EbrLba * s, s);
                 ebr[450] = 0x07;
-                Schreib(g, key.EbrLba * s, ebr);
+                Schreib(g, eintrag.EbrLba * s, ebr);
             }
             else
             {
-                t.Mbr[446 + key.Platz * 16 + 4] = 0x07;
+                t.Mbr[446 + eintrag.Platz * 16 + 4] = 0x07;
                 Schreib(g, 0, t.Mbr);
             }
             g.Sichern();

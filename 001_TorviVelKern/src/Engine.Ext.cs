@@ -71,20 +71,20 @@ public static partial class Engine
             .Select(i => x.Item1 + i)).ToList();
         jetzt = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         byte[] uuid = Guid.NewGuid().ToByteArray(true), huuid = Guid.NewGuid().ToByteArray(true);
-        long freieBloevon = 0; long[] freieB = new long[ngr];
+        long belegteBloecke = 0; long[] freieB = new long[ngr];
         for (long gr = 0; gr < ngr; gr++)
         {
-            long stz = KopfBloecke(gr) + 2 + itb;
+            long belegt = KopfBloecke(gr) + 2 + itb;
             foreach (var (a, z) in plan)
             {
                 long von = Math.Max(a, GruppenAnfang(gr)), bis = Math.Min(a + z, GruppenAnfang(gr) + GruppenGroesse(gr));
-                if (bis > von) stz += bis - von;
+                if (bis > von) belegt += bis - von;
             }
-            freieB[gr] = GruppenGroesse(gr) - stz; freieBloevon += stz;
+            freieB[gr] = GruppenGroesse(gr) - belegt; belegteBloecke += belegt;
         }
         var sb = new byte[1024];
         Setz32(sb, 0, inProGr * ngr); Setz32(sb, 4, bl); Setz32(sb, 8, bl * 5 / 100);
-        Setz32(sb, 12, bl - freieBloevon); Setz32(sb, 16, inProGr * ngr - 11);
+        Setz32(sb, 12, bl - belegteBloecke); Setz32(sb, 16, inProGr * ngr - 11);
         Setz32(sb, 20, 0); Setz32(sb, 24, 2); Setz32(sb, 28, 2); Setz32(sb, 32, 32768);
         Setz32(sb, 36, 32768); Setz32(sb, 40, inProGr); Setz32(sb, 48, jetzt);
         Setz16(sb, 52, 0); Setz16(sb, 54, 65535); Setz16(sb, 56, 0xEF53); Setz16(sb, 58, 1);
@@ -94,18 +94,18 @@ public static partial class Engine
         uuid.CopyTo(sb, 104); Etikett(name, 16).CopyTo(sb, 120);
         if (journal) Setz32(sb, 224, 8);
         huuid.CopyTo(sb, 236); sb[252] = 1; sb[253] = (byte)(journal ? 1 : 0);
-        Setz32(sb, 256, journal ? 12 : 12); Setz32(sb, 264, jetzt);
+        Setz32(sb, 256, 12); Setz32(sb, 264, jetzt);
         if (ext4) { Setz16(sb, 348, 32); Setz16(sb, 350, 32); }
         Setz32(sb, 352, 1);
         zeiger = new Dictionary<long, byte[]>();
-        var ml = Inode(0x41ED, 4096, 3, 8, WurzelZeiger);
-        var mm = Inode(0x41C0, 4096, 2, 8, LostFoundZeiger);
-        byte[]? md = null;
+        var wurzelInode = Inode(0x41ED, 4096, 3, 8, WurzelZeiger);
+        var lostFoundInode = Inode(0x41C0, 4096, 2, 8, LostFoundZeiger);
+        byte[]? journalInode = null;
         if (journal)
         {
-            md = Inode(0x8180, d * 4096, 1, (d + jMeta.Count) * 8, JournalZeiger);
+            journalInode = Inode(0x8180, d * 4096, 1, (d + jMeta.Count) * 8, JournalZeiger);
             // The superblock keeps a copy of the journal inode's 60-byte block map as a backup.
-            Array.Copy(md, 40, sb, 268, 60);
+            Array.Copy(journalInode, 40, sb, 268, 60);
             Setz32(sb, 328, (d * 4096) >> 32); Setz32(sb, 332, d * 4096);   // Größe 64 Bit
         }
         var gdt = new byte[gdtB * 4096];
@@ -127,7 +127,7 @@ public static partial class Engine
                 Setz16(gdt, o + 30, c);
             }
         }
-        var tipp = new byte[Math.Min(itb, 256) * 4096];
+        var tabellenNullen = new byte[Math.Min(itb, 256) * 4096];
         // Each group is one progress step. Each 1 MiB (256-block) chunk of journal zeroing is
         // another.
         long meldMax = ngr + (journal ? d / 256 + 1 : 0), schon = 0;
@@ -161,17 +161,17 @@ public static partial class Engine
             for (long i = inProGr; i < 32768; i++) ib[i >> 3] |= (byte)(1 << (int)(i & 7));
             SchreibBlock(BitmapBlock(gr) + 1, ib);
             // For ext4, only group 0's inode table is zeroed here.
-            if (!ext4 || gr == 0) for (long i = 0; i < itb; i += tipp.Length / 4096)
-                SchreibBlock(BitmapBlock(gr) + 2 + i, tipp.AsSpan(0, (int)(Math.Min(tipp.Length / 4096, itb - i) * 4096)));
+            if (!ext4 || gr == 0) for (long i = 0; i < itb; i += tabellenNullen.Length / 4096)
+                SchreibBlock(BitmapBlock(gr) + 2 + i, tabellenNullen.AsSpan(0, (int)(Math.Min(tabellenNullen.Length / 4096, itb - i) * 4096)));
             melden("Ext", ++schon, meldMax);
         }
         var w = new byte[4096];
         SchreibBlock(BitmapBlock(0) + 2, w);
         // Inode n lives at (n - 1) * 256: the root (2) at 256, the journal (8) at 1792 and
         // lost+found (11) at 2560.
-        Array.Copy(ml, 0, w, 256, 256);
-        if (md != null) Array.Copy(md, 0, w, 1792, 256);
-        Array.Copy(mm, 0, w, 2560, 256);
+        Array.Copy(wurzelInode, 0, w, 256, 256);
+        if (journalInode != null) Array.Copy(journalInode, 0, w, 1792, 256);
+        Array.Copy(lostFoundInode, 0, w, 2560, 256);
         SchreibBlock(BitmapBlock(0) + 2, w);
         // Record lengths must fill the block: 12 + 12 + 4072 = 4096.
         SchreibBlock(wurzelB, Verzeichnis((2, ".", 12), (2, "..", 12), (11, "lost+found", 4072)));

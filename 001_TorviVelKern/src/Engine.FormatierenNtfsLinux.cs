@@ -142,7 +142,7 @@ public static partial class Engine
 
     // --- Vorlage: die eingebauten Dateien --------------------------------
 
-    var (vorlage, rL) = NtVorlage();
+    var (vorlage, stroeme) = NtVorlage();
     // The MFT holds at least the 27 system records and never less than one cluster of 1024-byte
     // records; a 64 KiB cluster gives 64 records.
     var mftSeg = (int)Math.Max(27L, ca / 1024);
@@ -164,11 +164,11 @@ public static partial class Engine
       [1] = (mftZhl, Cluster(mftZhl)),                // $MFT
       [3] = (idxZhl, Cluster(idxZhl)),                // Spiegel der ersten Datensätze
       [6] = (4096, Cluster(4096)),                    // Indexblock des Wurzelordners
-      [12] = (rL[12].Length, Cluster(rL[12].Length)),
-      [5] = (rL[5].Length, Cluster(rL[5].Length)),
+      [12] = (stroeme[12].Length, Cluster(stroeme[12].Length)),
+      [5] = (stroeme[5].Length, Cluster(stroeme[5].Length)),
       [7] = (bitmapBytes, Cluster(bitmapBytes)),      // Belegungskarte
-      [10] = (rL[10].Length, Cluster(rL[10].Length)),
-      [11] = (rL[11].Length, Cluster(rL[11].Length)),
+      [10] = (stroeme[10].Length, Cluster(stroeme[10].Length)),
+      [11] = (stroeme[11].Length, Cluster(stroeme[11].Length)),
       [4] = (logBytes, Cluster(logBytes)),            // Logdatei
     };
     var fp = new Dictionary<int, long>();
@@ -214,8 +214,8 @@ public static partial class Engine
             for (var k = 0; k < 4; k++) BinaryPrimitives.WriteUInt64LittleEndian(a.Wert.AsSpan(8 + k * 8), jetzt);
             // Names whose flags carry 0x10000000 get sizes of 0; all others take their sizes from
             // the layout.
-            var nichtRes = (BinaryPrimitives.ReadUInt32LittleEndian(a.Wert.AsSpan(56)) & 0x10000000) == 0;
-            var (reserviert, echt) = nichtRes ? NtGroessen(r, groesse, ca) : (0L, 0L);
+            var keinOrdner = (BinaryPrimitives.ReadUInt32LittleEndian(a.Wert.AsSpan(56)) & 0x10000000) == 0;
+            var (reserviert, echt) = keinOrdner ? NtGroessen(r, groesse, ca) : (0L, 0L);
             BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(40), reserviert);
             BinaryPrimitives.WriteInt64LittleEndian(a.Wert.AsSpan(48), echt);
             break;
@@ -233,27 +233,27 @@ public static partial class Engine
     // die Reihenfolge als wahr annimmt. Die zwölf Einträge passen in einen
     // Indexblock – Sortierung ist hier der gesamte Aufwand eines Baumes.
 
-    var ww = Enumerable.Range(0, 12)
-      .Select(k => (k, id: recs[k].A.First(x => x.Typ == 0x30).Wert))
-      .OrderBy(x => Encoding.Unicode.GetString(x.id, 0x42, x.id[0x40] * 2).ToUpperInvariant(), StringComparer.Ordinal)
+    var eintraege = Enumerable.Range(0, 12)
+      .Select(k => (k, schluessel: recs[k].A.First(x => x.Typ == 0x30).Wert))
+      .OrderBy(x => Encoding.Unicode.GetString(x.schluessel, 0x42, x.schluessel[0x40] * 2).ToUpperInvariant(), StringComparer.Ordinal)
       .ToList();
     var ix = new byte[4096];
     Encoding.ASCII.GetBytes("INDX").CopyTo(ix, 0);
     BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(4), 40);                 // erste USA-Ziffer
     BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(6), 9);                  // 1 + Sektoren
     var off = 0x40;
-    foreach (var (k, id) in ww)
+    foreach (var (k, schluessel) in eintraege)
     {
       // An entry is a 16-byte header plus the name attribute, rounded up to 8; a 74-byte key gives
       // 96.
-      var glg = (16 + id.Length + 7) & ~7;
+      var eintragLaenge = (16 + schluessel.Length + 7) & ~7;
       // The file reference holds the record number in the low 48 bits and the sequence number in
       // the high 16.
       BinaryPrimitives.WriteUInt64LittleEndian(ix.AsSpan(off), (ulong)k | ((ulong)recs[k].Seq << 48));
-      BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(off + 8), (ushort)glg);
-      BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(off + 10), (ushort)id.Length);
-      id.CopyTo(ix, off + 16);
-      off += glg;
+      BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(off + 8), (ushort)eintragLaenge);
+      BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(off + 10), (ushort)schluessel.Length);
+      schluessel.CopyTo(ix, off + 16);
+      off += eintragLaenge;
     }
     // The closing entry is 16 bytes long with flag 2 and no key.
     BinaryPrimitives.WriteUInt16LittleEndian(ix.AsSpan(off + 8), 16);           // Ende-Eintrag
@@ -325,10 +325,10 @@ public static partial class Engine
       melden?.Invoke("ntfs", k + c, gesamt);
     }
     Schreib(g, Ort(7), bm);
-    Ablegen(11, rL[11]);
-    Ablegen(10, rL[10]);
-    Ablegen(5, rL[5]);
-    Ablegen(12, rL[12]);
+    Ablegen(11, stroeme[11]);
+    Ablegen(10, stroeme[10]);
+    Ablegen(5, stroeme[5]);
+    Ablegen(12, stroeme[12]);
     Ablegen(6, ix);
     var kopf = new byte[groesse[3].Anzahl * ca];
     // The mirror copies the first idxZhl bytes of the MFT, zero-padded to whole clusters.

@@ -195,7 +195,7 @@ public static partial class Engine
         var kette = logische.Select(x => (ebr: x.EbrLba, typ: x.MbrTyp, start: x.Start, laenge: x.Laenge)).ToList();
 
         // die Partition selbst bleibt, wo sie ist
-        int bloc = (int)(1024 * 1024 / s);
+        int ausrichtung = 1024 * 1024 / s;
         StartsektorAnpassen(g, p.Start, p.Laenge, s);
 
         if (!zuLogisch)
@@ -256,7 +256,7 @@ public static partial class Engine
             // The EBR is aligned down to a MiB boundary. For example, at 512 bytes per sector,
             // start 206848 gives 204800. If that boundary falls before ebr, the sector just before
             // p is used instead.
-            long neuStart = (p.Start - 1) / bloc * bloc;
+            long neuStart = (p.Start - 1) / ausrichtung * ausrichtung;
             if (neuStart < ebr)
             {
                 neuStart = p.Start - 1;
@@ -402,7 +402,7 @@ public static partial class Engine
 
         using var puffer = new Werkzeuge.Ausgerichtet(Block);
         using var probe = new Werkzeuge.Ausgerichtet(s);
-        int schritt = (int)(1024 * 1024 / s);
+        int schritt = 1024 * 1024 / s;
         foreach (var (von, bis) in luecken)
         {
             long akt = von;
