@@ -342,10 +342,10 @@ sealed class Notfallfenster : Form
         links.Controls.Add(Knopf(T("Abbrechen"), T("Hält das laufende Kopieren an."), () => xAuftrag?.Abbruch.Cancel()));
         tab.Controls.Add(links, 0, 0);
         tab.SetColumnSpan(links, 2);
-        var meldungB = StatusZeile();
-        meldung = meldungB;
+        var statusZeile = StatusZeile();
+        meldung = statusZeile;
         xBalken = new NBalken { Dock = DockStyle.Fill, Margin = new Padding(0, 9, 10, 9) };
-        tab.Controls.Add(meldungB, 0, 1);
+        tab.Controls.Add(statusZeile, 0, 1);
         tab.Controls.Add(xBalken, 1, 1);
         unten.Controls.Add(tab);
         grund.Controls.Add(unten, 0, 1);
@@ -376,9 +376,9 @@ sealed class Notfallfenster : Form
         xPfad[nr] = (string?)aw["pfad"] ?? pfad;
         if (xFeld[nr] is { } f2) f2.Text = xPfad[nr];
         if (xLw[nr] is { } lw && xPfad[nr].Length >= 2) lw.SelectedItem = xPfad[nr][..2];
-        var eis = (aw["eintraege"] as JsonArray) ?? [];
+        var eintraege = (aw["eintraege"] as JsonArray) ?? [];
         // Folders come first, then all entries by name, ignoring case.
-        var list = eis.Select(x => x!.AsObject())
+        var list = eintraege.Select(x => x!.AsObject())
             .OrderByDescending(x => (bool?)x["o"] ?? false)
             .ThenBy(x => (string?)x["n"], StringComparer.OrdinalIgnoreCase).ToList();
         liste.BeginUpdate(); liste.Items.Clear();
@@ -446,18 +446,18 @@ sealed class Notfallfenster : Form
         string ziel = xPfad[1 - xAktiv];
         if (quellen.Length == 0) { Melden(T("Bitte erst etwas markieren.")); return; }
         string modus = "ueberschreiben";
-        JsonArray weg;
-        try { weg = Dateien.Konflikte(quellen, ziel); } catch (Exception ex) { Melden(T("Fehler: {0}", ex.Message)); return; }
+        JsonArray konflikte;
+        try { konflikte = Dateien.Konflikte(quellen, ziel); } catch (Exception ex) { Melden(T("Fehler: {0}", ex.Message)); return; }
         // If both panes show the same folder, a copy must produce renamed duplicates, so the
         // conflict list is dropped. A move would have nothing to do and is refused.
         if (string.Equals(xPfad[0].TrimEnd('\\'), xPfad[1].TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
         {
             if (verschieben) { Melden(T("Quelle und Ziel sind derselbe Ordner.")); return; }
-            modus = "umbenennen"; weg = new JsonArray();
+            modus = "umbenennen"; konflikte = new JsonArray();
         }
-        if (weg.Count > 0)
+        if (konflikte.Count > 0)
         {
-            int w = Dialog(T("Gibt es im Ziel schon"), T("{0} gibt es in {1} schon. Was soll passieren?", weg.Count == 1 ? (string?)weg[0] ?? "" : T("{0} Elemente", weg.Count), ziel),
+            int w = Dialog(T("Gibt es im Ziel schon"), T("{0} gibt es in {1} schon. Was soll passieren?", konflikte.Count == 1 ? (string?)konflikte[0] ?? "" : T("{0} Elemente", konflikte.Count), ziel),
                 [], [T("Abbrechen"), T("Überspringen"), T("Nur neuere"), T("Überschreiben")], 3);
             // Cancel returns 0, and closing the dialog with the title bar returns -1. Both stop
             // here.
@@ -786,11 +786,11 @@ sealed class Notfallfenster : Form
             e.Graphics.FillRectangle(lb, 0, kopf.Height - 2, kopf.Width / 2, 2);
         };
         kopf.Padding = new Padding(S(20), S(8), 0, S(10));
-        var textsu = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.Transparent, Dock = DockStyle.Left, Margin = new Padding(0) };
+        var textSpalte = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.Transparent, Dock = DockStyle.Left, Margin = new Padding(0) };
         var titel = new Label { Text = T("TorviVel Backup Notfall"), Font = new Font("Segoe UI Semibold", 17), ForeColor = Th.Akzent, AutoSize = true, Margin = new Padding(0), BackColor = Color.Transparent };
-        var met = ((string?)cfg["erstellt"] ?? "").Replace('T', ' ').Trim();
-        var zeile = new Label { Text = met != "" ? T("Version {0}, erstellt am {1}", "1.3.1", met) : T("Version {0}", "1.3.1"), ForeColor = Th.Leise, AutoSize = true, Margin = new Padding(S(3), S(2), 0, 0), BackColor = Color.Transparent };
-        textsu.Controls.Add(titel); textsu.Controls.Add(zeile); kopf.Controls.Add(textsu);
+        var erstellt = ((string?)cfg["erstellt"] ?? "").Replace('T', ' ').Trim();
+        var zeile = new Label { Text = erstellt != "" ? T("Version {0}, erstellt am {1}", "1.3.1", erstellt) : T("Version {0}", "1.3.1"), ForeColor = Th.Leise, AutoSize = true, Margin = new Padding(S(3), S(2), 0, 0), BackColor = Color.Transparent };
+        textSpalte.Controls.Add(titel); textSpalte.Controls.Add(zeile); kopf.Controls.Add(textSpalte);
         // The header grows when large fonts make the title and version line taller than the
         // default 74 px.
         kopf.Height = Math.Max(S(74), kopf.Padding.Vertical + titel.PreferredHeight + zeile.PreferredHeight + S(6));
@@ -1011,14 +1011,14 @@ sealed class Notfallfenster : Form
             // Hoehe aus den Teilstuecken, Breite steht fest. Eine fest vorgegebene
             // Hoehe schnitt zu grosse Schriften und mehrzeilige Texte ab.
             int br = f.ClientSize.Width - tab.Padding.Horizontal,
-                hd = tab.Padding.Vertical + l.GetPreferredSize(new Size(Math.Min(br, l.MaximumSize.Width), 0)).Height + l.Margin.Vertical;
+                hoehe = tab.Padding.Vertical + l.GetPreferredSize(new Size(Math.Min(br, l.MaximumSize.Width), 0)).Height + l.Margin.Vertical;
             // The field and button rows have fixed heights, so their sum plus the wrapped text
             // gives the needed height. It is capped at the working area so the buttons stay on
             // screen.
-            foreach (RowStyle rs in tab.RowStyles) hd += (int)rs.Height;
-            hd += S(16); // Luft zum unteren Rand
+            foreach (RowStyle rs in tab.RowStyles) hoehe += (int)rs.Height;
+            hoehe += S(16); // Luft zum unteren Rand
             int hoechste = Screen.FromControl(f).WorkingArea.Height - S(40);
-            f.ClientSize = new Size(f.ClientSize.Width, Math.Min(hd, hoechste));
+            f.ClientSize = new Size(f.ClientSize.Width, Math.Min(hoehe, hoechste));
             // Centres over the main window and not over the screen, after the height is known.
             f.Location = new Point(Left + (Width - f.Width) / 2, Top + (Height - f.Height) / 2);
             // With no fields, FirstOrDefault gives the default tuple with a null control, so
@@ -1075,9 +1075,9 @@ sealed class Notfallfenster : Form
 
     private List<NSeg> Segmente()
     {
-        var rv = new List<NSeg>();
-        JsonArray wl = platten ?? [];
-        foreach (JsonObject p in wl.Select(s => s!.AsObject()))
+        var segmente = new List<NSeg>();
+        JsonArray plattenListe = platten ?? [];
+        foreach (JsonObject p in plattenListe.Select(s => s!.AsObject()))
         {
             uint nr = (uint)p["nr"]!;
             string modell = (string?)p["modell"] ?? "", stil = (string?)p["stil"] ?? "";
@@ -1101,9 +1101,9 @@ sealed class Notfallfenster : Form
             for (int n = 0; n < teile.Count - 1; n++)
                 if (!teile[n].Frei && teile[n + 1].Frei && teile[n + 1].Offset - (teile[n].Offset + teile[n].Groesse) < 2L << 20)
                     teile[n].Dahinter = teile[n + 1].Groesse;
-            rv.AddRange(teile);
+            segmente.AddRange(teile);
         }
-        return rv;
+        return segmente;
     }
 
     /// <summary>Seite »Partitionen«: oben die Platten, unten die Aktionen fuer die Auswahl.</summary>
@@ -1141,13 +1141,13 @@ sealed class Notfallfenster : Form
         Aktion(T("Löschen"), T("Löscht die Partition. Alle Daten darauf gehen verloren."), PartitionLoeschen, gefahr: true);
         reihe.Controls.Add(new Label { Width = 20, BackColor = Th.Flaeche });
         reihe.Controls.Add(Knopf(T("Neu einlesen"), T("Liest alle Platten neu ein, zum Beispiel nach dem Anschließen einer USB-Platte."), () => { PlattenLaden(); Melden(T("Platten neu eingelesen.")); }));
-        var fuen = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, BackColor = Th.Flaeche, Margin = new Padding(0) };
-        fuen.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70)); fuen.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
-        var meldungC = StatusZeile();
-        meldung = meldungC;
+        var statusLeiste = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, BackColor = Th.Flaeche, Margin = new Padding(0) };
+        statusLeiste.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70)); statusLeiste.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
+        var statusZeile = StatusZeile();
+        meldung = statusZeile;
         pBalken = new NBalken { Dock = DockStyle.Fill, Margin = new Padding(0, 10, 10, 10) };
-        fuen.Controls.Add(meldungC, 0, 0); fuen.Controls.Add(pBalken, 1, 0);
-        u.Controls.Add(pInfo, 0, 0); u.Controls.Add(pInfo2, 0, 1); u.Controls.Add(reihe, 0, 2); u.Controls.Add(fuen, 0, 3);
+        statusLeiste.Controls.Add(statusZeile, 0, 0); statusLeiste.Controls.Add(pBalken, 1, 0);
+        u.Controls.Add(pInfo, 0, 0); u.Controls.Add(pInfo2, 0, 1); u.Controls.Add(reihe, 0, 2); u.Controls.Add(statusLeiste, 0, 3);
         unten.Controls.Add(u);
         float grundUnten = -1, grundReihe = -1;
         // Counts how many rows the wrapping button row needs at the current width, up to four. The
@@ -1379,10 +1379,10 @@ sealed class Notfallfenster : Form
         long min = s.Fs == "NTFS" ? Math.Max(16, s.FreiBytes is { } f ? (s.Groesse - f) / (1024 * 1024) + 64 : alt) : alt;
         // The minimum is capped at the current size. This keeps Value = alt valid even when the
         // used space plus 64 MiB exceeds it.
-        var lz = new NumericUpDown { Minimum = Math.Min(min, alt), Maximum = alt + grenze, Value = alt, ThousandsSeparator = true };
+        var groesse = new NumericUpDown { Minimum = Math.Min(min, alt), Maximum = alt + grenze, Value = alt, ThousandsSeparator = true };
         if (Dialog(T("Größe ändern"), T("{0} ist {1} MB groß. Möglich sind {2} bis {3} MB. Verkleinern geht bei NTFS, Vergrößern nur in einen freien Bereich direkt dahinter.",
-            Bez(s), alt.ToString("N0"), lz.Minimum.ToString("N0"), (alt + grenze).ToString("N0")), [(T("Neue Größe in MB"), T("Die gewünschte Größe der Partition."), lz)], [T("Abbrechen"), T("Übernehmen")], 1) != 1) return;
-        long neu = (long)lz.Value;
+            Bez(s), alt.ToString("N0"), groesse.Minimum.ToString("N0"), (alt + grenze).ToString("N0")), [(T("Neue Größe in MB"), T("Die gewünschte Größe der Partition."), groesse)], [T("Abbrechen"), T("Übernehmen")], 1) != 1) return;
+        long neu = (long)groesse.Value;
         await PartitionAendern(T("Größe wird geändert …"), s, () => NotfallPartition.Groesse(s.Platte, s.Offset, alt, neu), T("Größe geändert."));
     }
 
@@ -1465,8 +1465,8 @@ sealed class Notfallfenster : Form
         fuss.Controls.Add(rUnter, 3, 0);
         rBalken = new NBalken { Dock = DockStyle.Fill, Margin = new Padding(0, 7, 14, 7) };
         fuss.Controls.Add(rBalken, 0, 1); fuss.SetColumnSpan(rBalken, 4);
-        var meldungD = StatusZeile(); meldung = meldungD;
-        fuss.Controls.Add(meldungD, 0, 2); fuss.SetColumnSpan(meldungD, 4);
+        var statusZeile = StatusZeile(); meldung = statusZeile;
+        fuss.Controls.Add(statusZeile, 0, 2); fuss.SetColumnSpan(statusZeile, 4);
         var reihe = Knopfreihe();
         reihe.Controls.Add(Knopf(T("Angehakte retten"), T("Kopiert die angehakten Dateien mit ihren Ordnern auf das gewählte Laufwerk."), RettenHolen, haupt: true));
         reihe.Controls.Add(Knopf(T("Keine"), T("Nimmt alle Haken weg."), () => { rHaken.Clear(); RettenZeigen(); }));
@@ -1616,8 +1616,8 @@ sealed class Notfallfenster : Form
         fuss.Controls.Add(sModus, 3, 1);
         sBalken = new NBalken { Dock = DockStyle.Fill, Margin = new Padding(0, 8, 14, 8) };
         fuss.Controls.Add(sBalken, 0, 2); fuss.SetColumnSpan(sBalken, 4);
-        var meldungSb = StatusZeile(); meldung = meldungSb;
-        fuss.Controls.Add(meldungSb, 0, 3); fuss.SetColumnSpan(meldungSb, 4);
+        var statusZeile = StatusZeile(); meldung = statusZeile;
+        fuss.Controls.Add(statusZeile, 0, 3); fuss.SetColumnSpan(statusZeile, 4);
         var reihe = Knopfreihe();
         reihe.Controls.Add(Knopf(T("Wiederherstellen"), T("Holt alle Dateien der gewählten Sicherung zurück. Bei inkrementellen und differentiellen Sicherungen müssen alle Teile im selben Ordner liegen."), Wiederherstellen, haupt: true));
         reihe.Controls.Add(Knopf(T("Abbrechen"), T("Hält den laufenden Vorgang an."), () => lauf?.Cancel()));
