@@ -20,9 +20,9 @@ public static class Abgleich
     // die Zeit in 100-Nanosekunden- bzw. 2-Sekunden-Stufen auf.
     private static readonly TimeSpan Toleranz = TimeSpan.FromSeconds(2);
 
-    private static bool Gleich(FileInfo x, FileInfo ms)
-        => x.Length == ms.Length
-           && (x.LastWriteTimeUtc - ms.LastWriteTimeUtc).Duration() <= Toleranz;
+    private static bool Gleich(FileInfo x, FileInfo andere)
+        => x.Length == andere.Length
+           && (x.LastWriteTimeUtc - andere.LastWriteTimeUtc).Duration() <= Toleranz;
 
     /// <summary>Wurde die Datei seit dem letzten Lauf verändert - gegen den im Lauf gespeicherten Stand?</summary>
     private static bool Verändert(FileInfo x, Stand? s)
@@ -81,7 +81,7 @@ public static class Abgleich
         bool Ungelesen(string rel) => unlesbar.Any(u => Innen(u, Path.Combine(a, rel)) || Innen(u, Path.Combine(b, rel)));
 
         // Worauf es hinausläuft - (von, nach, relativ, Bytes)
-        var kopien = new List<(string Von, string Nach, string Rel, long Gb)>();
+        var kopien = new List<(string Von, string Nach, string Rel, long Bytes)>();
         var entfernt = new List<string>();                 // was auf der anderen Seite nicht mehr da ist, fliegt auch hier raus
         var offen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // was diesmal nicht abgeglichen wurde
         int konflikte = 0;
@@ -125,11 +125,11 @@ public static class Abgleich
                 if (veraendert_hier && veraendert_drueben && merk is not null)
                 {
                     konflikte++;
-                    string tot = KonfliktName(aelter.FullName);
+                    string konfliktKopie = KonfliktName(aelter.FullName);
                     // overwrite: false together with KonfliktName's search keeps an existing file
                     // from being replaced. If the conflict copy fails, continue skips this pair,
                     // so the older version is not overwritten.
-                    try { File.Copy(aelter.FullName, tot, overwrite: false); }
+                    try { File.Copy(aelter.FullName, konfliktKopie, overwrite: false); }
                     catch (Exception ex) { fehler.Add(rel + ": " + ex.Message); offen.Add(rel); continue; }
                 }
                 kopien.Add((neuer.FullName, aelter.FullName, rel, neuer.Length));
@@ -161,11 +161,11 @@ public static class Abgleich
 
         // This is the planned byte total. It also counts copies that fail later, so fertig may
         // never reach it.
-        long gesamt = kopien.Sum(k => k.Gb);
+        long gesamt = kopien.Sum(k => k.Bytes);
         long fertig = 0;
         int dat = 0, geloescht = 0;
 
-        foreach (var (von, nach, rel, gb) in kopien)
+        foreach (var (von, nach, rel, bytes) in kopien)
         {
             abbruch.ThrowIfCancellationRequested();
             try
@@ -272,12 +272,12 @@ public static class Abgleich
                                                       List<string> fehler, List<string> unlesbar, CancellationToken abbruch)
     {
         var liste = new Dictionary<string, FileInfo>(StringComparer.OrdinalIgnoreCase);
-        var kellerei = new Stack<DirectoryInfo>();
-        kellerei.Push(new DirectoryInfo(wurzel));
-        while (kellerei.Count > 0)
+        var stapel = new Stack<DirectoryInfo>();
+        stapel.Push(new DirectoryInfo(wurzel));
+        while (stapel.Count > 0)
         {
             abbruch.ThrowIfCancellationRequested();
-            var dir = kellerei.Pop();
+            var dir = stapel.Pop();
             try
             {
                 foreach (var f in dir.EnumerateFileSystemInfos())
@@ -295,7 +295,7 @@ public static class Abgleich
                     if (f is DirectoryInfo d)
                     {
                         if (d.Name != "System Volume Information" && !d.Name.Equals("$RECYCLE.BIN", StringComparison.OrdinalIgnoreCase))
-                            kellerei.Push(d);
+                            stapel.Push(d);
                     }
                     else if (f is FileInfo fi)
                     {

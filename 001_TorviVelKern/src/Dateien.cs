@@ -198,8 +198,8 @@ public static class Dateien
             if (teile.Length <= 1) return null;
             return teile.Length == 2 ? "\\\\" + teile[0] : "\\\\" + string.Join('\\', teile[..^1]);
         }
-        var eu = Path.GetDirectoryName(p);
-        return string.IsNullOrEmpty(eu) ? null : eu;
+        var eltern = Path.GetDirectoryName(p);
+        return string.IsNullOrEmpty(eltern) ? null : eltern;
     }
 
     public static string NeuerOrdner(string ordner, string name)
@@ -555,22 +555,22 @@ public static class Dateien
                 ct.ThrowIfCancellationRequested();
                 a.Aktuell = d.Q;
 
-                FileInfo? zel = null;
+                FileInfo? zielDatei = null;
                 try
                 {
                     if (File.Exists(d.Z) || Directory.Exists(d.Z))
                     {
                         if (Directory.Exists(d.Z)) throw new Exception("Im Ziel gibt es einen Ordner mit diesem Namen.");
-                        zel = new FileInfo(d.Z);
+                        zielDatei = new FileInfo(d.Z);
                         // With "neuere", a target that is the same age or newer wins. Skipped
                         // files still count their bytes and the file as done, so progress reaches
                         // 100%.
-                        if (a.Modus == "ueberspringen" || (a.Modus == "neuere" && zel.LastWriteTimeUtc >= d.Zeit))
+                        if (a.Modus == "ueberspringen" || (a.Modus == "neuere" && zielDatei.LastWriteTimeUtc >= d.Zeit))
                         { Interlocked.Increment(ref a.Uebersprungen); Interlocked.Add(ref a.BytesFertig, d.G); Interlocked.Increment(ref a.DateienFertig); StandMelden(); return; }
                         if (a.Modus == "umbenennen") d.Z = FreierName(d.Z);
                         // Schreibgeschützte oder versteckte Dateien im Ziel werden beim Überschreiben
                         // nicht zum Hindernis
-                        else if ((zel.Attributes & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System)) != 0)
+                        else if ((zielDatei.Attributes & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System)) != 0)
                             File.SetAttributes(d.Z, FileAttributes.Normal);
                     }
 
@@ -594,7 +594,7 @@ public static class Dateien
                     // After a failure, the target is deleted only if its length differs from the
                     // source. A target of full length stays in place, and so does a target that
                     // was there before and that the failed copy never wrote (same write time).
-                    try { if (File.Exists(d.Z) && new FileInfo(d.Z).Length != d.G && File.GetLastWriteTimeUtc(d.Z) != zel?.LastWriteTimeUtc) File.Delete(d.Z); } catch { }
+                    try { if (File.Exists(d.Z) && new FileInfo(d.Z).Length != d.G && File.GetLastWriteTimeUtc(d.Z) != zielDatei?.LastWriteTimeUtc) File.Delete(d.Z); } catch { }
                 }
                 // This counter rises for copied and failed files alike. Skipped files count
                 // themselves and return earlier.
@@ -733,7 +733,7 @@ public static class Dateien
 
     private static void WindowsKopieren(string q, string z, bool ohnePuffer, Action<long> fortschritt, Auftrag a)
     {
-        var ca = 0;
+        var abbrechen = 0;
         FortschrittRueckruf rueckruf = (gesamt, uebertragen, _, _, _, _, _, _, _) =>
         {
             if (a.Abbruch.IsCancellationRequested) return 1;          // PROGRESS_CANCEL
@@ -746,9 +746,9 @@ public static class Dateien
         // ALLOW_DECRYPTED_DESTINATION lets the copy succeed even when the target cannot keep the
         // encryption.
         var flags = (ohnePuffer ? COPY_FILE_NO_BUFFERING : 0) | COPY_FILE_ALLOW_DECRYPTED_DESTINATION;
-        // The cancel flag ca stays 0. Cancelling and pausing go through the callback instead.
+        // The cancel flag abbrechen stays 0. Cancelling and pausing go through the callback instead.
         // Pausing blocks the native copy inside the callback until Weiter is set again.
-        var ok = CopyFileExW(Lang(q), Lang(z), rueckruf, nint.Zero, ref ca, flags);
+        var ok = CopyFileExW(Lang(q), Lang(z), rueckruf, nint.Zero, ref abbrechen, flags);
         // Keeps the delegate alive until the native call returns, because CopyFileExW calls it for
         // the whole copy.
         GC.KeepAlive(rueckruf);

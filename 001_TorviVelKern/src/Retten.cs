@@ -100,14 +100,14 @@ public static partial class Retten
             if (Satzgroesse is < 512 or > 65536) throw new Exception("Der NTFS-Startsektor ist beschädigt.");
 
             // Satz 0 liefert die Lage der MFT selbst
-            var me = Parsen(LiesAusgerichtet(Cluster0Mft * Cluster, Satzgroesse), 0)
+            var mftSatz = Parsen(LiesAusgerichtet(Cluster0Mft * Cluster, Satzgroesse), 0)
                      ?? throw new Exception("Die MFT ist beschädigt.");
             // The MFT must be non-resident with an unnamed $DATA, because its runs are the only
             // way to locate every other record.
-            if (!me.HatDaten || me.Resident) throw new Exception("Die MFT ist beschädigt.");
+            if (!mftSatz.HatDaten || mftSatz.Resident) throw new Exception("Die MFT ist beschädigt.");
             // The number of records is the $DATA size divided by the record size. Any remainder is
             // ignored.
-            Mft = me.Laeufe; Saetze = me.Groesse / Satzgroesse;
+            Mft = mftSatz.Laeufe; Saetze = mftSatz.Groesse / Satzgroesse;
         }
 
         public byte[] Lies(long o, int n) { var b = new byte[n]; G.Lesen(Basis + o, b); return b; }
@@ -141,17 +141,17 @@ public static partial class Retten
         {
             if (r.Length < 48 || Encoding.ASCII.GetString(r, 0, 4) != "FILE") return null;
             int ao = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(4));
-            int sz = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(6));
-            // sz counts the sequence number itself plus one entry per stride, so fewer than 2
+            int fixupAnzahl = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(6));
+            // fixupAnzahl counts the sequence number itself plus one entry per stride, so fewer than 2
             // leaves nothing to check.
-            if (ao + sz * 2 > r.Length || sz < 2) return null;
+            if (ao + fixupAnzahl * 2 > r.Length || fixupAnzahl < 2) return null;
             // Fixups prüfen und zurückschreiben; passt einer nicht, ist der Satz unbrauchbar
             ushort usn = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(ao));
-            for (int i = 1; i < sz; i++)
+            for (int i = 1; i < fixupAnzahl; i++)
             {
                 // The last two bytes of every 512-byte stride must equal the update sequence
                 // number. The real bytes from the array at ao are then written back. For a
-                // 1024-byte record with sz = 3, positions 510 and 1022 are checked and restored.
+                // 1024-byte record with fixupAnzahl = 3, positions 510 and 1022 are checked and restored.
                 int end = i * 512 - 2;
                 if (end + 2 > r.Length) break;
                 if (BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(end)) != usn) return null;
@@ -187,14 +187,14 @@ public static partial class Retten
                     case 0x30 when res:     // Dateiname; einen DOS-Namen ersetzt ein anderer
                         var inh = Inhalt(r, off, at);
                         if (inh.Length < 66) break;
-                        int nm = inh[64], ns = inh[65];
-                        if (66 + nm * 2 > inh.Length) break;
+                        int namensLaenge = inh[64], namensraum = inh[65];
+                        if (66 + namensLaenge * 2 > inh.Length) break;
                         // The first name seen is kept, unless it is a DOS name (namespace 2) and a
                         // name from another namespace follows.
-                        if (s.Namensraum < 0 || (s.Namensraum == 2 && ns != 2))
+                        if (s.Namensraum < 0 || (s.Namensraum == 2 && namensraum != 2))
                         {
-                            s.Namensraum = ns;
-                            s.Name = Encoding.Unicode.GetString(inh.Slice(66, nm * 2));
+                            s.Namensraum = namensraum;
+                            s.Name = Encoding.Unicode.GetString(inh.Slice(66, namensLaenge * 2));
                             // Only the low 48 bits of the parent reference are the record number.
                             // The upper 16 bits are a sequence number.
                             s.Eltern = (long)BinaryPrimitives.ReadUInt64LittleEndian(inh) & 0xFFFFFFFFFFFF;
@@ -267,16 +267,16 @@ public static partial class Retten
         var ordner = new Dictionary<long, (string Name, long Eltern)>();
         string Pfad(long eltern)
         {
-            var seit = new List<string>();
+            var teile = new List<string>();
             // The walk stops at record 5 (the root), at an unknown parent (marked "?") or after 64
             // levels, so a cyclic parent chain still ends.
             for (int t = 0; t < 64 && eltern != 5; t++)        // 5 ist die Wurzel
             {
-                if (!ordner.TryGetValue(eltern, out var o)) { seit.Add("?"); break; }
-                seit.Add(o.Name); eltern = o.Eltern;
+                if (!ordner.TryGetValue(eltern, out var o)) { teile.Add("?"); break; }
+                teile.Add(o.Name); eltern = o.Eltern;
             }
-            seit.Reverse();
-            return string.Join("\\", seit);
+            teile.Reverse();
+            return string.Join("\\", teile);
         }
 
         var kandidaten = new List<(long Nr, Satz S)>();
@@ -294,15 +294,15 @@ public static partial class Retten
                 ? f2.LiesAusgerichtet(erst, n * f2.Satzgroesse) : null;
             for (int i = 0; i < n; i++)
             {
-                byte[] rah;
-                if (datei != null) rah = datei.AsSpan(i * f2.Satzgroesse, f2.Satzgroesse).ToArray();
+                byte[] roh;
+                if (datei != null) roh = datei.AsSpan(i * f2.Satzgroesse, f2.Satzgroesse).ToArray();
                 else
                 {
                     long lage = f2.SatzLage(nr + i);
                     if (lage < 0) continue;
-                    rah = f2.LiesAusgerichtet(lage, f2.Satzgroesse);
+                    roh = f2.LiesAusgerichtet(lage, f2.Satzgroesse);
                 }
-                var s = f2.Parsen(rah, nr + i);
+                var s = f2.Parsen(roh, nr + i);
                 // Records with a nonzero base reference are extensions of another record and have
                 // no name of their own. Nameless records cannot be placed in a folder.
                 if (s == null || s.Erweiterung || s.Name == "") continue;
@@ -476,12 +476,12 @@ public static partial class Retten
         if (oem == "EXFAT   ") return Art.ExFat;
         ushort bps = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(11));
         byte spc = b[13];
-        ushort rr = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(14));
+        ushort reserviert = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(14));
         // The boot sector needs 0x55 0xAA at bytes 510/511 and a jump opcode 0xEB or 0xE9 at byte
         // 0.
         bool ende = b[510] == 0x55 && b[511] == 0xAA && b[0] is 0xEB or 0xE9;
         // FAT: Startsignatur und Sprungbefehl, übliche Sektorgröße, Cluster als Zweierpotenz, reservierte Sektoren, ein oder zwei FATs, Medienbyte.
-        if (ende && bps is 512 or 1024 or 2048 or 4096 && spc != 0 && (spc & (spc - 1)) == 0 && rr > 0
+        if (ende && bps is 512 or 1024 or 2048 or 4096 && spc != 0 && (spc & (spc - 1)) == 0 && reserviert > 0
             && b[16] is 1 or 2 && b[21] >= 0xF0)
             return Art.Fat;
         return Art.Unbekannt;
@@ -518,11 +518,11 @@ public static partial class Retten
                     // evicting single blocks.
                     if (puffer.Count > 64) puffer.Clear();
                     d = new byte[1 << 20];
-                    int gen = (int)Math.Min((long)d.Length, Math.Max(0, G.Groesse - Basis - (k << 20)));
+                    int vorhanden = (int)Math.Min((long)d.Length, Math.Max(0, G.Groesse - Basis - (k << 20)));
                     // Near the end of the device, only whole sectors that exist are read. The rest
                     // of the block stays zero.
-                    gen -= gen % G.Sektor;
-                    if (gen > 0) G.Lesen(Basis + (k << 20), d.AsSpan(0, gen));
+                    vorhanden -= vorhanden % G.Sektor;
+                    if (vorhanden > 0) G.Lesen(Basis + (k << 20), d.AsSpan(0, vorhanden));
                     puffer[k] = d;
                 }
                 int m = (int)Math.Min(n - got, (1 << 20) - c);
@@ -851,10 +851,10 @@ public static partial class Retten
                 }
                 else if ((geloescht || imGeloeschten) && g2 > 0 && cl0 >= 2 && cl0 < f.ClCount + 2 && funde.Count < grenze)
                 {
-                    var lg = f.Cluster(cl0, g2, ohneKette);
+                    var cluster = f.Cluster(cl0, g2, ohneKette);
                     // No allocated cluster means "gut". An allocated first cluster means
                     // "ueberschrieben". Any other allocated cluster means "teilweise".
-                    string zust = lg.Count(c => f.Belegt(c)) == 0 ? "gut" : f.Belegt(cl0) ? "ueberschrieben" : "teilweise";
+                    string zust = cluster.Count(c => f.Belegt(c)) == 0 ? "gut" : f.Belegt(cl0) ? "ueberschrieben" : "teilweise";
                     // Nr is the partition offset of the primary entry, found from the folder's
                     // cluster at this position.
                     funde.Add(new Fund(f.Lage(cl[Math.Min(cl.Count - 1, (int)(off / f.CB))]) + off % f.CB,
@@ -891,7 +891,7 @@ public static partial class Retten
         if (n[0] is not (0x85 or 0x05) || (n[32] & 0x7F) != 0x40)
             throw new Exception("Der Ordnereintrag wurde inzwischen neu vergeben.");
         // Stream-Erweiterung: Flags, gültige Länge, erster Cluster, Datenlänge
-        bool sym = (n[32 + 1] & 2) != 0;
+        bool ohneKette = (n[32 + 1] & 2) != 0;
         // Bytes past the valid data length are written as zeros. With a valid length of 5000 and
         // 4096-byte clusters, the second cluster keeps 904 bytes.
         ulong gueltig = BinaryPrimitives.ReadUInt64LittleEndian(n.AsSpan(32 + 8));
@@ -899,7 +899,7 @@ public static partial class Retten
         groesse = (long)BinaryPrimitives.ReadUInt64LittleEndian(n.AsSpan(32 + 24));
 
         long übrig = groesse, vonVorne = Math.Min((long)gueltig, groesse);
-        foreach (long c in f.Cluster(erster, groesse, sym))
+        foreach (long c in f.Cluster(erster, groesse, ohneKette))
         {
             if (übrig <= 0) break;
             int m = (int)Math.Min(f.CB, übrig);

@@ -39,12 +39,12 @@ public static class Werkzeuge
         {
             abbruch.ThrowIfCancellationRequested();
             var knoten = new Knoten { Name = d.Name, Pfad = d.FullName };
-            IEnumerable<FileSystemInfo> koerbe;
+            IEnumerable<FileSystemInfo> eintraege;
             // ToList forces the enumeration here, so an unreadable folder fails inside this try,
             // counts one error and stays as an empty node.
-            try { koerbe = d.EnumerateFileSystemInfos("*", opt).ToList(); }
+            try { eintraege = d.EnumerateFileSystemInfos("*", opt).ToList(); }
             catch { fehler++; return knoten; }
-            foreach (var e in koerbe)
+            foreach (var e in eintraege)
             {
                 // Junctions and symbolic links are not followed, which avoids loops and counting
                 // the same data twice.
@@ -67,12 +67,12 @@ public static class Werkzeuge
                 {
                     continue;
                 }
-                long grosse;
-                try { grosse = f.Length; } catch { fehler++; continue; }
-                knoten.Groesse += grosse;
+                long groesse;
+                try { groesse = f.Length; } catch { fehler++; continue; }
+                knoten.Groesse += groesse;
                 knoten.Dateien++;
                 gelesen++;
-                gross.Enqueue((f.FullName, grosse, f.LastWriteTime), grosse);
+                gross.Enqueue((f.FullName, groesse, f.LastWriteTime), groesse);
                 if (gross.Count > 200)
                 {
                     gross.Dequeue();
@@ -80,7 +80,7 @@ public static class Werkzeuge
                 // Extensions of 1 to 11 characters including the dot are grouped; anything longer
                 // and files without one share the "" key.
                 var art = f.Extension is { Length: > 0 and < 12 } x ? x.ToLowerInvariant() : "";
-                arten[art] = arten.TryGetValue(art, out var z) ? (z.Groesse + grosse, z.Anzahl + 1) : (grosse, 1);
+                arten[art] = arten.TryGetValue(art, out var z) ? (z.Groesse + groesse, z.Anzahl + 1) : (groesse, 1);
                 // Progress at most about four times a second; total is 0 because the file count is
                 // not known in advance.
                 if (uhr.ElapsedMilliseconds > 250)
