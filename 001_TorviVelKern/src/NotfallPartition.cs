@@ -49,12 +49,12 @@ public static class NotfallPartition
             using var p = Process.Start(psi)!;
             // Both pipes are drained before waiting, so a full output buffer cannot stall diskpart
             // until the timeout.
-            var lauf = p.StandardOutput.ReadToEndAsync();
+            var aus = p.StandardOutput.ReadToEndAsync();
             var fehler = p.StandardError.ReadToEndAsync();
             // The timeout is given in seconds; the default of 900 allows 15 minutes.
             if (!p.WaitForExit(sekunden * 1000))
             { try { p.Kill(true); } catch { } throw new Exception("diskpart antwortet nicht mehr."); }
-            var ausgabe = lauf.Result + fehler.Result;
+            var ausgabe = aus.Result + fehler.Result;
             if (p.ExitCode != 0)
             {
                 // Kopfzeilen von diskpart weglassen; die letzten Zeilen zeigen, was schief ging.
@@ -153,21 +153,21 @@ public static class NotfallPartition
     /// <summary>Zusammenhängende freie Lücken der Platte nach Versatz und Länge (Bytes),
     ///   auf volle Mebibytes ausgerichtet. Das erste Mebibyte bleibt frei, bei GPT auch
     ///   das letzte. Nur Stücke von mindestens 8 MiB.</summary>
-    public static List<(long Off, long Mb)> Luecken(long groesse, string stil, IEnumerable<(long Off, long Mb)> teile)
+    public static List<(long Off, long Laenge)> Luecken(long groesse, string stil, IEnumerable<(long Off, long Laenge)> teile)
     {
-        var frei = new List<(long Off, long Mb)>();
+        var frei = new List<(long Off, long Laenge)>();
         // Worked numbers: a 1 GiB GPT disk gives ende = 1073741824 - 1048576 = 1072693248.
         long zeiger = 1048576, ende = stil == "GPT" ? groesse - 1048576 : groesse;   // GPT braucht den Platz hinten für die Wiederholung
-        foreach (var (off, mb) in teile.OrderBy(x => x.Off))
+        foreach (var (off, laenge) in teile.OrderBy(x => x.Off))
         {
             // Example: zeiger 1048577 rounds up to 2097152, while an exact 1048576 stays put.
             long anfang = (zeiger + 1048576 - 1) / 1048576 * 1048576;   // auf die nächste Mebibyte-Grenze aufrunden
             // Gaps shorter than 8 MiB (8388608 bytes) are dropped, and the length is rounded down
             // to whole MiB.
             if (off - anfang >= 8388608) frei.Add((anfang, (off - anfang) / 1048576 * 1048576));
-            // Lengths in teile are in bytes despite the name Mb. Math.Max stops a part nested
+            // Lengths in teile are in bytes. Math.Max stops a part nested
             // inside an earlier one from moving the pointer back.
-            zeiger = Math.Max(zeiger, off + mb);
+            zeiger = Math.Max(zeiger, off + laenge);
         }
         long letztes = (zeiger + 1048576 - 1) / 1048576 * 1048576;
         if (ende - letztes >= 8388608) frei.Add((letztes, (ende - letztes) / 1048576 * 1048576));

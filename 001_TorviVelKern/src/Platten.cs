@@ -15,7 +15,7 @@ namespace TorviVel.Kern;
 [SupportedOSPlatform("windows")]
 public static class Platten
 {
-    private const string Ns = @"root\Microsoft\Windows\Storage";
+    private const string Namensraum = @"root\Microsoft\Windows\Storage";
     private const long MiB = 1048576L;
 
     [DllImport("kernel32.dll", EntryPoint = "CreateFile", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -345,9 +345,9 @@ public static class Platten
         if (!string.IsNullOrEmpty(probe) && File.Exists(probe))
         {
             // Probe SMART values are looked up under "smart", keyed by disk number as text.
-            var prj = (JsonNode.Parse(File.ReadAllText(probe)) as JsonObject)?["smart"]?[nr.ToString()]?.DeepClone()
+            var werte = (JsonNode.Parse(File.ReadAllText(probe)) as JsonObject)?["smart"]?[nr.ToString()]?.DeepClone()
                       as JsonObject;
-            return prj ?? new JsonObject { ["fehler"] = "Keine Probewerte." };
+            return werte ?? new JsonObject { ["fehler"] = "Keine Probewerte." };
         }
 
         var ergebnis = new JsonObject();
@@ -384,7 +384,7 @@ public static class Platten
     private static List<ManagementObject> Abfrage(string wql)
     {
         // Searcher and collection hold COM objects and are released here; the objects read stay usable.
-        using var suche = new ManagementObjectSearcher(Ns, wql);
+        using var suche = new ManagementObjectSearcher(Namensraum, wql);
         using var treffer = suche.Get();
         return treffer.Cast<ManagementObject>().ToList();
     }

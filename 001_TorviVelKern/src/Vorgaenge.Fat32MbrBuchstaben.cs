@@ -24,8 +24,8 @@ public static partial class Vorgaenge
                 // Works on a copy because the caller's object is still read further down for name,
                 // offset and voll; only the copy gets an empty fs.
                 JsonObject nur = (JsonObject)o.DeepClone(); nur["fs"] = "";
-                (int zc, _, string zfast) = Ps(Skript(nur), 600);
-                if (zc != 0) throw new Exception(zfast != "" ? zfast : "Die Partition ließ sich nicht anlegen.");
+                (int zc, _, string fehler) = Ps(Skript(nur), 600);
+                if (zc != 0) throw new Exception(fehler != "" ? fehler : "Die Partition ließ sich nicht anlegen.");
                 Thread.Sleep(1500);
             }
 
@@ -81,8 +81,8 @@ public static partial class Vorgaenge
             // Außer auf der Systemplatte werden alle Datenträger gesperrt und ihre Buchstaben gemerkt,
             // damit sie danach zurückgegeben werden können.
             List<Engine.VolumeSperre> sperren;
-            List<(ulong off, string pfad)> buch;
-            (sperren, buch) = platte.System ? (new(), new()) : AlleSperren(disk);
+            List<(ulong off, string buchstabe)> buchstaben;
+            (sperren, buchstaben) = platte.System ? (new(), new()) : AlleSperren(disk);
             JsonObject ergebnis;
             try
             {
@@ -95,7 +95,7 @@ public static partial class Vorgaenge
                 // when the rebuild returns, and only after the locks are gone.
                 foreach (Engine.VolumeSperre v in sperren) v.Dispose();
             }
-            if (buch.Count > 0) BuchstabenZurueck(disk, buch, 800);
+            if (buchstaben.Count > 0) BuchstabenZurueck(disk, buchstaben, 800);
             else Ps(Kopf + $"Update-Disk -Number {disk}", 60);
             return ergebnis;
         }
@@ -109,9 +109,9 @@ public static partial class Vorgaenge
             ulong bits = SerienZahl((string)o["neu"]);
 
             // Liefert die Sektorgröße und den Datenträgerpfad für die Sperre.
-            (int sektor, _, string wer) = EnginePruefen(disk, off,
+            (int sektor, _, string zugriff) = EnginePruefen(disk, off,
                 "Die Seriennummer der Windows-Partition lässt sich im laufenden Windows nicht ändern.");
-            using (wer != "" ? new Engine.VolumeSperre(wer) : null)
+            using (zugriff != "" ? new Engine.VolumeSperre(zugriff) : null)
             using (Engine.PlattenGeraet geraet = new Engine.PlattenGeraet(disk, sektor))
             {
                 var g = Engine.Lesen(geraet);
@@ -149,10 +149,10 @@ public static partial class Vorgaenge
                 (int pc, string pausgabe, _) = Ps(Kopf + $"$p = Get-Partition -DiskNumber {d} | Where-Object {{ $_.Offset -eq {Inv((ulong)(long)unterbrochen["alt"] * (ulong)sektor)} }}; if($p){{ ($p.AccessPaths | Where-Object {{ $_ -like '\\\\?\\Volume*' }}) -join '|' }}", 60);
                 // Only the first volume path is used. If the query fails, the path stays empty and
                 // the move resumes without a lock.
-                string voller = pc == 0 ? pausgabe.Split('\n').Last().Trim().Split('|')[0] : "";
+                string zugriff = pc == 0 ? pausgabe.Split('\n').Last().Trim().Split('|')[0] : "";
 
                 JsonObject ergebnis;
-                using (voller.StartsWith(@"\\?\") ? new Engine.VolumeSperre(voller) : null)
+                using (zugriff.StartsWith(@"\\?\") ? new Engine.VolumeSperre(zugriff) : null)
                     ergebnis = Engine.Fortsetzen(geraet, kennung, melden, CancellationToken.None);
                 Ps(Kopf + $"Update-Disk -Number {d}", 60);
                 return ergebnis;
@@ -170,10 +170,10 @@ public static partial class Vorgaenge
 
         public static JsonArray FreieBuchstaben()
         {
-            JsonArray arbeitsbereich = new JsonArray();
+            JsonArray frei = new JsonArray();
             foreach ((string buchstabe, string? wer) in Buchstaben())
-                if (wer == null) arbeitsbereich.Add(buchstabe);
-            return arbeitsbereich;
+                if (wer == null) frei.Add(buchstabe);
+            return frei;
         }
 
         public static List<(string buchstabe, string? wer)> Buchstaben()

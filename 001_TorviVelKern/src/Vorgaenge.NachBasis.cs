@@ -15,15 +15,15 @@ public static partial class Vorgaenge
         // Die Volumes werden nach Plattennummer und Offset zugeordnet, nicht nach der Diskpart-Laufnummer.
         var (rc, aus, fehler) = Ps(Kopf + "Get-Volume | Where-Object { $_.Path } | ForEach-Object { \"V|$($_.Path)|$(Bst $_)\" }", 120);
         if (rc != 0) throw new Exception(fehler != "" ? fehler : "Die Volumes ließen sich nicht lesen.");
-        var vols = new List<(string Name, string Buchst, ulong Anfang, ulong Groesse)>();
+        var vols = new List<(string Pfad, string Buchst, ulong Anfang, ulong Groesse)>();
         foreach (var zeile in aus.Split('\n').Select(x => x.Trim()).Where(x => x.StartsWith("V|")))
         {
             var f = zeile.Split('|');
             var stuecke = Platten.Ausdehnung(f[1]);
-            if (!stuecke.Any(x => x.Item1 == platte)) continue;
+            if (!stuecke.Any(x => x.nr == platte)) continue;
             if (stuecke.Count != 1)
                 throw new Exception($"Das Volume {(f[2] != "" ? f[2] + ":" : f[1])} besteht aus mehreren Stücken (übergreifend, Stripeset oder Spiegel). So ein Volume lässt sich nicht ohne Datenverlust in eine Basisplatte umwandeln.");
-            vols.Add((f[1], f[2], stuecke[0].Item2, stuecke[0].Item3));
+            vols.Add((f[1], f[2], stuecke[0].offset, stuecke[0].groesse));
         }
         // Ohne Volume-Liste schriebe die Engine eine Tabelle ohne die Volumes, ihre Daten wären nicht mehr erreichbar.
         if (vols.Count == 0) throw new Exception("Windows nennt auf dieser Platte kein Volume. Ohne die Liste der Volumes wandelt TorviVel nicht um.");
@@ -35,7 +35,7 @@ public static partial class Vorgaenge
         var sperren = new List<IDisposable>();
         try
         {
-            foreach (var v in vols) sperren.Add(new Engine.VolumeSperre(v.Name));
+            foreach (var v in vols) sperren.Add(new Engine.VolumeSperre(v.Pfad));
             using var dev = new Engine.PlattenGeraet(platte, p.Sektor);
             erg = Engine.DynamischZuBasis(dev, vols.Select(v => ((long)(v.Anfang / sek), (long)(v.Groesse / sek))).ToList());
         }

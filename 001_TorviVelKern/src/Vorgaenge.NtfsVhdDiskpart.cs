@@ -19,47 +19,10 @@ public static partial class Vorgaenge
             throw new Exception("Diese Partition hat keinen Laufwerksbuchstaben.");
         // With ErrorActionPreference set to Stop, a failing Optimize-Volume ends the script with
         // an error instead of continuing. UTF-8 output keeps non-ASCII message text intact.
-        var (lauf, _, fehl) = Ps(@"$ErrorActionPreference='Stop'; $ProgressPreference='SilentlyContinue'; [Console]::OutputEncoding=[Text.Encoding]::UTF8; $Error.Clear()
-function Teil($d,[UInt64]$o){ $p = Get-Partition -DiskNumber $d -ErrorAction Stop | Where-Object { $_.Offset -eq $o }; if(-not $p){ throw ""Die Partition wurde nicht gefunden (Platte $d, Start $o). Bitte neu einlesen."" }; $p }
-function Neu($p){ Get-Partition -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -ErrorAction Stop }
-function LwSetzen($p,[string]$l){ if(-not $p -or -not $l){ return }; $p = Neu $p; if([string]$p.DriveLetter -eq $l){ return }
- if((Get-Partition -ErrorAction SilentlyContinue | Where-Object { [string]$_.DriveLetter -eq $l }) -or (Test-Path ""$($l):\"")){ return }
- if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ Remove-PartitionAccessPath -InputObject $p -AccessPath ""$($p.DriveLetter):\"" -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 500 }
- try { Set-Partition -InputObject (Neu $p) -NewDriveLetter $l -ErrorAction Stop } catch { mountvol.exe ""$($l):"" /D 2>$null | Out-Null; Start-Sleep -Milliseconds 500; Set-Partition -InputObject (Neu $p) -NewDriveLetter $l -ErrorAction SilentlyContinue }
- $p = Neu $p; if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue } }
-function Bst($p){ if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ [string]$p.DriveLetter } else { '' } }
-function Erreichbar($l){ if(-not $l){ return $false }; for($i = 0; $i -lt 12; $i++){ if(Test-Path ""$($l):\""){ return $true }; Start-Sleep -Milliseconds 500 }; $false }
-function LwDiag($p,$s){ try { $p = Neu $p; $v = Get-Volume -Partition $p -ErrorAction SilentlyContinue; [Console]::Out.WriteLine(""D|$s lw=$(Bst $p) typ=$($p.MbrType)$($p.GptType) versteckt=$($p.IsHidden) offline=$($p.IsOffline) fs=$($v.FileSystem) zustand=$($v.OperationalStatus) gesund=$($v.HealthStatus) pfade=$(@($p.AccessPaths) -join ',')"") } catch { [Console]::Out.WriteLine(""D|$s "" + $_.Exception.Message) } }
-function LwPruefen($p){ $p = Neu $p
- if(-not (Bst $p)){ Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 1500; $p = Neu $p }
- $l = Bst $p
- if(Erreichbar $l){ return $l }
- LwDiag $p 'vorher'
- if($l){ fsutil.exe volume dismount ""$($l):"" 2>&1 | Out-Null; Start-Sleep -Milliseconds 1000; if(Erreichbar $l){ [Console]::Out.WriteLine('D|abmelden half'); return $l } }
- $k = Get-Disk -Number $p.DiskNumber -ErrorAction SilentlyContinue
- if($k -and -not $k.IsSystem -and -not $k.IsBoot){
-  Set-Disk -Number $p.DiskNumber -IsOffline $true -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 1500
-  Set-Disk -Number $p.DiskNumber -IsOffline $false -ErrorAction SilentlyContinue; Start-Sleep -Milliseconds 3000; $p = Neu $p
-  if(-not (Bst $p)){ if($l -and -not (Test-Path ""$($l):\"")){ Set-Partition -InputObject $p -NewDriveLetter $l -ErrorAction SilentlyContinue } else { Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue }; Start-Sleep -Milliseconds 1500; $p = Neu $p }
-  $l2 = Bst $p; if(Erreichbar $l2){ [Console]::Out.WriteLine('D|offline und online half'); return $l2 } }
- $l = Bst $p
- if($l){ Remove-PartitionAccessPath -InputObject $p -AccessPath ""$($l):\"" -ErrorAction SilentlyContinue; mountvol.exe ""$($l):"" /D 2>$null | Out-Null; Start-Sleep -Milliseconds 500 }
- $belegt = @(Get-Partition -ErrorAction SilentlyContinue | ForEach-Object { Bst $_ })
- $n = [char[]](68..90) | ForEach-Object { [string]$_ } | Where-Object { $_ -ne $l -and $belegt -notcontains $_ -and -not (Test-Path ""$($_):\"") } | Select-Object -First 1
- if($n){ Set-Partition -InputObject (Neu $p) -NewDriveLetter $n -ErrorAction SilentlyContinue; if(Erreichbar $n){ [Console]::Out.WriteLine('D|anderer Buchstabe half'); return $n }; Remove-PartitionAccessPath -InputObject (Neu $p) -AccessPath ""$($n):\"" -ErrorAction SilentlyContinue }
- LwDiag $p 'nachher'; return '' }
-function Dp($t){ $f = [IO.Path]::GetTempFileName(); [IO.File]::WriteAllText($f, $t); $r = diskpart.exe /s $f 2>&1; $c = $LASTEXITCODE; Remove-Item $f; if($c -ne 0){ throw ('diskpart: ' + (($r | Where-Object { $_ -match '\S' } | Select-Object -Last 3) -join ' ')) }; $global:LASTEXITCODE = 0 }
-function VolL($v){ $x = Get-Volume -Path $v -ErrorAction Stop; if($x.DriveLetter){ return [string]$x.DriveLetter }; $l = [char[]](68..90) | Where-Object { -not (Test-Path ""$($_):\"") } | Select-Object -First 1; if(-not $l){ throw 'Es ist kein Laufwerksbuchstabe frei.' }; mountvol.exe ""$($l):"" $v | Out-Null; Start-Sleep -Milliseconds 800; [string]$l }
-function Fmt($p,$fs,$name,[UInt32]$c,$voll){ $e0 = $Error.Count; $p = Neu $p; $tmp = $null
- if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ Add-PartitionAccessPath -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -AssignDriveLetter -ErrorAction Stop; Start-Sleep -Milliseconds 1500; $p = Neu $p; if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ throw 'Für das Formatieren ist kein Laufwerksbuchstabe frei.' }; $tmp = $p.DriveLetter }
- $a = @{ DriveLetter = $p.DriveLetter; FileSystem = $fs; NewFileSystemLabel = $name; Force = $true; Confirm = $false; ErrorAction = 'Stop' }
- if($c -gt 0){ $a.AllocationUnitSize = $c }
- try { if($voll){ $alt = (Get-Volume -DriveLetter $p.DriveLetter -ErrorAction SilentlyContinue).FileSystemLabel; $z = @(""$($p.DriveLetter):"", ""/FS:$fs"", '/P:0', '/Y', '/X'); if($name){ $z += ""/V:$name"" } else { $z += '/V:' }; if($c -gt 0){ $z += ""/A:$c"" }; $r = ""$alt`r`n"" | & format.com @z 2>&1; if($LASTEXITCODE -ne 0){ throw ('format: ' + (($r | Select-Object -Last 3) -join ' ')) } } else { Format-Volume @a | Out-Null } } finally { $v = Get-Volume -DriveLetter $p.DriveLetter -ErrorAction SilentlyContinue; if($tmp){ Remove-PartitionAccessPath -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -AccessPath ""$($tmp):\"" -ErrorAction SilentlyContinue } }
- if(-not $v -or $v.FileSystem -ne $fs){ throw ('Windows hat die Partition nicht als ' + $fs + ' formatiert.') }; while($Error.Count -gt $e0){ $Error.RemoveAt(0) } }
-Optimize-Volume -DriveLetter " + b.ToUpperInvariant(), 7200);
+        var (code, _, fehl) = Ps(Kopf + "Optimize-Volume -DriveLetter " + b.ToUpperInvariant(), 7200);
         // An empty error text falls back to a fixed message, so the exception never has a blank
         // message.
-        if (lauf != 0) throw new Exception(fehl != "" ? fehl : "Die Optimierung ist fehlgeschlagen.");
+        if (code != 0) throw new Exception(fehl != "" ? fehl : "Die Optimierung ist fehlgeschlagen.");
         return new() { ["ok"] = true };
     }
 

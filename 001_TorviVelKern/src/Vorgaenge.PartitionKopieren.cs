@@ -11,7 +11,7 @@ public static partial class Vorgaenge
     /// Legt eine Schattenkopie des Volumes an und liefert ihre ID sowie den Gerätepfad, unter dem Windows
     /// sie bereitstellt.
     /// </summary>
-    private static (string Voll, string KopieVoll) Schatten(string vol)
+    private static (string Id, string Geraetepfad) Schatten(string vol)
     {
         var voll = vol.EndsWith('\\') ? vol : vol + "\\";
         var (code, aus, fehler) = Ps(Kopf +
@@ -65,10 +65,10 @@ public static partial class Vorgaenge
             }
             if (t.Fs == "NTFS")
             {
-                var (sm, kopie) = Schatten(t.Vol);
+                var (id, kopie) = Schatten(t.Vol);
                 // The ID is recorded before the reader is opened, so Freigeben removes the copy
                 // even if the VolumeLeser constructor throws.
-                schatten.Add(sm);
+                schatten.Add(id);
                 var leser = new VolumeLeser(kopie, sektor);
                 frei.Add(leser);
                 ersatz.Add(new Ersatz((long)t.Offset, leser));
@@ -82,7 +82,7 @@ public static partial class Vorgaenge
         // copies are removed, so no reader still has a snapshot device open when its copy is
         // deleted.
         for (var i = frei.Count - 1; i >= 0; i--) { try { frei[i].Dispose(); } catch { } }
-        foreach (var sm in schatten) { try { SchattenWeg(sm); } catch { } }
+        foreach (var id in schatten) { try { SchattenWeg(id); } catch { } }
     }
 
     /// <summary>
@@ -91,9 +91,9 @@ public static partial class Vorgaenge
     /// </summary>
     public static JsonObject PartitionKopieren(JsonObject o, Melder melden)
     {
-        var quelle = (uint)Zahl(o, "p");
+        var quelle = Zahl(o, "p");
         var quellOffset = Gross(o, "offset");
-        var ziel = (uint)Zahl(o, "ziel");
+        var ziel = Zahl(o, "ziel");
         var zielOffset = Gross(o, "zielOffset");
         // A new serial is the default when the field is absent.
         var neueSerie = o["neueSerie"]?.GetValue<bool>() ?? true;
@@ -138,13 +138,13 @@ public static partial class Vorgaenge
         finally { Freigeben(frei, schatten); }
 
         // Dem Ziel einen Laufwerksbuchstaben geben und prüfen, ob es erreichbar ist.
-        var nt = Ps(Kopf + $"Update-Disk -Number {ziel}; Start-Sleep -Milliseconds 1500; $p = Teil {ziel} {Inv(zielOffset)}\n" +
+        var ausgabe = Ps(Kopf + $"Update-Disk -Number {ziel}; Start-Sleep -Milliseconds 1500; $p = Teil {ziel} {Inv(zielOffset)}\n" +
             "if(-not $p.DriveLetter -or $p.DriveLetter -eq [char]0){ " +
             (buchstabe != null ? "Set-Partition -InputObject $p -NewDriveLetter " + buchstabe + " -ErrorAction SilentlyContinue"
                                : "Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue") + " }\n" +
-            "$l = LwPruefen $p; \"L|$l\"", 240).Item2;
+            "$l = LwPruefen $p; \"L|$l\"", 240).Ausgabe;
         // Only "D|" lines are collected. For example, "D|a" and "D|b" become "a / b".
-        ergebnis["lwDiag"] = Diag(nt);
+        ergebnis["lwDiag"] = Diag(ausgabe);
         return ergebnis;
     }
 

@@ -45,7 +45,7 @@ public static partial class Vorgaenge
 
         var sperren = new List<IDisposable>();
         var hilfsmittel = new List<Engine.Ersatz>();
-        var lw = new List<string>();
+        var schatten = new List<string>();
         JsonObject erg;
         try
         {
@@ -54,7 +54,7 @@ public static partial class Vorgaenge
             foreach (var x in z.Teile)
                 if (x.Vol.StartsWith(@"\\?\")) sperren.Add(new Engine.VolumeSperre(x.Vol));
 
-            QuelleVorbereiten(teile, s, sperren, hilfsmittel, lw);
+            QuelleVorbereiten(teile, s, sperren, hilfsmittel, schatten);
 
             using var src = new Engine.PlattenGeraet(von, s);
             using var dst = new Engine.PlattenGeraet(nach, s);
@@ -64,7 +64,7 @@ public static partial class Vorgaenge
                 nur == null ? null : nur.Select(x => (long)(x / (ulong)s)).ToHashSet(),
                 kennungen, hilfsmittel, melden, CancellationToken.None, zielAnpassen);
         }
-        finally { Freigeben(sperren, lw); }
+        finally { Freigeben(sperren, schatten); }
 
         // Platte neu einlesen lassen
         var sb = new StringBuilder($"{Kopf}Update-Disk -Number {nach}; Start-Sleep -Milliseconds 2000\n");

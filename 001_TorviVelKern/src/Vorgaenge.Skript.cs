@@ -20,7 +20,7 @@ public static partial class Vorgaenge
         string art = (string)o["art"] ?? "";
         uint disk = Zahl(o, "p");
 
-        var cs = new System.Text.StringBuilder(Kopf);
+        var skript = new System.Text.StringBuilder(Kopf);
 
         switch (art)
         {
@@ -41,17 +41,17 @@ public static partial class Vorgaenge
                         // -IsLogical legt die dann selbst als MBR-Erweiterte an und
                         // überlappt dabei das logische Laufwerk: SCSI-Fehler.
                         // diskpart legt beides sauber an.
-                        cs.Append($"$alt = @(Get-Partition -DiskNumber {disk} | ForEach-Object {{ $_.Offset }})\n");
+                        skript.Append($"$alt = @(Get-Partition -DiskNumber {disk} | ForEach-Object {{ $_.Offset }})\n");
                         // diskpart takes the size in MB and the offset in KB. For example, offset
                         // 1048576 and groesse 2147483648 give "size=2048 offset=1024". Offset is 4
                         // KB aligned, so dividing by 1024 is exact, but the size is cut down to
                         // whole MB.
-                        cs.Append($"$s = \"select disk {disk}`ncreate partition logical size={groesse / 1048576} offset={offset / 1024}`n\"; $r = $s | diskpart.exe; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
+                        skript.Append($"$s = \"select disk {disk}`ncreate partition logical size={groesse / 1048576} offset={offset / 1024}`n\"; $r = $s | diskpart.exe; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
                         // The new logical drive is found as the partition whose offset was not in
                         // the snapshot taken before diskpart ran and that is not the extended
                         // partition (MBR type 5 or 15) diskpart may have added with it. If there is
                         // none, the script stops.
-                        cs.Append($"$p = Get-Partition -DiskNumber {disk} | Where-Object {{ $alt -notcontains $_.Offset -and @(5, 15) -notcontains $_.MbrType }} | Select-Object -First 1; if(-not $p){{ throw 'Das logische Laufwerk wurde nicht angelegt.' }}\n");
+                        skript.Append($"$p = Get-Partition -DiskNumber {disk} | Where-Object {{ $alt -notcontains $_.Offset -and @(5, 15) -notcontains $_.MbrType }} | Select-Object -First 1; if(-not $p){{ throw 'Das logische Laufwerk wurde nicht angelegt.' }}\n");
                     }
                     else
                     {
@@ -68,23 +68,23 @@ public static partial class Vorgaenge
                                 : fs.Equals("FAT",   StringComparison.OrdinalIgnoreCase) ? " -MbrType Huge"
                                 :                                                          " -MbrType IFS";
                         }
-                        cs.Append($"$p = New-Partition -DiskNumber {disk} -Offset {Inv(offset)} {umfang}{typ}\n");
+                        skript.Append($"$p = New-Partition -DiskNumber {disk} -Offset {Inv(offset)} {umfang}{typ}\n");
                     }
 
                     // A null letter leaves the new partition without a drive letter.
                     if (buchstabe != null)
-                        cs.Append($"Set-Partition -DiskNumber {disk} -PartitionNumber $p.PartitionNumber -NewDriveLetter {buchstabe}\n");
+                        skript.Append($"Set-Partition -DiskNumber {disk} -PartitionNumber $p.PartitionNumber -NewDriveLetter {buchstabe}\n");
 
                     if (fs != "")
-                        cs.Append(FormatBefehl("$p", o, false) + "\n");
+                        skript.Append(FormatBefehl("$p", o, false) + "\n");
 
                     if ((bool?)o["aktiv"] == true)
-                        cs.Append($"Set-Partition -DiskNumber {disk} -PartitionNumber $p.PartitionNumber -IsActive $true\n");
+                        skript.Append($"Set-Partition -DiskNumber {disk} -PartitionNumber $p.PartitionNumber -IsActive $true\n");
                     break;
                 }
 
             case "loeschen":
-                cs.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Remove-Partition -Confirm:$false\n");
+                skript.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Remove-Partition -Confirm:$false\n");
                 break;
 
             case "sicherLoeschen":
@@ -92,38 +92,38 @@ public static partial class Vorgaenge
                 // engine marker is written.
                 Gross(o, "offset");
                 Verfahren(o);
-                cs.Append("# Engine: sicherLoeschen\n");
+                skript.Append("# Engine: sicherLoeschen\n");
                 break;
 
             case "dynSicherLoeschen":
                 VolPfad(o);
                 Verfahren(o);
-                cs.Append("# Engine: dynSicherLoeschen\n");
+                skript.Append("# Engine: dynSicherLoeschen\n");
                 break;
 
             case "formatieren":
-                cs.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}\n");
-                cs.Append(FormatBefehl("$p", o, false) + "\n");
+                skript.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}\n");
+                skript.Append(FormatBefehl("$p", o, false) + "\n");
                 break;
 
             case "buchstabe":
                 {
                     string neu = Buchstabe(o, "neu");
-                    cs.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}\n");
+                    skript.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}\n");
                     if (neu != null)
                     {
-                        cs.Append($"Set-Partition -InputObject $p -NewDriveLetter {neu}\n");
+                        skript.Append($"Set-Partition -InputObject $p -NewDriveLetter {neu}\n");
                     }
                     else
                     {
                         // Leer ist erlaubt.
-                        cs.Append("if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ Remove-PartitionAccessPath -InputObject $p -AccessPath (\"$($p.DriveLetter):\\\") }\n");
+                        skript.Append("if($p.DriveLetter -and $p.DriveLetter -ne [char]0){ Remove-PartitionAccessPath -InputObject $p -AccessPath (\"$($p.DriveLetter):\\\") }\n");
                     }
                     break;
                 }
 
             case "bezeichnung":
-                cs.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Get-Volume | Set-Volume -NewFileSystemLabel {Name((string)o["name"])}\n");
+                skript.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Get-Volume | Set-Volume -NewFileSystemLabel {Name((string)o["name"])}\n");
                 break;
 
             case "groesse":
@@ -132,7 +132,7 @@ public static partial class Vorgaenge
                     if (neu < 1048576)
                         throw new Exception("Die neue Größe ist zu klein.");
 
-                    cs.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Resize-Partition -Size {Inv((neu / 1048576) * 1048576)}\n");
+                    skript.Append($"Teil {disk} {Inv(Gross(o, "offset"))} | Resize-Partition -Size {Inv((neu / 1048576) * 1048576)}\n");
                     break;
                 }
 
@@ -144,7 +144,7 @@ public static partial class Vorgaenge
                     if (neu % 4096 != 0 || neu < 524288)
                         throw new Exception("Der neue Start muss auf 4 KB ausgerichtet sein.");
 
-                    cs.Append("# Engine: verschieben\n");
+                    skript.Append("# Engine: verschieben\n");
                     break;
                 }
 
@@ -159,7 +159,7 @@ public static partial class Vorgaenge
 
                     Buchstabe(o, "buchstabe");
 
-                    cs.Append("# Engine: kopieren\n");
+                    skript.Append("# Engine: kopieren\n");
                     break;
                 }
 
@@ -183,7 +183,7 @@ public static partial class Vorgaenge
                         foreach (JsonNode n in nur)
                             Ganz(n ?? throw new Exception("Ungültige Auswahl."));
 
-                    cs.Append("# Engine: platteKopieren\n");
+                    skript.Append("# Engine: platteKopieren\n");
                     break;
                 }
 
@@ -193,7 +193,7 @@ public static partial class Vorgaenge
                     Gross(o, "offset");
                     Gross(o, "groesse");
                     Buchstabe(o, "buchstabe");
-                    cs.Append($"# Engine: wiederherstellen\n");
+                    skript.Append($"# Engine: wiederherstellen\n");
                     break;
                 }
 
@@ -204,7 +204,7 @@ public static partial class Vorgaenge
                 if (!(o["logisch"] is JsonValue))
                     throw new Exception("Ungültige Auswahl.");
 
-                cs.Append("# Engine: primaerLogisch\n");
+                skript.Append("# Engine: primaerLogisch\n");
                 break;
 
             case "fsWechsel":
@@ -220,13 +220,13 @@ public static partial class Vorgaenge
                     // accepted.
                     if (zw.Length < 3 || !Path.IsPathFullyQualified(zw))
                         throw new Exception("Bitte einen Ordner für die Zwischenkopie wählen.");
-                    cs.Append("# Engine: fsWechsel\n");
+                    skript.Append("# Engine: fsWechsel\n");
                     break;
                 }
 
             case "nachDynamisch":
             {
-                cs.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Windows-Platte bleibt eine Basisplatte.' }}\n");
+                skript.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Windows-Platte bleibt eine Basisplatte.' }}\n");
 
                 // This check throws at once, while the system disk check above only runs later
                 // inside the script.
@@ -234,12 +234,12 @@ public static partial class Vorgaenge
                     throw new Exception("Windows Home kann keine dynamischen Platten anlegen. Das geht erst ab Windows Pro.");
 
                 // The backtick escapes expand to CR LF inside the double-quoted PowerShell string.
-                cs.Append($"Dp \"select disk {disk}`r`nconvert dynamic`r`n\"\n");
+                skript.Append($"Dp \"select disk {disk}`r`nconvert dynamic`r`n\"\n");
                 break;
             }
 
             case "nachBasis":
-                cs.Append("# Engine: nachBasis\n");
+                skript.Append("# Engine: nachBasis\n");
                 break;
 
             case "dynErstellen":
@@ -260,22 +260,22 @@ public static partial class Vorgaenge
 
                     // The new volume is found as the one whose path was not listed before
                     // creation. The 1500 ms pause gives it time to show up.
-                    cs.Append("$vor = @(Get-Volume | ForEach-Object { $_.Path })\n");
-                    cs.Append($"Dp \"select disk {disk}`r`ncreate volume simple size={mb} disk={disk}`r`n\"; Start-Sleep -Milliseconds 1500\n");
-                    cs.Append("$v = Get-Volume | Where-Object { $vor -notcontains $_.Path } | Select-Object -First 1; if(-not $v){ throw 'Das neue Volume wurde nicht gefunden.' }\n");
+                    skript.Append("$vor = @(Get-Volume | ForEach-Object { $_.Path })\n");
+                    skript.Append($"Dp \"select disk {disk}`r`ncreate volume simple size={mb} disk={disk}`r`n\"; Start-Sleep -Milliseconds 1500\n");
+                    skript.Append("$v = Get-Volume | Where-Object { $vor -notcontains $_.Path } | Select-Object -First 1; if(-not $v){ throw 'Das neue Volume wurde nicht gefunden.' }\n");
 
                     // A cluster size of 0 leaves AllocationUnitSize unset, so Format-Volume picks
                     // its own.
                     if (fs != "")
-                        cs.Append($"$a = @{{ Path = $v.Path; FileSystem = '{Fs(o)}'; NewFileSystemLabel = {Name((string)o["name"])}; Force = $true; Confirm = $false }}; if({clu} -gt 0){{ $a.AllocationUnitSize = {clu} }}; Format-Volume @a | Out-Null\n");
+                        skript.Append($"$a = @{{ Path = $v.Path; FileSystem = '{Fs(o)}'; NewFileSystemLabel = {Name((string)o["name"])}; Force = $true; Confirm = $false }}; if({clu} -gt 0){{ $a.AllocationUnitSize = {clu} }}; Format-Volume @a | Out-Null\n");
 
                     if (buchstabe != null)
-                        cs.Append($"mountvol.exe '{buchstabe}:' $v.Path | Out-Null\n");
+                        skript.Append($"mountvol.exe '{buchstabe}:' $v.Path | Out-Null\n");
                     break;
                 }
 
             case "dynLoeschen":
-                cs.Append($"$l = VolL '{VolPfad(o)}'; Dp \"select volume=$l`r`ndelete volume`r`n\"\n");
+                skript.Append($"$l = VolL '{VolPfad(o)}'; Dp \"select volume=$l`r`ndelete volume`r`n\"\n");
                 break;
 
             case "dynBuchstabe":
@@ -285,20 +285,20 @@ public static partial class Vorgaenge
                     string neu = Buchstabe(o, "neu");
                     // The old letter is removed before the new one is set, so the same letter can
                     // be given again.
-                    if (alt != null) cs.Append($"mountvol.exe '{alt}:' /D | Out-Null\n");
-                    if (neu != null) cs.Append($"mountvol.exe '{neu}:' '{pfad}' | Out-Null; if($LASTEXITCODE -ne 0){{ throw 'Der Laufwerksbuchstabe ließ sich nicht setzen.' }}\n");
+                    if (alt != null) skript.Append($"mountvol.exe '{alt}:' /D | Out-Null\n");
+                    if (neu != null) skript.Append($"mountvol.exe '{neu}:' '{pfad}' | Out-Null; if($LASTEXITCODE -ne 0){{ throw 'Der Laufwerksbuchstabe ließ sich nicht setzen.' }}\n");
                     break;
                 }
 
             case "dynFormatieren":
                 {
                     uint clu = Clu(o);
-                    cs.Append($"$a = @{{ Path = '{VolPfad(o)}'; FileSystem = '{Fs(o)}'; NewFileSystemLabel = {Name((string)o["name"])}; Force = $true; Confirm = $false }}; if({clu} -gt 0){{ $a.AllocationUnitSize = {clu} }}; Format-Volume @a | Out-Null\n");
+                    skript.Append($"$a = @{{ Path = '{VolPfad(o)}'; FileSystem = '{Fs(o)}'; NewFileSystemLabel = {Name((string)o["name"])}; Force = $true; Confirm = $false }}; if({clu} -gt 0){{ $a.AllocationUnitSize = {clu} }}; Format-Volume @a | Out-Null\n");
                     break;
                 }
 
             case "dynName":
-                cs.Append($"Set-Volume -Path '{VolPfad(o)}' -NewFileSystemLabel {Name((string)o["name"])}\n");
+                skript.Append($"Set-Volume -Path '{VolPfad(o)}' -NewFileSystemLabel {Name((string)o["name"])}\n");
                 break;
 
             case "dynGroesse":
@@ -312,19 +312,19 @@ public static partial class Vorgaenge
                     // size=5120", while the reverse gives "shrink desired=5120". Sizes within the
                     // same MB count as unchanged and throw.
                     string aktion = neu > alt ? $"extend size={neu - alt} disk={disk}" : $"shrink desired={alt - neu}";
-                    cs.Append($"$l = VolL '{VolPfad(o)}'; Dp \"select volume=$l`r`n{aktion}`r`n\"\n");
+                    skript.Append($"$l = VolL '{VolPfad(o)}'; Dp \"select volume=$l`r`n{aktion}`r`n\"\n");
                     break;
                 }
 
             case "mbrNeu":
                 Zahl(o, "p");
-                cs.Append("# Engine: mbrNeu\n");
+                skript.Append("# Engine: mbrNeu\n");
                 break;
 
             case "seriennummer":
                 SerienZahl((string)o["neu"]);
                 Gross(o, "offset");
-                cs.Append("# Engine: Seriennummer\n");
+                skript.Append("# Engine: Seriennummer\n");
                 break;
 
             case "typ":
@@ -340,7 +340,7 @@ public static partial class Vorgaenge
 
                     // The tripled braces write the GUID inside braces, for example '{…}'. System
                     // and boot partitions are refused in the script.
-                    cs.Append($"$p = Teil {disk} {off}; if($p.IsSystem -or $p.IsBoot){{ throw 'Diese Partition braucht Windows zum Starten.' }}; Set-Partition -InputObject $p -GptType '{{{guid}}}'\n");
+                    skript.Append($"$p = Teil {disk} {off}; if($p.IsSystem -or $p.IsBoot){{ throw 'Diese Partition braucht Windows zum Starten.' }}; Set-Partition -InputObject $p -GptType '{{{guid}}}'\n");
                 }
                 else
                 {
@@ -353,7 +353,7 @@ public static partial class Vorgaenge
                     if (!zahl)
                         throw new Exception("Ungültige Typ-ID.");
 
-                    cs.Append($"$p = Teil {disk} {off}; if($p.IsSystem -or $p.IsBoot){{ throw 'Diese Partition braucht Windows zum Starten.' }}; Set-Partition -InputObject $p -MbrType {b}\n");
+                    skript.Append($"$p = Teil {disk} {off}; if($p.IsSystem -or $p.IsBoot){{ throw 'Diese Partition braucht Windows zum Starten.' }}; Set-Partition -InputObject $p -MbrType {b}\n");
                 }
                 break;
             }
@@ -368,46 +368,46 @@ public static partial class Vorgaenge
                     // The fallback includes its quotes because it is inserted into the script as
                     // it stands.
                     if (ordner.Length < 3) ordner = "'Zusammengefuehrt'";
-                    cs.Append($"$a = Teil {disk} {Inv(Gross(o, "offset"))}; $b = Teil {disk} {Inv(Gross(o, "offsetB"))}\n");
-                    cs.Append("if($a.IsSystem -or $b.IsSystem -or $b.IsBoot){ throw 'Diese Partition braucht Windows zum Starten.' }\n");
+                    skript.Append($"$a = Teil {disk} {Inv(Gross(o, "offset"))}; $b = Teil {disk} {Inv(Gross(o, "offsetB"))}\n");
+                    skript.Append("if($a.IsSystem -or $b.IsSystem -or $b.IsBoot){ throw 'Diese Partition braucht Windows zum Starten.' }\n");
                     // The letters are checked against the values in the plan. If the partitions
                     // changed since then, the run stops before anything is copied.
-                    cs.Append($"if($a.DriveLetter -ne '{buchstabeA}' -or $b.DriveLetter -ne '{buchstabeB}'){{ throw 'Die Laufwerksbuchstaben haben sich geändert. Bitte neu einlesen.' }}\n");
+                    skript.Append($"if($a.DriveLetter -ne '{buchstabeA}' -or $b.DriveLetter -ne '{buchstabeB}'){{ throw 'Die Laufwerksbuchstaben haben sich geändert. Bitte neu einlesen.' }}\n");
                     // B's used space must fit into A's free space with 64 MB to spare. For
                     // example, with 10 GB free on A, B may hold at most 9.9375 GB.
-                    cs.Append($"$va = Get-Volume -DriveLetter {buchstabeA}; $vb = Get-Volume -DriveLetter {buchstabeB}; if(($vb.Size - $vb.SizeRemaining) -gt ($va.SizeRemaining - 64MB)){{ throw 'Auf der ersten Partition ist nicht genug Platz für die Daten der zweiten.' }}\n");
-                    cs.Append($"$z = Join-Path '{buchstabeA}:\\' {ordner}; New-Item -ItemType Directory -Path $z -Force | Out-Null\n");
+                    skript.Append($"$va = Get-Volume -DriveLetter {buchstabeA}; $vb = Get-Volume -DriveLetter {buchstabeB}; if(($vb.Size - $vb.SizeRemaining) -gt ($va.SizeRemaining - 64MB)){{ throw 'Auf der ersten Partition ist nicht genug Platz für die Daten der zweiten.' }}\n");
+                    skript.Append($"$z = Join-Path '{buchstabeA}:\\' {ordner}; New-Item -ItemType Directory -Path $z -Force | Out-Null\n");
                     // robocopy exit codes 0 to 7 mean success and 8 or higher mean failure.
                     // LASTEXITCODE is reset so a success code such as 1 is not left behind.
-                    cs.Append($"$r = & robocopy.exe '{buchstabeB}:\\' $z /E /COPY:DAT /DCOPY:T /R:1 /W:1 /NP /NFL /NDL /XD 'System Volume Information' '$RECYCLE.BIN'; if($LASTEXITCODE -ge 8){{ throw ('Kopieren fehlgeschlagen: ' + (($r | Select-Object -Last 4) -join ' ')) }}; $global:LASTEXITCODE = 0\n");
+                    skript.Append($"$r = & robocopy.exe '{buchstabeB}:\\' $z /E /COPY:DAT /DCOPY:T /R:1 /W:1 /NP /NFL /NDL /XD 'System Volume Information' '$RECYCLE.BIN'; if($LASTEXITCODE -ge 8){{ throw ('Kopieren fehlgeschlagen: ' + (($r | Select-Object -Last 4) -join ' ')) }}; $global:LASTEXITCODE = 0\n");
                     // B is deleted only after the copy succeeded. The pause lets the layout settle
                     // before A is grown.
-                    cs.Append("Remove-Partition -InputObject $b -Confirm:$false; Start-Sleep -Milliseconds 800\n");
+                    skript.Append("Remove-Partition -InputObject $b -Confirm:$false; Start-Sleep -Milliseconds 800\n");
                     // A is fetched again after B is gone, so its supported maximum includes the
                     // freed space.
-                    cs.Append($"$a = Teil {disk} {Inv(Gross(o, "offset"))}; $g = Get-PartitionSupportedSize -InputObject $a; Resize-Partition -InputObject $a -Size $g.SizeMax\n");
+                    skript.Append($"$a = Teil {disk} {Inv(Gross(o, "offset"))}; $g = Get-PartitionSupportedSize -InputObject $a; Resize-Partition -InputObject $a -Size $g.SizeMax\n");
                     break;
                 }
 
             case "aktiv":
-                cs.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}; Set-Partition -InputObject $p -IsActive ${((bool?)o["an"] == true ? "true" : "false")}\n");
+                skript.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}; Set-Partition -InputObject $p -IsActive ${((bool?)o["an"] == true ? "true" : "false")}\n");
                 break;
 
             case "versteckt":
-                cs.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}; Set-Partition -InputObject $p -IsHidden ${((bool?)o["an"] == true ? "true" : "false")}\n");
+                skript.Append($"$p = Teil {disk} {Inv(Gross(o, "offset"))}; Set-Partition -InputObject $p -IsHidden ${((bool?)o["an"] == true ? "true" : "false")}\n");
                 break;
 
             case "bereinigen":
             {
-                cs.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Platte mit Windows darf nicht bereinigt werden.' }}\n");
+                skript.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Platte mit Windows darf nicht bereinigt werden.' }}\n");
 
                 // Clear-Disk only runs on an initialised disk. A RAW disk goes straight to
                 // initialisation.
-                cs.Append($"if($k.PartitionStyle -ne 'RAW'){{ Clear-Disk -Number {disk} -RemoveData -RemoveOEM -Confirm:$false }}\n");
+                skript.Append($"if($k.PartitionStyle -ne 'RAW'){{ Clear-Disk -Number {disk} -RemoveData -RemoveOEM -Confirm:$false }}\n");
 
                 // Any style other than GPT or MBR leaves the cleared disk uninitialised.
                 if ((string)o["stil"] is "GPT" or "MBR")
-                    cs.Append($"Initialize-Disk -Number {disk} -PartitionStyle {(string)o["stil"]}\n");
+                    skript.Append($"Initialize-Disk -Number {disk} -PartitionStyle {(string)o["stil"]}\n");
                 break;
             }
 
@@ -416,12 +416,12 @@ public static partial class Vorgaenge
                 // Only the "nullen" method is written as a script using diskpart "clean all".
                 // Every other method goes to the engine.
                 if (Verfahren(o) != "nullen")
-                    cs.Append("# Engine: sicherLeeren\n");
+                    skript.Append("# Engine: sicherLeeren\n");
                 else
                 {
-                    cs.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Platte mit Windows darf nicht gelöscht werden.' }}\n");
+                    skript.Append($"$k = Get-Disk -Number {disk}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Platte mit Windows darf nicht gelöscht werden.' }}\n");
                     // "noerr" lets the online and read-only steps pass when they do not apply.
-                    cs.Append($"$r = \"select disk {disk}`nonline disk noerr`nattributes disk clear readonly noerr`nclean all`n\" | diskpart.exe; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
+                    skript.Append($"$r = \"select disk {disk}`nonline disk noerr`nattributes disk clear readonly noerr`nclean all`n\" | diskpart.exe; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
                 }
                 break;
 
@@ -429,7 +429,7 @@ public static partial class Vorgaenge
             {
                 // Any value other than "MBR", including a missing one, means GPT.
                 string stil = (string)o["stil"] == "MBR" ? "MBR" : "GPT";
-                cs.Append($"Initialize-Disk -Number {disk} -PartitionStyle {stil}\n");
+                skript.Append($"Initialize-Disk -Number {disk} -PartitionStyle {stil}\n");
                 break;
             }
 
@@ -442,19 +442,19 @@ public static partial class Vorgaenge
                     // The Windows disk only goes from MBR to GPT. /validate must pass before
                     // /convert runs.
                     if (stil != "GPT") throw new Exception("Die Platte mit Windows kann nur von MBR nach GPT umgewandelt werden.");
-                    cs.Append($"$v = & mbr2gpt.exe /validate /disk:{disk} /allowFullOS 2>&1; if($LASTEXITCODE -ne 0){{ throw ('Prüfung von mbr2gpt: ' + ($v -join ' ')) }}\n");
-                    cs.Append($"$r = & mbr2gpt.exe /convert /disk:{disk} /allowFullOS 2>&1; if($LASTEXITCODE -ne 0){{ throw ('mbr2gpt: ' + ($r -join ' ')) }}\n");
+                    skript.Append($"$v = & mbr2gpt.exe /validate /disk:{disk} /allowFullOS 2>&1; if($LASTEXITCODE -ne 0){{ throw ('Prüfung von mbr2gpt: ' + ($v -join ' ')) }}\n");
+                    skript.Append($"$r = & mbr2gpt.exe /convert /disk:{disk} /allowFullOS 2>&1; if($LASTEXITCODE -ne 0){{ throw ('mbr2gpt: ' + ($r -join ' ')) }}\n");
                 }
                 else if ((bool?)o["daten"] == true)
                 {
-                    cs.Append("# Engine: umwandeln mit Daten\n");
+                    skript.Append("# Engine: umwandeln mit Daten\n");
                 }
                 else
                 {
                     // SilentlyContinue still records errors in $Error, for example on a disk with
                     // no partition table, so they are cleared.
-                    cs.Append($"if(@(Get-Partition -DiskNumber {disk} -ErrorAction SilentlyContinue).Count -gt 0){{ throw 'Zum Umwandeln muss die Platte leer sein. Erst alle Partitionen löschen.' }}; $Error.Clear()\n");
-                    cs.Append($"Set-Disk -Number {disk} -PartitionStyle {stil}\n");
+                    skript.Append($"if(@(Get-Partition -DiskNumber {disk} -ErrorAction SilentlyContinue).Count -gt 0){{ throw 'Zum Umwandeln muss die Platte leer sein. Erst alle Partitionen löschen.' }}; $Error.Clear()\n");
+                    skript.Append($"Set-Disk -Number {disk} -PartitionStyle {stil}\n");
                 }
                 break;
             }
@@ -464,27 +464,27 @@ public static partial class Vorgaenge
             {
                 string buchstabe = Buchstabe(o, "buchstabe") ?? throw new Exception("Zum Umwandeln braucht die Partition einen Laufwerksbuchstaben.");
                 // Only FAT and FAT32 volumes can be converted.
-                cs.Append($"$v = Get-Volume -DriveLetter {buchstabe}; if($v.FileSystem -notlike 'FAT*'){{ throw 'Umwandeln nach NTFS geht nur bei FAT und FAT32.' }}\n");
+                skript.Append($"$v = Get-Volume -DriveLetter {buchstabe}; if($v.FileSystem -notlike 'FAT*'){{ throw 'Umwandeln nach NTFS geht nur bei FAT und FAT32.' }}\n");
                 // The label is piped in because convert.exe asks for the current volume label.
-                cs.Append($"$r = $v.FileSystemLabel | convert.exe {buchstabe}: /FS:NTFS /X /NoSecurity 2>&1; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
+                skript.Append($"$r = $v.FileSystemLabel | convert.exe {buchstabe}: /FS:NTFS /X /NoSecurity 2>&1; if($LASTEXITCODE -ne 0){{ throw ($r -join ' ') }}\n");
                 break;
             }
 
             case "offline":
                 // Any value other than true for "an" gives $false, and the same rule holds for the
                 // other "an" switches.
-                cs.Append($"Set-Disk -Number {disk} -IsOffline ${((bool?)o["an"] == true ? "true" : "false")}\n");
+                skript.Append($"Set-Disk -Number {disk} -IsOffline ${((bool?)o["an"] == true ? "true" : "false")}\n");
                 break;
 
             case "schreibschutz":
-                cs.Append($"Set-Disk -Number {disk} -IsReadOnly ${((bool?)o["an"] == true ? "true" : "false")}\n");
+                skript.Append($"Set-Disk -Number {disk} -IsReadOnly ${((bool?)o["an"] == true ? "true" : "false")}\n");
                 break;
 
             default:
                 throw new Exception("Unbekannter Vorgang: " + art);
         }
 
-        cs.Append(Schluss);
-        return cs.ToString();
+        skript.Append(Schluss);
+        return skript.ToString();
     }
 }

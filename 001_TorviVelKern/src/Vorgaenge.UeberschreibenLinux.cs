@@ -22,17 +22,17 @@ public static partial class Vorgaenge
         uint platte = Zahl(o, "p");
         string pfad = VolPfad(o);
         string v = Verfahren(o);
-        var (code, blatt, fehler) = Ps(Kopf +
+        var (code, ausgabe, fehler) = Ps(Kopf +
             "$x = Get-Volume -Path '" + pfad.Replace("'", "''") + "' -ErrorAction Stop; if($x.DriveLetter -and \"$($x.DriveLetter):\" -eq $env:SystemDrive){ throw 'Auf diesem Volume läuft Windows.' }\n" +
             $"$k = Get-Disk -Number {platte}; if($k.IsReadOnly -or $k.IsOffline){{ throw 'Die Platte ist schreibgeschützt oder offline.' }}; \"S|$($k.LogicalSectorSize)\"", 120);
         if (code != 0) throw new Exception(fehler != "" ? fehler : "Das Volume ließ sich nicht prüfen.");
         // Other output lines may come before it, so only the line marked "S|" is read. If it is
         // missing, First throws.
-        string s = blatt.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("S|"));
-        int lb = int.Parse(s[2..], CultureInfo.InvariantCulture);
+        string s = ausgabe.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("S|"));
+        int sektor = int.Parse(s[2..], CultureInfo.InvariantCulture);
 
         JsonObject ergebnis;
-        using (var g = new Engine.VolumeGeraet(pfad, lb))
+        using (var g = new Engine.VolumeGeraet(pfad, sektor))
             ergebnis = Engine.Ueberschreiben(g, 0, g.Groesse, v, melden, CancellationToken.None);
 
         // Nun ist der Inhalt zerstört, danach wird das Volume gelöscht.
@@ -50,17 +50,17 @@ public static partial class Vorgaenge
     {
         uint platte = Zahl(o, "p");
         string v = Verfahren(o);
-        var (code, blatt, fehler) = Ps(Kopf +
+        var (code, ausgabe, fehler) = Ps(Kopf +
             $"$k = Get-Disk -Number {platte}; if($k.IsSystem -or $k.IsBoot){{ throw 'Die Platte mit Windows darf nicht gelöscht werden.' }}\n" +
             // Eine Platte, die offline oder schreibgeschützt ist, wird vor dem Bereinigen freigegeben.
             $"Dp \"select disk {platte}`r`nonline disk noerr`r`nattributes disk clear readonly noerr`r`nclean`r`n\"; Start-Sleep -Milliseconds 1500; $k = Get-Disk -Number {platte}; \"S|$($k.LogicalSectorSize)\"",
             300);
         if (code != 0) throw new Exception(fehler != "" ? fehler : "Die Platte ließ sich nicht vorbereiten.");
-        string s = blatt.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("S|"));
-        int lb = int.Parse(s[2..], CultureInfo.InvariantCulture);
+        string s = ausgabe.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("S|"));
+        int sektor = int.Parse(s[2..], CultureInfo.InvariantCulture);
 
         JsonObject ergebnis;
-        using (var g = new Engine.PlattenGeraet(platte, lb))
+        using (var g = new Engine.PlattenGeraet(platte, sektor))
             ergebnis = Engine.Ueberschreiben(g, 0, g.Groesse / g.Sektor * g.Sektor, v, melden, CancellationToken.None);
         // Errors are ignored because the overwrite has already finished.
         Ps(Kopf + $"Update-Disk -Number {platte} -ErrorAction SilentlyContinue", 60);
@@ -119,7 +119,7 @@ public static partial class Vorgaenge
             Thread.Sleep(1500);
         }
 
-        var (code, blatt, fehler) = Ps(Kopf +
+        var (code, ausgabe, fehler) = Ps(Kopf +
             $"$k = Get-Disk -Number {platte}; if($k.IsReadOnly -or $k.IsOffline){{ throw 'Die Platte ist schreibgeschützt oder offline.' }}\n" +
             $"$p = Teil {platte} {Inv(start)}; if($p.IsSystem -or $p.IsBoot){{ throw 'Diese Partition braucht Windows zum Starten.' }}\n" +
             "if($p.GptType -in '{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}','{de94bba4-06d1-4d40-a16a-bfd50179d6ac}','{e3c9e316-0b5c-4db8-817d-f92df00215ae}'){ throw 'Diese Partition braucht Windows zum Starten.' }\n" +
@@ -128,8 +128,8 @@ public static partial class Vorgaenge
         if (code != 0) throw new Exception(fehler != "" ? fehler : "Die Partition ließ sich nicht prüfen.");
         // Only the last output line is read. If several volume paths are joined with "|", kv[2]
         // holds just the first.
-        var kv = blatt.Split('\n').Last().Trim().Split('|');
-        int lb = int.Parse(kv[0], CultureInfo.InvariantCulture);
+        var kv = ausgabe.Split('\n').Last().Trim().Split('|');
+        int sektor = int.Parse(kv[0], CultureInfo.InvariantCulture);
         string buchstabe = kv.Length > 1 && kv[1].Length == 1 && char.IsLetter(kv[1][0]) ? kv[1] : "";
         string volume = kv.Length > 2 ? kv[2] : "";
 
@@ -140,8 +140,8 @@ public static partial class Vorgaenge
         // The lock exists only when the partition has a volume path. A null in using is allowed,
         // and the device is disposed before the lock is released.
         using (var s = volume != "" ? new Engine.VolumeSperre(volume) : null)
-        using (var g = new Engine.PlattenGeraet(platte, lb))
-            ergebnis = Engine.LinuxFormatieren(g, (long)start / lb, fs, (string?)o["name"] ?? "", melden);
+        using (var g = new Engine.PlattenGeraet(platte, sektor))
+            ergebnis = Engine.LinuxFormatieren(g, (long)start / sektor, fs, (string?)o["name"] ?? "", melden);
         // Windows liest die Platte danach neu ein.
         Ps(Kopf + $"Update-Disk -Number {platte}; Start-Sleep -Milliseconds 1500", 120);
         ergebnis["hinweis"] = fs == "Linux-Swap"
