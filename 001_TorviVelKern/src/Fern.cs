@@ -30,8 +30,8 @@ public abstract class Fern : IDisposable {
         if (art == "lanvedor") {
             // An explicit address and token in the settings take precedence over the connection
             // stored for this PC.
-            if ((string?)e["adresse"] is { Length: > 0 } rueckweg && (string?)e["token"] is { Length: > 0 } t)
-                return new Lanvedor(Konsole.Adresse(rueckweg), t);
+            if ((string?)e["adresse"] is { Length: > 0 } adresse && (string?)e["token"] is { Length: > 0 } t)
+                return new Lanvedor(Konsole.Adresse(adresse), t);
             var z = Konsole.Zugang(null)
                 ?? throw new Exception("Dieser PC ist noch nicht mit einer TorviVel Konsole verbunden. Bitte unter Einstellungen > Server verbinden.");
             return new Lanvedor(z.Item1, z.Item2);
@@ -215,7 +215,7 @@ public abstract class Fern : IDisposable {
                     eben += "/" + Uri.EscapeDataString(teil);
                     // 550 counts as "folder already exists", so existing segments do not abort
                     // setup.
-                    try { using ((Anfrage(eben + "/", "MKD")).GetResponse()) { } }
+                    try { using (Anfrage(eben + "/", "MKD").GetResponse()) { } }
                     catch (WebException ex) when (ex.Response is FtpWebResponse antwort && antwort.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable) { }
                 }
                 Liste(); // Probe des Zugangs und des Ordners
@@ -251,7 +251,7 @@ public abstract class Fern : IDisposable {
                 Kopieren(von, nach, fortschritt, abbruch);
             }
             // The upload counts as done only once the server's response has been read.
-            using ((q).GetResponse()) { }
+            using (q.GetResponse()) { }
             // The target may not exist yet, so a failed delete is ignored.
             try { Loeschen(name); } catch { }
             Umbenennen(name + ".teil", name);
@@ -280,14 +280,14 @@ public abstract class Fern : IDisposable {
             return staffel;
         }
 
-        public override void Loeschen(string name) { using ((Anfrage(Url(name), "DELE")).GetResponse()) { } }
+        public override void Loeschen(string name) { using (Anfrage(Url(name), "DELE").GetResponse()) { } }
         public override void Umbenennen(string alt, string neu) {
             var q = Anfrage(Url(alt), "RENAME");
             string ziel = Url(neu);
             // RenameTo takes the plain name relative to the folder, so the escaped tail is decoded
             // again. Example: "a b" gives "a%20b" in the URL and "a b" here.
             q.RenameTo = Uri.UnescapeDataString(ziel[basis.Length..]);
-            using ((q).GetResponse()) { }
+            using (q.GetResponse()) { }
         }
     }
 
@@ -357,14 +357,14 @@ public abstract class Fern : IDisposable {
 
         /// <summary>Meldet beim Lesen die bisher gelesene Menge.</summary>
         private sealed class Melden : Stream {
-            private readonly Stream nach;
+            private readonly Stream quelle;
             private readonly Action<long> fortschritt;
             private readonly CancellationToken abbruch;
             private long summe;
-            public Melden(Stream nach, Action<long> fortschritt, CancellationToken abbruch) { this.nach = nach; this.fortschritt = fortschritt; this.abbruch = abbruch; }
+            public Melden(Stream quelle, Action<long> fortschritt, CancellationToken abbruch) { this.quelle = quelle; this.fortschritt = fortschritt; this.abbruch = abbruch; }
             public override int Read(byte[] puffer, int ab, int anzahl) {
                 abbruch.ThrowIfCancellationRequested();
-                int n = nach.Read(puffer, ab, anzahl);
+                int n = quelle.Read(puffer, ab, anzahl);
                 summe += n;
                 fortschritt(summe);
                 return n;
@@ -372,8 +372,8 @@ public abstract class Fern : IDisposable {
             public override bool CanRead => true;
             public override bool CanSeek => false;
             public override bool CanWrite => false;
-            public override long Length => nach.Length;
-            public override long Position { get => nach.Position; set => throw new NotSupportedException(); }
+            public override long Length => quelle.Length;
+            public override long Position { get => quelle.Position; set => throw new NotSupportedException(); }
             public override void Flush() { }
             public override long Seek(long ab, SeekOrigin von) => throw new NotSupportedException();
             public override void SetLength(long wert) => throw new NotSupportedException();

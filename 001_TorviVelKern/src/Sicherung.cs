@@ -57,9 +57,9 @@ public static class Sicherung {
         if (!kopf.AsSpan().SequenceEqual(Magie)) throw new Exception("Das ist keine Sicherung von TorviVel.");
         byte[] l = new byte[4];
         f.ReadExactly(l);
-        int vl = BinaryPrimitives.ReadInt32LittleEndian(l);
-        if (vl <= 0 || vl > KleinGrenze) throw new Exception("Der Kopf der Sicherung ist beschädigt.");
-        byte[] js = new byte[vl];
+        int laenge = BinaryPrimitives.ReadInt32LittleEndian(l);
+        if (laenge <= 0 || laenge > KleinGrenze) throw new Exception("Der Kopf der Sicherung ist beschädigt.");
+        byte[] js = new byte[laenge];
         f.ReadExactly(js);
         JsonObject j = JsonNode.Parse(js)!.AsObject();
         j["datei"] = pfad;
@@ -238,9 +238,9 @@ public static class Sicherung {
 
             // Basis für die Unterschied-Sicherung
             Datei? basis = null;
-            List<JsonObject> lag = Liste(ziel).Where(k => (string?)k["auftrag"] == aid).OrderBy(k => (string?)k["erstellt"]).ToList();
-            if (typ != "voll" && lag.Count > 0) {
-                JsonObject? vor = typ == "differentiell" ? lag.LastOrDefault(k => (string?)k["typ"] == "voll") : lag.Last();
+            List<JsonObject> bisherige = Liste(ziel).Where(k => (string?)k["auftrag"] == aid).OrderBy(k => (string?)k["erstellt"]).ToList();
+            if (typ != "voll" && bisherige.Count > 0) {
+                JsonObject? vor = typ == "differentiell" ? bisherige.LastOrDefault(k => (string?)k["typ"] == "voll") : bisherige.Last();
                 if (vor != null) { try { basis = Oeffnen((string)vor["datei"]!, passwort); } catch { /* dann volle Sicherung */ } }
             }
             if (basis == null) typ = "voll";
@@ -280,7 +280,7 @@ public static class Sicherung {
                 foreach (string q in quellen) {
                     string quelle = Path.GetFullPath(q);
                     string wurzel = Path.GetPathRoot(quelle) ?? "";
-                    string wir = quelle;
+                    string lesePfad = quelle;
                     // Schattenkopie bei Systemsicherung immer, bei Ordnern nur wenn angehakt: Dateien in Benutzung fehlen sonst
                     if (art != "ordner" || (bool?)auftrag["schatten"] == true) {
                         try {
@@ -310,7 +310,7 @@ public static class Sicherung {
                                 links.Add(verweis);
                                 lese = verweis;
                             } catch { }
-                            wir = lese + @"\" + quelle[wurzel.Length..];
+                            lesePfad = lese + @"\" + quelle[wurzel.Length..];
                         } catch (Exception ex) {
                             if (art != "ordner") fehler.Add("Schattenkopie für " + wurzel + " nicht möglich, Dateien in Benutzung fehlen: " + ex.Message);
                         }
@@ -320,7 +320,7 @@ public static class Sicherung {
                     string eindeutig = grund;
                     for (int zahl = 2; weg.Any(w => w.Name.Equals(eindeutig, StringComparison.OrdinalIgnoreCase)); zahl++)
                         eindeutig = grund + " (" + zahl + ")";
-                    weg.Add((quelle, wir, eindeutig));
+                    weg.Add((quelle, lesePfad, eindeutig));
                 }
 
                 melden("zaehlen", "", 0, 0);
@@ -470,8 +470,7 @@ public static class Sicherung {
                                 if (info.Length <= KleinGrenze) {
                                     while (!kleinQ.TryAdd((i, e, voll, (int)info.Length, packen), 200, abbruch)) { Nachsehen(); Melden(); }
                                 } else {
-                                    string pfad = voll;
-                                    Task<FileStream> oeffnen = Task.Run(() => QuelleOeffnen(pfad));
+                                    Task<FileStream> oeffnen = Task.Run(() => QuelleOeffnen(voll));
                                     try {
                                         while (!grossQ.TryAdd((i, e, oeffnen, info.Length, packen), 200, abbruch)) { Nachsehen(); Melden(); }
                                     } catch {
@@ -728,8 +727,8 @@ public static class Sicherung {
         kopf["fern"] = true;
         kopf["fernGroesse"] = fernGroesse;
         byte[] neuerKopf = Encoding.UTF8.GetBytes(kopf.ToJsonString());
-        string der = pfad + ".stummel";
-        using (FileStream fn = File.Create(der)) {
+        string stummelPfad = pfad + ".stummel";
+        using (FileStream fn = File.Create(stummelPfad)) {
             fn.Write(Magie);
             byte[] lb = new byte[4];
             BinaryPrimitives.WriteInt32LittleEndian(lb, neuerKopf.Length);
@@ -743,21 +742,21 @@ public static class Sicherung {
             Schluss.CopyTo(ss, Vorlauf);
             fn.Write(ss);
         }
-        File.Move(der, pfad, true);
+        File.Move(stummelPfad, pfad, true);
     }
 
     /// <summary>
     /// Die Sicherungen eines Auftrags auf dem Server. Örtliche Stummel, deren Sicherung auf dem Server fehlt, werden gelöscht.
     /// </summary>
     public static List<JsonObject> FernListe(JsonObject auftrag) {
-        string der = FernOrdner((string?)auftrag["id"] ?? "");
+        string ordner = FernOrdner((string?)auftrag["id"] ?? "");
         using Fern f = Fern.Verbinden((JsonObject)auftrag["fern"]!.DeepClone());
         Dictionary<string, long> aufServer = f.Liste().Where(x => x.Item1.EndsWith(Endung, StringComparison.OrdinalIgnoreCase))
             .ToDictionary(x => x.Item1, x => x.Item2, StringComparer.OrdinalIgnoreCase);
-        if (Directory.Exists(der))
-            foreach (string d in Directory.EnumerateFiles(der, "*" + Endung))
+        if (Directory.Exists(ordner))
+            foreach (string d in Directory.EnumerateFiles(ordner, "*" + Endung))
                 if (!aufServer.ContainsKey(Path.GetFileName(d))) try { File.Delete(d); } catch { }
-        return Liste(der).Select(k => { k["name"] ??= Path.GetFileNameWithoutExtension((string)k["datei"]!);
+        return Liste(ordner).Select(k => { k["name"] ??= Path.GetFileNameWithoutExtension((string)k["datei"]!);
             k["fernName"] = Path.GetFileName((string)k["datei"]!); return k; }).ToList();
     }
 
@@ -775,14 +774,14 @@ public static class Sicherung {
         if (wahl == null) throw new Exception("Auf dem Server liegt noch keine Sicherung davon.");
         HashSet<string> kette = (wahl["kette"] as JsonArray)?.Select(x => (string?)x ?? "").ToHashSet() ?? [];
         List<JsonObject> noetig = l.Where(k => ReferenceEquals(k, wahl) || kette.Contains((string?)k["id"] ?? "")).ToList();
-        string der = Path.Combine(Path.GetTempPath(), "TorviVel Server", new string(aid.Where(char.IsLetterOrDigit).ToArray()));
-        Directory.CreateDirectory(der);
+        string ordner = Path.Combine(Path.GetTempPath(), "TorviVel Server", new string(aid.Where(char.IsLetterOrDigit).ToArray()));
+        Directory.CreateDirectory(ordner);
         // Der Fortschritt zählt über alle nötigen Sicherungen zusammen.
         long gesamt = noetig.Sum(k => (long?)k["groesse"] ?? 0), basis = 0;
         using Fern f = Fern.Verbinden((JsonObject)auftrag["fern"]!.DeepClone());
         foreach (JsonObject k in noetig) {
             string d = (string)k["datei"]!;
-            string z = Path.GetFileName(d), ziel = Path.Combine(der, z);
+            string z = Path.GetFileName(d), ziel = Path.Combine(ordner, z);
             long n = (long?)k["groesse"] ?? 0;
             if (File.Exists(ziel) && new FileInfo(ziel).Length == n) { basis += n; continue; } // schon vollständig geholt
             long basis2 = basis;
@@ -790,7 +789,7 @@ public static class Sicherung {
             File.Move(ziel + ".teil", ziel, true);
             basis += n;
         }
-        return Path.Combine(der, Path.GetFileName((string)wahl["datei"]!));
+        return Path.Combine(ordner, Path.GetFileName((string)wahl["datei"]!));
     }
 
     /// <summary>Alle fertigen Sicherungen eines Ordners, das Neueste zuerst.</summary>
@@ -855,8 +854,8 @@ public static class Sicherung {
         Baum(d).TryGetValue(pfad, out var inhalt);
         return new JsonObject {
             ["kopf"] = d.Kopf.DeepClone(), ["pfad"] = pfad,
-            ["ordner"] = new JsonArray(((inhalt.Unter ?? [])).OrderBy(o => o, StringComparer.CurrentCultureIgnoreCase).Select(o => new JsonObject { ["n"] = Letzter(o), ["p"] = o }).ToArray()),
-            ["dateien"] = new JsonArray(((inhalt.Dateien ?? [])).OrderBy(e => e.P, StringComparer.CurrentCultureIgnoreCase).Select(e => new JsonObject { ["n"] = Letzter(e.P), ["p"] = e.P, ["g"] = e.G, ["z"] = new DateTime(e.Z, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm") }).ToArray()),
+            ["ordner"] = new JsonArray((inhalt.Unter ?? []).OrderBy(o => o, StringComparer.CurrentCultureIgnoreCase).Select(o => new JsonObject { ["n"] = Letzter(o), ["p"] = o }).ToArray()),
+            ["dateien"] = new JsonArray((inhalt.Dateien ?? []).OrderBy(e => e.P, StringComparer.CurrentCultureIgnoreCase).Select(e => new JsonObject { ["n"] = Letzter(e.P), ["p"] = e.P, ["g"] = e.G, ["z"] = new DateTime(e.Z, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm") }).ToArray()),
             ["anzahl"] = d.Dateien.Count, ["bytes"] = d.Bytes
         };
     }
@@ -935,15 +934,15 @@ public static class Sicherung {
             if (string.IsNullOrWhiteSpace(ziel)) return Zielpfad(p);
             string? basis = auswahl.FirstOrDefault(x => p.Equals(x.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || p.StartsWith(x.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
             string rel = basis == null ? p : Letzter(basis.TrimEnd('\\')) + p[basis.TrimEnd('\\').Length..];
-            string der = Path.GetFullPath(Path.Combine(ziel, rel.TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar)));
-            if (!Innerhalb(der, ziel))
+            string ort = Path.GetFullPath(Path.Combine(ziel, rel.TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar)));
+            if (!Innerhalb(ort, ziel))
                 throw new Exception("Ungültiger Pfad in der Sicherung: " + p);
-            return der;
+            return ort;
         }
         bool Gewaehlt(string p) => auswahl.Count == 0 || auswahl.Any(a => p.Equals(a, StringComparison.OrdinalIgnoreCase)
             || p.StartsWith(a.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase));
-        List<Eintrag> noeting = d.Dateien.Where(e => Gewaehlt(e.P)).ToList();
-        long gesamt = noeting.Aggregate<Eintrag, long>(0, (s, e) => s + (long)e.G), erledigt = 0;
+        List<Eintrag> noetig = d.Dateien.Where(e => Gewaehlt(e.P)).ToList();
+        long gesamt = noetig.Aggregate<Eintrag, long>(0, (s, e) => s + (long)e.G), erledigt = 0;
         int n = 0, uebersprungen = 0;
         var fehler = new List<string>();
         foreach (string o in d.Ordner.Where(Gewaehlt)) {
@@ -951,7 +950,7 @@ public static class Sicherung {
         }
         var quellenKanaele = new Dictionary<string, FileStream>();
         try {
-            foreach (Eintrag e in noeting) {
+            foreach (Eintrag e in noetig) {
                 abbruch.ThrowIfCancellationRequested();
                 string z = Ziel(e.P);
                 try {
@@ -1007,13 +1006,13 @@ public static class Sicherung {
         var fehler = new List<string>();
         Dictionary<string, Datei>? quellen = null;
         try { quellen = Kette(d, passwort); } catch (Exception ex) { fehler.Add(ex.Message); }
-        List<Eintrag> noeting = d.Dateien.Where(e => e.R == "").ToList();
-        long gesamt = noeting.Aggregate<Eintrag, long>(0, (s, e) => s + (long)e.G), erledigt = 0;
+        List<Eintrag> noetig = d.Dateien.Where(e => e.R == "").ToList();
+        long gesamt = noetig.Aggregate<Eintrag, long>(0, (s, e) => s + (long)e.G), erledigt = 0;
         // Lage eines Blocks -> Datei und Nummer des Teils
         var karte = new Dictionary<long, (Eintrag Eintrag, int Nr)>();
         var stand = new Dictionary<Eintrag, (IncrementalHash Hash, int Naechster, long Laenge, bool Kaputt)>();
         // leere Dateien haben keinen Block; ihre Prüfsumme muss die der leeren Bytefolge sein
-        foreach (Eintrag e in noeting) {
+        foreach (Eintrag e in noetig) {
             if (e.Teile.Count == 0) {
                 if (e.G != 0) fehler.Add($"{e.P}: falsche Länge"); else if (e.H != "" && e.H != Convert.ToHexString(SHA256.HashData(Array.Empty<byte>()))) fehler.Add($"{e.P}: Prüfsumme stimmt nicht");
             } else
@@ -1103,8 +1102,8 @@ public static class Sicherung {
             fehler.Add(e.P + ": Daten fehlen in der Sicherung");
         melden("pruefen", "", erledigt, gesamt);
         return new JsonObject {
-            ["ok"] = fehler.Count == 0, ["dateien"] = d.Dateien.Count, ["geprueft"] = noeting.Count,
-            ["verweise"] = d.Dateien.Count - noeting.Count, ["kette"] = quellen?.Count ?? 0,
+            ["ok"] = fehler.Count == 0, ["dateien"] = d.Dateien.Count, ["geprueft"] = noetig.Count,
+            ["verweise"] = d.Dateien.Count - noetig.Count, ["kette"] = quellen?.Count ?? 0,
             ["fehler"] = new JsonArray(fehler.Take(200).Select(f => (JsonNode)f).ToArray()), ["fehlerAnzahl"] = fehler.Count
         };
     }
@@ -1411,14 +1410,14 @@ public static class Sicherung {
 
     /// <summary>Startet das Programm mit Adminrechten erneut, um den Zeitplan zu setzen.</summary>
     static void PlanenMitRechten(string exe, JsonObject auftrag) {
-        string der = Path.Combine(Path.GetTempPath(), "TorviVel Zeitplan");
-        Directory.CreateDirectory(der);
-        string datei = Path.Combine(der, Guid.NewGuid().ToString("N") + ".json");
+        string ordner = Path.Combine(Path.GetTempPath(), "TorviVel Zeitplan");
+        Directory.CreateDirectory(ordner);
+        string datei = Path.Combine(ordner, Guid.NewGuid().ToString("N") + ".json");
         string ergebnis = datei + ".ergebnis";
-        var mit = new JsonObject { ["id"] = (string?)auftrag["id"], ["plan"] = (string?)auftrag["plan"] ?? "aus",
+        var planauftrag = new JsonObject { ["id"] = (string?)auftrag["id"], ["plan"] = (string?)auftrag["plan"] ?? "aus",
             ["zeit"] = (string?)auftrag["zeit"] ?? "02:00", ["tag"] = (string?)auftrag["tag"] ?? "mo",
             ["monatstag"] = (int?)auftrag["monatstag"] ?? 1 };
-        File.WriteAllText(datei, mit.ToJsonString());
+        File.WriteAllText(datei, planauftrag.ToJsonString());
         try {
             Process f;
             try { f = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, Verb = "runas",
@@ -1476,11 +1475,11 @@ public static class Sicherung {
             using Process f = Process.Start(psi)!;
             Task<string> aus = f.StandardOutput.ReadToEndAsync(), fehl = f.StandardError.ReadToEndAsync();
             f.WaitForExit(15000);
-            string mit = (fehl.Result + " " + aus.Result).Trim();
+            string meldung = (fehl.Result + " " + aus.Result).Trim();
             // Vorsilbe der deutschen und der englischen Windows-Fassung entfernen
-            if (mit.StartsWith("FEHLER:", StringComparison.OrdinalIgnoreCase)) mit = mit[7..].Trim();
-            if (mit.StartsWith("ERROR:", StringComparison.OrdinalIgnoreCase)) mit = mit[6..].Trim();
-            return (f.ExitCode, mit);
+            if (meldung.StartsWith("FEHLER:", StringComparison.OrdinalIgnoreCase)) meldung = meldung[7..].Trim();
+            if (meldung.StartsWith("ERROR:", StringComparison.OrdinalIgnoreCase)) meldung = meldung[6..].Trim();
+            return (f.ExitCode, meldung);
         } catch (Exception ex) { return (-1, ex.Message); }
     }
 }

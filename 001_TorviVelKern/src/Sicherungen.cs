@@ -118,7 +118,7 @@ public static class Sicherungen
             // Sicherung auf einen anderen Rechner im Netzwerk
             string fart = (string?)f["art"] ?? "";
             if (!Fern.Arten.Contains(fart)) throw new Exception("Unbekannte Art von Server.");
-            var fernNeu = new JsonObject
+            fern = new JsonObject
             {
                 ["art"] = fart,
                 ["server"] = ((string?)f["server"])!.Trim(),
@@ -126,16 +126,15 @@ public static class Sicherungen
                 ["pfad"] = ((string?)f["pfad"] ?? "").Trim(),
                 ["benutzer"] = ((string?)f["benutzer"] ?? "").Trim(),
             };
-            fern = fernNeu;
             // The login mode, key file and key password are kept only for sftp with one of these
             // two modes. Any other server type drops them on save.
-            bool sftn = fart == "sftp";
-            if (sftn)
+            bool mitSchluessel = fart == "sftp";
+            if (mitSchluessel)
             {
                 string? anm = (string?)f["anmeldung"];
-                sftn = anm == "schluessel" || anm == "lanvedor";
+                mitSchluessel = anm == "schluessel" || anm == "lanvedor";
             }
-            if (sftn)
+            if (mitSchluessel)
             {
                 fern["anmeldung"] = (string?)f["anmeldung"];
                 if ((string?)f["anmeldung"] == "schluessel")
@@ -246,7 +245,7 @@ public static class Sicherungen
 
         // Hat sich am Zeitplan nichts geändert und gibt es die Aufgabe schon, wird sie
         // nicht angefasst.
-        bool gleich = vorher != null && Puffer(vorher) == Puffer(neu);
+        bool gleich = vorher != null && Zeitplan(vorher) == Zeitplan(neu);
         if (!gleich || (plan != "aus" && plan != "abmeldung" && !Sicherung.AufgabeVorhanden(id)))
             Sicherung.Planen(exe, neu);
 
@@ -337,7 +336,7 @@ public static class Sicherungen
 
     /// <summary>Was der Zeitplan einer Sicherung ausmacht – die Aufgabe wird nur neu
     /// angelegt, wenn sich daran etwas geändert hat.</summary>
-    internal static string Puffer(JsonObject? x) =>
+    internal static string Zeitplan(JsonObject? x) =>
         x == null
             ? ""
             : $"{(string?)x["plan"]}|{(string?)x["zeit"]}|{(string?)x["tag"]}|{(int?)x["monatstag"]}";
@@ -371,26 +370,26 @@ public static class Sicherungen
         }
 
         // zeit records the start of the run. sekunden is truncated, so 95.7 s is stored as 95.
-        DateTime k = DateTime.Now;
+        DateTime beginn = DateTime.Now;
         try
         {
-            JsonObject ergebnisNr = Ausfuehren(ZumAusfuehren(auftrag),
+            JsonObject ergebnis = Ausfuehren(ZumAusfuehren(auftrag),
                 new Sicherung.Melder((_, _, _, _) => { }), CancellationToken.None);
-            ergebnisNr["zeit"] = k.ToString("yyyy-MM-ddTHH:mm:ss");
-            ergebnisNr["ok"] = true;
-            ergebnisNr["sekunden"] = (int)(DateTime.Now - k).TotalSeconds;
-            ergebnisNr["zeitplan"] = true;
-            ErgebnisMerken(einstellungen, id, ergebnisNr);
+            ergebnis["zeit"] = beginn.ToString("yyyy-MM-ddTHH:mm:ss");
+            ergebnis["ok"] = true;
+            ergebnis["sekunden"] = (int)(DateTime.Now - beginn).TotalSeconds;
+            ergebnis["zeitplan"] = true;
+            ErgebnisMerken(einstellungen, id, ergebnis);
 
-            Log((string?)auftrag["name"] + ": fertig, " + Path.GetFileName((string?)ergebnisNr["datei"]) +
-                ", " + ergebnisNr["dateien"] + " Dateien, " + ergebnisNr["fehlerAnzahl"] + " Fehler.");
+            Log((string?)auftrag["name"] + ": fertig, " + Path.GetFileName((string?)ergebnis["datei"]) +
+                ", " + ergebnis["dateien"] + " Dateien, " + ergebnis["fehlerAnzahl"] + " Fehler.");
             return 0;
         }
         catch (Exception ex)
         {
             // Failed runs are recorded too, so the last result always reflects this run.
             ErgebnisMerken(einstellungen, id, new JsonObject
-            { ["zeit"] = k.ToString("yyyy-MM-ddTHH:mm:ss"),
+            { ["zeit"] = beginn.ToString("yyyy-MM-ddTHH:mm:ss"),
               ["ok"] = false, ["fehler"] = ex.Message, ["zeitplan"] = true });
             Log((string?)auftrag["name"] + ": FEHLER " + ex.Message);
             return 1;
