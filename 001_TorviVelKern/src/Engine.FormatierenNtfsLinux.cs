@@ -442,7 +442,7 @@ public static partial class Engine
   /// Stellt anhand des Kopfbereiches fest, ob eine Partition ein Ext-Dateisystem
   /// oder ein Auslagerungsband enthält, und gibt zugleich dessen Bezeichnung zurück.
   /// </summary>
-  public static (string Fs, string Uuid)? LinuxKennung(ReadOnlySpan<byte> b)
+  public static (string Fs, string Bezeichnung)? LinuxKennung(ReadOnlySpan<byte> b)
   {
     // Both checks read within the first 8192 bytes, so shorter input yields null.
     if (b.Length < 8192) return null;
@@ -473,7 +473,7 @@ public static partial class Engine
   /// Platte gelesen. Der Versatz muss auf 4096 Byte ausgerichtet sein; ohne Windows, ohne
   /// Rechte oder bei zu kurzem Lesen liefert sie nichts.
   /// </summary>
-  public static (string Fs, string Uuid)? LinuxKennung(uint platte, ulong offset)
+  public static (string Fs, string Bezeichnung)? LinuxKennung(uint platte, ulong offset)
   {
     try
     {

@@ -31,13 +31,13 @@ public static partial class Engine
         byte[] mbr = Lies(g, 0, s);
         // A GPT header is recognised by the 8-byte signature "EFI PART" at the start of sector 1,
         // the sector after the MBR.
-        bool lanvedor = Encoding.ASCII.GetString(Lies(g, s, s), 0, 8) == "EFI PART";
+        bool gptKopf = Encoding.ASCII.GetString(Lies(g, s, s), 0, 8) == "EFI PART";
 
         List<byte> typen = Enumerable.Range(0, 4).Select(i => mbr[446 + i * 16 + 4]).Where(t => t != 0).ToList();
         // The protective path is taken only when a GPT header exists and the MBR has no entries or
         // has an entry of type 0xEE. A GPT disk whose MBR holds other partition types keeps its
         // table and takes the else branch.
-        bool massgaeblich = lanvedor && (typen.Count == 0 || typen.Contains(0xEE));
+        bool massgaeblich = gptKopf && (typen.Count == 0 || typen.Contains(0xEE));
 
         JsonObject ergebnis = new();
         if (massgaeblich)
@@ -90,7 +90,7 @@ public static partial class Engine
             ergebnis["stil"] = "MBR";
 
             // Reste einer alten GPT entfernen
-            if (lanvedor)
+            if (gptKopf)
             {
                 // The old GPT header in sector 1 is wiped only if no partition starts at sector 1.
                 // Otherwise that sector holds partition data.

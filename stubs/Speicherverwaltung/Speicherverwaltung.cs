@@ -61,7 +61,7 @@ public static class Speicherverwaltung
                     ["art"] = e.Erweitert ? "erweitert" : stil == "GPT" ? Platten.GptArt(gpt) : Platten.MbrArt(e.MbrTyp),
                     ["typ"] = stil == "GPT" ? "GPT" : e.Erweitert ? "Erweitert" : e.Logisch ? "Logisch" : "Primär",
                     ["aktiv"] = e.Aktiv, ["erweitert"] = e.Erweitert, ["logisch"] = e.Logisch,
-                    ["dateisystem"] = linux?.Fs ?? fs?.fs ?? "", ["name"] = linux?.Uuid ?? fs?.name ?? "",
+                    ["dateisystem"] = linux?.Fs ?? fs?.fs ?? "", ["name"] = linux?.Bezeichnung ?? fs?.name ?? "",
                 });
             }
             platten.Add(new JsonObject
