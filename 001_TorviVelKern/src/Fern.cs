@@ -303,7 +303,7 @@ public abstract class Fern : IDisposable {
             // in Senden.
             h = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
             h.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(benutzer + ":" + passwort)));
-            h.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/1.3.1");
+            h.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/" + Programm.Version);
             OrdnerAnlegen();
             using var antwort = Senden(Propfind(basis), 20);
             // Only a 207 multistatus proves that the folder can be listed with these credentials.
@@ -441,7 +441,7 @@ public abstract class Fern : IDisposable {
         /// </summary>
         private static readonly Lazy<HttpClient> hc = new(() => {
             var a = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-            a.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/1.3.1");
+            a.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/" + Programm.Version);
             return a;
         });
 

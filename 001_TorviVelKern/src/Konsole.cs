@@ -14,7 +14,7 @@ public static class Konsole {
 
     private static readonly Lazy<HttpClient> hc = new(() => {
         var a = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        a.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/1.3.1");
+        a.DefaultRequestHeaders.UserAgent.ParseAdd("TorviVel/" + Programm.Version);
         return a;
     });
 

@@ -253,7 +253,7 @@ public static class Sicherung {
             string teil = dateiname + ".teil";
             byte[]? schluessel = null;
             JsonObject kopf = new() {
-                ["format"] = 1, ["programm"] = "TorviVel 1.3.1", ["id"] = id, ["auftrag"] = aid, ["name"] = (string?)auftrag["name"] ?? name,
+                ["format"] = 1, ["programm"] = "TorviVel " + Programm.Version, ["id"] = id, ["auftrag"] = aid, ["name"] = (string?)auftrag["name"] ?? name,
                 ["erstellt"] = jetzt.ToString("yyyy-MM-ddTHH:mm:ss"), ["typ"] = typ, ["art"] = art,
                 ["quellen"] = new JsonArray(quellen.Select(q => (JsonNode)q).ToArray()),
                 ["rechner"] = Environment.MachineName, ["komprimiert"] = komprimieren, ["verschluesselt"] = !string.IsNullOrEmpty(passwort)
