@@ -789,7 +789,7 @@ sealed class Notfallfenster : Form
         var textSpalte = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.Transparent, Dock = DockStyle.Left, Margin = new Padding(0) };
         var titel = new Label { Text = T("TorviVel Backup Notfall"), Font = new Font("Segoe UI Semibold", 17), ForeColor = Th.Akzent, AutoSize = true, Margin = new Padding(0), BackColor = Color.Transparent };
         var erstellt = ((string?)cfg["erstellt"] ?? "").Replace('T', ' ').Trim();
-        var zeile = new Label { Text = erstellt != "" ? T("Version {0}, erstellt am {1}", "1.3.1", erstellt) : T("Version {0}", "1.3.1"), ForeColor = Th.Leise, AutoSize = true, Margin = new Padding(S(3), S(2), 0, 0), BackColor = Color.Transparent };
+        var zeile = new Label { Text = erstellt != "" ? T("Version {0}, erstellt am {1}", Programm.Version, erstellt) : T("Version {0}", Programm.Version), ForeColor = Th.Leise, AutoSize = true, Margin = new Padding(S(3), S(2), 0, 0), BackColor = Color.Transparent };
         textSpalte.Controls.Add(titel); textSpalte.Controls.Add(zeile); kopf.Controls.Add(textSpalte);
         // The header grows when large fonts make the title and version line taller than the
         // default 74 px.
