@@ -325,10 +325,10 @@ public static class Abgleich
         string ordner = Path.GetDirectoryName(pfad)!;
         string name = Path.GetFileNameWithoutExtension(pfad);
         string erw = Path.GetExtension(pfad);
-        string cand = Path.Combine(ordner, $"{name} (Konflikt {DateTime.Now:yyyy-MM-dd HHmm}){erw}");
-        for (int i = 2; File.Exists(cand); i++)
-            cand = Path.Combine(ordner, $"{name} (Konflikt {DateTime.Now:yyyy-MM-dd HHmm} {i}){erw}");
-        return cand;
+        string kandidat = Path.Combine(ordner, $"{name} (Konflikt {DateTime.Now:yyyy-MM-dd HHmm}){erw}");
+        for (int i = 2; File.Exists(kandidat); i++)
+            kandidat = Path.Combine(ordner, $"{name} (Konflikt {DateTime.Now:yyyy-MM-dd HHmm} {i}){erw}");
+        return kandidat;
     }
 
     internal static void Papierkorb(string pfad, bool notfallLoeschen = true)

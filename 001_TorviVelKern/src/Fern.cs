@@ -94,27 +94,27 @@ public abstract class Fern : IDisposable {
         using Fern fern = Verbinden(e);
         // Random suffixes keep concurrent tests from using the same local or remote file.
         string lokal = Path.Combine(Path.GetTempPath(), "torvivel-probe-" + Guid.NewGuid().ToString("N")[..8] + ".txt");
-        string back = lokal + ".zurueck";
+        string zurueck = lokal + ".zurueck";
         try {
             File.WriteAllText(lokal, "TorviVel " + DateTime.Now.ToString("s"));
             string zielName = ".torvivel-probe-" + Guid.NewGuid().ToString("N")[..8];
             fern.Hochladen(lokal, zielName, _ => { }, CancellationToken.None);
-            fern.Herunterladen(zielName, back, _ => { }, CancellationToken.None);
+            fern.Herunterladen(zielName, zurueck, _ => { }, CancellationToken.None);
             // The text contains the time, so a stale copy of an older probe would not match.
-            if (File.ReadAllText(back) != File.ReadAllText(lokal)) throw new Exception("Die Probedatei kam verändert zurück.");
+            if (File.ReadAllText(zurueck) != File.ReadAllText(lokal)) throw new Exception("Die Probedatei kam verändert zurück.");
             // Delete before listing, so the probe is not part of the listing.
             fern.Loeschen(zielName);
-            var staffel = fern.Liste();
+            var dateien = fern.Liste();
             return new JsonObject {
                 ["ok"] = true,
                 ["ms"] = (int)(DateTime.Now - t0).TotalMilliseconds,
-                ["sicherungen"] = staffel.Count(x => x.Item1.EndsWith(".lanvedor_backup", StringComparison.OrdinalIgnoreCase)),
+                ["sicherungen"] = dateien.Count(x => x.Item1.EndsWith(Sicherung.Endung, StringComparison.OrdinalIgnoreCase)),
             };
         } finally {
             // Cleanup errors are ignored so that they do not hide the result or the original
             // exception.
             try { File.Delete(lokal); } catch { }
-            try { File.Delete(back); } catch { }
+            try { File.Delete(zurueck); } catch { }
         }
     }
 
@@ -265,7 +265,7 @@ public abstract class Fern : IDisposable {
         }
 
         public override List<(string, long)> Liste() {
-            var staffel = new List<(string, long)>();
+            var dateien = new List<(string, long)>();
             using var a = (FtpWebResponse)Anfrage(basis, "NLST").GetResponse();
             using var r = new StreamReader(a.GetResponseStream());
             foreach (var name in r.ReadToEnd().Split('\n').Select(x => x.Trim('\r', ' ')).Where(x => x != "")) {
@@ -275,9 +275,9 @@ public abstract class Fern : IDisposable {
                 // SIZE geht ohne TYPE I hinaus; wer es im ASCII-Modus ablehnt, nennt keine Größe, der Name zählt trotzdem.
                 try { using var g = (FtpWebResponse)Anfrage(basis + Uri.EscapeDataString(n), "SIZE").GetResponse(); groesse = g.ContentLength; }
                 catch { }
-                staffel.Add((n, groesse));
+                dateien.Add((n, groesse));
             }
-            return staffel;
+            return dateien;
         }
 
         public override void Loeschen(string name) { using (Anfrage(Url(name), "DELE").GetResponse()) { } }
@@ -407,7 +407,7 @@ public abstract class Fern : IDisposable {
             Pruefen(a, 207);
             var xml = System.Xml.Linq.XDocument.Parse(a.Content.ReadAsStringAsync().Result);
             System.Xml.Linq.XNamespace dav = "DAV:";
-            var staffel = new List<(string, long)>();
+            var dateien = new List<(string, long)>();
             foreach (var e in xml.Descendants(dav + "response")) {
                 // The folder's own entry is marked as a collection and is skipped along with
                 // subfolders. A missing size gives 0.
@@ -415,9 +415,9 @@ public abstract class Fern : IDisposable {
                 if (e.Descendants(dav + "collection").Any()) { continue; }   // Unterordner
                 string name = pfad[(pfad.LastIndexOf('/') + 1)..];
                 long.TryParse((string?)e.Descendants(dav + "getcontentlength").FirstOrDefault(), out long groesse);
-                if (name != "") staffel.Add((name, groesse));
+                if (name != "") dateien.Add((name, groesse));
             }
-            return staffel;
+            return dateien;
         }
 
         /// <summary>

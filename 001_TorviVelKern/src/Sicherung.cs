@@ -548,7 +548,7 @@ public static class Sicherung {
 
                 // Hochladen und Aufräumen
                 long groesse = new FileInfo(dateiname).Length;
-                string protFile = dateiname;
+                string ergebnisDatei = dateiname;
                 if (fern != null) {
                     try {
                         void Hoch(long n) => melden("hochladen", Path.GetFileName(dateiname), n, groesse);
@@ -559,13 +559,13 @@ public static class Sicherung {
                     }
                     // Örtlich bleibt ein Stummel mit Kopf und Inhaltsverzeichnis, das Durchsuchen braucht ihn.
                     Stummel(dateiname, groesse);
-                    protFile = Fern.Text((JsonObject)auftrag["fern"]!).TrimEnd('/') + "/" + Path.GetFileName(dateiname);
+                    ergebnisDatei = Fern.Text((JsonObject)auftrag["fern"]!).TrimEnd('/') + "/" + Path.GetFileName(dateiname);
                 }
                 List<string> geloescht = Aufraeumen(ziel, aid, (int?)auftrag["behalten"] ?? 0);
                 if (fern != null)
                     foreach (string d in geloescht) try { fern.Loeschen(d); } catch { }
                 return new JsonObject {
-                    ["datei"] = protFile, ["dateien"] = anzahl, ["bytes"] = gesamt, ["groesse"] = groesse, ["fern"] = fern != null,
+                    ["datei"] = ergebnisDatei, ["dateien"] = anzahl, ["bytes"] = gesamt, ["groesse"] = groesse, ["fern"] = fern != null,
                     ["typ"] = typ, ["fehler"] = new JsonArray(fehler.Take(200).Select(f => (JsonNode)f).ToArray()),
                     ["fehlerAnzahl"] = fehler.Count, ["geloescht"] = new JsonArray(geloescht.Select(f => (JsonNode)f).ToArray()),
                 };

@@ -116,11 +116,11 @@ public static class Sicherungen
         if (art != "sync" && roh["fern"] is JsonObject f && !String.IsNullOrWhiteSpace((string?)f["server"]))
         {
             // Sicherung auf einen anderen Rechner im Netzwerk
-            string fart = (string?)f["art"] ?? "";
-            if (!Fern.Arten.Contains(fart)) throw new Exception("Unbekannte Art von Server.");
+            string fernArt = (string?)f["art"] ?? "";
+            if (!Fern.Arten.Contains(fernArt)) throw new Exception("Unbekannte Art von Server.");
             fern = new JsonObject
             {
-                ["art"] = fart,
+                ["art"] = fernArt,
                 ["server"] = ((string?)f["server"])!.Trim(),
                 ["port"] = Math.Clamp((int?)f["port"] ?? 0, 0, 65535),
                 ["pfad"] = ((string?)f["pfad"] ?? "").Trim(),
@@ -128,7 +128,7 @@ public static class Sicherungen
             };
             // The login mode, key file and key password are kept only for sftp with one of these
             // two modes. Any other server type drops them on save.
-            bool mitSchluessel = fart == "sftp";
+            bool mitSchluessel = fernArt == "sftp";
             if (mitSchluessel)
             {
                 string? anm = (string?)f["anmeldung"];
