@@ -163,7 +163,7 @@ public static class Abgleich
         // never reach it.
         long gesamt = kopien.Sum(k => k.Bytes);
         long fertig = 0;
-        int dat = 0, geloescht = 0;
+        int kopiert = 0, geloescht = 0;
 
         foreach (var (von, nach, rel, bytes) in kopien)
         {
@@ -197,7 +197,7 @@ public static class Abgleich
                     File.SetAttributes(nach, FileAttributes.Normal);
                 File.Move(tmp, nach, overwrite: true);
                 File.SetAttributes(nach, q.Attributes);
-                dat++;
+                kopiert++;
             }
             catch (OperationCanceledException)
             {
@@ -248,7 +248,7 @@ public static class Abgleich
         return new JsonObject
         {
             ["datei"] = b,
-            ["dateien"] = dat,
+            ["dateien"] = kopiert,
             ["geloescht"] = new JsonArray(),
             ["geloeschtAnzahl"] = geloescht,
             ["konflikte"] = konflikte,

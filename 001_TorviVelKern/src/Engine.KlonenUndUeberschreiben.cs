@@ -332,9 +332,9 @@ public static partial class Engine
         var durchgaenge = Durchgaenge(verfahren);
         // 3 MiB is a multiple of 3, so a 3-byte pattern continues seamlessly from one chunk to the
         // next.
-        using var beutel = new Werkzeuge.Ausgerichtet(3 * 1024 * 1024);
+        using var musterPuffer = new Werkzeuge.Ausgerichtet(3 * 1024 * 1024);
         using var pruef = new Werkzeuge.Ausgerichtet(3 * 1024 * 1024);
-        var muster = beutel.Memory;
+        var muster = musterPuffer.Memory;
         var lesen = pruef.Memory;
         bool pruefen = verfahren == "dod";
         long alle = laenge * durchgaenge.Count;

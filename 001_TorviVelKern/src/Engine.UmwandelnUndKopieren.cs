@@ -293,13 +293,13 @@ public static partial class Engine
         if (fs == "exFAT")
         {
             // Main and backup boot region; the serial is covered by the region checksum.
-            foreach (long versuch in new long[] { 0, 12 })
+            foreach (long bereich in new long[] { 0, 12 })
             {
-                var rumpf = Lies(g, (start + versuch) * s, 12 * s);
+                var rumpf = Lies(g, (start + bereich) * s, 12 * s);
                 if (Encoding.ASCII.GetString(rumpf, 3, 8) != "EXFAT   ") continue;
                 Setzen(rumpf);
                 ExfatPruefsumme(rumpf, s);
-                Schreib(g, (start + versuch) * s, rumpf);
+                Schreib(g, (start + bereich) * s, rumpf);
             }
             g.Sichern();
             return fs;

@@ -551,15 +551,15 @@ public static partial class Engine
         {
             // exFAT has a main and a backup boot region of 12 sectors each. The start at offset 64
             // is covered by the region checksum, so the checksum is recomputed.
-            foreach (long versuch in new long[] { 0, 12 })
+            foreach (long bereich in new long[] { 0, 12 })
             {
-                var rumpf = Lies(g, (start + versuch) * s, 12 * s);
+                var rumpf = Lies(g, (start + bereich) * s, 12 * s);
                 if (Encoding.ASCII.GetString(rumpf, 3, 8) == "EXFAT   " &&
                     (long)BinaryPrimitives.ReadUInt64LittleEndian(rumpf.AsSpan(64)) != start)
                 {
                     BinaryPrimitives.WriteUInt64LittleEndian(rumpf.AsSpan(64), (ulong)start);
                     ExfatPruefsumme(rumpf, s);
-                    Schreib(g, (start + versuch) * s, rumpf);
+                    Schreib(g, (start + bereich) * s, rumpf);
                 }
             }
             return "exFAT";

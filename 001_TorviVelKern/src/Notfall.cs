@@ -662,7 +662,7 @@ public static class Notfall
         if (System.Text.RegularExpressions.Regex.IsMatch(dev, @"^\{[0-9a-fA-F-]{36}\}$"))
             Lauf(bcd, "/delete " + dev, 60);
         // Die alte Wartezeit der Startauswahl wiederherstellen.
-        if (r["timeoutAlt"] is System.Text.Json.Nodes.JsonValue t && t.TryGetValue(out int va)) Lauf(bcd, $"/timeout {va}", 60);
+        if (r["timeoutAlt"] is System.Text.Json.Nodes.JsonValue t && t.TryGetValue(out int sekunden)) Lauf(bcd, $"/timeout {sekunden}", 60);
 
         var lw = (string?)r["laufwerk"] ?? "";
         if (lw.Length == 1 && char.IsLetter(lw[0]))
@@ -697,8 +697,8 @@ public static class Notfall
             if (c != 0) throw new Exception("Die Startkonfiguration ließ sich nicht anlegen: " + Letzte(aus));
             return aus;
         }
-        var (ck, ak) = Lauf(bcd, $"/createstore \"{datei}\"", 60);
-        if (ck != 0) throw new Exception("Die Startkonfiguration ließ sich nicht anlegen: " + Letzte(ak));
+        var (code, ausgabe) = Lauf(bcd, $"/createstore \"{datei}\"", 60);
+        if (code != 0) throw new Exception("Die Startkonfiguration ließ sich nicht anlegen: " + Letzte(ausgabe));
         B("/create {bootmgr} /d \"TorviVel\"");
         B("/set {bootmgr} device boot");
         B("/set {bootmgr} timeout 0");

@@ -131,11 +131,11 @@ public static class Selbsttest {
                             && File.Exists(d2 + @":\umbau.txt") && File.ReadAllText(d2 + @":\umbau.txt") == "bleibt beim Umbau";
                         ulong gr = N<ulong>(PartiBei(off3)?["groesse"]) ?? 0;
                         foreach (var (neuFs, cl) in new[] { ("NTFS", 8192), ("exFAT", 32768) }) {
-                            var prof = new JsonObject { ["art"] = "fsWechsel",
+                            var fsWechsel = new JsonObject { ["art"] = "fsWechsel",
                                 ["p"] = nr, ["offset"] = off3, ["groesse"] = gr,
                                 ["buchstabe"] = d2, ["fs"] = neuFs, ["cluster"] = cl, ["zwischen"] = zwischen };
-                            Vorgaenge.Skript(prof);
-                            var w = Vorgaenge.FsWechsel(prof, (_, _, _) => { });
+                            Vorgaenge.Skript(fsWechsel);
+                            var w = Vorgaenge.FsWechsel(fsWechsel, (_, _, _) => { });
                             Thread.Sleep(1500);
                             var c = Vorgaenge.Ps($"(Get-Volume -DriveLetter {d2}).AllocationUnitSize", 60).Item2.Trim();
                             Hake((string?)PartiBei(off3)?["dateisystem"] == neuFs && c.EndsWith(cl.ToString()) && Gleich() && Directory.GetDirectories(zwischen).Length == 0,
@@ -381,7 +381,7 @@ public static class Selbsttest {
         string Buchstabe() => Vorgaenge.FreieBuchstaben().Select(x => (string?)x).LastOrDefault() ?? "";
         static string DateiText(string datei) { try { return File.ReadAllText(datei); } catch { return ""; } }
         static string Diagnose(JsonObject? r) { string? d = (string?)r?["lwDiag"]; return string.IsNullOrEmpty(d) ? "" : ", Diagnose: " + d; }
-        static string Lwo(string lw) {
+        static string LaufwerkInfo(string lw) {
             if (lw == "") return "kein Buchstabe";
             try {
                 string w = lw + ":\\";
@@ -716,7 +716,7 @@ public static class Selbsttest {
                 string pfadK = lw != "" ? lw + ":\\umwandeln.txt" : "";
                 Hake(teil != null && lw != "" && lw != b3 && File.Exists(pfadK) && File.ReadAllText(pfadK) == "bleibt beim Umwandeln",
                     "Engine: Partition auf derselben Platte kopiert, Kopie hat eigenen Buchstaben und die Datei",
-                    teil != null ? $"lw={lw}, fs={(string?)kopie["fs"]}, Serie {(string?)kopie["seriennummer"]}, {Lwo(lw)}{Diagnose(kopie)}" : "Kopie fehlt");
+                    teil != null ? $"lw={lw}, fs={(string?)kopie["fs"]}, Serie {(string?)kopie["seriennummer"]}, {LaufwerkInfo(lw)}{Diagnose(kopie)}" : "Kopie fehlt");
                 if (teil != null) Aktion("Kopie wieder löschen", new JsonObject { ["art"] = "loeschen", ["offset"] = ziel });
                 if (teil != null && NurTestPlatte()) {
                     int sek = N<int>(NeuePlatte()?["sektorLogisch"]) ?? 512;
@@ -731,7 +731,7 @@ public static class Selbsttest {
                         string lwW = (string?)PartiBei(ziel)?["buchstabe"] ?? "";
                         string pfadW = lwW != "" ? lwW + ":\\umwandeln.txt" : "";
                         Hake(pfadW != "" && File.Exists(pfadW) && File.ReadAllText(pfadW) == "bleibt beim Umwandeln",
-                            "Engine: Partition wiederhergestellt, Datei wieder lesbar", $"lw={lwW}, {Lwo(lwW)}{Diagnose(wieder)}");
+                            "Engine: Partition wiederhergestellt, Datei wieder lesbar", $"lw={lwW}, {LaufwerkInfo(lwW)}{Diagnose(wieder)}");
                         Aktion("Wiederhergestellte Partition löschen", new JsonObject { ["art"] = "loeschen", ["offset"] = ziel });
                     }
                 }
@@ -763,7 +763,7 @@ public static class Selbsttest {
                 string? warnung = (string?)ganz["warnung"];
                 Hake((string?)zp["stil"] == "MBR" && teilK != null && pfadZ != "" && File.Exists(pfadZ) && File.ReadAllText(pfadZ) == "bleibt beim Umwandeln" && (bool?)zp["offline"] != true,
                     "Engine: ganze Platte kopiert, neue Kennung, Datei auf der Kopie",
-                    $"stil={(string?)zp["stil"]}, lw={lwK}, {Lwo(lwK)}{Diagnose(ganz)}, Kennung {(string?)ganz["kennung"]}" + (warnung != null ? ", " + warnung : ""));
+                    $"stil={(string?)zp["stil"]}, lw={lwK}, {LaufwerkInfo(lwK)}{Diagnose(ganz)}, Kennung {(string?)ganz["kennung"]}" + (warnung != null ? ", " + warnung : ""));
             } catch (Exception e) { Hake(false, "Engine: Kopieren", e.Message); }
             finally {
                 if (angehaengt2) {

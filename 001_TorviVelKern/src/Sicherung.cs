@@ -676,17 +676,17 @@ public static class Sicherung {
 
     /// <summary>Legt eine Schattenkopie an. Gibt ihre Kennung und den Gerätepfad zurück.</summary>
     static (string Kennung, string Geraet) SchattenAnlegen(string laufwerk) {
-        using ManagementClass kl = new(@"root\cimv2", "Win32_ShadowCopy", null);
-        using ManagementBaseObject wp = kl.GetMethodParameters("Create");
-        wp["Volume"] = laufwerk.EndsWith('\\') ? laufwerk : laufwerk + @"\";
-        wp["Context"] = "ClientAccessible";
-        using ManagementBaseObject er = kl.InvokeMethod("Create", wp, null);
-        uint code = Convert.ToUInt32(er["ReturnValue"]);
+        using ManagementClass klasse = new(@"root\cimv2", "Win32_ShadowCopy", null);
+        using ManagementBaseObject parameter = klasse.GetMethodParameters("Create");
+        parameter["Volume"] = laufwerk.EndsWith('\\') ? laufwerk : laufwerk + @"\";
+        parameter["Context"] = "ClientAccessible";
+        using ManagementBaseObject antwort = klasse.InvokeMethod("Create", parameter, null);
+        uint code = Convert.ToUInt32(antwort["ReturnValue"]);
         if (code != 0) throw new Exception("Windows-Code " + code);
-        string kennung = (string)er["ShadowID"];
-        using ManagementObjectSearcher su = new(@"root\cimv2", "SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='"
+        string kennung = (string)antwort["ShadowID"];
+        using ManagementObjectSearcher suche = new(@"root\cimv2", "SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='"
             + kennung.Replace("'", "") + "'");
-        foreach (ManagementObject o in su.Get()) using (o) return (kennung, (string)o["DeviceObject"]);
+        foreach (ManagementObject o in suche.Get()) using (o) return (kennung, (string)o["DeviceObject"]);
         throw new Exception("Die Schattenkopie wurde nicht gefunden.");
     }
 

@@ -214,8 +214,8 @@ public static class Werkzeuge
             // Zufalls-Ein/Ausgabe, 4-kB-Sektoren, 8 Sekunden je Richtung (FILE_FLAG_NO_BUFFERING unter Windows)
             long sektoren = groesse / 4096;
             using var klein = new Ausgerichtet(4096);
-            var eins = klein.Memory;
-            Random.Shared.NextBytes(eins.Span);
+            var zufallsBlock = klein.Memory;
+            Random.Shared.NextBytes(zufallsBlock.Span);
             // Reads run before writes; the writes overwrite random 4 kB pieces of the test file.
             foreach (bool schreiben in new[] { false, true })
             {
@@ -232,11 +232,11 @@ public static class Werkzeuge
                     fs.Position = Random.Shared.NextInt64(sektoren) * 4096;
                     if (schreiben)
                     {
-                        fs.Write(eins.Span);
+                        fs.Write(zufallsBlock.Span);
                     }
                     else
                     {
-                        fs.ReadExactly(eins.Span);
+                        fs.ReadExactly(zufallsBlock.Span);
                     }
                     anzahl++;
                     if (anzahl % 64 == 0)
@@ -351,7 +351,7 @@ public static class Werkzeuge
         using var puffer = new Ausgerichtet(1 << 20);
         using var einzeln = new Ausgerichtet(sektor); // einzelner Sektor für die Nachprüfung
         var daten = puffer.Memory;
-        var prober = einzeln.Memory;
+        var einzelSektor = einzeln.Memory;
         long defekt = 0, langsam = 0;
         var offen = new List<int>();
         var uhr = Stopwatch.StartNew();
@@ -408,7 +408,7 @@ public static class Werkzeuge
                         abbruch.ThrowIfCancellationRequested();
                         try
                         {
-                            RandomAccess.Read(platte, prober.Span, (long)s);
+                            RandomAccess.Read(platte, einzelSektor.Span, (long)s);
                         }
                         catch (IOException)
                         {
