@@ -100,9 +100,9 @@ public static partial class Vorgaenge
         var buchstabe = Buchstabe(o, "buchstabe");
 
         var quellDatenträger = Platte(quelle);
-        var ziel0 = ziel == quelle ? quellDatenträger : Platte(ziel);
-        if (ziel0.Gesperrt) throw new Exception("Die Zielplatte ist schreibgeschützt oder offline.");
-        if (quellDatenträger.Sektor != ziel0.Sektor)
+        var zielPlatte = ziel == quelle ? quellDatenträger : Platte(ziel);
+        if (zielPlatte.Gesperrt) throw new Exception("Die Zielplatte ist schreibgeschützt oder offline.");
+        if (quellDatenträger.Sektor != zielPlatte.Sektor)
             throw new Exception("Quelle und Ziel haben verschiedene Sektorgrößen. Das Kopieren geht nur bei gleicher Sektorgröße.");
         var sektor = quellDatenträger.Sektor;
         // For example, with 512-byte sectors a target of 1048576 passes both checks, while 1536
