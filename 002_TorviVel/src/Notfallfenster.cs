@@ -1428,8 +1428,8 @@ sealed class Notfallfenster : Form
         kopf.Controls.Add(rWahl, 1, 0);
         var such = Knopf(T("Gelöschte Dateien suchen"), T("Durchsucht die Partition nach gelöschten Dateien. Es wird nichts auf die Partition geschrieben."), RettenSuchen, haupt: true);
         such.Margin = new Padding(0, 4, 4, 0);
-        var ab1 = Knopf(T("Abbrechen"), T("Hält die Suche oder das Retten an."), () => lauf?.Cancel()); ab1.Margin = new Padding(0, 4, 0, 0);
-        kopf.Controls.Add(such, 2, 0); kopf.Controls.Add(ab1, 3, 0);
+        var abbrechen = Knopf(T("Abbrechen"), T("Hält die Suche oder das Retten an."), () => lauf?.Cancel()); abbrechen.Margin = new Padding(0, 4, 0, 0);
+        kopf.Controls.Add(such, 2, 0); kopf.Controls.Add(abbrechen, 3, 0);
         rSuche = Feld(new TextBox());
         rSuche.TextChanged += (_, _) => RettenZeigen();
         kopf.Controls.Add(Beschriftung(T("Suchen"), T("Zeigt nur Dateien, deren Name oder Ordner diesen Text enthält, zum Beispiel .jpg oder Urlaub.")), 0, 1);
