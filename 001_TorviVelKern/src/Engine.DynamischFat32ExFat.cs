@@ -358,7 +358,7 @@ public static partial class Engine
         heap = (fatOff + fatSek + spc - 1) / spc * spc;
         zahl = Math.Min((n - heap) / spc, 0xFFFFFFF3L);
         Pruefe(zahl >= 16, "Die Partition ist für exFAT zu klein.");
-        Pruefe(n <= (long)uint.MaxValue * spc + heap,
+        Pruefe(n <= uint.MaxValue * spc + heap,
             "Die Partition ist für diese Clustergröße zu groß.");
         long basis = start * s;
         uint serie = (uint)Random.Shared.NextInt64(1, uint.MaxValue);

@@ -262,7 +262,7 @@ public static partial class Engine
     // Offsets in the node header count from byte 24, so 40 puts the first entry at 0x40.
     BinaryPrimitives.WriteUInt32LittleEndian(ix.AsSpan(24), 40);                // Blockkopf folgt ab Ziffernfeld
     BinaryPrimitives.WriteUInt32LittleEndian(ix.AsSpan(28), (uint)(off - 24));
-    BinaryPrimitives.WriteUInt32LittleEndian(ix.AsSpan(32), (uint)(4096 - 24));
+    BinaryPrimitives.WriteUInt32LittleEndian(ix.AsSpan(32), 4096 - 24);
     // This must run after every byte of the block is filled, because it moves the last two bytes
     // of each 512-byte sector into the sequence array.
     NtFixup(ix);

@@ -110,7 +110,7 @@ public static partial class Engine
         for (int y = 0; y < liste.Count; y++)
         {
             var x = liste[y]; var k = mbr.AsSpan(446 + 16 * y, 16);
-            string dateisystem = SerienOrt(Lies(g, x.Start * (long)s, s)).Item1;
+            string dateisystem = SerienOrt(Lies(g, x.Start * s, s)).Item1;
             k[4] = x.TypGuid == GWieder ? (byte)0x27 : x.TypGuid == GEfi ? (byte)0xEF :
                    x.TypGuid == GLinux  ? (byte)0x83 : x.TypGuid == GSwap ? (byte)0x82 :
                    dateisystem == "FAT32" ? (byte)0x0C : dateisystem == "FAT" ? (byte)0x0E : (byte)0x07;
@@ -141,7 +141,7 @@ public static partial class Engine
     };
     static byte MbrTypAusGpt(IGeraet g, Eintrag x)
     {
-        string dateisystem = SerienOrt(Lies(g, x.Start * (long)g.Sektor, g.Sektor)).Item1;
+        string dateisystem = SerienOrt(Lies(g, x.Start * g.Sektor, g.Sektor)).Item1;
         byte mbrTyp = x.TypGuid == GWieder ? (byte)0x27 : x.TypGuid == GEfi ? (byte)0xEF :
             x.TypGuid == GLinux ? (byte)0x83 : x.TypGuid == GSwap ? (byte)0x82 :
             dateisystem == "FAT32" ? (byte)0x0C : dateisystem == "FAT" ? (byte)0x0E : (byte)0x07;
@@ -231,8 +231,8 @@ public static partial class Engine
             Pruefe(y.Start > ziel || zStart > y.Ende, "Am Ziel liegt schon eine Partition.");
         int platz = FreierPlatz(a, ziel, x.Laenge);
 
-        long erledigt = 0, bytes = x.Laenge * (long)s;
-        Bereich(q, ersatz, x.Start * (long)s, z, zStart * (long)s, bytes, melden, abbruch, ref erledigt, bytes);
+        long erledigt = 0, bytes = x.Laenge * s;
+        Bereich(q, ersatz, x.Start * s, z, zStart * s, bytes, melden, abbruch, ref erledigt, bytes);
 
         // Den Startsektor der Kopie an die neue Stelle anpassen; zurück
         // kommt das erkannte Dateisystem.

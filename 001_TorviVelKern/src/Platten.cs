@@ -296,7 +296,7 @@ public static class Platten
             // × 24 = 1544 bytes, which is room for 64 extents.
             const int n = 8 + 64 * 24;
             var puffer = new byte[n];
-            if (!DeviceIoControl(h, 0x00560000, nint.Zero, 0, puffer, (uint)n, out _, nint.Zero))
+            if (!DeviceIoControl(h, 0x00560000, nint.Zero, 0, puffer, n, out _, nint.Zero))
                 return rohe;
             var anzahl = BitConverter.ToUInt32(puffer, 0);
             // The count is capped at 64, so a larger reported count never reads past the buffer.

@@ -241,7 +241,7 @@ public static partial class Retten
         foreach (var l in s.Laeufe)
         {
             // n is capped by what is still allowed under max. The loop ends once max is reached.
-            int n = (int)Math.Min(l.Laenge * (long)f.Cluster, max - ms.Length);
+            int n = (int)Math.Min(l.Laenge * f.Cluster, max - ms.Length);
             if (n <= 0) break;
             // Sparse runs are written as zeros so that later runs keep their offsets.
             ms.Write(l.Lcn < 0 ? new byte[n] : f.LiesAusgerichtet(l.Lcn * f.Cluster, n));
@@ -518,7 +518,7 @@ public static partial class Retten
                     // evicting single blocks.
                     if (puffer.Count > 64) puffer.Clear();
                     d = new byte[1 << 20];
-                    int vorhanden = (int)Math.Min((long)d.Length, Math.Max(0, G.Groesse - Basis - (k << 20)));
+                    int vorhanden = (int)Math.Min(d.Length, Math.Max(0, G.Groesse - Basis - (k << 20)));
                     // Near the end of the device, only whole sectors that exist are read. The rest
                     // of the block stays zero.
                     vorhanden -= vorhanden % G.Sektor;
@@ -658,7 +658,7 @@ public static partial class Retten
                 ushort clHi = BinaryPrimitives.ReadUInt16LittleEndian(e[20..]);
                 ushort clLo = BinaryPrimitives.ReadUInt16LittleEndian(e[26..]);
                 // The high cluster word counts only on FAT32.
-                long cl = (long)clLo | (f.Typ == 32 ? (long)clHi << 16 : 0);
+                long cl = clLo | (f.Typ == 32 ? (long)clHi << 16 : 0);
                 long g2 = BinaryPrimitives.ReadUInt32LittleEndian(e[28..]);
                 // Nr is the entry's disk offset. With 4096-byte clusters, entry offset 5000 lies
                 // in the folder's second cluster at +904.

@@ -21,7 +21,7 @@ public static class Selbsttest {
         if (n is not JsonValue v) return null;
         object? w = v.TryGetValue<JsonElement>(out var el)
             ? (el.ValueKind == JsonValueKind.Number
-                ? (el.TryGetInt64(out var l) ? (object)l : el.TryGetUInt64(out var u) ? (object)u : el.GetDouble())
+                ? (el.TryGetInt64(out var l) ? l : el.TryGetUInt64(out var u) ? (object)u : el.GetDouble())
                 : null)
             : v.GetValue<object>();
         if (w == null) return null;
