@@ -384,7 +384,7 @@ internal sealed class Hauptfenster : Form, IHost
         if (IsDisposed) return;
         // A message that starts exactly with {"e":"beenden" is not forwarded. It quits the program
         // on the UI thread. This depends on "e" being serialized as the first property.
-        if (json.StartsWith("{\"e\":\"beenden\"")) { try { BeginInvoke((Action)Beenden); } catch { } return; }
+        if (json.StartsWith("{\"e\":\"beenden\"")) { try { BeginInvoke(Beenden); } catch { } return; }
         // Senden may be called from worker threads, so posting is marshalled to the UI thread.
         // Before the handle exists BeginInvoke throws, and the message is dropped.
         try { BeginInvoke(() => { if (!IsDisposed) web.CoreWebView2?.PostWebMessageAsString(json); }); } catch { }
@@ -491,7 +491,7 @@ internal sealed class Hauptfenster : Form, IHost
         // A zero result to WM_QUERYENDSESSION asks Windows to hold the sign-out. This happens only
         // while AbmeldeSicherung reports work still pending. Without ENDSESSION_LOGOFF in lParam
         // Windows is shutting down or restarting.
-        if (m.Msg == WM_QUERYENDSESSION && !konsole && AbmeldeSicherung(((long)m.LParam & 0x80000000) == 0)) { m.Result = IntPtr.Zero; return; }   // Sperre anmelden, Sicherung laeuft, dann abmelden/herunterfahren
+        if (m.Msg == WM_QUERYENDSESSION && !konsole && AbmeldeSicherung((m.LParam & 0x80000000) == 0)) { m.Result = IntPtr.Zero; return; }   // Sperre anmelden, Sicherung laeuft, dann abmelden/herunterfahren
 
         // Device changes reach the interface only once it has reported ready, and only for the
         // three event codes named.

@@ -1658,7 +1658,7 @@ sealed class Notfallfenster : Form
         // row with the list. The "erstellt" value is compared as a string, which sorts by time
         // only while it keeps its "yyyy-MM-ddTHH:mm:ss" form.
         funde = await Task.Run(() => Notfall.SicherungenSuchen(CancellationToken.None)
-            .Select(d => { try { return (Datei: d, Kopf: Sicherung.KopfLesen(d)); } catch { return (Datei: d, Kopf: (JsonObject?)null); } })
+            .Select(d => { try { return (Datei: d, Kopf: Sicherung.KopfLesen(d)); } catch { return (Datei: d, Kopf: null); } })
             .Where(x => x.Kopf != null).OrderByDescending(x => (string?)x.Kopf!["erstellt"]).ToList());
         // From now on the tab may report that nothing was found. Before the first search finishes
         // it stays silent.
