@@ -19,9 +19,8 @@ namespace TorviVel.Kern
             public void Sichern() => RandomAccess.FlushToDisk(h);
             public void Dispose()
             {
-                uint b;
                 // The result is ignored, so the handle is always disposed even if this call fails.
-                if (OperatingSystem.IsWindows()) DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out b, IntPtr.Zero);
+                if (OperatingSystem.IsWindows()) DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out _, IntPtr.Zero);
                 h.Dispose();
             }
         }
@@ -63,9 +62,8 @@ namespace TorviVel.Kern
             public void Dispose()
             {
                 if (h == null) return;
-                uint b;
                 // The result is ignored, so the handle is always disposed even if this call fails.
-                DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out b, IntPtr.Zero);
+                DeviceIoControl(h, 0x09001C, IntPtr.Zero, 0, IntPtr.Zero, 0, out _, IntPtr.Zero);
                 h.Dispose();
             }
         }

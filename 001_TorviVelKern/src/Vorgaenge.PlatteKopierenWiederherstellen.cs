@@ -151,7 +151,7 @@ if($bc -ne 0){{ throw ('bcdboot: ' + (($r | Select-Object -Last 2) -join ' ')) }
                 ? $"Set-Partition -InputObject $p -NewDriveLetter {buchstabe} -ErrorAction SilentlyContinue"
                 : "Add-PartitionAccessPath -InputObject $p -AssignDriveLetter -ErrorAction SilentlyContinue") +
             " }\n$l = LwPruefen $p; \"L|$l\"";
-        var (pc, a, f) = Ps(ps, 240);
+        var (_, a, _) = Ps(ps, 240);
         erg["lwDiag"] = Diag(a);
         return erg;
     }
