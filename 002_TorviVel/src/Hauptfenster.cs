@@ -306,7 +306,7 @@ internal sealed class Hauptfenster : Form, IHost
         w.Settings.IsGeneralAutofillEnabled = false;
         w.Settings.IsPasswordAutosaveEnabled = false;
         // Unsere Seiten kommen aus dem eingebauten Programm — ihr eigener lokaler Ursprung
-        w.AddWebResourceRequestedFilter("https://oberflaeche.example/*", CoreWebView2WebResourceContext.All);
+        w.AddWebResourceRequestedFilter(Adresse + "*", CoreWebView2WebResourceContext.All);
         w.WebResourceRequested += Datei;
         w.WebMessageReceived += Nachricht;
         w.NavigationCompleted += (_, _) => startBild?.Schritt(3);    // die Seite ist angezeigt — bis hierhin zaehlt der Fortschritt
@@ -318,7 +318,7 @@ internal sealed class Hauptfenster : Form, IHost
         // Fehlermeldung eines früheren Versuchs entfernen
         if (webFehler is not null) { Controls.Remove(webFehler); webFehler.Dispose(); webFehler = null; }
 
-        w.Navigate("https://oberflaeche.example/index.html");
+        w.Navigate(Adresse + "index.html");
     }
 
     /// <summary>Liefert die Oberfläche aus den eingebetteten Ressourcen — ausschließlich im Arbeitsspeicher.</summary>
