@@ -1,5 +1,5 @@
 // TorviVel – die Oberfläche im Fenster. Kein Framework, nichts von außen.
-// Die Nachrichten an den Dienst und ihre Namen stehen oben in 001_TorviVelKern/src/Dienst.cs.
+// Die Nachrichten an den Dienst und ihre Namen stehen oben in TorviVelKern/src/Dienst.cs.
 'use strict';
 
 // ======== Rahmen: Nachrichten und Ereignisse ========

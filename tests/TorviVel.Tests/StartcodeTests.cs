@@ -116,12 +116,12 @@ public class StartcodeTests
         return b;
     }
 
-    /// Übersetzt eine Quelle aus dem Ordner oder aus 001_TorviVelKern/src mit nasm.
+    /// Übersetzt eine Quelle aus dem Ordner oder aus TorviVelKern/src mit nasm.
     static byte[] Nasm(string ordner, string name)
     {
         string quelle = Path.Combine(ordner, name);
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); !File.Exists(quelle) && d != null; d = d.Parent)
-            quelle = Path.Combine(d.FullName, "001_TorviVelKern", "src", name);
+            quelle = Path.Combine(d.FullName, "TorviVelKern", "src", name);
         string ziel = Path.Combine(ordner, name + ".bin");
         var (code, ausgabe) = Hilfe.Aufruf("nasm", $"-f bin \"{quelle}\" -o \"{ziel}\"");
         Assert.True(code == 0, ausgabe);
