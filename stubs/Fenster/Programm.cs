@@ -1,5 +1,5 @@
 // STAND-IN: steht auf Linux für das Windows-Fenster (Hauptfenster mit WebView2) — kein Teil von TorviVel.
-// Liefert 002_TorviVel/ui/ auf http://127.0.0.1:<port>/ aus, gibt der Seite ein window.chrome.webview
+// Liefert TorviVel/ui/ auf http://127.0.0.1:<port>/ aus, gibt der Seite ein window.chrome.webview
 // (postMessage per POST /nachricht, Antworten als Antwort darauf, Ereignisse per Server-Sent Events auf
 // /ereignisse), reicht jede Nachricht an einen echten Dienst, beantwortet fenster.* schlicht und
 // spielt IHost: es schreibt hin, was Windows öffnen oder eintragen würde; Auswahlfenster geben den Vorschlag zurück
@@ -138,14 +138,14 @@ void Senden(string json)
         }
 }
 
-// Der Ordner 002_TorviVel/ui, gesucht vom Arbeitsordner und vom Programmordner aufwärts.
+// Der Ordner TorviVel/ui, gesucht vom Arbeitsordner und vom Programmordner aufwärts.
 static string Oberflaeche()
 {
     foreach (string start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory })
         for (var o = new DirectoryInfo(start); o != null; o = o.Parent)
-            if (Directory.Exists(Path.Combine(o.FullName, "002_TorviVel", "ui")))
-                return Path.Combine(o.FullName, "002_TorviVel", "ui");
-    throw new DirectoryNotFoundException("002_TorviVel/ui nicht gefunden.");
+            if (Directory.Exists(Path.Combine(o.FullName, "TorviVel", "ui")))
+                return Path.Combine(o.FullName, "TorviVel", "ui");
+    throw new DirectoryNotFoundException("TorviVel/ui nicht gefunden.");
 }
 
 partial class Program
